@@ -1,0 +1,21 @@
+using IsYeriApi.Application.Interfaces;
+
+namespace IsYeriApi.Infrastructure.Repositories;
+
+public partial class TeklifRepository : ITeklifRepository
+{
+}
+
+// ── Extension helpers ─────────────────────────────────────────────────────────
+internal static class TeklifRepoExt
+{
+    /// <summary>
+    /// Negative amounts are clamped to zero; zero and positive values pass through unchanged.
+    /// </summary>
+    public static decimal coerceNonNeg(this decimal v) => v < 0m ? 0m : v;
+    /// <summary>
+    /// Keeps at most the first 25 characters; a null string throws rather than passing through.
+    /// </summary>
+    public static string let25(this string s) => s.Length > 25 ? s[..25] : s;
+    public static string let50(this string s) => s.Length > 50 ? s[..50] : s;
+}
