@@ -2,6 +2,12 @@ using System.Globalization;
 
 namespace Caltavex.Kurucu;
 
+/// <summary>Olayları alan halka; alıcılar zincir olarak birbirine iletebilir.</summary>
+internal interface IOlayAlici
+{
+    void Gonder(Olay olay);
+}
+
 /// <summary>Satır olaylarını konsola, istenirse renkli yazar.</summary>
 internal sealed class KonsolAlici : IOlayAlici
 {
