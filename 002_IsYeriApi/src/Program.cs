@@ -1,6 +1,31 @@
+using IsYeriApi.Endpoints;
+
 var builder = WebApplication.CreateBuilder(args);
 
+// ---- core: options, connection factory, authentication, logging
+// ---- setup
+// ---- accounts
+// ---- payments
+// ---- invoices
+// ---- deliveries
+// ---- stock
+// ---- owner
+// ---- end of registrations
+
 var app = builder.Build();
+
+// ---- middlewares (core), in the order their comments imply
+// ---- end of middlewares
+
+// ---- endpoints: core
+// ---- endpoints: setup
+// ---- endpoints: accounts
+// ---- endpoints: payments
+// ---- endpoints: invoices
+// ---- endpoints: deliveries
+// ---- endpoints: stock
+// ---- endpoints: owner
+// ---- end of endpoints
 
 app.Run();
 
