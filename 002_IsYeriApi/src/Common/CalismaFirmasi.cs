@@ -107,7 +107,7 @@ public static class CalismaFirmalari
                 continue;
             }
             // Farklı kodlar temizlendikten sonra aynı veritabanı adına düşebilir
-            var kimlik = IsYeriApi.Data.VeritabaniKimligi.KodTemizle(kod);
+            var kimlik = VeritabaniKimligi.KodTemizle(kod);
             if (gorulen.TryGetValue(kimlik, out var onceki))
             {
                 // Same raw code (ignoring case) is reported as a duplicate; otherwise as a
@@ -131,5 +131,5 @@ public static class CalismaFirmalari
     public static string UygulamaVeritabaniAdi(CalismaFirmasi firma, string ortakVeritabani) =>
         !string.IsNullOrWhiteSpace(firma.UygulamaVeritabani)
             ? firma.UygulamaVeritabani
-            : IsYeriApi.Data.VeritabaniKimligi.FirmaVeritabaniAdi(ortakVeritabani, firma.Kod);
+            : VeritabaniKimligi.FirmaVeritabaniAdi(ortakVeritabani, firma.Kod);
 }

@@ -58,7 +58,7 @@ public static class MikroSemaKatalogu
         new("CARI_HAREKET_BORC_ALACAK_ESLEME", ["Patron"]),
     ];
 
-    public static readonly IReadOnlyList<(string Tablo, string Etiket, string CagriNoktasi)> YazmaYuzeyleri =
+    public static readonly IReadOnlyList<(string Nesne, string Kayit, string Tus)> YazmaYuzeyleri =
     [
         ("CARI_HESAPLAR", "Cari açma", "Cari:AcmaAcik"),
         ("CARI_HESAP_ADRESLERI", "Cari açma", "Cari:AcmaAcik"),
@@ -71,8 +71,8 @@ public static class MikroSemaKatalogu
     /// </summary>
     public static IReadOnlyList<string> AcikKirikKapilar(MikroSemaRaporu rapor, Microsoft.Extensions.Configuration.IConfiguration yapilandirma) =>
         [.. rapor.KirikYazmaYuzeyleri
-            .Where(y => string.Equals(yapilandirma?[y.CagriNoktasi]?.Trim(), "true", StringComparison.OrdinalIgnoreCase))
-            .Select(y => $"⚠ {y.Etiket} kapısı (`{y.CagriNoktasi}`) AÇIK ama bu Mikro şeması onu " +
+            .Where(y => string.Equals(yapilandirma?[y.Tus]?.Trim(), "true", StringComparison.OrdinalIgnoreCase))
+            .Select(y => $"⚠ {y.Kayit} kapısı (`{y.Tus}`) AÇIK ama bu Mikro şeması onu " +
                          "DESTEKLEMİYOR — KAPATIN, yoksa kullanıcı formu doldurup onaydan sonra hata alır.")];
 
     /// <summary>

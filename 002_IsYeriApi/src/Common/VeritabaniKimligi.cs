@@ -349,7 +349,7 @@ $"SELECT ad, ISNULL(eski_veritabani, N'') AS eski_veritabani, durum, hata FROM @
 
     private static IEnumerable<string> HaricAdlar() =>
         SemaKatalogu.Tablolar.Select(t => t.Tablo)
-            .Concat(SemaKatalogu.Gorunumler.Select(g => g.ad))
+            .Concat(SemaKatalogu.Gorunumler.Select(g => g.Ad))
             .Append("APP_SEMA_SURUM")
             .Distinct(StringComparer.OrdinalIgnoreCase);
 
@@ -862,7 +862,7 @@ $"SELECT ad, ISNULL(eski_veritabani, N'') AS eski_veritabani, durum, hata FROM @
         // This has to match HaricAdlar/MikroKapsami. Section 2 must create synonyms for exactly
         // the names that repointing later manages.
         var haric = string.Join(", ", SemaKatalogu.Tablolar.Select(t => Tirnakli(t.Tablo))
-            .Concat(SemaKatalogu.Gorunumler.Select(g => Tirnakli(g.ad)))
+            .Concat(SemaKatalogu.Gorunumler.Select(g => Tirnakli(g.Ad)))
             .Append(Tirnakli("APP_SEMA_SURUM")));
         var turler = string.Join(", ", SynonymNesneTurleri.Select(Tirnakli));
         var sb = new StringBuilder();
