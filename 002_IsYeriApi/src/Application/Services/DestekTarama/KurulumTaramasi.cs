@@ -1759,5 +1759,41 @@ public sealed class KurulumTaramasi
             Ekle(Merkez);
             return liste;
         }
+
+        /// <summary>
+        /// Sorguları salt okunur denetimden geçirir (biri bile geçmezse hiçbiri koşmaz), sonra verilen
+        /// veritabanında sırayla koşar; her sonuç kümesi bir tablo, en çok AzamiSatir satır.
+        /// </summary>
+        public async Task<IReadOnlyList<SonucTablosu>> OlculenSorgulariCalistirAsync(string veritabani, IReadOnlyList<string> sorgular, CancellationToken ct)
+        {
+            if (TemelDize is null) throw new InvalidOperationException("Bağlantı dizesi yok.");
+            foreach (var sql in sorgular)
+                if (SaltOkumaAyristirici.Ihlal(sql) is { } ihlal) throw new SaltOkumaIhlaliException(ihlal);
+
+            var tablolar = new List<SonucTablosu>();
+            await using var c = await TaramaSql.AcAsync(TemelDize, veritabani, ct, SqlKonsoluEndpoints.UygulamaAdi);
+            foreach (var sql in sorgular)
+            {
+                await using var cmd = new SqlCommand(sql, c) { CommandTimeout = (int)SqlKonsoluEndpoints.ZamanAsimi.TotalSeconds };
+                await using var r = await cmd.ExecuteReaderAsync(ct);
+                do
+                {
+                    var kolonlar = Enumerable.Range(0, r.FieldCount).Select(r.GetName).ToList();
+                    var satirlar = new List<object[]>();
+                    var kirpildi = false;
+                    while (await r.ReadAsync(ct))
+                    {
+                        if (satirlar.Count >= SqlKonsoluEndpoints.AzamiSatir) { kirpildi = true; break; }
+                        var degerler = new object[r.FieldCount];
+                        r.GetValues(degerler);
+                        satirlar.Add([.. degerler.Select(d => d is DBNull ? null! : d)]);
+                    }
+                    tablolar.Add(new SonucTablosu("sonuc" + (tablolar.Count + 1), kolonlar, satirlar, kirpildi));
+                    if (kirpildi) break;
+                }
+                while (await r.NextResultAsync(ct));
+            }
+            return tablolar;
+        }
     }
 }

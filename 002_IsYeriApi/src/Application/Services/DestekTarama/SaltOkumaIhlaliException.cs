@@ -8,6 +8,8 @@ public sealed class SaltOkumaIhlaliException : Exception
     /// UNC yolu (ağ paylaşımı)).</summary>
     public string Ifade { get; }
 
+    public SaltOkumaIhlaliException(string ifade) : base(Ileti(ifade)) => Ifade = ifade;
+
     /// <summary>
     /// The prefix must stay identical to SaltOkumaAyristirici.SozdizimiOneki. Otherwise syntax
     /// errors get the non-read-only message. For example, "sözdizimi: satır 2: …" yields "SQL
