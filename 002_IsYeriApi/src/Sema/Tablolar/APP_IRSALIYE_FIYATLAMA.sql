@@ -1,0 +1,25 @@
+IF OBJECT_ID(N'dbo.APP_IRSALIYE_FIYATLAMA', N'U') IS NULL
+CREATE TABLE dbo.APP_IRSALIYE_FIYATLAMA (
+    id int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    fatura_guid uniqueidentifier NOT NULL,
+    seri nvarchar(20),
+    sira int,
+    tarih date,
+    cari_kod nvarchar(25),
+    cari_unvan nvarchar(200),
+    srmrk_kodu nvarchar(25),
+    satici_kodu nvarchar(25),
+    durum nvarchar(20),
+    toplam_tutar decimal(18,4),
+    vade_override_gun int,
+    fiyatlayan_id int,
+    fiyatlayan_adi nvarchar(100),
+    fiyat_t datetime2(0),
+    onaylayan_id int,
+    onaylayan_adi nvarchar(100),
+    onay_t datetime2(0),
+    gonderen_id int,
+    gonderen_adi nvarchar(100),
+    gonderim_t datetime2(0),
+    guncelleme_t datetime2(0)
+);

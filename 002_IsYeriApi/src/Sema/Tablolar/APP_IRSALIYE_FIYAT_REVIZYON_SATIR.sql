@@ -1,0 +1,16 @@
+IF OBJECT_ID(N'dbo.APP_IRSALIYE_FIYAT_REVIZYON_SATIR', N'U') IS NULL
+CREATE TABLE dbo.APP_IRSALIYE_FIYAT_REVIZYON_SATIR (
+    id int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    revizyon_id int NOT NULL,
+    sth_guid uniqueidentifier,
+    satirno int,
+    stok_kod nvarchar(25),
+    miktar decimal(18,4),
+    birim_fiyat decimal(18,4),
+    isk1_yuzde decimal(9,4),
+    isk2_yuzde decimal(9,4),
+    isk3_yuzde decimal(9,4),
+    net_tutar decimal(18,4),
+    kdv_tutar decimal(18,4),
+    kdv_orani decimal(9,4)
+);

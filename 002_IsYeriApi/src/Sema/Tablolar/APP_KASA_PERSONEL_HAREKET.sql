@@ -1,0 +1,27 @@
+IF OBJECT_ID(N'dbo.APP_KASA_PERSONEL_HAREKET', N'U') IS NULL
+CREATE TABLE dbo.APP_KASA_PERSONEL_HAREKET (
+    id bigint IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    personel_id int NOT NULL,
+    defter_sira bigint,
+    tarih date NOT NULL,
+    tur nvarchar(20),
+    aciklama nvarchar(500),
+    borc decimal(18,2) NOT NULL,
+    alacak decimal(18,2) NOT NULL,
+    net AS (alacak-borc),
+    supheli_tarih bit NOT NULL DEFAULT (0),
+    goc_notu nvarchar(500),
+    kaynak nvarchar(20),
+    excel_sayfa nvarchar(100),
+    excel_satir int,
+    olusturan_id int,
+    olusturan_adi nvarchar(100),
+    olusturma_t datetime2(0) NOT NULL DEFAULT (SYSUTCDATETIME()),
+    duzelten_id int,
+    duzelten_adi nvarchar(100),
+    duzeltme_t datetime2(0),
+    silindi bit NOT NULL DEFAULT (0),
+    silen_id int,
+    silen_adi nvarchar(100),
+    silme_t datetime2(0)
+);

@@ -1,0 +1,7 @@
+IF OBJECT_ID(N'dbo.APP_KULLANICI_CARILERI', N'U') IS NULL
+CREATE TABLE dbo.APP_KULLANICI_CARILERI (
+    id int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    kullanici_id int NOT NULL,
+    cari_kod nvarchar(25) NOT NULL,
+    olusturma_t datetime2(0) NOT NULL DEFAULT (SYSUTCDATETIME())
+);

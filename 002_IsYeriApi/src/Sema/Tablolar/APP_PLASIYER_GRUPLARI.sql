@@ -1,0 +1,5 @@
+IF OBJECT_ID(N'dbo.APP_PLASIYER_GRUPLARI', N'U') IS NULL
+CREATE TABLE dbo.APP_PLASIYER_GRUPLARI (
+    plasiyer_kodu nvarchar(25) NOT NULL PRIMARY KEY,
+    grup_kodu nvarchar(25) NOT NULL
+);

@@ -1,0 +1,9 @@
+IF OBJECT_ID(N'dbo.APP_POS_BIN', N'U') IS NULL
+CREATE TABLE dbo.APP_POS_BIN (
+    bin nvarchar(8) NOT NULL PRIMARY KEY,
+    banka_kodu nvarchar(20),
+    banka_adi nvarchar(100),
+    kart_tipi nvarchar(20),
+    kart_markasi nvarchar(20),
+    ticari bit NOT NULL DEFAULT (0)
+);

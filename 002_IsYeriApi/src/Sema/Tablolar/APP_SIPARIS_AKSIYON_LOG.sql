@@ -1,0 +1,19 @@
+IF OBJECT_ID(N'dbo.APP_SIPARIS_AKSIYON_LOG', N'U') IS NULL
+CREATE TABLE dbo.APP_SIPARIS_AKSIYON_LOG (
+    log_id int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    kullanici_id int,
+    kullanici_adi nvarchar(100),
+    aksiyon nvarchar(50),
+    sip_seri nvarchar(20),
+    sip_sira int,
+    sip_satirno int,
+    onceki_onayci smallint,
+    onceki_kapat_fl bit,
+    kismi_kapatilan decimal(18,4),
+    kismi_kalan decimal(18,4),
+    sil_stok_kod nvarchar(25),
+    sil_stok_adi nvarchar(200),
+    sil_musteri_kod nvarchar(25),
+    sil_cari_unvan nvarchar(200),
+    olusturma_t datetime2(0) NOT NULL DEFAULT (SYSUTCDATETIME())
+);

@@ -1,0 +1,25 @@
+IF OBJECT_ID(N'dbo.APP_TAHSILAT_MAKBUZ_DUZELTME_LOG', N'U') IS NULL
+CREATE TABLE dbo.APP_TAHSILAT_MAKBUZ_DUZELTME_LOG (
+    id int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    makbuz_id bigint NOT NULL,
+    cha_trefno nvarchar(50),
+    duzelten_id int,
+    duzelten_adi nvarchar(64),
+    islem nvarchar(20),
+    makbuz_tip tinyint,
+    eski_vade date,
+    yeni_vade date,
+    eski_tutar decimal(18,2),
+    yeni_tutar decimal(18,2),
+    eski_cek_senet_no nvarchar(50),
+    yeni_cek_senet_no nvarchar(50),
+    eski_banka nvarchar(100),
+    yeni_banka nvarchar(100),
+    eski_sube nvarchar(100),
+    yeni_sube nvarchar(100),
+    eski_borclu nvarchar(100),
+    yeni_borclu nvarchar(100),
+    eski_kesideyeri nvarchar(100),
+    yeni_kesideyeri nvarchar(100),
+    olusturma_t datetime2(0) NOT NULL DEFAULT (SYSUTCDATETIME())
+);
