@@ -78,6 +78,38 @@ public sealed partial class KurulumService(IConfiguration yapilandirma, ILogger<
     public string? AnahtarHazirla() => DosyaAnahtariHazirla(AnahtarYolu, "Kurulum sihirbazı anahtarı");
 
     /// <summary>
+    /// Anahtar dosyasını okur; yoksa ya da biçimi bozuksa yeni anahtar üretip yazar. Windows'ta dosya
+    /// kısıtlı ACL ile, başka yerde klasör izinleriyle yazılır. Yazılamazsa null.
+    /// </summary>
+    private string? DosyaAnahtariHazirla(string yol, string etiket)
+    {
+        lock (anahtarKilidi)
+        {
+            try
+            {
+                var mevcut = AnahtarOku(yol, out var dosyaVar);
+                if (mevcut is not null)
+                    return mevcut;
+                if (dosyaVar)
+                    File.Delete(yol);
+                Directory.CreateDirectory(Path.GetDirectoryName(yol)!);
+                var yeni = Kurulum.AnahtarUret();
+                if (OperatingSystem.IsWindows())
+                    KisitliYaz(yol, yeni);
+                else
+                    File.WriteAllText(yol, yeni, new UTF8Encoding(false));
+                logger.LogWarning("{Etiket} hazırlandı: {Yol}", etiket, yol);
+                return yeni;
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                logger.LogError(ex, "{Etiket} hazırlanamadı: {Yol}", etiket, yol);
+                return null;
+            }
+        }
+    }
+
+    /// <summary>
     /// Anahtar dosyasını okur; dosya yoksa ya da içerik geçerli biçimde değilse null.
     /// </summary>
     private static string? AnahtarOku(string yol, out bool dosyaVar)
