@@ -56,6 +56,8 @@ public sealed partial class KasaRepository : IKasaRepository
     // Tarih metni biçimi: yyyy-MM-dd, kültürden bağımsız.
     private static string TarihMetni(DateTime t) => t.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
     private static string TarihMetni(DateOnly t) => t.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+    // Zaman damgası metni: ISO 8601, saniyeye kadar.
+    private static string IsoTarih(DateTime t) => t.ToString("yyyy-MM-dd'T'HH:mm:ss", CultureInfo.InvariantCulture);
     /// <summary>
     /// ParseExact accepts only yyyy-MM-dd. Any other stored text throws FormatException, which the
     /// caller's catch turns into a rollback.
@@ -159,7 +161,7 @@ public sealed partial class KasaRepository : IKasaRepository
     /// <summary>Tek hareket okuma (silinmemiş).</summary>
     public async Task<KasaHareketDto?> GetHareketAsync(long id, CancellationToken ct = default)
     {
-        await using var conn = await dzw.CreateOpenConnectionAsync(ct);
+        await using var conn = await _connectionFactory.CreateOpenConnectionAsync(ct);
         // A plain read uses no transaction. A null tx is allowed by HareketOkuAsync.
         return await HareketOkuAsync(conn, null, id, ct);
     }
@@ -168,7 +170,7 @@ public sealed partial class KasaRepository : IKasaRepository
     /// APP_KASA_LOG'a EKLE izi yazılır — tek SQL transaction'ında.</summary>
     public async Task<KasaHareketDto> HareketEkleAsync(KasaHareketYazim yazim, KasaKullanici kullanici, CancellationToken ct = default)
     {
-        await using var conn = await dzw.CreateOpenConnectionAsync(ct);
+        await using var conn = await _connectionFactory.CreateOpenConnectionAsync(ct);
         await using var tx = (SqlTransaction)await conn.BeginTransactionAsync(ct);
         try
         {
@@ -225,7 +227,7 @@ public sealed partial class KasaRepository : IKasaRepository
     public async Task<KasaHareketDto?> HareketDuzeltAsync(
         long id, KasaHareketYazim yazim, KasaKullanici kullanici, CancellationToken ct = default)
     {
-        await using var conn = await dzw.CreateOpenConnectionAsync(ct);
+        await using var conn = await _connectionFactory.CreateOpenConnectionAsync(ct);
         await using var tx = (SqlTransaction)await conn.BeginTransactionAsync(ct);
         try
         {
@@ -319,7 +321,7 @@ public sealed partial class KasaRepository : IKasaRepository
     /// <summary>Soft-sil; LOG: SIL satırı.</summary>
     public async Task<bool> HareketSilAsync(long id, KasaKullanici kullanici, CancellationToken ct = default)
     {
-        await using var conn = await dzw.CreateOpenConnectionAsync(ct);
+        await using var conn = await _connectionFactory.CreateOpenConnectionAsync(ct);
         await using var tx = (SqlTransaction)await conn.BeginTransactionAsync(ct);
         try
         {
@@ -369,7 +371,7 @@ public sealed partial class KasaRepository : IKasaRepository
     /// </summary>
     public async Task<KasaGeriAlSonuc> HareketGeriAlAsync(long id, KasaKullanici kullanici, CancellationToken ct = default)
     {
-        await using var conn = await dzw.CreateOpenConnectionAsync(ct);
+        await using var conn = await _connectionFactory.CreateOpenConnectionAsync(ct);
         await using var tx = (SqlTransaction)await conn.BeginTransactionAsync(ct);  // UPDATE + okuma + LOG atomik
         try
         {

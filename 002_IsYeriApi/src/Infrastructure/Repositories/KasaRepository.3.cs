@@ -42,7 +42,7 @@ public sealed partial class KasaRepository : IKasaRepository
         string? tip, bool? aktif, string? arama, bool silinmis,
         CancellationToken ct = default)
     {
-        await using var conn = await dzw.CreateOpenConnectionAsync(ct);
+        await using var conn = await _connectionFactory.CreateOpenConnectionAsync(ct);
         await using var cmd = new SqlCommand(SqlPersonelKart, conn) { CommandTimeout = 15 };
         // A null id makes the shared card query return a list instead of one card.
         Param(cmd, "@id", SqlDbType.Int, null);
@@ -62,14 +62,14 @@ public sealed partial class KasaRepository : IKasaRepository
 
     public async Task<KasaPersonelDto?> GetPersonelAsync(int id, CancellationToken ct = default)
     {
-        await using var conn = await dzw.CreateOpenConnectionAsync(ct);
+        await using var conn = await _connectionFactory.CreateOpenConnectionAsync(ct);
         return await PersonelOkuAsync(conn, null, id, ct);
     }
 
     public async Task<KasaPersonelDto> PersonelEkleAsync(
         KasaPersonelYazim yazim, KasaKullanici kullanici, CancellationToken ct = default)
     {
-        await using var conn = await dzw.CreateOpenConnectionAsync(ct);
+        await using var conn = await _connectionFactory.CreateOpenConnectionAsync(ct);
         // The insert, its log row and the read-back share one transaction, so a failed log write
         // also undoes the insert.
         await using var tx = (SqlTransaction)await conn.BeginTransactionAsync(ct);
@@ -131,7 +131,7 @@ public sealed partial class KasaRepository : IKasaRepository
         int id, KasaPersonelYazim yazim, KasaKullanici kullanici,
         CancellationToken ct = default)
     {
-        await using var conn = await dzw.CreateOpenConnectionAsync(ct);
+        await using var conn = await _connectionFactory.CreateOpenConnectionAsync(ct);
         await using var tx = (SqlTransaction)await conn.BeginTransactionAsync(ct);
         try
         {
@@ -217,7 +217,7 @@ public sealed partial class KasaRepository : IKasaRepository
     public async Task<KasaPersonelSilSonuc> PersonelSilAsync(
         int id, KasaKullanici kullanici, CancellationToken ct = default)
     {
-        await using var conn = await dzw.CreateOpenConnectionAsync(ct);
+        await using var conn = await _connectionFactory.CreateOpenConnectionAsync(ct);
         await using var tx = (SqlTransaction)await conn.BeginTransactionAsync(ct);
         try
         {
@@ -296,7 +296,7 @@ public sealed partial class KasaRepository : IKasaRepository
     public async Task<KasaGeriAlSonuc> PersonelGeriAlAsync(
         int id, KasaKullanici kullanici, CancellationToken ct = default)
     {
-        await using var conn = await dzw.CreateOpenConnectionAsync(ct);
+        await using var conn = await _connectionFactory.CreateOpenConnectionAsync(ct);
         await using var tx = (SqlTransaction)await conn.BeginTransactionAsync(ct);
         try
         {
@@ -354,7 +354,7 @@ public sealed partial class KasaRepository : IKasaRepository
         int personelId, DateOnly? baslangic, DateOnly? bitis,
         int sayfa, int limit, bool sonSayfa, CancellationToken ct = default)
     {
-        await using var conn = await dzw.CreateOpenConnectionAsync(ct);
+        await using var conn = await _connectionFactory.CreateOpenConnectionAsync(ct);
         // The card is loaded without a deleted filter in this call, and an unknown id returns null
         // before any statement query runs.
         var personel = await PersonelOkuAsync(conn, null, personelId, ct);
@@ -424,7 +424,7 @@ public sealed partial class KasaRepository : IKasaRepository
     public async Task<KasaPersonelHareketDto?> GetPersonelHareketAsync(
         long id, CancellationToken ct = default)
     {
-        await using var conn = await dzw.CreateOpenConnectionAsync(ct);
+        await using var conn = await _connectionFactory.CreateOpenConnectionAsync(ct);
         return await PersonelHareketOkuAsync(conn, null, id, ct);
     }
 }

@@ -13,7 +13,7 @@ public sealed partial class KasaRepository : IKasaRepository
     public async Task<KasaPersonelHareketDto> PersonelHareketEkleAsync(
         KasaPersonelHareketYazim yazim, KasaKullanici kullanici, CancellationToken ct = default)
     {
-        await using var conn = await dzw.CreateOpenConnectionAsync(ct);
+        await using var conn = await _connectionFactory.CreateOpenConnectionAsync(ct);
         await using var tx = (SqlTransaction)await conn.BeginTransactionAsync(ct);
         try
         {
@@ -89,7 +89,7 @@ public sealed partial class KasaRepository : IKasaRepository
     public async Task<KasaPersonelHareketDto?> PersonelHareketDuzeltAsync(
         long id, KasaPersonelHareketYazim yazim, KasaKullanici kullanici, CancellationToken ct = default)
     {
-        await using var conn = await dzw.CreateOpenConnectionAsync(ct);
+        await using var conn = await _connectionFactory.CreateOpenConnectionAsync(ct);
         await using var tx = (SqlTransaction)await conn.BeginTransactionAsync(ct);
         try
         {
@@ -164,7 +164,7 @@ public sealed partial class KasaRepository : IKasaRepository
     public async Task<bool> PersonelHareketSilAsync(
         long id, KasaKullanici kullanici, CancellationToken ct = default)
     {
-        await using var conn = await dzw.CreateOpenConnectionAsync(ct);
+        await using var conn = await _connectionFactory.CreateOpenConnectionAsync(ct);
         await using var tx = (SqlTransaction)await conn.BeginTransactionAsync(ct);
         try
         {
@@ -216,7 +216,7 @@ public sealed partial class KasaRepository : IKasaRepository
     public async Task<KasaGeriAlSonuc> PersonelHareketGeriAlAsync(
         long id, KasaKullanici kullanici, CancellationToken ct = default)
     {
-        await using var conn = await dzw.CreateOpenConnectionAsync(ct);
+        await using var conn = await _connectionFactory.CreateOpenConnectionAsync(ct);
         await using var tx = (SqlTransaction)await conn.BeginTransactionAsync(ct);
         try
         {
@@ -259,7 +259,7 @@ public sealed partial class KasaRepository : IKasaRepository
         DateOnly? baslangic, DateOnly? bitis, int sayfa, int limit, bool sonSayfa,
         CancellationToken ct = default)
     {
-        await using var conn = await dzw.CreateOpenConnectionAsync(ct);
+        await using var conn = await _connectionFactory.CreateOpenConnectionAsync(ct);
         using var cmd = new SqlCommand(SqlSayimListe, conn) { CommandTimeout = 15 };
         TarihParam(cmd, "@baslangic", baslangic);
         TarihParam(cmd, "@bitis", bitis);
@@ -382,7 +382,7 @@ public sealed partial class KasaRepository : IKasaRepository
     public async Task<KasaSayimDto> SayimEkleAsync(
         KasaSayimYazim yazim, KasaKullanici kullanici, CancellationToken ct = default)
     {
-        await using var conn = await dzw.CreateOpenConnectionAsync(ct);
+        await using var conn = await _connectionFactory.CreateOpenConnectionAsync(ct);
         await using var tx = (SqlTransaction)await conn.BeginTransactionAsync(ct);
         try
         {

@@ -16,7 +16,7 @@ public sealed partial class KasaRepository : IKasaRepository
     public async Task<bool> SayimSilAsync(
         long id, KasaKullanici kullanici, CancellationToken ct = default)
     {
-        await using var conn = await dzw.CreateOpenConnectionAsync(ct);
+        await using var conn = await _connectionFactory.CreateOpenConnectionAsync(ct);
         await using var tx = (SqlTransaction)await conn.BeginTransactionAsync(ct);
         try
         {
@@ -65,7 +65,7 @@ public sealed partial class KasaRepository : IKasaRepository
     public async Task<KasaGeriAlSonuc> SayimGeriAlAsync(
         long id, KasaKullanici kullanici, CancellationToken ct = default)
     {
-        await using var conn = await dzw.CreateOpenConnectionAsync(ct);
+        await using var conn = await _connectionFactory.CreateOpenConnectionAsync(ct);
         await using var tx = (SqlTransaction)await conn.BeginTransactionAsync(ct);
         try
         {
@@ -99,7 +99,7 @@ public sealed partial class KasaRepository : IKasaRepository
 
     public async Task<bool> DefterSirasiVarMiAsync(long defterSira, CancellationToken ct = default)
     {
-        await using var conn = await dzw.CreateOpenConnectionAsync(ct);
+        await using var conn = await _connectionFactory.CreateOpenConnectionAsync(ct);
         const string sql =
             "SELECT CASE WHEN EXISTS (SELECT 1 FROM dbo.APP_KASA_HAREKET WHERE defter_sira = @ds) THEN 1 ELSE 0 END;";
         await using var cmd = new SqlCommand(sql, conn) { CommandTimeout = 15 };
@@ -218,10 +218,10 @@ public sealed partial class KasaRepository : IKasaRepository
 
     /// <summary>Kasa hareketleri — liste ve rapor sorgusu.
     /// İki sonuç kümesi: toplamlar + sayfa satırları.</summary>
-    public async Task<KasaHareketSayfaDto> HareketListeleAsync(
+    public async Task<KasaHareketSayfaDto> GetHareketlerAsync(
         KasaHareketFiltre filtre, CancellationToken ct = default)
     {
-        await using var conn = await dzw.CreateOpenConnectionAsync(ct);
+        await using var conn = await _connectionFactory.CreateOpenConnectionAsync(ct);
         await using var cmd = new SqlCommand(SqlHareketSayfa, conn)
         { CommandTimeout = 15 };
         FiltreBagla(cmd, filtre);
@@ -282,7 +282,7 @@ public sealed partial class KasaRepository : IKasaRepository
             WHERE l.tablo_adi = @tablo AND l.kayit_id = @id
             ORDER BY l.kayit_t DESC, l.id DESC;
             """;
-        await using var conn = await dzw.CreateOpenConnectionAsync(ct);
+        await using var conn = await _connectionFactory.CreateOpenConnectionAsync(ct);
         await using var cmd = new SqlCommand(sql, conn)
         { CommandTimeout = 15 };
         cmd.Parameters.AddWithValue("@tablo", tablo);

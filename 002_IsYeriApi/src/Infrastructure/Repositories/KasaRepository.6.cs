@@ -2,7 +2,7 @@ using System.Data;
 using IsYeriApi.Application.Interfaces;
 using IsYeriApi.Common;
 using IsYeriApi.Contracts.Kasa;
-using IsYeriApi.Infrastructure.Persistence;
+using IsYeriApi.Infrastructure.Data;
 using Microsoft.Data.SqlClient;
 
 namespace IsYeriApi.Infrastructure.Repositories;
@@ -10,15 +10,15 @@ namespace IsYeriApi.Infrastructure.Repositories;
 /// <summary>
 /// APP_KASA_LOG üzerinden okuma ve APP_KASA_SAYIM üzerinden sayım işlemleri.
 /// </summary>
-public sealed partial class KasaRepository(BaglantiFabrikasi baglantiFabrikasi) : IKasaRepository
+public sealed partial class KasaRepository : IKasaRepository
 {
     /// <summary>
     /// Returns every change record for one row of one table, oldest first; an unknown table or id
     /// gives an empty list, not an error.
     /// </summary>
-    public async Task<IReadOnlyList<KasaLogDto>> LoglariAsync(string tablo, long kayitId, CancellationToken ct)
+    public async Task<IReadOnlyList<KasaLogDto>> GetLogAsync(string tablo, long kayitId, CancellationToken ct)
     {
-        await using var baglanti = await baglantiFabrikasi.CreateOpenConnectionAsync(ct);
+        await using var baglanti = await _connectionFactory.CreateOpenConnectionAsync(ct);
         await using var komut = new SqlCommand(@"
             SELECT id, tablo, kayit_id, islem,
                    eski_tarih, yeni_tarih, eski_metin1, yeni_metin1, eski_metin2, yeni_metin2,
@@ -57,9 +57,9 @@ public sealed partial class KasaRepository(BaglantiFabrikasi baglantiFabrikasi) 
     /// A null start or end date is passed on as an open bound, and the echoed Baslangic or Bitis is
     /// then null too.
     /// </summary>
-    public async Task<KasaOzetDto> OzetAsync(DateOnly? baslangic, DateOnly? bitis, CancellationToken ct)
+    public async Task<KasaOzetDto> GetOzetAsync(DateOnly? baslangic, DateOnly? bitis, CancellationToken ct)
     {
-        await using var baglanti = await baglantiFabrikasi.CreateOpenConnectionAsync(ct);
+        await using var baglanti = await _connectionFactory.CreateOpenConnectionAsync(ct);
         await using var komut = new SqlCommand(SqlOzet, baglanti) { CommandTimeout = 15 };
         TarihParam(komut, "@baslangic", baslangic);
         TarihParam(komut, "@bitis", bitis);

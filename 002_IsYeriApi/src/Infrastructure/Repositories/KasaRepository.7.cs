@@ -11,10 +11,10 @@ public sealed partial class KasaRepository : IKasaRepository
     /// Corrects one count inside a single transaction; returns null when SayimOkuAsync finds no row
     /// for id, otherwise the count as re-read after the update.
     /// </summary>
-    public async Task<KasaSayimDto?> SayimKaydetAsync(KasaSayimYazim yazim,
-        long id, KasaKullanici kullanici, CancellationToken ct)
+    public async Task<KasaSayimDto?> SayimDuzeltAsync(long id,
+        KasaSayimYazim yazim, KasaKullanici kullanici, CancellationToken ct)
     {
-        await using var con = await dzw.CreateOpenConnectionAsync(ct);
+        await using var con = await _connectionFactory.CreateOpenConnectionAsync(ct);
         await using var tx = (SqlTransaction)await con.BeginTransactionAsync(ct);
         try
         {
