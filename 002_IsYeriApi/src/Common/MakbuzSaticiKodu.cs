@@ -1,5 +1,3 @@
-using IsYeriApi.Messaging;
-
 namespace IsYeriApi.Common;
 
 /// <summary>

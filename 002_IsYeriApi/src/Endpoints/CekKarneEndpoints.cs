@@ -27,10 +27,10 @@ public static class CekKarneEndpoints
 
     
     /// <summary>
-    /// Off when the key is absent; what vereneUyan does is decided inside AyarOkuma.Bayrak.
+    /// Off when the key is absent on a product installation; AyarOkuma.Bayrak decides the default.
     /// </summary>
     public static bool Aktif(IConfiguration yapilandirma)
-        => AyarOkuma.Bayrak(yapilandirma, AktifAnahtari, varsayilan: false, vereneUyan: true);
+        => AyarOkuma.Bayrak(yapilandirma, AktifAnahtari, urunVarsayilani: false, teknoVarsayilani: true);
 
     
     private static readonly string[] Roller = ["sales:yonetici"];

@@ -173,8 +173,8 @@ public static class CekSenetEndpoints
                 // clients may send the image under any field name; any further files are ignored.
                 var dosya = form.Files["file"] ?? (form.Files.Count > 0 ? form.Files[0] : null);
                 if (dosya is null || dosya.Length == 0) return Results.BadRequest(ErrorResponse.Of("Dosya boş."));
-                if (dosya.Length > CekGorselDeposu.MaxBayt)
-                    return Results.BadRequest(ErrorResponse.Of($"Maksimum {CekGorselDeposu.MaxBayt / 1024 / 1024} MB."));
+                if (dosya.Length > CekGorselDeposu.MaxBoyutBayt)
+                    return Results.BadRequest(ErrorResponse.Of($"Maksimum {CekGorselDeposu.MaxBoyutBayt / 1024 / 1024} MB."));
 
                 // Bilinmeyen bir çeke görsel bağlanamaz.
                 if (!await service.CekVarMiAsync(Guid.Parse(anahtar), ct))
@@ -182,7 +182,7 @@ public static class CekSenetEndpoints
 
                 byte[] veri;
                 // The stream is presized to the upload length, and the int cast cannot overflow
-                // because the length has already been capped at MaxBayt.
+                // because the length has already been capped at MaxBoyutBayt.
                 await using (var ms = new MemoryStream((int)dosya.Length))
                 {
                     await dosya.CopyToAsync(ms, ct);

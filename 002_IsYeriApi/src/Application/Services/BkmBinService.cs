@@ -48,10 +48,10 @@ public sealed class BkmBinService : IBkmBinService
         var sw = System.Diagnostics.Stopwatch.StartNew();
         var opts = _options.CurrentValue;
 
-        // 1) Yapılandırma yoksa hiç başlama (log:false - surekli bas bas olmasin).
+        // 1) Yapılandırma yoksa hiç başlama (cagriYapildi:false - surekli bas bas olmasin).
         if (!opts.YapilandirilmisMi())
         {
-            var atla = BkmBinSenkronSonuc.Atlandi("BkmBin yapılandırılmamış (Aktif/ClientId/ClientSecret).", 0, (int)sw.ElapsedMilliseconds, log: false);
+            var atla = BkmBinSenkronSonuc.Atlandi("BkmBin yapılandırılmamış (Aktif/ClientId/ClientSecret).", 0, (int)sw.ElapsedMilliseconds, cagriYapildi: false);
             await Logla(atla, ct);
             return atla;
         }
@@ -65,7 +65,7 @@ public sealed class BkmBinService : IBkmBinService
         {
             var atla = BkmBinSenkronSonuc.Atlandi(
                 "BKM tabloları kurulmamış (sql/pos_bin_bkm_tablolar.sql). " +
-                "Kota korunamayacağı için BKM'ye gidilmedi.", 0, (int)sw.ElapsedMilliseconds, log: false);
+                "Kota korunamayacağı için BKM'ye gidilmedi.", 0, (int)sw.ElapsedMilliseconds, cagriYapildi: false);
             _logger.LogWarning("BKM BIN senkronu atlandı: tablolar yok (aralik={Aralik}, log={Log}).",
                 durum.AralikTablosuVar, durum.LogTablosuVar);
             return atla;
@@ -83,7 +83,7 @@ public sealed class BkmBinService : IBkmBinService
                 // This skip returns without writing a log row.
                 return BkmBinSenkronSonuc.Atlandi(
                     $"Son denemeden bu yana {gecen.TotalHours:F1} saat geçti; asgari {minAralik.TotalHours:F0} saat (BKM kotası 5/gün).",
-                    0, (int)sw.ElapsedMilliseconds, log: false); // kota korundu — log yazma
+                    0, (int)sw.ElapsedMilliseconds, cagriYapildi: false); // kota korundu — log yazma
             }
         }
 
@@ -91,11 +91,11 @@ public sealed class BkmBinService : IBkmBinService
         {
             var token = await TokenAlAsync(opts, ct);
             if (token == null)
-                return await Bitir(BkmBinSenkronSonuc.Hata("BKM token alınamadı.", (int)sw.ElapsedMilliseconds), ct);
+                return await Bitir(BkmBinSenkronSonuc.Hata("BKM token alınamadı.", (int)sw.ElapsedMilliseconds, cagriYapildi: true), ct);
 
             var ham = await BinListesiCekAsync(opts, token, ct);
             if (ham == null)
-                return await Bitir(BkmBinSenkronSonuc.Hata("BKM BIN listesi çekilemedi.", (int)sw.ElapsedMilliseconds), ct);
+                return await Bitir(BkmBinSenkronSonuc.Hata("BKM BIN listesi çekilemedi.", (int)sw.ElapsedMilliseconds, cagriYapildi: true), ct);
 
             // Normalize is static and touches no instance state, so it can be tested without HTTP
             // or a database.
@@ -109,13 +109,13 @@ public sealed class BkmBinService : IBkmBinService
                     satirlar.Count, opts.MinKayitSayisi);
                 return await Bitir(BkmBinSenkronSonuc.Atlandi(
                     $"Gelen kayıt sayısı ({satirlar.Count}) eşiğin altında ({opts.MinKayitSayisi}); tablo korundu.",
-                    satirlar.Count, (int)sw.ElapsedMilliseconds), ct);
+                    satirlar.Count, (int)sw.ElapsedMilliseconds, cagriYapildi: true), ct);
             }
 
             var merge = await _repository.BinAraliklariMergeAsync(satirlar, ct);
             // A successful merge is reported with the status text "BASARILI" and the counts the
             // repository returns.
-            var sonuc = new BkmBinSenkronSonuc("BASARILI", satirlar.Count, merge.Eklenen, merge.Guncellenen, merge.Silinen, null, (int)sw.ElapsedMilliseconds);
+            var sonuc = new BkmBinSenkronSonuc("BASARILI", satirlar.Count, merge.Eklenen, merge.Guncellenen, merge.Silinen, null, (int)sw.ElapsedMilliseconds, CagriYapildi: true);
 
             _logger.LogInformation(
                 "BKM BIN senkronu tamam: {Gelen} aralık geldi, {Eklenen} eklendi, {Guncellenen} güncellendi, {Silinen} silindi ({Sure} ms)",
@@ -131,7 +131,7 @@ public sealed class BkmBinService : IBkmBinService
         {
             _logger.LogError(ex, "BKM BIN senkronu hata aldı");
             // The exception message is cut to 500 characters before it goes into the log row.
-            return await Bitir(BkmBinSenkronSonuc.Hata(Kisalt(ex.Message), (int)sw.ElapsedMilliseconds), ct);
+            return await Bitir(BkmBinSenkronSonuc.Hata(Kisalt(ex.Message), (int)sw.ElapsedMilliseconds, cagriYapildi: true), ct);
         }
     }
 

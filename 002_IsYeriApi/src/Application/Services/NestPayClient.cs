@@ -400,17 +400,17 @@ public sealed class NestPayClient : INestPayClient
             var odemeVar = sorguGecerli && onayli && !iptalVar && !string.IsNullOrWhiteSpace(authCode) && procCode == "00";
 
             return new NestPayDurumCevap(
-                PortApiyaErisildi: true,
-                BankaSiparisiTanidi: sorguGecerli,
-                OdemeAlindiMi: odemeVar,
-                IptalVarMi: sorguGecerli && iptalVar,
+                IletisimBasarili: true,
+                KayitVarMi: sorguGecerli,
+                OnaylandiMi: odemeVar,
+                GeriAlinmisMi: sorguGecerli && iptalVar,
                 AuthCode: authCode,
                 TransId: transId,
                 HostRefNum: hostRef,
                 ProcReturnCode: procCode,
-                CaptureTutari: captureAmt,
-                HataMesaji: errMsg ?? orderStatus,
-                HamXml: http.Govde);
+                CaptureTutarHam: captureAmt,
+                Mesaj: errMsg ?? orderStatus,
+                RawResponse: http.Govde);
         }
         catch (Exception ex)
         {

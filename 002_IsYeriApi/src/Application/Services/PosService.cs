@@ -26,7 +26,7 @@ public sealed class PosService : IPosService
 
     public Task<IReadOnlyList<BankaPosDto>> ListBankalarAsync(int? portalKullaniciId,
         CancellationToken ct = default) =>
-        _repo.ListBankalarAsync(aktifSadece: true, portalKullaniciId, ct);
+        _repo.ListBankalarAsync(sadeceAktif: true, portalKullaniciId, ct);
 
     /// <summary>
     /// Girilen kart numarasından kartın basıldığı banka/kart tipini çıkarır.
@@ -871,7 +871,7 @@ public sealed class PosService : IPosService
             NullIfBlank(istek.KartSahibi), NullIfBlank(istek.SrmrkKodu),
             KomisyonDahil: komisyonDahil,
             KomisyonOran: komisyonDahil ? komisyonOran : null,
-            TaksitBrutTutar: komisyonDahil ? taban : null), ct);
+            TabanTutar: komisyonDahil ? taban : null), ct);
 
         string html;
         try

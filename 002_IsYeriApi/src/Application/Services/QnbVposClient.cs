@@ -185,7 +185,7 @@ public sealed class QnbVposClient : IQnbVposClient
         // next step.
         var bodyWithBase = Regex.Replace(body, @"(<head[^>]*>)", $"$1<base href=\"{baseHref}\"/>", RegexOptions.IgnoreCase);
         if (bodyWithBase == body) bodyWithBase = $"<base href=\"{baseHref}\"/>" + body;
-        return new Qnb3dPayBaslatSonuc(true, bodyWithBase);
+        return new Qnb3dPayBaslatSonuc(true, bodyWithBase, null);
     }
 
     public bool Verify3dResponseHash(

@@ -282,7 +282,7 @@ SELECT @@ROWCOUNT;";
                 yeniId = Convert.ToInt32(await cmd.ExecuteScalarAsync(ct));
             }
             await tx.CommitAsync(ct);
-            return new CekKarneEkleSonucu(yeniId, CakisanKarne: null);
+            return new CekKarneEkleSonucu(yeniId, Cakisan: null);
         }
         catch (SqlException ex) when (TabloYok(ex.Number))
         {

@@ -20,8 +20,6 @@ using Microsoft.Data.SqlClient;
 /// </summary>
 public sealed partial class TahsilatMakbuzRepository : ITahsilatMakbuzRepository
 {
-    public TahsilatMakbuzRepository(SqlConnectionFactory connectionFactory) => ehu = connectionFactory;
-
     private static string Suffix(string valuesCsv, int i) =>
         KalemTokenRx.Replace(valuesCsv, m => m.Value + "_" + i.ToString());
 
@@ -40,7 +38,7 @@ public sealed partial class TahsilatMakbuzRepository : ITahsilatMakbuzRepository
         int kullaniciId, string? kullaniciAdi, bool tamErisim, string? temsilciKodlari,
         CancellationToken ct = default)
     {
-        await using var conn = await ehu.CreateOpenConnectionAsync(ct);
+        await using var conn = await factory.CreateOpenConnectionAsync(ct);
         await using var cmd = new SqlCommand(DuzeltSql, conn) { CommandTimeout = 60 };
         cmd.Parameters.AddWithValue("@id", kalemId);
         cmd.Parameters.AddWithValue("@kullaniciId", kullaniciId);
@@ -87,7 +85,7 @@ public sealed partial class TahsilatMakbuzRepository : ITahsilatMakbuzRepository
         int kullaniciId, string? kullaniciAdi, bool tamErisim, string? temsilciKodlari,
         CancellationToken ct = default)
     {
-        await using var conn = await ehu.CreateOpenConnectionAsync(ct);
+        await using var conn = await factory.CreateOpenConnectionAsync(ct);
         await using var cmd = new SqlCommand(KalemEkleSql, conn) { CommandTimeout = 60 };
         cmd.Parameters.AddWithValue("@id", makbuzId);
         cmd.Parameters.AddWithValue("@kullaniciId", kullaniciId);
@@ -134,7 +132,7 @@ public sealed partial class TahsilatMakbuzRepository : ITahsilatMakbuzRepository
 
     public async Task<string?> CariNotAsync(string cariKod, CancellationToken ct = default)
     {
-        await using var conn = await ehu.CreateOpenConnectionAsync(ct);
+        await using var conn = await factory.CreateOpenConnectionAsync(ct);
         await using var cmd = new SqlCommand(CariNotSql, conn) { CommandTimeout = 15 };
         cmd.Parameters.Add("@cari", System.Data.SqlDbType.NVarChar, 40).Value = cariKod;
         var v = await cmd.ExecuteScalarAsync(ct);
@@ -165,7 +163,7 @@ public sealed partial class TahsilatMakbuzRepository : ITahsilatMakbuzRepository
         // One named parameter per code keeps the IN list parameterised; only these generated names
         // are concatenated into the SQL text.
         var adlar = liste.Select((_, i) => $"@k{i}").ToList();
-        await using var conn = await ehu.CreateOpenConnectionAsync(ct);
+        await using var conn = await factory.CreateOpenConnectionAsync(ct);
         await using var cmd = new SqlCommand(
             "\nSELECT muh_hesap_kod, ISNULL(muh_hesap_isim1, N'') AS muh_hesap_isim1\nFROM dbo.MUHASEBE_HESAP_PLANI\nWHERE muh_hesap_kod IN (" + string.Join(", ", adlar) + ");",
             conn) { CommandTimeout = 30 };

@@ -2,7 +2,6 @@ using System.Data;
 using System.Data.Common;
 using IsYeriApi.Application.Interfaces;
 using IsYeriApi.Contracts.Pos;
-using IsYeriApi.Infrastructure.Setup;
 using Microsoft.Data.SqlClient;
 
 namespace IsYeriApi.Infrastructure.Repositories;
@@ -232,7 +231,7 @@ SELECT 4 AS sonuc;";
     /// </summary>
     public async Task<MakbuzKalemSilSonuc> KalemSilAsync(long kalemId, int kullaniciId, string? kullaniciAdi, bool tamErisim, string? temsilciKodlari, CancellationToken ct = default)
     {
-        await using var conn = await _db.CreateOpenConnectionAsync(ct);
+        await using var conn = await factory.CreateOpenConnectionAsync(ct);
         await using var cmd = new SqlCommand(KalemSilSql, conn) { CommandTimeout = 60 };
         cmd.Parameters.AddWithValue("@id", kalemId);
         cmd.Parameters.AddWithValue("@kullaniciId", kullaniciId);
@@ -272,7 +271,7 @@ SELECT 4 AS sonuc;";
     /// </summary>
     public async Task<IsYeriApi.Contracts.Pos.KasaDurumDto> KasaDurumAsync(int kullaniciId, CancellationToken ct = default)
     {
-        await using var conn = await _db.CreateOpenConnectionAsync(ct);
+        await using var conn = await factory.CreateOpenConnectionAsync(ct);
         await using var cmd = new SqlCommand(@"
 SELECT
   ISNULL(SUM(CASE WHEN makbuz_tip=0 THEN tutar END),0) AS nakit,
@@ -320,7 +319,7 @@ WHERE durum=N'KESILDI' AND teslim_durumu=N'BEKLIYOR' AND olusturan_id=@uid AND k
     public async Task<IReadOnlyList<IsYeriApi.Contracts.Pos.KasaDurumDto>> KasaPlasiyerlerAsync(IReadOnlyList<int>? kullaniciIdler, CancellationToken ct = default)
     {
         if (kullaniciIdler != null && kullaniciIdler.Count == 0) return new List<IsYeriApi.Contracts.Pos.KasaDurumDto>();
-        await using var conn = await _db.CreateOpenConnectionAsync(ct);
+        await using var conn = await factory.CreateOpenConnectionAsync(ct);
         await using var cmd = new SqlCommand { Connection = conn, CommandTimeout = 30 };
         var filtre = "";
         if (kullaniciIdler != null && kullaniciIdler.Count > 0)

@@ -15,7 +15,7 @@ namespace IsYeriApi.Infrastructure.Repositories
 
         public async Task<Contracts.Pos.MasrafListeDto> MasrafListeAsync(int kullaniciId, CancellationToken ct = default)
         {
-            await using var conn = await ehu.CreateOpenConnectionAsync(ct);
+            await using var conn = await factory.CreateOpenConnectionAsync(ct);
             // Only open rows (kapatma_id IS NULL); expenses already locked by a closing never show
             // or count here.
             const string sql = @"
@@ -50,7 +50,7 @@ ORDER BY COALESCE(masraf_tarihi, CONVERT(date, tarih)) DESC, id DESC;";
 
         public async Task<long> MasrafEkleAsync(int kullaniciId, string? kullaniciAdi, decimal tutar, string? aciklama, string? kategori, DateOnly masrafTarihi, CancellationToken ct = default)
         {
-            await using var conn = await ehu.CreateOpenConnectionAsync(ct);
+            await using var conn = await factory.CreateOpenConnectionAsync(ct);
             const string sql = @"
 INSERT INTO dbo.APP_TAHSILAT_MASRAF (kullanici_id, kullanici_adi, tutar, aciklama, kategori, masraf_tarihi)
 VALUES (@uid, @adi, @tutar, @aciklama, @kategori, @masrafTarihi);
@@ -77,7 +77,7 @@ SELECT CAST(SCOPE_IDENTITY() AS bigint);";
 
         public async Task<bool> MasrafSilAsync(long id, int? kullaniciIdKisit, CancellationToken ct = default)
         {
-            await using var conn = await ehu.CreateOpenConnectionAsync(ct);
+            await using var conn = await factory.CreateOpenConnectionAsync(ct);
             // A null @uid lets any user's row be deleted; a given value restricts to that user.
             // Closed rows (kapatma_id set) are never deleted.
             const string sql = "DELETE FROM dbo.APP_TAHSILAT_MASRAF WHERE id=@id AND (@uid IS NULL OR kullanici_id=@uid) AND kapatma_id IS NULL;";
@@ -96,7 +96,7 @@ SELECT CAST(SCOPE_IDENTITY() AS bigint);";
         /// <inheritdoc />
         public async Task<long> TeslimEkleAsync(int kullaniciId, string? kullaniciAdi, decimal tutar, string? yontem, string? aciklama, DateOnly teslimTarihi, CancellationToken ct = default)
         {
-            await using var conn = await ehu.CreateOpenConnectionAsync(ct);
+            await using var conn = await factory.CreateOpenConnectionAsync(ct);
             const string sql = @"
 INSERT INTO dbo.APP_TAHSILAT_TESLIM (kullanici_id, kullanici_adi, tutar, yontem, aciklama, teslim_tarihi)
 VALUES (@uid, @adi, @tutar, @yontem, @aciklama, @teslimTarihi);
@@ -119,7 +119,7 @@ SELECT CAST(SCOPE_IDENTITY() AS bigint);";
         /// <summary>TESLIM silme — yalnızca açık kayıt; kısıt verilirse yalnızca o kullanıcının kaydı.</summary>
         public async Task<bool> TeslimSilAsync(long id, int? kullaniciIdKisit, CancellationToken ct = default)
         {
-            await using var conn = await ehu.CreateOpenConnectionAsync(ct);
+            await using var conn = await factory.CreateOpenConnectionAsync(ct);
             const string sql = "DELETE FROM dbo.APP_TAHSILAT_TESLIM WHERE id=@id AND (@uid IS NULL OR kullanici_id=@uid) AND kapatma_id IS NULL;";
             await using var cmd = new SqlCommand(sql, conn) { CommandTimeout = 30 };
             cmd.Parameters.AddWithValue("@id", id);
@@ -131,7 +131,7 @@ SELECT CAST(SCOPE_IDENTITY() AS bigint);";
         /// <summary>Devir ekleme — tutar işaretlidir; ekleyen ayrıca kaydedilir.</summary>
         public async Task<long> DevirEkleAsync(int kullaniciId, string? kullaniciAdi, decimal tutar, string? aciklama, DateOnly devirTarihi, int ekleyenId, string? ekleyenAdi, CancellationToken ct = default)
         {
-            await using var conn = await ehu.CreateOpenConnectionAsync(ct);
+            await using var conn = await factory.CreateOpenConnectionAsync(ct);
             // The amount keeps its sign: negative carries out of the box, positive carries in. The
             // entering user is stored apart from the owner.
             const string sql = @"
@@ -154,7 +154,7 @@ SELECT CAST(SCOPE_IDENTITY() AS bigint);";
 
         public async Task<bool> DevirSilAsync(long id, CancellationToken ct = default)
         {
-            await using var conn = await ehu.CreateOpenConnectionAsync(ct);
+            await using var conn = await factory.CreateOpenConnectionAsync(ct);
             // No user restriction here: any open carry-over can be deleted by id, but closed ones
             // never.
             const string sql = "DELETE FROM dbo.APP_TAHSILAT_DEVIR WHERE id=@id AND kapatma_id IS NULL;";
@@ -170,7 +170,7 @@ SELECT CAST(SCOPE_IDENTITY() AS bigint);";
 
         public async Task<IReadOnlyList<Contracts.Pos.KasaHareketDto>> KasaDefteriHareketlerAsync(int kullaniciId, CancellationToken ct = default)
         {
-            await using var conn = await ehu.CreateOpenConnectionAsync(ct);
+            await using var conn = await factory.CreateOpenConnectionAsync(ct);
             // Four open-entry sources merged into one shape: every branch must list the same
             // columns in the same order and type, because UNION ALL matches by position and
             // OkuHareketlerAsync reads by the same layout.
@@ -221,7 +221,7 @@ ORDER BY tarih DESC, id DESC;";
 
         public async Task<IReadOnlyList<Contracts.Pos.KapatmaOzetDto>> KapatmaListeAsync(int kullaniciId, CancellationToken ct = default)
         {
-            await using var conn = await ehu.CreateOpenConnectionAsync(ct);
+            await using var conn = await factory.CreateOpenConnectionAsync(ct);
             const string sql = @"
 SELECT id, kullanici_id, kullanici_adi, kapatan_id, kapatan_adi, kapatma_t,
        nakit_toplam, cek_adet, cek_toplam, senet_adet, senet_toplam, masraf_toplam, net_nakit,
@@ -239,7 +239,7 @@ WHERE kullanici_id=@uid ORDER BY kapatma_t DESC, id DESC;";
 
         public async Task<Contracts.Pos.KapatmaDetayDto?> KapatmaDetayAsync(long kapatmaId, CancellationToken ct = default)
         {
-            await using var conn = await ehu.CreateOpenConnectionAsync(ct);
+            await using var conn = await factory.CreateOpenConnectionAsync(ct);
             const string ozetSql = @"
 SELECT id, kullanici_id, kullanici_adi, kapatan_id, kapatan_adi, kapatma_t,
        nakit_toplam, cek_adet, cek_toplam, senet_adet, senet_toplam, masraf_toplam, net_nakit,
@@ -306,7 +306,7 @@ ORDER BY tarih DESC, id DESC;";
         /// </summary>
         public async Task<Contracts.Pos.KapatmaOzetDto?> KasaSifirlaAsync(int kullaniciId, string? kullaniciAdi, int kapatanId, string? kapatanAdi, CancellationToken ct = default)
         {
-            await using var conn = await ehu.CreateOpenConnectionAsync(ct);
+            await using var conn = await factory.CreateOpenConnectionAsync(ct);
             // Closing touches every open row of four tables and writes the summary in one batch,
             // so it gets twice the usual 30 second timeout.
             await using var cmd = new SqlCommand(SifirlaSql, conn) { CommandTimeout = 60 };

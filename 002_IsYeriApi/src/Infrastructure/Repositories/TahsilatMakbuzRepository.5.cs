@@ -64,7 +64,7 @@ public sealed partial class TahsilatMakbuzRepository : ITahsilatMakbuzRepository
     /// Tek işlemde atomik olarak: makbuz kesilir + Mikro cari/ödeme emirleri/muhasebe fişi
     /// kayıtları oluşturulur. Tüm kalemler ortak sıra numarasını kullanır.
     /// </summary>
-    public async Task<(long Id, int Sira)> CreateAsync(MakbuzOlusturParam p, CancellationToken ct = default)
+    public async Task<(long InternalId, int Sira)> CreateAsync(MakbuzOlusturParam p, CancellationToken ct = default)
     {
         var kalemler = p.Kalemler;
         // An empty list would produce a batch with no lines. @repId would stay NULL and a serial
@@ -79,7 +79,7 @@ public sealed partial class TahsilatMakbuzRepository : ITahsilatMakbuzRepository
         // The length 40 matches the nvarchar(40) @cari variable in the batch. A null code becomes
         // empty, and then no CARI_HESAPLAR row matches, so the title and account code stay empty.
         var cariKod = Kirp(p.CariKod, 40) ?? "";
-        await using var conn = await ehu.CreateOpenConnectionAsync(ct);
+        await using var conn = await factory.CreateOpenConnectionAsync(ct);
 
         // Karar seti (MakbuzSaticiKodu): carinin TEMSİLCİSİ → o yoksa KESENİN tek kodu
         // → kendi kodu → boş.

@@ -12,7 +12,7 @@ public sealed partial class TahsilatMakbuzRepository : ITahsilatMakbuzRepository
     /// ve grup başına bir satır dön. Grubun tutarı = kalemlerin SUM(tutar)'ı; tip bazında adet ve
     /// tutarlar ayrıca döner. Deterministik sıra + id ile stabil sayfalama.
     /// Tip filtresi HAVING ile uygulanır: grubun en az bir kalemi seçili tiplerden olmalı.</summary>
-    public async Task<(int Toplam, IReadOnlyList<TahsilatMakbuzOzetDto> Sonuc)> ListAsync(
+    public async Task<(int Toplam, IReadOnlyList<TahsilatMakbuzOzetDto> Sayfa)> ListAsync(
         TahsilatMakbuzFiltre filtre, int sayfa, int sayfaBoyut, CancellationToken ct = default)
     {
         // Page numbers below 1 are treated as page 1, so the offset computed further down is never
@@ -24,7 +24,7 @@ public sealed partial class TahsilatMakbuzRepository : ITahsilatMakbuzRepository
         var where = new System.Text.StringBuilder("WHERE 1=1");
         var having = new System.Text.StringBuilder();
 
-        using var conn = await SqlBaglantisi.CreateOpenConnectionAsync(ct);
+        using var conn = await factory.CreateOpenConnectionAsync(ct);
         using var cmd = new SqlCommand { Connection = conn, CommandTimeout = 60 };
 
         // With no status given, both live states are listed: KESILDI and MIKRODA_YOK. Any other
@@ -159,7 +159,7 @@ OFFSET @offset ROWS FETCH NEXT @limit ROWS ONLY;";
     /// makbuz kaydından okunur. Toplam = kalemlerin tutarlarının toplamı; vade = en erken vade.</summary>
     public async Task<TahsilatMakbuzDetayDto?> GetAsync(long id, CancellationToken ct = default)
     {
-        using var conn = await SqlBaglantisi.CreateOpenConnectionAsync(ct);
+        using var conn = await factory.CreateOpenConnectionAsync(ct);
 
         // Önce evrağın seri/sira/durum + kapanmış-dönem damgası (kapatma_id).
         string? seri = null;
@@ -293,7 +293,7 @@ ORDER BY m.id", conn) { CommandTimeout = 30 };
     /// kayıt yoksa null.</summary>
     public async Task<int?> OlusturanIdByEvrakAsync(string seri, int sira, CancellationToken ct = default)
     {
-        using var conn = await SqlBaglantisi.CreateOpenConnectionAsync(ct);
+        using var conn = await factory.CreateOpenConnectionAsync(ct);
         await using var cmd = new SqlCommand(@"
 SELECT TOP 1 ISNULL(olusturan_id, -1)
 FROM dbo.APP_TAHSILAT_MAKBUZ
@@ -312,7 +312,7 @@ ORDER BY CASE durum WHEN N'KESILDI' THEN 0 ELSE 1 END, id DESC;", conn) { Comman
     /// hiç kayıt yoksa null.</summary>
     public async Task<string?> SaticiKoduByEvrakAsync(string seri, int sira, CancellationToken ct = default)
     {
-        using var conn = await SqlBaglantisi.CreateOpenConnectionAsync(ct);
+        using var conn = await factory.CreateOpenConnectionAsync(ct);
         await using var cmd = new SqlCommand(@"
 SELECT TOP 1 satici_kodu
 FROM dbo.APP_TAHSILAT_MAKBUZ
@@ -329,7 +329,7 @@ ORDER BY CASE durum WHEN N'KESILDI' THEN 0 ELSE 1 END, id DESC;", conn) { Comman
     /// çevrilir; etkilenen satır sayısı döner.</summary>
     public async Task<int> MikroMutabakatAsync(CancellationToken ct = default)
     {
-        using var conn = await SqlBaglantisi.CreateOpenConnectionAsync(ct);
+        using var conn = await factory.CreateOpenConnectionAsync(ct);
         await using var cmd = new SqlCommand(MutabakatSql, conn) { CommandTimeout = 60 };
         var sonuc = await cmd.ExecuteScalarAsync(ct);
         // The SQL's scalar result is read as the number of affected rows. An empty result counts
@@ -342,7 +342,7 @@ ORDER BY CASE durum WHEN N'KESILDI' THEN 0 ELSE 1 END, id DESC;", conn) { Comman
     /// Teslim alan: oturumdaki kullanıcının adı.</summary>
     public async Task<MakbuzTeslimSonuc> TeslimIsaretleAsync(long id, int kullaniciId, string? kullaniciAdi, bool teslim, CancellationToken ct = default)
     {
-        using var conn = await SqlBaglantisi.CreateOpenConnectionAsync(ct);
+        using var conn = await factory.CreateOpenConnectionAsync(ct);
         await using var cmd = new SqlCommand(TeslimSql(teslim), conn) { CommandTimeout = 30 };
         cmd.Parameters.AddWithValue("@id", id);
         cmd.Parameters.AddWithValue("@uid", kullaniciId);

@@ -68,7 +68,7 @@ public sealed partial class TahsilatMakbuzRepository : ITahsilatMakbuzRepository
         bool tamErisim, string? temsilciKodlari,
         CancellationToken ct = default)
     {
-        await using var conn = await _baglantiFabrikasi.CreateOpenConnectionAsync(ct);
+        await using var conn = await factory.CreateOpenConnectionAsync(ct);
         // A longer timeout than the terms read and write, which use 15 seconds.
         using var cmd = new SqlCommand(IptalSql, conn)
         {
@@ -103,11 +103,11 @@ public sealed partial class TahsilatMakbuzRepository : ITahsilatMakbuzRepository
     }
 
     /// <summary>Makbuzun bağlantı şartını okur; kayıt ya da tablo yoksa null döner.</summary>
-    public async Task<MakbuzBaglantiSarti?> BaglantiSartlariOkuAsync(
+    public async Task<MakbuzBaglantiSarti?> BaglantiSartiOkuAsync(
         int makbuzOlusturanId, DateTime makbuzOlusturmaT,
         CancellationToken ct = default)
     {
-        await using SqlConnection conn = await _baglantiFabrikasi.CreateOpenConnectionAsync(ct);
+        await using SqlConnection conn = await factory.CreateOpenConnectionAsync(ct);
         using var cmd = new SqlCommand(BaglantiSartiOkuSql, conn)
         {
             CommandTimeout = 15,
@@ -129,10 +129,10 @@ public sealed partial class TahsilatMakbuzRepository : ITahsilatMakbuzRepository
     }
 
     /// <summary>Makbuzun bağlantı şartını yazar; tablo yoksa TabloYok döner.</summary>
-    public async Task<BaglantiSartiYazSonuc> BaglantiSartYazAsync(
+    public async Task<BaglantiSartiYazSonuc> BaglantiSartiYazAsync(
         MakbuzBaglantiSartiParam p, CancellationToken ct = default)
     {
-        await using SqlConnection conn = await _baglantiFabrikasi.CreateOpenConnectionAsync(ct);
+        await using SqlConnection conn = await factory.CreateOpenConnectionAsync(ct);
         using var cmd = new SqlCommand(BaglantiSartiYazSql, conn)
         {
             CommandTimeout = 15,
@@ -155,8 +155,8 @@ public sealed partial class TahsilatMakbuzRepository : ITahsilatMakbuzRepository
             // Any scalar other than 2 counts as a plain write; a null scalar converts to 0 and so
             // also reports Yazildi.
             int ret = Convert.ToInt32(await cmd.ExecuteScalarAsync(ct));
-            return ret == 2 ? BaglantiSartiYazSonuc.TabloOlusturuldu
-                             : BaglantiSartiYazSonuc.Yazildi;
+            return ret == 2 ? BaglantiSartiYazSonuc.Silindi
+                             : BaglantiSartiYazSonuc.Kaydedildi;
         }
         catch (SqlException ex) when (ex.Number == SqlNesneYok)
         {
