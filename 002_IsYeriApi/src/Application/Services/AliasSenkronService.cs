@@ -300,7 +300,7 @@ public sealed class AliasSenkronService : BackgroundService
                 var karar = AliasSecimi.Sec(tip, mukellef, kart.Alias(tip), adaylar, ortakDeger,
                     tip == AliasTipi.EFatura ? kart.EIrsaliyeAlias : kart.EFaturaAlias);
 
-                if (karar.Kod is AliasKararKodu.Degismedi or AliasKararKodu.Tutuyor)
+                if (karar.Kod == AliasKararKodu.Dokunma)
                 {
                     sayac.Dokunulmadi++;
                 }

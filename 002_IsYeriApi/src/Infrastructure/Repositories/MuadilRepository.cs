@@ -201,8 +201,8 @@ public class MuadilRepository : IMuadilRepository
         var tx = (SqlTransaction)d;
         try
         {
-            int gid = dto.GrupId;
-            // GrupId 0 means a new group; any other value updates that group and replaces all of
+            int gid = dto.GrupId ?? 0;
+            // A missing (or 0) GrupId means a new group; any other value updates that group and replaces all of
             // its items.
             if (gid == 0)
             {

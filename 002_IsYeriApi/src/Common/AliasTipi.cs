@@ -1,0 +1,8 @@
+namespace IsYeriApi.Common;
+
+/// <summary>Senkronlanan etiket tipi: e-Fatura ya da e-İrsaliye.</summary>
+public enum AliasTipi
+{
+    EFatura,
+    EIrsaliye,
+}
