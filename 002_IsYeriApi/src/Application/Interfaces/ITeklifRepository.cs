@@ -36,7 +36,7 @@ public interface ITeklifRepository
     Task<TeklifOlusturResponse> MusteriSiparisiOlusturAsync(
         string cariKod,
         string aciklama,
-        IReadOnlyList<(string StokKod, decimal Miktar)> satirlar,
+        IReadOnlyList<(string StokKodu, decimal Miktar)> satirlar,
         string? srmrkKodu,
         CancellationToken ct = default);
     /// <summary>

@@ -76,7 +76,7 @@ public sealed class FiyatlamaBekleyenBildirimService : BackgroundService
                 damgalar.TryGetValue(p.KullaniciId, out var damga);
                 var karar = FiyatlamaBildirimKurali.Ver(bekleyen, damga, trSimdi, p.KullaniciId);
 
-                if (karar.Tur != FiyatlamaEylem.Yok && karar.Govde is { } govde)
+                if (karar.Tur != FiyatlamaBildirimTuru.Yok && karar.Govde is { } govde)
                 {
                     var gonderilen = await push.GonderAsync(
                         p.KullaniciId, "Fatura fiyatlandırma", govde, PushTipi,
@@ -92,7 +92,7 @@ public sealed class FiyatlamaBekleyenBildirimService : BackgroundService
                 // The stamp is written even when nothing was sent, so the rule can track state;
                 // saatGecmisti records whether an action was taken.
                 if (karar.YazilacakDamga is { } yazilacak)
-                    await repo.FiyatlamaDamgasiYazAsync(yazilacak, saatGecmisti: karar.Tur != FiyatlamaEylem.Yok, ct);
+                    await repo.FiyatlamaDamgasiYazAsync(yazilacak, saatGecmisti: karar.Tur != FiyatlamaBildirimTuru.Yok, ct);
             }
 
             if (gonderim > 0)

@@ -44,7 +44,7 @@ public class SiparisAksiyonService : ISiparisAksiyonService
         return new SiparisAksiyonResponse
         {
             EtkilenenSatir = sonuc.EtkilenenSatir,
-            EngellenenEvrak = sonuc.EngellenenEvrak
+            EngellenenEvrak = sonuc.EngelliEvrak
         };
     }
 

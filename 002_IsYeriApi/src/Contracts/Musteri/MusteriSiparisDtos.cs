@@ -24,3 +24,8 @@ public sealed record MusteriSiparisIptalSatirDto(
     int Sira,
     int? SatirNo,
     Guid? Uid = null);
+
+/// <summary>
+/// Kapatilan is the number of order lines the cancellation closed.
+/// </summary>
+public sealed record MusteriSiparisIptalYanitDto(int Kapatilan);

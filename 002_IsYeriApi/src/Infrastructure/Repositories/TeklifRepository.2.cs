@@ -91,7 +91,7 @@ public partial class TeklifRepository : ITeklifRepository
         if (req.Satirlar == null || req.Satirlar.Count == 0)
             throw new GecersizTeklifException("Teklif en az bir satır içermeli.");
 
-        await using var conn = await ehw.CreateOpenConnectionAsync();
+        await using var conn = await _connectionFactory.CreateOpenConnectionAsync();
 
         var mevcut = new List<MevcutSatir>();
         string teklifSatici = "";
@@ -299,7 +299,7 @@ public partial class TeklifRepository : ITeklifRepository
 
     public async Task<IReadOnlyList<TeklifDuzenleLogDto>> GetDuzenlemeLogAsync(string? seri, int? sira, int? limit)
     {
-        await using var conn = await ehw.CreateOpenConnectionAsync();
+        await using var conn = await _connectionFactory.CreateOpenConnectionAsync();
         // The requested limit is clamped to at least 1. The interpolated TOP value is always an
         // int from this clamp, never raw input.
         int ust = Math.Clamp(limit ?? 200, 1, SiraYorungePayi);

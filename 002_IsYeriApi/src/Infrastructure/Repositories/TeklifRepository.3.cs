@@ -85,7 +85,7 @@ END
 
     public async Task EvrakNotuGuncelleAsync(string seri, int sira, string notu, short mikroKulNo, bool tamErisim, string temsilciKodlari)
     {
-        await using var conn = await ehw.CreateOpenConnectionAsync();
+        await using var conn = await _connectionFactory.CreateOpenConnectionAsync();
         string teklifSatici = "";
         bool satirVar = false, engel = false;
         {
@@ -158,7 +158,7 @@ END
         var kodlar = stokKodlari.Where(k => !string.IsNullOrWhiteSpace(k)).Select(k => k.Trim()).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
         if (kodlar.Count == 0) return sonuc;
 
-        await using var conn = await ehw.CreateOpenConnectionAsync();
+        await using var conn = await _connectionFactory.CreateOpenConnectionAsync();
         // Codes are sent in batches of 500 parameters to stay well under SQL Server's limit of
         // 2100 parameters per command.
         for (int ofs = 0; ofs < kodlar.Count; ofs += 500)
@@ -216,7 +216,7 @@ END
         string seri = AyarGerekli(o => o.SeriGerekli());
         int depoNo = AyarGerekli(o => o.DepoNoGerekli());
 
-        await using var conn = await ehw.CreateOpenConnectionAsync(ct);
+        await using var conn = await _connectionFactory.CreateOpenConnectionAsync(ct);
 
         // 1) Cari var mı + temsilci.
         string temsilci;
@@ -284,7 +284,7 @@ END
             // Aynı stoktan birden fazla kalem gelirse ilk okunan fiyat bütün siparişe uygulanır.
             if (!fiyatCache.TryGetValue(stok, out StokFiyatDto? fiyat))
             {
-                var okunanFiyat = await ehx.GetSatisFiyatAsync(stok, cariKod);
+                var okunanFiyat = await _stokRepository.GetSatisFiyatAsync(stok, cariKod);
                 fiyat = okunanFiyat ?? throw new GecersizTeklifException($"Stok bulunamadı: {stok}");
                 fiyatCache[stok] = fiyat;
             }
@@ -351,7 +351,7 @@ END
     /// Sipariş özeti (bildirim metni için): cari, satıcı, belge no, kalem sayısı ve ilk kalem.
     public async Task<PortalSiparisOzeti?> PortalSiparisOzetiAsync(string seri, int sira, CancellationToken ct = default)
     {
-        await using var conn = await ehw.CreateOpenConnectionAsync(ct);
+        await using var conn = await _connectionFactory.CreateOpenConnectionAsync(ct);
         // Yardımcı tablolara (CARI_HESAPLAR/SORUMLULUK_MERKEZLERI/STOKLAR) LEFT JOIN:
         // bir kaydın eksikliği sipariş özetini düşürmesin.
         await using var cmd = new SqlCommand(@"
@@ -394,13 +394,13 @@ END
 
         return new PortalSiparisOzeti(
             CariKod:     reader.GetString(0),
-            CariBaslik:  reader.GetString(1),
-            Satici:      reader.IsDBNull(2) ? null : reader.GetString(2),
+            Baslik:      reader.GetString(1),
+            SaticiKodu:  reader.IsDBNull(2) ? null : reader.GetString(2),
             BelgeNo:     reader.IsDBNull(3) ? null : reader.GetString(3),
             KalemSayisi: reader.GetInt32(4),
-            IlkStokAdi:  reader.IsDBNull(5) ? null : reader.GetString(5),
-            IlkMiktar:   reader.GetDecimal(6),
-            IlkBirimAdi: reader.IsDBNull(7) ? null : reader.GetString(7));
+            StokAdi:     reader.IsDBNull(5) ? null : reader.GetString(5),
+            Miktar:      reader.GetDecimal(6),
+            BirimAdi:    reader.IsDBNull(7) ? null : reader.GetString(7));
     }
 
     /// Sipariş başlığı için sıra numarası tahsisi ve cariden satıcı/fiyat listesi/ödeme planı okuması.

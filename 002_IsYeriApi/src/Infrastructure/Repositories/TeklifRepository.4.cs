@@ -24,7 +24,7 @@ public partial class TeklifRepository : ITeklifRepository
     {
         var kolonText = string.Join(", ", SiparisKolonlari.Select(c => c.Kolon));
         var degerText = string.Join(", ",
-            SiparisKolonlari.Select(c => c.Deger.Replace("{seri}", "@seri").Replace("{i}", i.ToString())));
+            SiparisKolonlari.Select(c => c.DegerSablonu.Replace("{seri}", "@seri").Replace("{i}", i.ToString())));
         return $"INSERT INTO dbo.SIPARISLER ({kolonText}) VALUES ({degerText});";
     }
 
@@ -169,7 +169,7 @@ public partial class TeklifRepository : ITeklifRepository
 
         var depoNo = AyarGerekli<int>(o => o.DepoNoGerekli());
 
-        await using var conn = await ehw.CreateOpenConnectionAsync();
+        await using var conn = await _connectionFactory.CreateOpenConnectionAsync();
 
         await using (var cariCmd = new SqlCommand(
             "SELECT 1 FROM dbo.CARI_HESAPLAR WHERE cari_kod = @c AND cari_iptal = 0", conn))

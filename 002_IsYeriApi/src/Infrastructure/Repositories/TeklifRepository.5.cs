@@ -20,7 +20,7 @@ public partial class TeklifRepository : ITeklifRepository
     /// </summary>
     public async Task<TeklifSenkronResponse> SenkronizeAsync(string? temsilciKodu, DateTime baslangic, DateTime? bilinenZamanUtc)
     {
-        await using var conn = await ehw.CreateOpenConnectionAsync();
+        await using var conn = await _connectionFactory.CreateOpenConnectionAsync();
 
         // Çok-kod (virgülle ayrık) destek: IN (@pk0, @pk1, ...).
         // Her kod ayrı bir parametreye bağlanır.

@@ -2,7 +2,6 @@ using System.Runtime.ExceptionServices;
 using IsYeriApi.Application.Interfaces;
 using IsYeriApi.Common;
 using IsYeriApi.Contracts.Teklif;
-using IsYeriApi.Infrastructure.Db;
 using Microsoft.Data.SqlClient;
 
 namespace IsYeriApi.Infrastructure.Repositories;
@@ -14,9 +13,9 @@ public partial class TeklifRepository : ITeklifRepository
     /// header plus every line, all read over one open connection in sequence: header, customer
     /// balance, document note, then lines.
     /// </summary>
-    public async Task<TeklifKalemlerResponseDto?> GetKalemlerWithHeaderAsync(string seri, int sira)
+    public async Task<TeklifKalemlerResponseDto?> GetTeklifKalemleriAsync(string seri, int sira)
     {
-        await using var conn = await Db.CreateOpenConnectionAsync();
+        await using var conn = await _connectionFactory.CreateOpenConnectionAsync();
         await using var cmd = new SqlCommand($"""
             SELECT
                 sip.sip_evrakno_seri              AS seri,

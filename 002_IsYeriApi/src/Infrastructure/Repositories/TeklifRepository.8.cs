@@ -4,6 +4,11 @@ namespace IsYeriApi.Infrastructure.Repositories;
 
 public partial class TeklifRepository : ITeklifRepository
 {
+    private sealed record MevcutSatir(int SatirNo, string Stok, decimal BFiyat, decimal Miktar, decimal IskToplam, bool Onayli, bool Kapali, decimal Teslim);
+
+    private sealed record HesaplananSatir(int Index, string Stok, decimal BirimFiyat, decimal Miktar, decimal Tutar, decimal[] Iskonto, decimal Vergi, int VergiPntr, string Aciklama);
+
+    private sealed record SiparisBaslik(int Sira, DateTime Simdi, DateTime Gun, string Satici, int FiyatListeNo, int OdemePlanNo);
 }
 
 // ── Extension helpers ─────────────────────────────────────────────────────────
