@@ -1,11 +1,6 @@
 using System.Security.Cryptography;
 using IsYeriApi.Application.Interfaces;
 using IsYeriApi.Common;
-using IsYeriApi.Common.TeklifBaglamaKurali;
-using IsYeriApi.Common.IrsaliyeBaglamaKurali;
-using IsYeriApi.Common.FaturaBaglamaKurali;
-using IsYeriApi.DTOs;
-using IsYeriApi.Infrastructure.Database;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using Microsoft.Data.SqlClient;
@@ -31,11 +26,4 @@ public partial class IrsaliyeFiyatlamaRepository : IIrsaliyeFiyatlamaRepository
         string Durum, string KullaniciAdi, DateTime? Zaman, List<RevizyonSatir> Satirlar);
     private sealed record BaglanacakSatir(
         string Stok, string StokIsim, decimal Miktar, string SipUid, int SatirNo);
-    /// <summary>
-    /// Wraps the quotation binding rule row with its series, number, line, date, unit price and
-    /// sales rep.
-    /// </summary>
-    private sealed record TeklifSatirOkuma(
-        TeklifBaglamaKurali.SipSatiri Kural, string Seri, int Sira, int SatirNo,
-        DateTime Tarih, decimal BirimFiyat, string Plasiyer);
 }

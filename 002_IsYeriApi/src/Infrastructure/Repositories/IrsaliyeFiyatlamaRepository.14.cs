@@ -2,7 +2,6 @@ using System.Data;
 using System.Globalization;
 using Microsoft.Data.SqlClient;
 using IsYeriApi.Application.Interfaces;
-using IsYeriApi.BackgroundServices;
 using IsYeriApi.Common;
 using IsYeriApi.Contracts.Auth;
 using IsYeriApi.Contracts.Common;

@@ -16,7 +16,7 @@ public partial class IrsaliyeFiyatlamaRepository : IIrsaliyeFiyatlamaRepository
         string? seri, int sira, string? cariKod, DateTime tarih, CancellationToken ct, int? revizyonNo = null,
         bool tamErisim = true, string[]? temsilciKodlari = null)
     {
-        await using var baglanti = await dzb.CreateOpenConnectionAsync();
+        await using var baglanti = await _factory.CreateOpenConnectionAsync();
 
         // The date is cut to its day part so a time of day does not stop the note from resolving.
         var belge = await BelgeCozAsync(baglanti, seri, sira, cariKod, tarih.Date, true);
@@ -101,7 +101,7 @@ public partial class IrsaliyeFiyatlamaRepository : IIrsaliyeFiyatlamaRepository
             IReadOnlyDictionary<Guid, StageSatir> stage = await StageOkuAsync(baglanti, belge);
             IReadOnlyDictionary<Guid, string> degistirenlerAd = await MikroAlanLoguAsync(
                 baglanti,
-                satirlar_.Select(m => m.SthGuid).ToList(), dzc);
+                satirlar_.Select(m => m.SthGuid).ToList(), _logger);
             // A note counts as unpriced only when none of its live lines has a staged entry; with
             // no lines at all, All returns true, so an empty note is reported as unpriced.
             durumPasif = satirlar_.All(m => !stage.ContainsKey(m.SthGuid));

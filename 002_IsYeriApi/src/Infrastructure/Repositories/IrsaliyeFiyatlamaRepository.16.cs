@@ -30,7 +30,7 @@ public partial class IrsaliyeFiyatlamaRepository : IIrsaliyeFiyatlamaRepository
         if (!tamErisim && pasif.Count == 0)
             return Array.Empty<OncekiFiyatDto>();
 
-        await using var conn = await _db.CreateOpenConnectionAsync();
+        await using var conn = await _factory.CreateOpenConnectionAsync();
 
         // The active document is resolved only when series, number and date are all present.
         Belge? aktifBelge = (!string.IsNullOrWhiteSpace(aktifSeri) && aktifSira.HasValue && aktifTarih.HasValue)

@@ -275,7 +275,7 @@ COMMIT TRANSACTION;";
         if (seri.Length == 0 || cari.Length == 0)
             throw new GecersizIrsaliyeException("Geçersiz fatura anahtarı.");
 
-        await using var conn = await dzb.CreateOpenConnectionAsync();
+        await using var conn = await _factory.CreateOpenConnectionAsync();
 
         var belge = await BelgeCozAsync(conn, seri, req.Sira, cari, req.Tarih.Date, true)
                     ?? throw new GecersizIrsaliyeException("Fatura bulunamadı.");
@@ -340,10 +340,10 @@ COMMIT TRANSACTION;";
         }
         catch (SqlException ex) when (ex.Number is 229 or 230)
         {
-            dzc.LogWarning(ex, "İade edilen fatura yazılamadı: uygulama SQL girişinde EBELGE_EVRAK_HAREKETLERI yazma izni yok — {Seri}/{Sira}", belge.Seri, belge.Sira);
+            _logger.LogWarning(ex, "İade edilen fatura yazılamadı: uygulama SQL girişinde EBELGE_EVRAK_HAREKETLERI yazma izni yok — {Seri}/{Sira}", belge.Seri, belge.Sira);
             throw new EBelgeYazmaYetkisiYokException("Mikro'nun e-belge tablosuna (EBELGE_EVRAK_HAREKETLERI) yazma yetkisi verilmemiş. Veritabanı yöneticisi uygulamanın SQL girişine bu tablo için INSERT ve UPDATE (ebh_iade_fat_no1, ebh_iade_fat_tarihi1, ebh_lastup_user, ebh_lastup_date) izni vermeli; o zamana dek iade edilen fatura bilgisi Mikro'dan (faturanın e-Belge sekmesi) girilir.");
         }
-        dzc.LogWarning("İade edilen fatura yazıldı — {Seri}/{Sira}: {Det}, kullanıcı {Kim}", belge.Seri, belge.Sira, det, kullaniciAdi ?? "?");
+        _logger.LogWarning("İade edilen fatura yazıldı — {Seri}/{Sira}: {Det}, kullanıcı {Kim}", belge.Seri, belge.Sira, det, kullaniciAdi ?? "?");
         return new IadeReferansYanit { IadeFaturaNo = yeniNo, IadeFaturaTarihi = yeniTarih,
             Mesaj = k.Temizle ? "İade edilen fatura bilgisi temizlendi." : "İade edilen fatura Mikro'ya yazıldı." };
     }

@@ -4,7 +4,6 @@ using IsYeriApi.Application.Interfaces;
 using IsYeriApi.Common;
 using IsYeriApi.Contracts.Irsaliye;
 using IsYeriApi.Infrastructure.Data;
-using IsYeriApi.Infrastructure.IrsaliyeFiyatBaski;
 using Microsoft.Data.SqlClient;
 
 namespace IsYeriApi.Infrastructure.Repositories;
@@ -41,7 +40,7 @@ public partial class IrsaliyeFiyatlamaRepository : IIrsaliyeFiyatlamaRepository
         if (seri.Length == 0 || cariKod.Length == 0)
             throw new GecersizIrsaliyeException("Geçersiz fatura anahtarı.");
 
-        await using var conn = await dzb.CreateOpenConnectionAsync();
+        await using var conn = await _factory.CreateOpenConnectionAsync();
         // Only the date part of tarih is used to find the invoice.
         var belge = await BelgeCozAsync(conn, seri, sira, cariKod, tarih.Date, true)
                     ?? throw new GecersizIrsaliyeException("Fatura bulunamadı.");
@@ -107,9 +106,6 @@ public partial class IrsaliyeFiyatlamaRepository : IIrsaliyeFiyatlamaRepository
     /// </summary>
     private static string? Kirp(string? metin, int azami) => metin is not null && metin.Length > azami ? metin[..azami] : metin;
 
-    private sealed record IlkFiyat(decimal BFiyat, decimal I1, decimal I2, decimal I3, decimal Miktar,
-        decimal? T1, decimal? T2, decimal? T3);
-
     /// <summary>İlk fiyat bazları — sweeper'ın doldurduğu APP_FATURA_ILK_FIYAT tablosundan,
     /// belge tamamı için okunur.</summary>
     private static async Task<Dictionary<Guid, IlkFiyat>> IlkFiyatOkuAsync(SqlConnection conn, Belge belge)
@@ -129,11 +125,11 @@ public partial class IrsaliyeFiyatlamaRepository : IIrsaliyeFiyatlamaRepository
                 Convert.ToDecimal(r["birim_fiyat"]),
                 Convert.ToDecimal(r["isk1_yuzde"]), Convert.ToDecimal(r["isk2_yuzde"]), Convert.ToDecimal(r["isk3_yuzde"]),
                 r.GetDecimalOrZero("miktar"),
-                dzi(r["isk1_tutar"]), dzi(r["isk2_tutar"]), dzi(r["isk3_tutar"]));
+                NullDec(r["isk1_tutar"]), NullDec(r["isk2_tutar"]), NullDec(r["isk3_tutar"]));
         return map;
     }
 
-    private static (decimal? BFiyat, decimal? I1, decimal? I2, decimal? I3) BazFiyat(
+    private static (decimal? BirimFiyat, decimal? Isk1, decimal? Isk2, decimal? Isk3) BazFiyat(
         Guid sthGuid, IReadOnlyDictionary<Guid, IlkFiyat> ilk, StageSatir? stage)
     {
         // The stored first-price row takes precedence over the stage's original values. With
@@ -201,7 +197,7 @@ public partial class IrsaliyeFiyatlamaRepository : IIrsaliyeFiyatlamaRepository
 
     public async Task<int> IlkFiyatSweepAsync(DateTime since, CancellationToken ct)
     {
-        await using var conn = await dzb.CreateOpenConnectionAsync(ct);
+        await using var conn = await _factory.CreateOpenConnectionAsync(ct);
         // The locked NOT EXISTS inserts each line only once. Rows already stored are never
         // updated, so the table keeps the first price seen for a line.
         using var cmd = new SqlCommand($"""

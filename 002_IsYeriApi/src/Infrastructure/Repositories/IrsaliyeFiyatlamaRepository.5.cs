@@ -98,7 +98,7 @@ public partial class IrsaliyeFiyatlamaRepository : IIrsaliyeFiyatlamaRepository
         if (!tamErisim && kodlar.Count == 0)
             return Array.Empty<FiyatlamaListeDto>();
 
-        await using var conn = await dzb.CreateOpenConnectionAsync();
+        await using var conn = await _factory.CreateOpenConnectionAsync();
 
         bool fiyatBekliyor = string.Equals(durum, "FIYAT_BEKLIYOR", StringComparison.OrdinalIgnoreCase);
         bool gonderildi = string.Equals(durum, "GONDERILDI", StringComparison.OrdinalIgnoreCase);
@@ -335,7 +335,7 @@ public partial class IrsaliyeFiyatlamaRepository : IIrsaliyeFiyatlamaRepository
         if (!tamErisim && kodlar.Count == 0)
             return 0;
 
-        await using var conn = await dzb.CreateOpenConnectionAsync();
+        await using var conn = await _factory.CreateOpenConnectionAsync();
 
         var sql = new StringBuilder(@"
             SELECT COUNT(*)

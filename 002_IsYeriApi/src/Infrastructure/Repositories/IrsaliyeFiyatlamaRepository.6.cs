@@ -24,7 +24,7 @@ namespace IsYeriApi.Infrastructure.Repositories
             var t = req.Tarih.Date;
             if (mikroKulNo == null) throw new YetkiYokException("Mikro kullanıcı eşleşmeniz yok; fiyat yazamazsınız. Beyaz kağıdı görüntüleyebilirsiniz.");
 
-            await using var conn = await dzb.CreateOpenConnectionAsync();
+            await using var conn = await _factory.CreateOpenConnectionAsync();
 
             // Resolves the document with the stock-invoice flag off; already sent e-invoices are
             // rejected.
@@ -34,7 +34,7 @@ namespace IsYeriApi.Infrastructure.Repositories
             ScopeKontrol(tamErisim, temsilciKodlari, satici);
             // Tax setups that block writing stop the request; the tevkifat flag later shapes the
             // header total SQL.
-            var (hata, tevkifatVar) = await YazmayiEngelleyenVergiAsync(conn, belge);
+            var (hata, tevkifatVar) = await FiyatTevkifatSorunuAsync(conn, belge);
             if (hata != null) throw new GecersizIrsaliyeException(hata);
 
             var mikro = await SatirlariOkuAsync(conn, belge, null);
@@ -248,7 +248,7 @@ namespace IsYeriApi.Infrastructure.Repositories
             if (seri.Length == 0 || cari.Length == 0) throw new GecersizIrsaliyeException("Geçersiz fatura anahtarı.");
             var t = req.Tarih.Date;
 
-            await using var conn = await dzb.CreateOpenConnectionAsync();
+            await using var conn = await _factory.CreateOpenConnectionAsync();
             var belge = await BelgeCozAsync(conn, seri, req.Sira, cari, t, true)
                 ?? throw new GecersizIrsaliyeException("Fatura bulunamadı.");
             var (stoksuz, toplam) = await StoksuzOzetOkuAsync(conn, belge);

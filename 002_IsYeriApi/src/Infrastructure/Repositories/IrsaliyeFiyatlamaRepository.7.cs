@@ -24,7 +24,7 @@ public partial class IrsaliyeFiyatlamaRepository : IIrsaliyeFiyatlamaRepository
         // Only the date part is used as part of the lookup key.
         var t = req.Tarih.Date;
 
-        await using var conn = await dzb.CreateOpenConnectionAsync();
+        await using var conn = await _factory.CreateOpenConnectionAsync();
         var belge = await BelgeCozAsync(conn, seri, req.Sira, cari, t, true)
             ?? throw new GecersizIrsaliyeException("Fatura bulunamadı.");
 
@@ -158,17 +158,17 @@ END".Replace("''", "'"), conn) { CommandTimeout = 60 };
 
             var etkilenen = await cmd.ExecuteNonQueryAsync();
             if (etkilenen == 0)
-                dzc.LogWarning("e-Fatura onay damgası atlandı, eşleşen efi kaydı yok: {FaturaGuid}", faturaGuid);
+                _logger.LogWarning("e-Fatura onay damgası atlandı, eşleşen efi kaydı yok: {FaturaGuid}", faturaGuid);
         }
         catch (SqlException ex)
         {
-            dzc.LogWarning(ex, "e-Fatura onay damgası yazılamadı (fiyatlama etkilenmedi): {FaturaGuid}", faturaGuid);
+            _logger.LogWarning(ex, "e-Fatura onay damgası yazılamadı (fiyatlama etkilenmedi): {FaturaGuid}", faturaGuid);
         }
     }
 
     public async Task<IReadOnlyList<IrsaliyeFiyatLogDto>> GetAuditAsync(string seri, int? sira, int? limit)
     {
-        await using var conn = await dzb.CreateOpenConnectionAsync();
+        await using var conn = await _factory.CreateOpenConnectionAsync();
         // null gives 200, 0 gives 1, and 5000 gives 1000. Because top is an int, it is
         // interpolated into the SQL.
         var top = Math.Clamp(limit ?? 200, 1, 1000);
@@ -260,7 +260,7 @@ END".Replace("''", "'"), conn) { CommandTimeout = 60 };
 
     public async Task<IReadOnlyList<FiyatlamaRevizyonDto>> GetRevizyonlarAsync(string seri, int sira, string cariKod, DateTime tarih, bool tamErisim, string temsilciKodlari)
     {
-        await using var conn = await dzb.CreateOpenConnectionAsync();
+        await using var conn = await _factory.CreateOpenConnectionAsync();
         // A missing document or header returns an empty list rather than throwing, before any
         // scope check.
         var belge = await BelgeCozAsync(conn, seri, sira, cariKod, tarih.Date, true);

@@ -95,7 +95,7 @@ public partial class IrsaliyeFiyatlamaRepository : IIrsaliyeFiyatlamaRepository
         if (!Guid.TryParse(sthGuid, out var sth))
             throw new GecersizIrsaliyeException("Geçersiz kalem kimliği.");
         // Opened only after the cheap argument checks, so bad input never costs a connection.
-        var conn = await dzb.CreateOpenConnectionAsync();
+        var conn = await _factory.CreateOpenConnectionAsync();
         try
         {
             var belge = await BelgeCozAsync(conn, seri, sira, cariKod, tarih.Date, false);
@@ -206,7 +206,7 @@ public partial class IrsaliyeFiyatlamaRepository : IIrsaliyeFiyatlamaRepository
         // 229/230: uygulamanın SQL girişinin yazma izni yok
         catch (SqlException yx) when (yx.Number is 229 or 230)
         {
-            dzc.LogWarning(yx, "Kalem teklife bağlanamadı: uygulama SQL girişinde STOK_HAREKETLERI.sth_sip_uid yazma izni yok — {Seri}/{Sira}", belge.Seri, belge.Sira);
+            _logger.LogWarning(yx, "Kalem teklife bağlanamadı: uygulama SQL girişinde STOK_HAREKETLERI.sth_sip_uid yazma izni yok — {Seri}/{Sira}", belge.Seri, belge.Sira);
             throw new TeklifBaglamaYetkisiYokException(
                 "Kalemin teklif bağı için veritabanı yetkisi verilmemiş. Veritabanı yöneticisi uygulamanın SQL girişine STOK_HAREKETLERI.sth_sip_uid için UPDATE izni vermeli; o zamana dek teklif bağı Mikro'dan kurulur.");
         }
@@ -215,7 +215,7 @@ public partial class IrsaliyeFiyatlamaRepository : IIrsaliyeFiyatlamaRepository
         {
             throw new GecersizIrsaliyeException("Kalem teklife bağlanamadı: fatura bu arada değişmiş, kalem başka bir teklife bağlanmış ya da fatura gönderilmiş olabilir. Hiçbir şey yazılmadı — kağıdı yenileyip tekrar deneyin.");
         }
-        dzc.LogWarning("Kalem teklife bağlandı — {Seri}/{Sira}: {Det}, kullanıcı {Kim}",
+        _logger.LogWarning("Kalem teklife bağlandı — {Seri}/{Sira}: {Det}, kullanıcı {Kim}",
             belge.Seri, belge.Sira, det, kullaniciAdi ?? "?");
         // teklifin güncel kalanı ekrana dönsün (ayrı okuma; yazma asıl okumayla)
         var kalan = TeklifBaglamaKurali.Kalan(teklif.Kural.Miktar, teklif.Kural.Teslim + satir.Miktar);
@@ -226,7 +226,7 @@ public partial class IrsaliyeFiyatlamaRepository : IIrsaliyeFiyatlamaRepository
             var g = await TeklifSatiriOkuAsync(conn, sipGuid);
             if (g is not null) kalan = TeklifBaglamaKurali.Kalan(g.Kural.Miktar, g.Kural.Teslim);
         }
-        catch (Exception x) { dzc.LogWarning(x, "Teklif kalanı geri okunamadı — {Seri}/{Sira}", belge.Seri, belge.Sira); }
+        catch (Exception x) { _logger.LogWarning(x, "Teklif kalanı geri okunamadı — {Seri}/{Sira}", belge.Seri, belge.Sira); }
         return new TeklifBaglaYanit
         {
             TeklifSeri = teklif.Seri,

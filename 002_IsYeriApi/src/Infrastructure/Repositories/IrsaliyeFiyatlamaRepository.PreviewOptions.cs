@@ -12,7 +12,7 @@ namespace IsYeriApi.Infrastructure.Repositories
         /// cha_tevkifat_toplam için UPDATE yetkisinin olmaması.
         /// Returns: sorun mesajı (null = sorun yok) + tevkifat var mı.
         /// </summary>
-        public async Task<(string? Sorun, bool TevkifatVar)> FiyatTevkifatSorunuAsync(SqlConnection conn, Belge belge)
+        private async Task<(string? Sorun, bool TevkifatVar)> FiyatTevkifatSorunuAsync(SqlConnection conn, Belge belge)
         {
             // ÖTV/stopaj/yuvarlama gibi ek vergi kalemleri (CARI_HESAP_HAREKETLERI'nde cha_) önce
             // raporlanır; yoksa tevkifat türü, KDV işaretçisi ve yazma yetkisi kontrollerine geçilir.
