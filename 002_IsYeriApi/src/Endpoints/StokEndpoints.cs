@@ -28,7 +28,7 @@ public static class StokEndpoints
         {
             var rol = Roller.ScopedanRol(ctx.GetAuthIdentity()?.Scope);
             if (await authService.IslemEngelliMiAsync(rol, "stok_maliyet", ct)) return null;
-            StokMaliyetOkuma? m = await maliyetService.GetMaliyetAsync(kod, plasiyerFiyati: true, ct);
+            StokMaliyetOkuma? m = await maliyetService.GetMaliyetAsync(kod, plasiyerMi: true, ct);
             // The salesperson cost is preferred and the plain lira cost is the fallback.
             var v = m?.TlMaliyetiPlasiyer ?? m?.TlMaliyeti;
             // Zero and negative costs are treated as missing, so the client never shows a 0 cost.
@@ -320,7 +320,7 @@ public static class StokEndpoints
                     Dictionary<string, decimal>? maliyetler = null;
                     if (maliyet)
                     {
-                        var tumMaliyetler = await maliyetService.GetTumMaliyetlerAsync(plasiyerFiyati: true, ct);
+                        var tumMaliyetler = await maliyetService.GetTumMaliyetlerAsync(plasiyerMi: true, ct);
                         // This set uses DbCollation.Comparer, not OrdinalIgnoreCase, so requested
                         // codes match the stock codes returned by the cost service under the
                         // database's own comparison rules.

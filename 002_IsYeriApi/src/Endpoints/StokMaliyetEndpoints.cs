@@ -41,7 +41,7 @@ public static class StokMaliyetEndpoints
 
             // The route value is passed through Coz before lookup, so logs and the service see the
             // processed code rather than the raw path segment.
-            kod = kod.Coz();
+            kod = RotaKodHelper.Coz(kod);
 
             try
             {
@@ -169,10 +169,10 @@ public static class StokMaliyetEndpoints
                 // Reconcile runs before the incremental pass so the stock update reads sales logs
                 // that are already cleaned; reversing the order would let it work from stale log
                 // rows.
-                int temizlenen = await service.ReconcileSatisLoglariAsync(sifirla: true, ct);
+                int temizlenen = await service.ReconcileSatisLoglariAsync(arkaPlan: true, ct);
                 // A single manual sync updates at most 5000 records; any remaining changes are
                 // left for a later sync.
-                int guncellenen = await service.IncrementalSyncAsync(maxKayit: 5000, ct);
+                int guncellenen = await service.IncrementalSyncAsync(maxHareket: 5000, ct);
                 return Results.Json(new
                 {
                     error = false,

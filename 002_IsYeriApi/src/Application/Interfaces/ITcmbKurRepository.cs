@@ -21,12 +21,12 @@ public interface ITcmbKurRepository
 
     Task<IReadOnlySet<DateOnly>> GetExistingDatesAsync(DateOnly baslangic, DateOnly bitis, CancellationToken ct = default);
 
-    Task<IReadOnlyList<(DateOnly, decimal)>> GetAllUsdSatisAsync(CancellationToken ct = default);
+    Task<IReadOnlyList<(DateOnly Tarih, decimal UsdSatis)>> GetAllUsdSatisAsync(CancellationToken ct = default);
 
     /// <summary>
     /// Default body so implementations without GBP support need not override it; it always reports
     /// false with no date.
     /// </summary>
-    public Task<(bool, DateOnly?)> GbpDurumuAsync(CancellationToken ct = default) =>
+    public Task<(bool SemaHazir, DateOnly? EnYeniTarihliGbpVarTarih)> GbpDurumuAsync(CancellationToken ct = default) =>
         Task.FromResult<(bool, DateOnly?)>((false, null));
 }

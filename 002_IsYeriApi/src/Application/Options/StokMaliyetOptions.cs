@@ -60,7 +60,7 @@ public sealed class StokMaliyetOptions
 
         // A null result means the value is missing or not a valid bool. The sync is then treated
         // as off and the reason is recorded.
-        bool? enabled = b.Bayrak(nameof(Enabled), varsayilan: true);
+        bool? enabled = b.Bayrak(nameof(Enabled), teknoVarsayilani: true);
         ayar.Enabled = enabled ?? false;
         ayar.KapaliNedeni = enabled is not null
             ? null

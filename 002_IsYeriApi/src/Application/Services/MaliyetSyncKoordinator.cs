@@ -51,14 +51,14 @@ public sealed class MaliyetSyncKoordinator : IDisposable
             var o = _options.CurrentValue;
             if (o.KapaliNedeni != null)
             {
-                Common.AyarEksikligi.Uyar(_logger, "StokMaliyet:Enabled", o.KapaliNedeni);
+                IsYeriApi.Common.AyarEksikligi.Uyar(_logger, "StokMaliyet:Enabled", o.KapaliNedeni);
             }
             return o;
         }
         catch (Exception ex)
         {
             var neden = $"StokMaliyet ayarları okunamadı ({ex.Message}). Senkron KAPALI sayılıyor.";
-            Common.AyarEksikligi.Uyar(_logger, "StokMaliyet", neden);
+            IsYeriApi.Common.AyarEksikligi.Uyar(_logger, "StokMaliyet", neden);
             return new StokMaliyetOptions { Enabled = false, KapaliNedeni = neden };
         }
     }

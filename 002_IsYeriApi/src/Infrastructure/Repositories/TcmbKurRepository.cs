@@ -171,7 +171,7 @@ public class TcmbKurRepository : ITcmbKurRepository
 
         return new TcmbKurOkumaSonuc(
             IstenenTarih: istenenTarih,
-            BulunanTarih: bulunanTarih,
+            KurTarihi: bulunanTarih,
             UsdSatis: usdS,
             UsdDalreza: usdA,
             EurSatis: eurS,
