@@ -3,6 +3,20 @@ using IsYeriApi.Domain.Entities;
 namespace IsYeriApi.Application.Interfaces;
 
 /// <summary>
+/// Açılan stok kartının özeti; Uyarilar girdide yapılan düzeltmeleri (ör. kodun sadeleşmesi) taşır.
+/// </summary>
+public sealed record StokAcmaSonucu
+{
+    public required string StokKod { get; init; }
+    public required string StokAdi { get; init; }
+    public required string Birim { get; init; }
+    public required int KdvOrani { get; init; }
+    public required string MuhGrupKodu { get; init; }
+    public required string MuhGrupAdi { get; init; }
+    public required IReadOnlyList<string> Uyarilar { get; init; }
+}
+
+/// <summary>
 /// Stok açma isteği girdisi.
 /// </summary>
 public sealed record StokAcmaGirdisi
