@@ -18,6 +18,13 @@ public class PortalHesapVarException : Exception
 
 public class PortalHesapAdiCakismaException : Exception
 {
+    public PortalHesapAdiCakismaException(string taban, string oneri)
+        : base("'" + taban + "' bir personel hesabıyla çakışıyor; '" + oneri + "' önerilir.")
+    {
+        Taban = taban;
+        Oneri = oneri;
+    }
+
     public string Taban { get; }
     public string Oneri { get; }
 }
@@ -38,6 +45,12 @@ public class PortalHesapAdUyumsuzException : Exception
 
 public class PortalHesapAdiUretilemediException : Exception
 {
+    public PortalHesapAdiUretilemediException(string taban)
+        : base("'" + taban + "' için boş bir Portal kullanıcı adı bulunamadı.")
+    {
+        Taban = taban;
+    }
+
     public string Taban { get; }
 }
 

@@ -134,8 +134,8 @@ public static class MessagingUploadEndpoints
 
             return Results.Json(
                 new MesajUploadResponse(
-                    AttachmentUrl: attachmentUrl,
-                    AttachmentContentType: mime,
+                    Url: attachmentUrl,
+                    Mime: mime,
                     Boyut: (int)Math.Min(file.Length, int.MaxValue)
                 ));
         });

@@ -1,22 +1,9 @@
 namespace IsYeriApi.Application.Interfaces;
 
 /// <summary>
-/// Cakisma is a conflict with the stored note; the Server fields of the result then carry the
-/// current values.
+/// Cakisma is a conflict with the stored note; the result's Mevcut then carries the current text.
 /// </summary>
 public enum CariNotYazDurumu { Kaydedildi, Silindi, DegisiklikYok, CariYok, Cakisma, TabloYok, YetkiYok }
-
-/// <summary>
-/// All fields except Durum are optional and are filled only for the states that need them.
-/// </summary>
-public sealed record CariNotYazSonuc(
-    CariNotYazDurumu Durum,
-    int? GuidAltSatirNo = null,
-    int? ServerAltSatirNo = null,
-    string? ServerNotu = null,
-    int? ServerTeslimTarihi = null,
-    string? ServerMuhatap = null,
-    string? ServerTelefon = null);
 
 public interface ICariNotRepository
 {

@@ -42,21 +42,21 @@ public sealed record CariKodOnEkleri(string MusteriKodOnEki, string GrOnek)
     /// and they are matched after trimming.
     /// </summary>
     public bool GrAraligiAyrilmisMi(string? cariKod) =>
-        !GrKuraliAcik && cariKod is not null && (Common.MusteriGrCiftleri.GrKoduMu(cariKod) || (GecersizGrOnek is { Length: > 0 } &&
+        !GrKuraliAcik && cariKod is not null && (IsYeriApi.Common.MusteriGrCiftleri.GrKoduMu(cariKod) || (GecersizGrOnek is { Length: > 0 } &&
             cariKod.Trim().StartsWith(GecersizGrOnek, StringComparison.Ordinal)));
 
     public string GrKuraliKapaliMesaji() => GecersizGrOnek is null
         ? $"Bu kurulumda GR (sorumluluk merkezli kova carisi) kuralı kapalı (Cari:GrOnek boş); sorumluluk merkezi bağlanamaz."
         : $"{GecersizGrOnekMesaji()} GR kuralı kapalı sayıldı; sorumluluk merkezi bağlanamaz.";
 
-    public string GrAraligiAyrilmisMesaji(string? cariKod) => GecersizGrOnek is null || Common.MusteriGrCiftleri.GrKoduMu(cariKod)
+    public string GrAraligiAyrilmisMesaji(string? cariKod) => GecersizGrOnek is null || IsYeriApi.Common.MusteriGrCiftleri.GrKoduMu(cariKod)
         ? $"{LorrelinGrOnek} ile başlayan cari kodları GR (sorumluluk merkezli kova) carilerine ayrılmıştır ve bu kurulumda GR kuralı kapalı (Cari:GrOnek {(GecersizGrOnek is null ? "boş" : "geçersiz")}). Portal bu carileri merkezsiz hesapta göstermez; hesap açılırsa müşteri boş ekran görür. Bu bir GR kova carisiyse Cari:GrOnek = \"{LorrelinGrOnek}\" yazılıp hesap sorumluluk merkezi seçilerek açılmalıdır."
         : $"{GecersizGrOnekMesaji()} Bu önekli cariye Portal hesabı açılamaz: merkezsiz hesap kovadaki bütün müşterilerin hareketlerini görürdü.";
 
     public static CariKodOnEkleri Oku(IConfiguration? kok)
     {
         // A null root is read as an empty configuration, so the Cari defaults still apply.
-        var bolum = Common.AyarBolumu.Ac(kok ?? BosYapilandirma, "Cari");
+        var bolum = IsYeriApi.Common.AyarBolumu.Ac(kok ?? BosYapilandirma, "Cari");
         var gr = bolum.BosKapaliMetin("GrOnek", LorrelinGrOnek) ?? "";
         string? gecersizGr = null;
         // An unsupported prefix turns the GR rule off instead of failing the read. The value is

@@ -1,5 +1,5 @@
 using IsYeriApi.Application.Interfaces;
-using IsYeriApi.Contracts.Device;
+using IsYeriApi.Contracts.DeviceTokens;
 using IsYeriApi.Contracts.GeriBildirim;
 using IsYeriApi.Contracts.Notifications;
 using Microsoft.Extensions.Logging;
@@ -196,7 +196,7 @@ public sealed class GeriBildirimService : IGeriBildirimService
                         await notificationService.SendAsync(new SendNotificationRequest(
                             Title: baslik,
                             Body: govde,
-                            CihazToken: hedef.Token,
+                            Token: hedef.Token,
                             Type: "geri_bildirim",
                             Data: veri,
                             AppId: hedef.AppId));

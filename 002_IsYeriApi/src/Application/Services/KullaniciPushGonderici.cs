@@ -49,12 +49,9 @@ public sealed class KullaniciPushGonderici
                     Body: govde,
                     Topic: null,
                     Token: hedef.Token,
-                    UserId: null,
                     Type: tip,
-                    AppPage: null,
                     Data: veri is null ? null : new Dictionary<string, string>(veri),
-                    ReferenceKey: null,
-                    PlatformApplicationArn: hedef.AppId);
+                    AppId: hedef.AppId);
                 // A result with Success false is not logged; it only leaves the device out of the
                 // returned count.
                 var sonuc = await _notificationService.SendAsync(istek, ct);

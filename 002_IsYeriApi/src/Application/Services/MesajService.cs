@@ -363,7 +363,7 @@ public sealed class MesajService : IMesajService
             tip: "duyuru",
             ad: baslik.Length <= 200 ? baslik : baslik[..200],
             olusturanKullaniciId: gonderenKullaniciId,
-            uyeKullaniciIdleri: uyeler,
+            uyeIdleri: uyeler,
             ct: ct);
 
         var msgId = await _mesajRepo.MesajEkleAsync(
@@ -389,7 +389,7 @@ public sealed class MesajService : IMesajService
     {
         var kullanicilar = await _mesajRepo.MesajlasilabilirKullanicilariGetirAsync(
             isleyenKullaniciId,
-            aktifOnlineSaniye: 90,
+            presenceTtlSaniye: 90,
             ct);
 
         // This applies the same eligibility rule as recipient filtering, so the picker never
@@ -450,13 +450,9 @@ public sealed class MesajService : IMesajService
                             new Contracts.Notifications.SendNotificationRequest(
                                 Title: baslik,
                                 Body: onizleme,
-                                Image: null,
                                 Token: cihaz.Token,
-                                UserId: null,
                                 Type: "message",
-                                Url: null,
-                                WebData: new Dictionary<string, string>(data),
-                                WebTag: null,
+                                Data: new Dictionary<string, string>(data),
                                 // AppId alıcı cihazın kaydından
                                 AppId: cihaz.AppId),
                             ct);

@@ -93,10 +93,10 @@ public sealed class PushYonlendiriciService : INotificationService
                 istek.Mesaj,
                 null,
                 cihaz.Token,
-                Tip: istek.Tip,
+                Type: istek.Tip,
                 PlayStoreUrl: istek.PlayStoreUrl,
                 Data: ekVeri is null ? null : new Dictionary<string, string>(ekVeri),
-                KanalId: istek.KanalId,
+                AndroidChannelId: istek.KanalId,
                 AppId: cihaz.AppId);
 
             // Only GecersizPushHedefiException counts as cleaned up. Any other exception is logged

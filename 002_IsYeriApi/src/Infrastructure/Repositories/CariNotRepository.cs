@@ -143,7 +143,7 @@ ORDER BY l.zaman DESC, l.id DESC;";
                 await k.ExecuteNonQueryAsync(ct);
             }
             await tx.CommitAsync(ct);
-            return new CariNotYazSonuc(temizleme ? CariNotYazDurumu.Temizlendi : CariNotYazDurumu.Kaydedildi, p.YeniMetin);
+            return new CariNotYazSonuc(temizleme ? CariNotYazDurumu.Silindi : CariNotYazDurumu.Kaydedildi, p.YeniMetin);
         }
         catch (SqlException ex) when (ex.Number == SqlNesneYok)
         {

@@ -708,8 +708,8 @@ public class MesajRepository : IMesajRepository
                 KullaniciAdi: reader.GetString(1),
                 AdSoyad: reader.GetString(2),
                 Rol: reader.GetString(3),
-                Aktif: gercektenAktif,
-                SonAktiflikTarihi: dstPreference == "gizli" ? null : lastSeen));
+                Online: gercektenAktif,
+                SonGorulme: dstPreference == "gizli" ? null : lastSeen));
         }
         return result;
     }
@@ -751,8 +751,8 @@ public class MesajRepository : IMesajRepository
                 KullaniciAdi: reader.GetString(2),
                 AdSoyad: reader.GetString(3),
                 Rol: reader.GetString(4),
-                Aktif: gercektenAktif,
-                SonAktiflikTarihi: dstPreference == "gizli" ? null : lastSeen);
+                Online: gercektenAktif,
+                SonGorulme: dstPreference == "gizli" ? null : lastSeen);
             if (!map.TryGetValue(konusmaId, out var list))
             {
                 list = new List<KonusmaKatilimciDto>();

@@ -241,10 +241,10 @@ public class PlasiyerBildirimRepository : IPlasiyerBildirimRepository
                 Sira: reader.GetInt32(2),
                 CariKod: reader.GetString(3).Trim(),
                 Baslik: reader.GetString(4).Trim(),
-                Satici: reader.IsDBNull(5) ? null : reader.GetString(5).Trim(),
+                SaticiKodu: reader.IsDBNull(5) ? null : reader.GetString(5).Trim(),
                 Tutar: reader.IsDBNull(6) ? 0m : Convert.ToDecimal(reader.GetDouble(6)),
-                TekCins: reader.IsDBNull(7) ? (int?)null : reader.GetInt32(7),
-                OlusmaTarihi: reader.GetDateTime(8)));
+                TekCinsi: reader.IsDBNull(7) ? (int?)null : reader.GetInt32(7),
+                OlusmaT: reader.GetDateTime(8)));
         }
         return liste;
     }
