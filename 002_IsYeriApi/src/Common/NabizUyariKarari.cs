@@ -35,6 +35,79 @@ namespace IsYeriApi.Common
             return "10-";
         }
 
+        // ============================================================== SEÇİM
+
+        /// <summary>
+        /// Ölçümlerden şu an açık olması gereken uyarılar. Her uyarının izi, bir sonraki turda
+        /// <see cref="IzDegisimi"/> ile karşılaştırılacak biçimdedir (sayaçlar "adet|şekil", sunucu
+        /// hataları kova).
+        /// </summary>
+        public static System.Collections.Generic.IReadOnlyList<NabizUyarisi> Sec(
+            NabizUyariGirdisi g, System.DateTime simdiUtc, int sessizlikEsigiDakika, int sunucuHatasiEsigi,
+            int elleDuraklamaHatirlatmaSaat, int faturaDurgunlukSaat, int faturaKayitsizDakika)
+        {
+            var uyarilar = new System.Collections.Generic.List<NabizUyarisi>();
+
+            if (g.Kilit is { Gecerli: true, Bloklandi: true } kilit)
+                uyarilar.Add(new NabizUyarisi("sql_kilit", "K|" + (kilit.Tablo ?? ""), "SQL kilidi",
+                    Kirp($"{kilit.Tablo ?? "Bir tablo"} kilitli: okuma {kilit.NolocksuzMs} ms bekledi (kilitsiz {kilit.NolockMs} ms)"
+                        + (string.IsNullOrWhiteSpace(kilit.Bloklayan) ? ". " : $"; kilitleyen {kilit.Bloklayan}. ")
+                        + "Uzun süren işlemi bitirin ya da kapatın.")));
+
+            if (g.AyarVar)
+            {
+                if (g.Duraklatildi)
+                {
+                    // Elle duraklatma bilinçlidir: yalnız hatırlatma süresi dolunca uyarılır.
+                    var elle = ElleDuraklatildi(g.DuraklatmaNedeni);
+                    if (!elle || (g.DuraklatmaUtc is { } t && simdiUtc - t >= System.TimeSpan.FromHours(elleDuraklamaHatirlatmaSaat)))
+                        uyarilar.Add(new NabizUyarisi("eirsaliye_duraklatma", "D|" + (elle ? "ELLE" : g.DuraklatmaNedeni ?? ""),
+                            EIrsaliyeDuraklatmaMetni.Baslik,
+                            Kirp((g.DuraklatmaUtc is { } d ? SureMetni(simdiUtc - d) + " önce: " : "") + EIrsaliyeDuraklatmaMetni.Govde(g.DuraklatmaNedeni))));
+                }
+                else if (g.Otomatik && (g.SonKosuUtc is null || simdiUtc - g.SonKosuUtc.Value >= System.TimeSpan.FromMinutes(sessizlikEsigiDakika)))
+                {
+                    uyarilar.Add(new NabizUyarisi("eirsaliye_sessizlik", "S", "e-İrsaliye gönderimi sessiz",
+                        Kirp(g.SonKosuUtc is { } s
+                            ? $"Gönderim kuyruğu {SureMetni(simdiUtc - s)}dır koşmadı. API servisinin çalıştığını denetleyin."
+                            : "Gönderim kuyruğu hiç koşmadı. API servisinin çalıştığını denetleyin.")));
+                }
+
+                if (g.SiraUyumsuz > 0)
+                    uyarilar.Add(new NabizUyarisi("eirsaliye_sira_kaymasi", $"{g.SiraUyumsuz}|{g.Seri}", "e-İrsaliye sıra kayması",
+                        Kirp($"{g.Seri} serisinde {Kova(g.SiraUyumsuz)} belge GİB'e farklı sırayla gitti. Sistem Nabzı'ndan bakın.")));
+
+                var bosluk = g.KaliciBosluk ?? g.Bosluk;
+                if (bosluk > 0)
+                    uyarilar.Add(new NabizUyarisi("eirsaliye_bosluk", $"{bosluk}|{g.Seri}", "e-İrsaliye numara boşluğu",
+                        Kirp($"{g.Seri} serisinde {Kova(bosluk)} numara boşluğu var. Boşluğu kapatmadan sonraki belgeler gönderilmez.")));
+
+                if (g.GibNo is { Var: true } gib)
+                    uyarilar.Add(new NabizUyarisi("eirsaliye_gib_no", $"{gib.Toplam}|{gib.SonBelge}", "e-İrsaliye GİB numarası uyuşmuyor",
+                        Kirp($"Son {gib.PencereSaat} saatte {Kova(gib.Toplam)} belgenin GİB numarası beklenenden farklı"
+                            + (gib.SonBelge is null ? ". " : $" (son: {gib.SonBelge}, GİB {gib.SonGibNo}, beklenen {gib.SonBeklenen}). ")
+                            + "Mikro'daki e-irsaliye numarasını denetleyin.")));
+            }
+
+            if (g.SunucuHatasi >= sunucuHatasiEsigi && sunucuHatasiEsigi > 0)
+                uyarilar.Add(new NabizUyarisi("api_5xx", Kova(g.SunucuHatasi), "API sunucu hataları",
+                    Kirp($"Son saatte {Kova(g.SunucuHatasi)} istek sunucu hatasıyla (5xx) döndü. API günlüğüne bakın.")));
+
+            if (g.FaturaKuyrugu is { } fk)
+            {
+                if (fk.EngelVar && simdiUtc - fk.Engel!.BaslangicUtc >= System.TimeSpan.FromHours(faturaDurgunlukSaat))
+                    uyarilar.Add(EngelUyarisi(fk.Engel, simdiUtc));
+                else if (fk.Var && !fk.Duraklatildi
+                         && (fk.SonKosuUtc is null || simdiUtc - fk.SonKosuUtc.Value >= System.TimeSpan.FromMinutes(faturaKayitsizDakika)))
+                    uyarilar.Add(new NabizUyarisi("fatura_kuyruk_durgun", "K|" + (fk.Belge ?? ""), "Fatura kuyruğu ilerlemiyor",
+                        Kirp($"Fatura kuyruğunda {Kova(fk.Bekleyen)} belge bekliyor; kuyruk "
+                            + (fk.SonKosuUtc is { } k ? SureMetni(simdiUtc - k) + "dır koşmadı." : "hiç koşmadı.")
+                            + (fk.BeklemeNedeni is null ? "" : " " + fk.BeklemeNedeni))));
+            }
+
+            return uyarilar;
+        }
+
         // ============================================================ DEĞİŞİM
 
         /// <summary>

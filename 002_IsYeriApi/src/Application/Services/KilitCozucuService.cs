@@ -74,7 +74,7 @@ public sealed class KilitCozucuService : BackgroundService
             var repo = scope.ServiceProvider.GetRequiredService<IKilitCozucuRepository>();
             // Known decisions return before the kill check. Only a decision outside those cases
             // can reach the Oldurdu branch.
-            var sonuc = await repo.CozAsync(calistir: true, ct);
+            var sonuc = await repo.CozAsync(kur: true, ct);
             SonSonuc = sonuc;
 
             switch (sonuc.Karar)

@@ -234,13 +234,13 @@ ORDER BY at.transaction_begin_time;";
             if (!r.GetBoolean(r.GetOrdinal("yetki"))) return AcikTransactionOlcumu.Olculemedi;
 
             return new AcikTransactionOlcumu(
-                Olculdu: true,
-                EnUzunSpid:    Convert.ToInt32(r["spid"]),
-                EnUzunTranId:  Convert.ToInt64(r["tran_id"]),
-                EnUzunAcikSn:  Sayi(r, "acik_sn"),
-                EnUzunBostaSn: Sayi(r, "bosta_sn"),
-                EnUzunProgram: MetinOrNull(r, "program"),
-                EnUzunDatabase: MetinOrNull(r, "veritabani"));
+                Gecerli: true,
+                Spid:    Convert.ToInt32(r["spid"]),
+                TransactionId:  Convert.ToInt64(r["tran_id"]),
+                AcikSn:  Sayi(r, "acik_sn"),
+                BostaSn: Sayi(r, "bosta_sn"),
+                Program: MetinOrNull(r, "program"),
+                Veritabani: MetinOrNull(r, "veritabani"));
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {

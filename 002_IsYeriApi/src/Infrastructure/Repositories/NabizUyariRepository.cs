@@ -493,22 +493,22 @@ SELECT @ayarVar AS ayar_var, @aktif AS aktif, @baraj AS baraj, @seri AS seri,
                 SeriFarkli: r.GetInt32(r.GetOrdinal("gib_seri_farkli")),
                 SiraFarkli: r.GetInt32(r.GetOrdinal("gib_sira_farkli")),
                 SonBelge: Str("gib_son_belge"),
-                SonNo: Str("gib_son_no"),
+                SonGibNo: Str("gib_son_no"),
                 SonBeklenen: Str("gib_son_beklenen"),
                 PencereSaat: pencere),
             Deger<int>("bosluk_esigi"),
             null,
             new FaturaKuyrukDurgunlugu(
-                Var: r.GetBoolean(r.GetOrdinal("fk_var")),
+                AyarVar: r.GetBoolean(r.GetOrdinal("fk_var")),
                 Aktif: r.GetBoolean(r.GetOrdinal("fk_aktif")),
                 Duraklatildi: r.GetBoolean(r.GetOrdinal("fk_durakladi")),
                 Bekleyen: r.GetInt32(r.GetOrdinal("fk_bekleyen")),
-                SonKosuT: Deger<DateTime>("fk_son_kosu_t"),
-                BekleyenBelge: Str("fk_belge"),
-                BekleyenNeden: Str("fk_neden"),
-                DurakNeden: Str("fk_durak_neden"),
-                KullaniciEylemi: r.GetBoolean(r.GetOrdinal("fk_kullanici")),
-                InsanEngeli: FkEngel()));
+                SonKosuUtc: Deger<DateTime>("fk_son_kosu_t"),
+                Belge: Str("fk_belge"),
+                BeklemeNedeni: Str("fk_neden"),
+                DuraklatmaNedeni: Str("fk_durak_neden"),
+                KullaniciBekliyor: r.GetBoolean(r.GetOrdinal("fk_kullanici")),
+                Engel: FkEngel()));
 
         // This reads a nullable struct column, turning DBNull into null. The cast unboxes the
         // value, so T must match the column's CLR type exactly: DATETIME2 maps to DateTime and INT
