@@ -30,6 +30,22 @@ namespace IsYeriApi.Contracts.Gelistirici
         /// null.
         /// </summary>
         public IReadOnlyList<SqlKonsoluTabloDto> Tablolar { get; init; } = System.Array.Empty<SqlKonsoluTabloDto>();
+
+        /// <summary>Bir sonuç tablosunda döndürülen azami satır.</summary>
+        public int AzamiSatir { get; init; }
+
+        /// <summary>Sorgu veritabanında düştüyse hata.</summary>
+        public SqlKonsoluHataDto? Hata { get; init; }
+
+        /// <summary>Salt okunur denetimi sorguyu koşmadan durdurduysa açıklaması.</summary>
+        public SqlKonsoluHataDto? SaltEngeli { get; init; }
+    }
+
+    /// <summary>Konsolun gösterdiği hata: mesaj ve varsa ayrıntı.</summary>
+    public sealed class SqlKonsoluHataDto
+    {
+        public string Mesaj { get; init; } = "";
+        public string? Ayrinti { get; init; }
     }
 
     public sealed class SqlKonsoluTabloDto
