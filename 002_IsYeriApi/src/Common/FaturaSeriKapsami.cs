@@ -68,7 +68,7 @@ public sealed class FaturaSeriKapsami
         // Match is by prefix, case-insensitive, among the document year's series; null if no
         // template shares the prefix.
         return YilinSerileri(belgeYili).FirstOrDefault(s =>
-            SeriYili.Ayir(s) is { } d && string.Equals(ayir.Value.Onek, d.Onek, StringComparison.OrdinalIgnoreCase));
+            SeriYili.Ayir(s) is { } d && string.Equals(ayir.Value.Baz, d.Baz, StringComparison.OrdinalIgnoreCase));
     }
 
 }

@@ -2,6 +2,8 @@ using Microsoft.Extensions.Configuration;
 
 namespace IsYeriApi.Application.Options;
 
+using Common = IsYeriApi.Common;
+
 public static class FaturaGonderimOptions
 {
     public const string SectionName = "FaturaGonderim";
@@ -11,7 +13,7 @@ public static class FaturaGonderimOptions
     /// Yapılandırma yoksa Lorrelin varsayılanı geçerlidir; yoksa FaturaGonderim bölümü çözülür.
     public static Common.FaturaSeriKapsami Oku(IConfiguration? yapilandirma) =>
         yapilandirma is null
-            ? Common.FaturaSeriKapsami.Lorrelin
+            ? Common.FaturaSeriKapsami.Tekno
             : Coz(Common.AyarBolumu.Ac(yapilandirma, SectionName));
 
     /// FaturaGonderim bölümünden serileri ve şube eşlemesini çözer; geçersiz değer gönderimi kapatır.
@@ -19,7 +21,7 @@ public static class FaturaGonderimOptions
     {
         var anahtar = bolum.AnahtarYolu(SerilerAnahtari);
         // The Lorrelin templates are the fallback series for this key.
-        var serilerDizi = bolum.MetinListesi(SerilerAnahtari, Common.FaturaSeriKapsami.Lorrelin.Sablonlar);
+        var serilerDizi = bolum.MetinListesi(SerilerAnahtari, Common.FaturaSeriKapsami.Tekno.Sablonlar);
         // An empty list turns sending off rather than falling back to any series.
         if (serilerDizi.Length == 0)
             return new Common.FaturaSeriKapsami([], $"Uygulamadan fatura gönderimi KAPALI: gönderime açık fatura serileri ayarlanmamış ({anahtar}).", null);
@@ -46,7 +48,7 @@ public static class FaturaGonderimOptions
         // A missing section gives the Lorrelin mapping only when the section's defaults apply.
         // Otherwise there is no mapping.
         if (kurallar is null)
-            return (bolum.VarsayilanGecerli ? Common.FaturaSubeSeriEslemesi.Lorrelin : Common.FaturaSubeSeriEslemesi.Yok, null);
+            return (bolum.VarsayilanGecerli ? Common.FaturaSubeSeriEslemesi.Tekno : Common.FaturaSubeSeriEslemesi.Yok, null);
         // No items is fine for an empty setting. A non-empty value with no items is not an object
         // array.
         if (kurallar.Count == 0)

@@ -117,7 +117,7 @@ public sealed class FaturaGonderimService : IFaturaGonderimService
             // Kuyruk alanları
             KuyrukAktif: kuyrukAktif,
             KuyrukDurum: kuyrukSatiri?.Durum,
-            KuyrukDenemeSayisi: kuyrukSatiri?.SiraNo,
+            KuyrukDenemeSayisi: kuyrukSatiri?.DenemeSayisi,
             KuyrukSonHata: kuyrukSatiri?.BeklemeNedeni ?? kuyrukSatiri?.SonHata,
             // Tutmayan GİB no — UI buna göre aksiyon sunar
             GibNoTutmuyor: k.Engel == FaturaGonderimEngeli.GibNoTutmuyor);

@@ -163,12 +163,12 @@ ORDER BY cha.cha_evrakno_seri, cha.cha_evrakno_sira;";
             if (!await r.ReadAsync(ct) || Convert.ToInt32(r["bacak"]) == 0) return null;
 
             return new FaturaFisOzeti(
-                Satir: Convert.ToInt32(r["satir"]),
-                Borc: Dec(r["borc"]),
-                Kdv: Dec(r["fisKdv"]),
-                Brut: Dec(r["brut"]),
-                Kdv2: Dec(r["kdv"]) - Dec(r["tev"]),
-                Demirbas: Convert.ToInt32(r["demirbas"]) == 1);
+                FisSatir: Convert.ToInt32(r["satir"]),
+                FisBorc: Dec(r["borc"]),
+                FisKdv: Dec(r["fisKdv"]),
+                FaturaBrut: Dec(r["brut"]),
+                FaturaKdv: Dec(r["kdv"]) - Dec(r["tev"]),
+                Muaf: Convert.ToInt32(r["demirbas"]) == 1);
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
         catch (Exception ex)
@@ -194,7 +194,7 @@ ORDER BY cha.cha_evrakno_seri, cha.cha_evrakno_sira;";
 
         // Bulunamayan belge için döndürülen durum.
         var bulunamadi = new FaturaGonderimDurumu(
-            Bulunmus:       false,
+            Bulundu:       false,
             Seri:           temizSeri,
             Sira:           sira,
             Tarih:          default,
@@ -206,13 +206,13 @@ ORDER BY cha.cha_evrakno_seri, cha.cha_evrakno_sira;";
             SubeNo:         null,
             GibNo:          null,
             OncekiGibNo:    null,
-            EFaturaKaydi:   true,
+            EFaturaKaydiVar:   true,
             SonGibSira:     null,
-            Cari:           null,
-            AdresVar:       true,
-            AdresPostaDolu: true,
-            EFaturaMi:      false,
-            AdresAliasDolu: true,
+            CariKod:           null,
+            AliciAdresiVar:       true,
+            AliciPostaKoduVar: true,
+            EFaturaBelgesi:      false,
+            AliciAliasVar: true,
             EBelgeTuru:     null);
 
         // Boş seri ya da geçersiz sıra aranmaz.
@@ -238,7 +238,7 @@ ORDER BY cha.cha_evrakno_seri, cha.cha_evrakno_sira;";
                 if (!await r.ReadAsync(ct)) return bulunamadi;
 
                 var veri = new FaturaGonderimDurumu(
-                    Bulunmus:      true,
+                    Bulundu:      true,
                     Seri:          r["seri"]?.ToString()?.Trim() ?? temizSeri,
                     Sira:          Convert.ToInt32(r["sira"]),
                     Tarih:         Convert.ToDateTime(r["tarih"]),
@@ -250,15 +250,15 @@ ORDER BY cha.cha_evrakno_seri, cha.cha_evrakno_sira;";
                     SubeNo:        r["subeno"] == DBNull.Value ? null : Convert.ToInt32(r["subeno"]),
                     GibNo:         r["gibNo"] == DBNull.Value ? null : r["gibNo"]?.ToString()?.Trim(),
                     OncekiGibNo:   r["oncekiGibNo"] == DBNull.Value ? null : r["oncekiGibNo"]?.ToString()?.Trim(),
-                    EFaturaKaydi:  r["eFaturaKaydi"] == DBNull.Value || Convert.ToInt32(r["eFaturaKaydi"]) == 1,
+                    EFaturaKaydiVar:  r["eFaturaKaydi"] == DBNull.Value || Convert.ToInt32(r["eFaturaKaydi"]) == 1,
                     SonGibSira:    Math.Max(
                                        r["sonGibEfi"] == DBNull.Value ? 0 : Convert.ToInt32(r["sonGibEfi"]),
                                        r["sonGibEfd"] == DBNull.Value ? 0 : Convert.ToInt32(r["sonGibEfd"])),
-                    Cari:          r["cariKod"] == DBNull.Value ? null : r["cariKod"]?.ToString()?.Trim(),
-                    AdresVar:      r["adrVar"] != DBNull.Value,
-                    AdresPostaDolu: !string.IsNullOrWhiteSpace(r["adrPosta"] as string),
-                    EFaturaMi:     r["eislemTuru"] != DBNull.Value && Convert.ToInt32(r["eislemTuru"]) == 1,
-                    AdresAliasDolu: !string.IsNullOrWhiteSpace(r["adrAlias"] as string),
+                    CariKod:          r["cariKod"] == DBNull.Value ? null : r["cariKod"]?.ToString()?.Trim(),
+                    AliciAdresiVar:      r["adrVar"] != DBNull.Value,
+                    AliciPostaKoduVar: !string.IsNullOrWhiteSpace(r["adrPosta"] as string),
+                    EFaturaBelgesi:     r["eislemTuru"] != DBNull.Value && Convert.ToInt32(r["eislemTuru"]) == 1,
+                    AliciAliasVar: !string.IsNullOrWhiteSpace(r["adrAlias"] as string),
                     EBelgeTuru:    r["ebelgeTuru"] == DBNull.Value ? null : Convert.ToInt32(r["ebelgeTuru"]));
 
                 // Cancelled or already-sent documents skip the ledger summary, and Fis stays at

@@ -44,13 +44,13 @@ public class FaturaKuyrukRepository : IFaturaKuyrukRepository
         FaturaTarihi: r["fatura_t"] == DBNull.Value ? null : Convert.ToDateTime(r["fatura_t"]),
         CariKod: r["cari_kod"] == DBNull.Value ? null : r["cari_kod"]?.ToString()?.Trim(),
         CariUnvan: r["cari_unvan"] == DBNull.Value ? null : r["cari_unvan"]?.ToString()?.Trim(),
-        GonderimTarihi: r["gonderim_t"] == DBNull.Value ? null : Convert.ToDateTime(r["gonderim_t"]),
+        GonderimT: r["gonderim_t"] == DBNull.Value ? null : Convert.ToDateTime(r["gonderim_t"]),
         GibNo: r["gib_no"] == DBNull.Value ? null : r["gib_no"]?.ToString()?.Trim(),
         SonHata: r["son_hata"] == DBNull.Value ? null : r["son_hata"]?.ToString(),
         SiraAlanAd: r["sira_alan_ad"] == DBNull.Value ? null : r["sira_alan_ad"]?.ToString()?.Trim(),
-        SiraTarihi: Convert.ToDateTime(r["sira_t"]),
+        SiraT: Convert.ToDateTime(r["sira_t"]),
         SiraNo: r["sira_no"] == DBNull.Value ? null : Convert.ToInt32(r["sira_no"]),
-        SonDenemeTarihi: r["son_deneme_t"] == DBNull.Value ? null : Convert.ToDateTime(r["son_deneme_t"]));
+        SonDenemeT: r["son_deneme_t"] == DBNull.Value ? null : Convert.ToDateTime(r["son_deneme_t"]));
 
     private const string AyarSql = @"
 SELECT TOP 1 aktif, duraklatildi, duraklatma_nedeni, azami_deneme, tur_tavani
@@ -353,7 +353,7 @@ SELECT TOP (@enFazla) k.id, k.seri, k.sira, k.gib_uuid, k.durum, k.gib_no
                     Id: Convert.ToInt64(r["id"]),
                     Seri: r["seri"]?.ToString()?.Trim() ?? string.Empty,
                     Sira: Convert.ToInt32(r["sira"]),
-                    GibUuid: r["gib_uuid"]?.ToString()?.Trim() ?? string.Empty,
+                    Uuid: r["gib_uuid"]?.ToString()?.Trim() ?? string.Empty,
                     Durum: r["durum"]?.ToString()?.Trim() ?? string.Empty,
                     GibNo: r["gib_no"] == DBNull.Value ? null : r["gib_no"]?.ToString()?.Trim()));
             }
