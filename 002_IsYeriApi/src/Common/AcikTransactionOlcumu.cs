@@ -15,5 +15,6 @@ namespace IsYeriApi.Common
         /// </summary>
         public static AcikTransactionOlcumu Yok { get; } = new(true);
         public static AcikTransactionOlcumu Olculemedi { get; } = new(false);
+        public bool AcikVar => Gecerli && TransactionId is not null;
     }
 }

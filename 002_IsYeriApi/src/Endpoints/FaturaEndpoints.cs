@@ -70,10 +70,10 @@ public static class FaturaEndpoints
             // The depocu role skips all per-customer checks below and may read lines of any
             // invoice. The same happens when no identity is resolved.
             if (identity is not null
-                && identity.Scope != ApiScopes.SalesDepocu)
+                && identity.Scope != AuthScope.SalesDepocu)
             {
                 // Müşteri portalı yalnız guid ile arayabilir.
-                if (identity.Scope == ApiScopes.CustomerSelf && string.IsNullOrWhiteSpace(guid))
+                if (identity.Scope == AuthScope.CustomerSelf && string.IsNullOrWhiteSpace(guid))
                     return ApiResults.KapsamDisiCari(identity, "Fatura bulunamadı.");
 
                 // The owning customer is resolved the same way the lines will be fetched: by guid
@@ -93,7 +93,7 @@ public static class FaturaEndpoints
                 {
                     // A customer-portal caller has no salesperson fallback. Being outside their
                     // own customer always answers with the not-found style response.
-                    if (identity.Scope == ApiScopes.CustomerSelf)
+                    if (identity.Scope == AuthScope.CustomerSelf)
                         return ApiResults.KapsamDisiCari(identity, "Fatura bulunamadı.");
                     string? plasiyerKod;
                     if (!string.IsNullOrWhiteSpace(guid))
@@ -338,7 +338,7 @@ public static class FaturaEndpoints
                 // Portal customers are checked with CanAccessCariAsync plus the branch gate and
                 // receive not-found style refusals. Staff go through the customer-screen check and
                 // get the scope-denied response.
-                if (identity.Scope == ApiScopes.CustomerSelf)
+                if (identity.Scope == AuthScope.CustomerSelf)
                 {
                     if (!await scope.CanAccessCariAsync(cariKod, identity, ct))
                         return ApiResults.KapsamDisiCari(identity, "Fatura bulunamadı.");
@@ -563,7 +563,7 @@ public static class FaturaEndpoints
             // Full-access roles and depocu skip the customer lookup entirely. For them a missing
             // dispatch note surfaces as 404 from the detail query instead.
             if (identity is not null && !identity.HasFullAccess()
-                && identity.Scope != ApiScopes.SalesDepocu)
+                && identity.Scope != AuthScope.SalesDepocu)
             {
                 var cariKod = await service.GetCariKodBySeriSiraAsync(seri, sira);
                 if (cariKod is null)
@@ -635,7 +635,7 @@ public static class FaturaEndpoints
                 // service's own message, while unexpected errors become a 500.
                 var statusCode = ex.Neden switch
                 {
-                    SubeDegistirmeNeden.KaynakBulunamadi => 404,
+                    SubeDegistirmeNeden.Bulunamadi => 404,
                     SubeDegistirmeNeden.DetayUygulanamadi or SubeDegistirmeNeden.IrsaliyeIliskisi => 409,
                     _ => 400
                 };
@@ -690,7 +690,7 @@ public static class FaturaEndpoints
             if (identity is not null)
             {
                 // Tam erişim ve depocu tüm temsilcileri görür; diğerleri kendi temsilci kodlarıyla sınırlanır.
-                temsilciKodu = identity.HasFullAccess() || identity.Scope == ApiScopes.SalesDepocu
+                temsilciKodu = identity.HasFullAccess() || identity.Scope == AuthScope.SalesDepocu
                     ? null
                     : await scope.GetTemsilciKodlariAsync(identity.KullaniciId);
             }

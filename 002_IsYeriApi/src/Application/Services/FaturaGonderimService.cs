@@ -164,7 +164,7 @@ public sealed class FaturaGonderimService : IFaturaGonderimService
         _logger.LogWarning("GİB gönderimi BAŞLIYOR — {No} (tarih {Tarih:dd.MM.yyyy}, şube {Sube}), kullanıcı {Kullanici}",
             $"{durum.Seri}-{durum.Sira}", durum.Tarih, durum.SubeNo?.ToString() ?? "?",
             kullanici ?? "?");
-        var gonder = await _mikro.FaturaToEFaturaAsync(durum.Seri, durum.Sira, adim: 1, subeNo: durum.SubeNo, ct);
+        var gonder = await _mikro.FaturaToEFaturaAsync(durum.Seri, durum.Sira, islemTipi: 1, subeNo: durum.SubeNo, ct);
         // Dönen uUID kuyruğa yazılır — belge sonradan gönderilmemiş görünse de yeniden gönderilmez.
         if (_kuyruk is not null && !string.IsNullOrEmpty(gonder.Uuid))
         {
@@ -389,7 +389,7 @@ public sealed class FaturaGonderimService : IFaturaGonderimService
     private async Task<MikroFaturaGonderSonuc?> BaglaAsync(string seri, int sira, int? subeNo, CancellationToken ct)
     {
         // adim 2 is the bind step; adim 1 is the actual send in GonderAsync.
-        try { return await _mikro.FaturaToEFaturaAsync(seri, sira, adim: 2, subeNo: subeNo, ct: ct); }
+        try { return await _mikro.FaturaToEFaturaAsync(seri, sira, islemTipi: 2, subeNo: subeNo, ct: ct); }
         catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
         catch (Exception ex)
         {

@@ -1,5 +1,3 @@
-using IsYeriApi.Models;
-
 namespace IsYeriApi.Contracts.EIrsaliye;
 
 // e-İrsaliye toplu probe için küçük DTO.

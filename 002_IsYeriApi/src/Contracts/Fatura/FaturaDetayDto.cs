@@ -55,4 +55,21 @@ public record FaturaDetayDto
 
     public IReadOnlyList<BankaHesabiDetayDto> BankaHesaplari { get; init; } = Array.Empty<BankaHesabiDetayDto>();
     public IReadOnlyList<FaturaSatirDto> Satirlar { get; init; } = Array.Empty<FaturaSatirDto>();
+
+    // Bekleyen irsaliye başlığı ve kalemleri (FaturaRepository.GetDetayAsync).
+    public string? Seri { get; init; }
+    public int Sira { get; init; }
+    public DateTime? Tarih { get; init; }
+    public string? BelgeNo { get; init; }
+    public string? CariKodu { get; init; }
+    public string? CariUnvan { get; init; }
+    public string? Plasiyer { get; init; }
+    public string? SrmrkKodu { get; init; }
+    public string? SrmrkIsim { get; init; }
+    public decimal ToplamTutar { get; init; }
+    public decimal IskontoTutar { get; init; }
+    public decimal KdvTutar { get; init; }
+    public decimal GenelToplam { get; init; }
+    public List<FaturaKalemDto> Kalemler { get; init; } = new();
+    public bool UygulamadanMi { get; init; }
 }

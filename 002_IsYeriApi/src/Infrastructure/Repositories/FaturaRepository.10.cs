@@ -15,7 +15,7 @@ public partial class FaturaRepository : IFaturaRepository
     {
         try
         {
-            await using var conn = await dyk.CreateOpenConnectionAsync();
+            await using var conn = await _connectionFactory.CreateOpenConnectionAsync();
             const string sql = "SELECT TOP 1 odp_adi FROM dbo.ODEME_PLANLARI WHERE odp_no = @no AND odp_iptal = 0";
             using var cmd = new SqlCommand(sql, conn);
             cmd.Parameters.AddWithValue("@no", planNo);

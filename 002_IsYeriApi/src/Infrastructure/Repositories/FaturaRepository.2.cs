@@ -4,9 +4,7 @@ using IsYeriApi.Application.Interfaces;
 using IsYeriApi.Common;
 using IsYeriApi.Contracts.Banka;
 using IsYeriApi.Contracts.Fatura;
-using IsYeriApi.Contracts.Siparis;
 using IsYeriApi.Application.Options;
-using IsYeriApi.Application.Repositories;
 using QRCoder;
 using Microsoft.Extensions.Options;
 using static IsYeriApi.Common.SqlDataReaderExtensions;
@@ -23,7 +21,7 @@ namespace IsYeriApi.Infrastructure.Repositories
         /// </summary>
         public async Task<FaturaDetayDto?> GetFaturaDetayAsync(string guid)
         {
-            await using var conn = await _db.CreateOpenConnectionAsync();
+            await using var conn = await _connectionFactory.CreateOpenConnectionAsync();
 
             // Stok hareketinden temel bilgileri al (fatura uuid = sth_fat_uid)
             const string stokSql = @"
@@ -190,7 +188,7 @@ namespace IsYeriApi.Infrastructure.Repositories
                 // only if that plan yields a day count; otherwise it stays null. Zero or negative
                 // vade was handled above as a plain number of days. For example, invoice date 10
                 // March with vade -30 gives 9 April.
-                var gunSayisi = await OdemePlaniGunSayisiAsync(chaVade);
+                var gunSayisi = await GetOrderPlanMaturityDaysAsync(chaVade);
                 if (gunSayisi.HasValue)
                     vadeTarihi = faturaTarihi.Value.AddDays(gunSayisi.Value);
             }
@@ -447,7 +445,7 @@ namespace IsYeriApi.Infrastructure.Repositories
                 }
 
                 // Tutarlar gerçek cari hareket satırlarından hesapla (seri+sıra ile bağlıdır)
-                await using var totConn = await _db.CreateOpenConnectionAsync();
+                await using var totConn = await _connectionFactory.CreateOpenConnectionAsync();
                 const string totSql = @"
                 SELECT
                     SUM(cha.cha_meblag - ISNULL(cha.cha_kdv_toplam, cha.cha_meblag - cha.cha_birimfiyat * cha.cha_miktari)) AS toplamMalHizmet,
@@ -473,7 +471,7 @@ namespace IsYeriApi.Infrastructure.Repositories
             // These six lookups are started together and awaited as a group, so each must not
             // depend on another's result.
             var aliciTask    = AliciBilgileriAsync(cariKodu);
-            var bankaTask    = GetBankaHesaplariAsync();
+            var bankaTask    = BankaHesaplariniCozAsync();
             var satirlarTask = GetFaturaSatirlariAsync(guid, seri, sira);
             var iadeTask     = IadeEdilenFaturaAsync(faturaChaUid);
             var notTask      = FaturaNotuAsync(faturaChaUid);

@@ -57,7 +57,7 @@ public partial class FaturaRepository : IFaturaRepository
               AND cha.cha_cinsi IN (8, 15)
               AND (cha.cha_evrak_tip = 63 OR (cha.cha_evrak_tip = 20 AND cha.cha_tip = 1 AND (k.cari_satis_fat_gormus = 1 OR k.cari_satis_irsaliye_gormus = 1)))";
 
-        await using var conn = await db.CreateOpenConnectionAsync();
+        await using var conn = await _connectionFactory.CreateOpenConnectionAsync();
         string? efiUuid = null;
 
         // The stock reader is closed at the end of this block before the second command runs,
@@ -101,7 +101,7 @@ public partial class FaturaRepository : IFaturaRepository
             FROM dbo.E_FATURA_ISLEMLERI
             WHERE efi_gib_seri_sira = @gibNo
               AND efi_iptal = 0";
-        await using var conn = await db.CreateOpenConnectionAsync();
+        await using var conn = await _connectionFactory.CreateOpenConnectionAsync();
         using var cmd = new SqlCommand(sql, conn);
         cmd.Parameters.AddWithValue("@gibNo", gibNo);
         string? efiUuid = null;
@@ -123,7 +123,7 @@ public partial class FaturaRepository : IFaturaRepository
     /// </summary>
     public async Task<CariFaturaKalemleriResponseDto> GetFaturaKalemleriBulkAsync(string kod, DateTime baslangic, DateTime bitis)
     {
-        await using var conn = await db.CreateOpenConnectionAsync();
+        await using var conn = await _connectionFactory.CreateOpenConnectionAsync();
         var satirSelect = FaturaSatirSelectFrom;
         // The caller's FROM clause ends in a WHERE, so the account and date filters are appended
         // with AND. The date range is half-open: start included, end excluded.
@@ -380,7 +380,7 @@ public partial class FaturaRepository : IFaturaRepository
             ) t
             ORDER BY tarih DESC, sira DESC";
 
-        await using var conn = await db.CreateOpenConnectionAsync();
+        await using var conn = await _connectionFactory.CreateOpenConnectionAsync();
         // With no limit the list is capped at 100 documents; the value is passed straight to TOP,
         // so callers decide any upper bound.
         var topN = limit ?? 100;
@@ -429,7 +429,7 @@ public partial class FaturaRepository : IFaturaRepository
             SELECT TOP 1 cha_kod
             FROM dbo.CARI_HESAP_HAREKETLERI
             WHERE cha_Guid = CAST(@guid AS uniqueidentifier) AND cha_iptal = 0";
-        await using var conn = await db.CreateOpenConnectionAsync();
+        await using var conn = await _connectionFactory.CreateOpenConnectionAsync();
         using var cmd = new SqlCommand(sql, conn);
         cmd.Parameters.AddWithValue("@guid", guid);
         var sonuc = await cmd.ExecuteScalarAsync();
@@ -446,7 +446,7 @@ public partial class FaturaRepository : IFaturaRepository
             WHERE cha_Guid = CAST(@guid AS uniqueidentifier)
               AND cha_iptal = 0
               AND LTRIM(RTRIM(ISNULL(cha_srmrkkodu, N''))) = LTRIM(RTRIM(@srmrk))";
-        await using var conn = await db.CreateOpenConnectionAsync();
+        await using var conn = await _connectionFactory.CreateOpenConnectionAsync();
         using var cmd = new SqlCommand(sql, conn);
         cmd.Parameters.AddWithValue("@guid", guid);
         cmd.Parameters.AddWithValue("@srmrk", srmrkKodu);
@@ -470,7 +470,7 @@ public partial class FaturaRepository : IFaturaRepository
             WHERE sth_evrakno_seri = @seri AND sth_evrakno_sira = @sira
               AND sth_iptal = 0
               AND sth_cari_kodu IS NOT NULL AND LTRIM(RTRIM(sth_cari_kodu)) <> ''";
-        await using var conn = await db.CreateOpenConnectionAsync();
+        await using var conn = await _connectionFactory.CreateOpenConnectionAsync();
         using var cmd = new SqlCommand(sql, conn);
         cmd.Parameters.AddWithValue("@seri", seri);
         cmd.Parameters.AddWithValue("@sira", sira);
@@ -496,7 +496,7 @@ public partial class FaturaRepository : IFaturaRepository
             FROM dbo.STOK_HAREKETLERI
             WHERE sth_fat_uid = CAST(@guid AS uniqueidentifier) AND sth_iptal = 0
               AND sth_plasiyer_kodu IS NOT NULL AND LTRIM(RTRIM(sth_plasiyer_kodu)) <> ''";
-        await using var conn = await db.CreateOpenConnectionAsync();
+        await using var conn = await _connectionFactory.CreateOpenConnectionAsync();
         using var cmd = new SqlCommand(sql, conn);
         cmd.Parameters.AddWithValue("@guid", guid);
         var sonuc = await cmd.ExecuteScalarAsync();

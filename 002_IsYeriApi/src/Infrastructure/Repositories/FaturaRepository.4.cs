@@ -11,7 +11,7 @@ public partial class FaturaRepository : IFaturaRepository
 {
     public async Task<string?> GetPlasiyerKoduBySeriSiraAsync(string seri, int sira)
     {
-        await using var conn = await dyk.CreateOpenConnectionAsync();
+        await using var conn = await _connectionFactory.CreateOpenConnectionAsync();
         await using var cmd = new SqlCommand(@"
             SELECT TOP 1 sth_plasiyer_kodu
             FROM dbo.STOK_HAREKETLERI
@@ -27,7 +27,7 @@ public partial class FaturaRepository : IFaturaRepository
 
     public async Task<string?> GetCariKodByGibNoAsync(string gibNo)
     {
-        await using var conn = await dyk.CreateOpenConnectionAsync();
+        await using var conn = await _connectionFactory.CreateOpenConnectionAsync();
         await using var cmd = new SqlCommand(@"
             SELECT TOP 1 cha.cha_kod
             FROM dbo.E_FATURA_ISLEMLERI efi
@@ -44,7 +44,7 @@ public partial class FaturaRepository : IFaturaRepository
 
     public async Task<bool> IsBekleyenIrsaliyeAsync(string seri, int sira)
     {
-        await using var conn = await dyk.CreateOpenConnectionAsync();
+        await using var conn = await _connectionFactory.CreateOpenConnectionAsync();
         await using var cmd = new SqlCommand(@"
             SELECT TOP 1 1
             FROM dbo.STOK_HAREKETLERI
@@ -64,7 +64,7 @@ public partial class FaturaRepository : IFaturaRepository
 
     public async Task<FaturaSatirResponseDto> GetFaturaSatirlariAsync(string? guid, string? seri, int? sira)
     {
-        await using var conn = await dyk.CreateOpenConnectionAsync();
+        await using var conn = await _connectionFactory.CreateOpenConnectionAsync();
 
         // Fatura Guid'i verilmişse önce o belgenin (cha) seri/sira/tip/cari/tarih bilgisini bul;
         // aynı (seri,sira,tip,cari,tarih)'e düşen tüm cha kayıtlarının Guid'lerini topla.
@@ -279,7 +279,7 @@ public partial class FaturaRepository : IFaturaRepository
         cmd.Parameters.AddWithValue("@sk", (object?)srmrkKod ?? DBNull.Value);
         await using var reader = await cmd.ExecuteReaderAsync();
         if (!await reader.ReadAsync()) return (null, null);
-        return (dyq(reader["unvan"]), dyq(reader["srmrkIsim"]));
+        return (KesinMetin(reader["unvan"]), KesinMetin(reader["srmrkIsim"]));
     }
 
     private static async Task FiyatListeleriniIsleAsync(SqlConnection conn,
@@ -358,7 +358,7 @@ public partial class FaturaRepository : IFaturaRepository
 
     public async Task<FaturaSubeDurumDto?> GetFaturaSubeDurumAsync(string seri, int sira)
     {
-        await using var conn = await dyk.CreateOpenConnectionAsync();
+        await using var conn = await _connectionFactory.CreateOpenConnectionAsync();
 
         string? cariKod = null, cariUnvan = null; int mevcutSube = 0; bool kilitli = false, resmilesti = false; bool bulundu = false;
         await using (var cmd = new SqlCommand(@"

@@ -20,7 +20,7 @@ namespace IsYeriApi.Infrastructure.Repositories
         /// </summary>
         public async Task<SubeDegistirResponse> FaturaSubeDegistirAsync(string seri, int sira, int yeniSubeNo, int kullaniciId, string kullaniciAdi)
         {
-            await using var conn = await dyk.CreateOpenConnectionAsync();
+            await using var conn = await _connectionFactory.CreateOpenConnectionAsync();
 
             // 1) Evrak kütüğü başlığının guid'i (cha_Guid) — satırlar ve stok/muhasebe aynı guid'i
             //    paylaşır. Aktif (iptal edilmemiş) satış faturası olduğu garanti edilir. Aynı seri-sıra
@@ -176,7 +176,7 @@ namespace IsYeriApi.Infrastructure.Repositories
         {
             try
             {
-                await using var conn = await dyk.CreateOpenConnectionAsync();
+                await using var conn = await _connectionFactory.CreateOpenConnectionAsync();
                 await using var cmd = new Microsoft.Data.SqlClient.SqlCommand(
                     "SELECT TOP 1 Sube_adi FROM dbo.SUBELER WHERE Sube_no = @no", conn);
                 cmd.Parameters.AddWithValue("@no", subeNo);
@@ -201,7 +201,7 @@ namespace IsYeriApi.Infrastructure.Repositories
             // An empty list returns without opening a connection, because an empty IN list would
             // be invalid SQL.
             if (sipUids.Count == 0) return new List<SiparisRefDto>();
-            await using var conn = await dyk.CreateOpenConnectionAsync();
+            await using var conn = await _connectionFactory.CreateOpenConnectionAsync();
             // Each guid string is cast on the server. A string that is not a valid guid makes the
             // whole query fail rather than skipping that guid.
             var inParams = string.Join(", ", sipUids.Select((_, i) => $"CAST(@u{i} AS uniqueidentifier)"));
@@ -228,7 +228,7 @@ namespace IsYeriApi.Infrastructure.Repositories
                 // Rows with an empty number are dropped. DISTINCT can still return the same number
                 // twice if the dates differ.
                 if (!string.IsNullOrWhiteSpace(no))
-                    list.Add(new SiparisRefDto { SiparisNo = no, SiparisTarihi = TryDateTime(r["siparisTarihi"]) });
+                    list.Add(new SiparisRefDto { SiparisNo = no, SiparisTarihi = TarihAl(r["siparisTarihi"]) });
             }
             // Orders without a date go to the end. Ties in date are broken by ordinal number
             // order, so "E-2" comes before "E-10" only if it sorts first character by character.
@@ -310,7 +310,7 @@ namespace IsYeriApi.Infrastructure.Repositories
         {
             // The service-line query is used for expense (8), fixed-asset (14) and
             // price-difference (15) invoices.
-            await using var conn = await dyk.CreateOpenConnectionAsync();
+            await using var conn = await _connectionFactory.CreateOpenConnectionAsync();
 
             // Guid verilmişse evrakın seri ve sırası cari hareketinden bulunur.
             if (!string.IsNullOrEmpty(guid))

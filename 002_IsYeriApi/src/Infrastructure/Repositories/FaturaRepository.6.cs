@@ -3,23 +3,12 @@ using IsYeriApi.Common;
 using IsYeriApi.Contracts.Auth;
 using IsYeriApi.Contracts.Fatura;
 using IsYeriApi.Contracts.Irsaliye;
-using IsYeriApi.Contracts.Logo2;
 using IsYeriApi.Contracts.Cari;
-using IsYeriApi.Contracts.Konsinye;
-using IsYeriApi.Contracts.License;
-using IsYeriApi.Contracts.Personel;
-using IsYeriApi.Contracts.Mikro;
-using IsYeriApi.Contracts.Rapor;
 using IsYeriApi.Contracts.Stok;
 using IsYeriApi.Contracts.Teklif;
-using IsYeriApi.Protocol;
 using IsYeriApi.Infrastructure.Data;
-using IsYeriApi.Infrastructure.Integrations.GibPortal;
-using IsYeriApi.Infrastructure.Integrations.Logo2;
-using IsYeriApi.Infrastructure.Printers;
 using Microsoft.Data.SqlClient;
 using BCrypt.Net;
-using Protokol = IsYeriApi.Protocol.EInvoiceProcess;
 
 namespace IsYeriApi.Infrastructure.Repositories
 {

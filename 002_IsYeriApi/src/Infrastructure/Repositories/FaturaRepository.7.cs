@@ -21,9 +21,9 @@ public partial class FaturaRepository : IFaturaRepository
     /// Tek temsilci kodu veya virgülle ayrılmış liste; IN(...) ile filtrelenir.
     /// </param>
     public async Task<IReadOnlyList<BekleyenIrsaliyeDto>> GetBekleyenIrsaliyelerAsync(
-        BekleyenIrsaliyeTuru tur, string? temsilciKodu, DateTime baslangic)
+        string? temsilciKodu, DateTime baslangic, BekleyenIrsaliyeTuru tur)
     {
-        await using var conn = await dyk.CreateOpenConnectionAsync();
+        await using var conn = await _connectionFactory.CreateOpenConnectionAsync();
 
         var iadeMi = tur == BekleyenIrsaliyeTuru.Iade;
 
@@ -253,7 +253,7 @@ public partial class FaturaRepository : IFaturaRepository
 
         // The connection is opened only after the SQL text is fixed, and it is disposed when the
         // method returns.
-        await using var conn = await dyk.CreateOpenConnectionAsync();
+        await using var conn = await _connectionFactory.CreateOpenConnectionAsync();
         // A 60-second timeout is set for this query, which scans movements and runs a per-row
         // OUTER APPLY.
         await using var cmd = new SqlCommand(sql, conn)
@@ -337,7 +337,7 @@ public partial class FaturaRepository : IFaturaRepository
               AND sth.sth_iptal = 0
               AND sth.sth_evraktip = 1";
 
-        await using var conn = await dyk.CreateOpenConnectionAsync();
+        await using var conn = await _connectionFactory.CreateOpenConnectionAsync();
         FaturaDetayDto? baslik = null;
 
         await using (var cmd = new SqlCommand(mainSql, conn))

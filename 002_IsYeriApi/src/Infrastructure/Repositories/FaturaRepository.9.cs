@@ -14,7 +14,7 @@ public partial class FaturaRepository : IFaturaRepository
     /// minutes ago. Otherwise returns the full note with Kesinlesti = true. All queries share one
     /// open connection and run one after another, each reader closed before the next command runs.
     /// </summary>
-    public async Task<IrsaliyeDetayDto?> GetByBelgeNoAsync(string seri, int sira)
+    public async Task<IrsaliyeDetayDto?> GetIrsaliyeDetayBySeriSiraAsync(string seri, int sira)
     {
         await using var connection = await _connectionFactory.CreateOpenConnectionAsync();
 
@@ -243,8 +243,8 @@ public partial class FaturaRepository : IFaturaRepository
                 string? tasiyiciVkn = null;
                 foreach (var aday in new[]
                          {
-                             MetinVeyaNull(tasiyiciReader["tasiyiciVkn"]),
-                             MetinVeyaNull(tasiyiciReader["tasiyiciVdaireNo"])
+                             KesinMetin(tasiyiciReader["tasiyiciVkn"]),
+                             KesinMetin(tasiyiciReader["tasiyiciVdaireNo"])
                          })
                 {
                     // The tax id and tax-office number fields are tried in that order, and the
@@ -259,14 +259,14 @@ public partial class FaturaRepository : IFaturaRepository
 
                 tasiyici = new TasiyiciDto
                 {
-                    FirmaKodu = MetinVeyaNull(tasiyiciReader["firmaKodu"]),
-                    Unvan = MetinVeyaNull(tasiyiciReader["tasiyiciUnvan"]),
+                    FirmaKodu = KesinMetin(tasiyiciReader["firmaKodu"]),
+                    Unvan = KesinMetin(tasiyiciReader["tasiyiciUnvan"]),
                     Vkn = tasiyiciVkn,
-                    AracPlaka = MetinVeyaNull(tasiyiciReader["aracPlaka"]),
-                    Sofor1 = SoforOlustur(MetinVeyaNull(tasiyiciReader["sofor1Adi"]), MetinVeyaNull(tasiyiciReader["sofor1Soyadi"]),
-                        MetinVeyaNull(tasiyiciReader["sofor1Tckn"]), MetinVeyaNull(tasiyiciReader["sofor1Pasaport"])),
-                    Sofor2 = SoforOlustur(MetinVeyaNull(tasiyiciReader["sofor2Adi"]), MetinVeyaNull(tasiyiciReader["sofor2Soyadi"]),
-                        MetinVeyaNull(tasiyiciReader["sofor2Tckn"]), MetinVeyaNull(tasiyiciReader["sofor2Pasaport"]))
+                    AracPlaka = KesinMetin(tasiyiciReader["aracPlaka"]),
+                    Sofor1 = SoforDtoYap(KesinMetin(tasiyiciReader["sofor1Adi"]), KesinMetin(tasiyiciReader["sofor1Soyadi"]),
+                        KesinMetin(tasiyiciReader["sofor1Tckn"]), KesinMetin(tasiyiciReader["sofor1Pasaport"])),
+                    Sofor2 = SoforDtoYap(KesinMetin(tasiyiciReader["sofor2Adi"]), KesinMetin(tasiyiciReader["sofor2Soyadi"]),
+                        KesinMetin(tasiyiciReader["sofor2Tckn"]), KesinMetin(tasiyiciReader["sofor2Pasaport"]))
                 };
             }
         }
