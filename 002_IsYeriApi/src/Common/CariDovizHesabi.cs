@@ -1,5 +1,4 @@
 using IsYeriApi.Application.Options;
-using IsYeriApi.Domain.Reports;
 
 namespace IsYeriApi.Common;
 

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using IsYeriApi.Application.Options;
 using IsYeriApi.Contracts.Patron;
-using IsYeriApi.Data;
 
 namespace IsYeriApi.Common;
 

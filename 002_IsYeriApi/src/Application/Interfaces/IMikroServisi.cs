@@ -1,4 +1,3 @@
-using IsYeriApi.Domain.Entities;
 
 namespace IsYeriApi.Application.Interfaces
 {

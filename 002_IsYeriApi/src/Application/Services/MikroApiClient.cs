@@ -502,15 +502,15 @@ public sealed class MikroApiClient : IMikroApiClient
                 // missing, blank or not a string.
                 if (guid is null) continue;
                 belgeler.Add(new MikroGonderilenIrsaliyeKaydi(
-                    Guid: guid,
-                    EIrsaliyeId: MikroApiClient.KirpilmisMetin(eleman, "eIrsaliyeID"),
-                    IrsaliyeDurumKodu: MikroApiClient.KirpilmisMetin(eleman, "irsaliyeDurumKodu"),
-                    IrsaliyeDurumAciklamasi: MikroApiClient.KirpilmisMetin(eleman, "irsaliyeDurumAciklamasi"),
+                    Uuid: guid,
+                    GibBelgeNo: MikroApiClient.KirpilmisMetin(eleman, "eIrsaliyeID"),
+                    DurumKodu: MikroApiClient.KirpilmisMetin(eleman, "irsaliyeDurumKodu"),
+                    DurumAciklama: MikroApiClient.KirpilmisMetin(eleman, "irsaliyeDurumAciklamasi"),
                     ZarfId: MikroApiClient.KirpilmisMetin(eleman, "zarfID"),
-                    VergiKimlikNo: MikroApiClient.KirpilmisMetin(eleman, "vergiKimlikNo"),
-                    CariUnvan: MikroApiClient.KirpilmisMetin(eleman, "cariUnvan"),
-                    GIBDurumKodu: MikroApiClient.KirpilmisMetin(eleman, "gIBDurumKodu"),
-                    GIBDurumAciklamasi: MikroApiClient.KirpilmisMetin(eleman, "gIBDurumAciklamasi")));
+                    Vkn: MikroApiClient.KirpilmisMetin(eleman, "vergiKimlikNo"),
+                    Unvan: MikroApiClient.KirpilmisMetin(eleman, "cariUnvan"),
+                    GibDurumKodu: MikroApiClient.KirpilmisMetin(eleman, "gIBDurumKodu"),
+                    GibDurumAciklama: MikroApiClient.KirpilmisMetin(eleman, "gIBDurumAciklamasi")));
             }
             return MikroGonderilenIrsaliyeSonuc.Tamam(belgeler);
         }
@@ -734,13 +734,13 @@ public sealed class MikroApiClient : IMikroApiClient
                 belgeler.Add(new MikroGelenBelgeKaydi(
                     Uuid: guid,
                     ZarfId: MikroApiClient.Metin(eleman, "zarfID"),
-                    BelgeTip: MikroApiClient.Metin(eleman, "faturaTipi") ?? MikroApiClient.Metin(eleman, "irsaliyeTipi"),
-                    EFaturaId: MikroApiClient.Metin(eleman, "eFaturaID") ?? MikroApiClient.Metin(eleman, "eIrsaliyeID"),
-                    BelgeTur: MikroApiClient.Metin(eleman, "faturaTuru") ?? MikroApiClient.Metin(eleman, "irsaliyeTuru"),
-                    VergiKimlikNo: MikroApiClient.Metin(eleman, "vergiKimlikNo"),
-                    CariUnvan: MikroApiClient.Metin(eleman, "cariUnvan"),
-                    Durum: MikroApiClient.Metin(eleman, "faturaDurumAciklamasi") ?? MikroApiClient.Metin(eleman, "irsaliyeDurumAciklamasi"),
-                    GibDurum: MikroApiClient.Metin(eleman, "gIBDurumAciklamasi")));
+                    BelgeTipi: MikroApiClient.Metin(eleman, "faturaTipi") ?? MikroApiClient.Metin(eleman, "irsaliyeTipi"),
+                    BelgeNo: MikroApiClient.Metin(eleman, "eFaturaID") ?? MikroApiClient.Metin(eleman, "eIrsaliyeID"),
+                    BelgeTuru: MikroApiClient.Metin(eleman, "faturaTuru") ?? MikroApiClient.Metin(eleman, "irsaliyeTuru"),
+                    Vkn: MikroApiClient.Metin(eleman, "vergiKimlikNo"),
+                    Unvan: MikroApiClient.Metin(eleman, "cariUnvan"),
+                    DurumAciklama: MikroApiClient.Metin(eleman, "faturaDurumAciklamasi") ?? MikroApiClient.Metin(eleman, "irsaliyeDurumAciklamasi"),
+                    GibDurumAciklama: MikroApiClient.Metin(eleman, "gIBDurumAciklamasi")));
             }
             return MikroGelenListeSonuc.Tamam(belgeler);
         }

@@ -28,5 +28,5 @@ public record LoginResponseDto
 
     public bool BeyazKagitSadeceKendi { get; init; }
 
-    public bool LogoVar { get; init; }
+    public bool LogoVar { get; set; }
 }

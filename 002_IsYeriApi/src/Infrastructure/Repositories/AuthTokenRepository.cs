@@ -144,7 +144,7 @@ namespace IsYeriApi.Infrastructure.Repositories
                 Scope: reader["scope"].ToString()!,
                 SonKullanmaUtc: Convert.ToDateTime(reader["son_kullanma"]),
                 KullaniciAdi: reader["kullanici_adi"] as string,
-                Mikro: damgaAyari.Kisi(mikroNo),
+                MikroKullaniciNo: damgaAyari.Kisi(mikroNo),
                 // kullanicinin canli adi
                 MikroKullaniciAdi: reader["mikro_kullanici_adi"] as string,
                 // kullanici basina demo salt-okunur bayragi

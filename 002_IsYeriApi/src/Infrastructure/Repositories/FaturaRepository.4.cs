@@ -1,6 +1,5 @@
 using IsYeriApi.Application.Interfaces;
 using IsYeriApi.Common;
-using IsYeriApi.Contracts.Common;
 using IsYeriApi.Contracts.Fatura;
 using IsYeriApi.Infrastructure.Data;
 using Microsoft.Data.SqlClient;

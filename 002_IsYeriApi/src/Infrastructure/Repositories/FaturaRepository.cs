@@ -4,9 +4,7 @@ using Microsoft.Data.SqlClient;
 using IsYeriApi.Application.Interfaces;
 using IsYeriApi.Application.Options;
 using IsYeriApi.Common;
-using IsYeriApi.Contracts.Common;
 using IsYeriApi.Contracts.Fatura;
-using IsYeriApi.Domain.Entities.Fatura;
 using IsYeriApi.Infrastructure.Data;
 using Microsoft.Extensions.Options;
 

@@ -4,7 +4,6 @@ using Microsoft.Data.SqlClient;
 using IsYeriApi.Application.Interfaces;
 using IsYeriApi.Common;
 using IsYeriApi.Contracts.Auth;
-using IsYeriApi.Contracts.Common;
 using IsYeriApi.Contracts.Irsaliye;
 using static IsYeriApi.Infrastructure.Repositories.FiyatListeEslestirici;
 

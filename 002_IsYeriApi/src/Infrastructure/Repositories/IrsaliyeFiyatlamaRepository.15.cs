@@ -1,6 +1,5 @@
 using IsYeriApi.Application.Interfaces;
 using IsYeriApi.Common;
-using IsYeriApi.Contracts.Common;
 using IsYeriApi.Contracts.Irsaliye;
 using Microsoft.Data.SqlClient;
 using System.Data;

@@ -1,7 +1,6 @@
 using IsYeriApi.Application.Interfaces;
 using IsYeriApi.Common;
 using IsYeriApi.Contracts.Irsaliye;
-using IsYeriApi.Data;
 using Microsoft.Data.SqlClient;
 using System.Data;
 

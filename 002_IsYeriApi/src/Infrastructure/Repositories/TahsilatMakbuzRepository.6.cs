@@ -1,7 +1,6 @@
 using System.Data;
 using Microsoft.Data.SqlClient;
 using IsYeriApi.Application.Interfaces;
-using IsYeriApi.Domain.Entities;
 
 namespace IsYeriApi.Infrastructure.Repositories;
 

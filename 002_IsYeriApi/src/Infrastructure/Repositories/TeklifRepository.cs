@@ -1,7 +1,6 @@
 using System.Data;
 using IsYeriApi.Application.Interfaces;
 using IsYeriApi.Common;
-using IsYeriApi.Contracts.Common;
 using IsYeriApi.Contracts.Teklif;
 using IsYeriApi.Infrastructure.Data;
 using IsYeriApi.Application.Options;
