@@ -8,6 +8,8 @@ var builder = WebApplication.CreateBuilder(args);
 // ---- payments
 // ---- invoices
 // ---- deliveries
+builder.Services.AddHttpContextAccessor();
+builder.Services.AddScoped<IsYeriApi.Application.Interfaces.IKatalogService, IsYeriApi.Application.Services.KatalogService>();
 // ---- stock
 // ---- owner
 // ---- end of registrations
@@ -23,6 +25,7 @@ var app = builder.Build();
 // ---- endpoints: payments
 // ---- endpoints: invoices
 // ---- endpoints: deliveries
+app.MapKatalogEndpoints();
 // ---- endpoints: stock
 // ---- endpoints: owner
 // ---- end of endpoints

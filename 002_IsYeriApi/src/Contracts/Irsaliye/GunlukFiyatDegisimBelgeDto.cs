@@ -37,7 +37,7 @@ public record GunlukFiyatDegisimBelgeDto
     /// </summary>
     public FiyatlamaKagitDto? Kagit { get; init; }
     /// <summary>Cari notu.</summary>
-    public string? CariNot { get; init; }
+    public string? CariNot { get; set; }
     /// <summary>
     /// Fiyatlayan personel adi; FiyatT ile birlikte fiyatlama anini verir, ikisi de null olabilir.
     /// </summary>
@@ -56,13 +56,13 @@ public record GunlukFiyatDegisimBelgeDto
     /// <summary>
     /// Fiyat kagidini revizyon bazinda duzenleyen personeller, kronolojik (repeatable occurrence).
     /// </summary>
-    public IReadOnlyList<KagitDuzenleyenDto> Duzenleyenler { get; init; } = new List<KagitDuzenleyenDto>();
+    public IReadOnlyList<KagitDuzenleyenDto> Duzenleyenler { get; set; } = new List<KagitDuzenleyenDto>();
     /// <summary>
     /// Kagit satirlarindaki alan degisimleri.
     /// </summary>
-    public IReadOnlyList<KagitDegisimDto> Degisimler { get; init; } = new List<KagitDegisimDto>();
+    public IReadOnlyList<KagitDegisimDto> Degisimler { get; set; } = new List<KagitDegisimDto>();
     /// <summary>
     /// Belgenin tum satirlari; bos liste ile baslar, null yerine bos koleksiyon beklenir.
     /// </summary>
-    public IReadOnlyList<GunlukFiyatDegisimSatirDto> Satirlar { get; init; } = new List<GunlukFiyatDegisimSatirDto>();
+    public IReadOnlyList<GunlukFiyatDegisimSatirDto> Satirlar { get; set; } = new List<GunlukFiyatDegisimSatirDto>();
 }

@@ -33,6 +33,9 @@ public partial class IrsaliyeFiyatlamaRepository : IIrsaliyeFiyatlamaRepository
     /// <summary>Percent scale; also the row cap of the candidate list.</summary>
     private const int SabitParametrePayi = 100;
 
+    /// <summary>Lines per write batch, keeping each batch under the parameter limit.</summary>
+    private const int ParcaSatir = 80;
+
     /// <summary>Log detail of a line's first price (see FiyatDetay); not a real change.</summary>
     private const string IlkFiyatOneki = "ilk fiyat:";
 
@@ -136,6 +139,18 @@ public partial class IrsaliyeFiyatlamaRepository : IIrsaliyeFiyatlamaRepository
         }
         var net = Math.Max(tutar - isk.Sum(), 0m);
         return (tutar, isk, net, net * kdvYuzde / 100m);
+    }
+
+    /// <summary>
+    /// The app writes three discount tiers and overwrites all six columns, so a line carrying a
+    /// 4th-6th discount is refused instead of losing it.
+    /// </summary>
+    private static void EkIskontoKontrol(IEnumerable<MikroSatir> satirlar)
+    {
+        var ekli = satirlar.Where(m => m.IskTutar.Skip(3).Any(t => t != 0m)).Select(m => m.Stok).ToList();
+        if (ekli.Count > 0)
+            throw new GecersizIrsaliyeException(
+                $"Faturada 4.-6. iskontolu kalem var ({string.Join(", ", ekli.Take(3))}); bu kalemler Mikro'da fiyatlanmalı.");
     }
 
     /// <summary>
