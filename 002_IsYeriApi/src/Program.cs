@@ -10,6 +10,8 @@ var builder = WebApplication.CreateBuilder(args);
 // ---- deliveries
 builder.Services.AddHttpContextAccessor();
 builder.Services.AddScoped<IsYeriApi.Application.Interfaces.IKatalogService, IsYeriApi.Application.Services.KatalogService>();
+builder.Services.Configure<IsYeriApi.Application.Options.KatalogBildirimOptions>(builder.Configuration.GetSection(IsYeriApi.Application.Options.KatalogBildirimOptions.SectionName));
+builder.Services.AddHostedService<IsYeriApi.Application.Services.KatalogBildirimService>();
 // ---- stock
 // ---- owner
 // ---- end of registrations
