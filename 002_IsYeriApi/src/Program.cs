@@ -4,6 +4,17 @@ var builder = WebApplication.CreateBuilder(args);
 
 // ---- core: options, connection factory, authentication, logging
 // ---- setup
+builder.Services.Configure<IsYeriApi.Application.Options.LisansOptions>(builder.Configuration.GetSection(IsYeriApi.Application.Options.LisansOptions.SectionName));
+builder.Services.Configure<IsYeriApi.Application.Options.ModulOptions>(builder.Configuration.GetSection(IsYeriApi.Application.Options.ModulOptions.SectionName));
+builder.Services.Configure<IsYeriApi.Application.Options.AppVersionGateOptions>(builder.Configuration.GetSection(IsYeriApi.Application.Options.AppVersionGateOptions.SectionName));
+builder.Services.AddHttpClient(IsYeriApi.Application.Services.LisansIstemcisi.HttpClientAdi);
+builder.Services.AddSingleton<IsYeriApi.Application.Services.LisansIstemcisi>();
+builder.Services.AddSingleton<IsYeriApi.Application.Services.SemaKurucu>();
+builder.Services.AddSingleton<IsYeriApi.Application.Services.BakimDurumu>();
+builder.Services.AddSingleton<IsYeriApi.Application.Interfaces.ICokmeKanitKaynagi, IsYeriApi.Infrastructure.Sistem.OlayGunluguKanitKaynagi>();
+builder.Services.AddSingleton<IsYeriApi.Application.Interfaces.IGuncelleyiciGorevi, IsYeriApi.Infrastructure.Sistem.ZamanlayiciGuncelleyiciGorevi>();
+builder.Services.AddSingleton<IsYeriApi.Application.Interfaces.IServisKaydi, IsYeriApi.Infrastructure.Sistem.WindowsServisKaydi>();
+builder.Services.AddSingleton<IsYeriApi.Application.Interfaces.ITunelHazirlik, IsYeriApi.Infrastructure.Sistem.CloudflaredHazirlik>();
 // ---- accounts
 // ---- payments
 // ---- invoices
@@ -23,6 +34,7 @@ var app = builder.Build();
 
 // ---- endpoints: core
 // ---- endpoints: setup
+app.MapIstemciEndpoints();
 // ---- endpoints: accounts
 // ---- endpoints: payments
 // ---- endpoints: invoices
