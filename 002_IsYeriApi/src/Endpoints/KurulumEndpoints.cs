@@ -189,7 +189,7 @@ public static partial class KurulumEndpoints
                     ctx.Response.ContentType = "text/html; charset=utf-8";
                     // Reached by /kurulum itself after the cookie redirect. The page then loads
                     // its state from /durum.
-                    await ctx.Response.WriteAsync(SayfaHtml);
+                    await ctx.Response.WriteAsync(KurulumSayfasi.Html);
                     return;
                 }
 
@@ -734,6 +734,119 @@ public static partial class KurulumEndpoints
             await HataAsync(ctx, 503, "mikro_kullanicilari",
                 "Mikro kullanıcıları okunamadı: " + (ex.InnerException?.Message ?? ex.Message));
         }
+    }
+
+    // 3. adım: ilk yönetici. Kimlik numarası Mikro kullanıcı numarasıyla aynıdır; listede yoksa Mikro'da pasif,
+    // şifresiz yeni bir kullanıcı açılır (2. adımdaki SQL yönetici kimliğiyle, kimlik kaydedilmez).
+    private static async Task YoneticiAdimiAsync(HttpContext ctx, KurulumService servis, ILogger log)
+    {
+        var baglanti = servis.Oku()["ConnectionStrings"]?["DefaultConnection"]?.ToString();
+        if (string.IsNullOrEmpty(baglanti))
+        {
+            await HataAsync(ctx, 409, "eksik_adim", "Önce veritabanı adımı tamamlanmalı.");
+            return;
+        }
+        servis.YapilandirmayiTazele();
+        var govde = await GovdeAsync(ctx);
+        int? mikroNo = int.TryParse(govde?["mikroKullaniciNo"]?.ToString(), out var no) ? no : null;
+        var yeniMikro = bool.TryParse(govde?["yeniMikro"]?.ToString(), out var yeni) && yeni;
+        var kullanicilar = ctx.RequestServices.GetRequiredService<KullaniciYonetimiService>();
+        try
+        {
+            // Kurallar Mikro'da kullanıcı açılmadan önce denetlenir: geçersiz bir istek Mikro'da iz bırakmaz.
+            var (ad, adSoyad, sifre) = await kullanicilar.IlkYoneticiOnKontrolAsync(
+                govde?["kullaniciAdi"]?.ToString(), govde?["adSoyad"]?.ToString(), govde?["sifre"]?.ToString(), ctx.RequestAborted);
+            if (yeniMikro)
+            {
+                var merkez = servis.Oku()["Kurulum"]?["MerkeziVeritabani"]?.ToString();
+                if (!MikroMerkeziVeritabani.GecerliMi(merkez))
+                    merkez = MikroMerkeziVeritabani.Varsayilan;
+                await using var yonetici = new SqlConnection(YoneticiBaglantisi(baglanti, merkez!,
+                    govde?["sqlKullanici"]?.ToString(), govde?["sqlSifre"]?.ToString()));
+                await yonetici.OpenAsync(ctx.RequestAborted);
+                var tavan = await ctx.RequestServices.GetRequiredService<IKullaniciYonetimiRepository>().KucukKimlikTavaniAsync(ctx.RequestAborted);
+                (mikroNo, _) = await MikroKullaniciAcma.AcAsync(yonetici, merkez!, MikroKullaniciAcma.KisaAd(adSoyad, ad),
+                    MikroKullaniciAcma.UzunAd(adSoyad, ad), tavan, ctx.RequestAborted);
+                log.LogWarning("Kurulum: Mikro'da yönetici için pasif kullanıcı açıldı — no {No}", mikroNo);
+            }
+            var acilan = await kullanicilar.IlkYoneticiAcAsync(ad, adSoyad, sifre, mikroNo, ctx.RequestAborted);
+            servis.AlanYaz("Kurulum", "Yonetici", acilan.KullaniciAdi);
+            await ctx.Response.WriteAsJsonAsync(new
+            {
+                kullaniciAdi = acilan.KullaniciAdi,
+                adSoyad = acilan.AdSoyad,
+                mikroKullaniciNo = mikroNo,
+                mikroYeniAcildi = yeniMikro,
+            });
+        }
+        catch (KullaniciYonetimiHatasi hata)
+        {
+            await HataAsync(ctx, hata.Kod == "yonetici_var" ? 409 : 400, hata.Kod, hata.Message);
+        }
+        catch (Exception ex) when (ex is VeritabaniErisilemezException or SqlException or InvalidOperationException)
+        {
+            await HataAsync(ctx, 503, "yonetici_acilamadi", "Yönetici açılamadı: " + (ex.InnerException?.Message ?? ex.Message));
+        }
+    }
+
+    // 4. adım: kurulum denetlenip kapatılır; telefonların bağlanacağı adres ve API anahtarı QR olarak döner.
+    private static async Task TamamlaAsync(HttpContext ctx, KurulumService servis, ILogger log)
+    {
+        var c = servis.Oku();
+        if (string.IsNullOrEmpty(c["Lisans"]?["Kod"]?.ToString())
+            || string.IsNullOrEmpty(c["ConnectionStrings"]?["DefaultConnection"]?.ToString())
+            || string.IsNullOrEmpty(c["Kurulum"]?["Yonetici"]?.ToString()))
+        {
+            await HataAsync(ctx, 409, "eksik_adim", "Önce 1-3. adımlar tamamlanmalı.");
+            return;
+        }
+        if (KurulumService.Adim2YarimMesaji(c["Kurulum"]?[KurulumService.Adim2DurumAlani]?.ToString()) is { } yarim)
+        {
+            await HataAsync(ctx, 409, "adim2_yarim", yarim);
+            return;
+        }
+
+        servis.YapilandirmayiTazele();
+        int yoneticiSayisi;
+        try
+        {
+            if (await servis.KapanisTutarlilikHatasiAsync(ctx.RequestAborted) is { } tutarsiz)
+            {
+                await HataAsync(ctx, 409, "tutarsiz", tutarsiz);
+                return;
+            }
+            yoneticiSayisi = await ctx.RequestServices.GetRequiredService<IKullaniciYonetimiRepository>().DigerAktifYoneticiSayisiAsync(0, ctx.RequestAborted);
+        }
+        catch (Exception ex) when (ex is VeritabaniErisilemezException or SqlException)
+        {
+            await HataAsync(ctx, 503, "dogrulanamadi", "Uygulama veritabanı doğrulanamadı: " + (ex.InnerException?.Message ?? ex.Message));
+            return;
+        }
+        if (yoneticiSayisi == 0)
+        {
+            await HataAsync(ctx, 409, "yonetici_yok", "Uygulama veritabanında aktif yönetici yok; 3. adımı tekrarlayın.");
+            return;
+        }
+
+        var adres = "https://" + c["Kurulum"]?["AlanAdi"]?.ToString();
+        var apiKey = c["Security"]?["ApiKey"]?.ToString() ?? "";
+        var qr = "data:image/png;base64," + Convert.ToBase64String(QRCoder.PngByteQRCodeHelper.GetQRCode(
+            JsonSerializer.Serialize(new { url = adres, anahtar = apiKey }), QRCoder.QRCodeGenerator.ECCLevel.M, 8));
+        var tunel = await ctx.RequestServices.GetRequiredService<TunelKurucu>()
+            .DurumAsync(c["Kurulum"]?[TunelAdimAlani]?.ToString(), ctx.RequestAborted);
+
+        // İşaret yanıttan önce yazılır: bundan sonra sihirbaz uçları gövdesiz 404 döner.
+        servis.TamamlandiIsaretle();
+        log.LogWarning("Kurulum tamamlandı — {Adres}, {Sayi} aktif yönetici", adres, yoneticiSayisi);
+        await ctx.Response.WriteAsJsonAsync(new
+        {
+            adres,
+            apiKey,
+            qr,
+            dogrulama = new { yoneticiSayisi },
+            tunel = TunelYaniti(tunel),
+            uyari = "Kurulum tamamlandı; yeniden başlatma gerekmiyor. Bu sayfa artık kapalıdır.",
+        });
     }
 
     // Şemayı kurma yetkisi olmayan kurulumda veritabanı yöneticisine verilecek betik.
