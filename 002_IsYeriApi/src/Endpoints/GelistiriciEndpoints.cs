@@ -50,7 +50,7 @@ public static class GelistiriciEndpoints
 
                 try
                 {
-                    var sonuc = await service.SendToAppAsync(istek, hedef, ct: ct);
+                    var sonuc = await service.SendToAppAsync(istek, hedef, cancellationToken: ct);
 
                     // Zero registered devices still returns the normal result. It is only logged
                     // as a warning, not treated as an error.

@@ -87,7 +87,7 @@ public sealed class FcmRoleIstemcisi(
                     topic);
             }
 
-            return new SendNotificationResponse(Sent: false, string.Empty, Target: "topic:" + topic);
+            return new SendNotificationResponse(Success: false, string.Empty, Target: "topic:" + topic);
         }
 
         // Read on every call through IOptionsMonitor, so changed Lisans values apply without a
@@ -205,7 +205,7 @@ public sealed class FcmRoleIstemcisi(
                         request.Title,
                         tamam.MesajId);
                     // A missing message id is returned as an empty string.
-                    return new SendNotificationResponse(Sent: true, tamam.MesajId ?? string.Empty, Target: "token");
+                    return new SendNotificationResponse(Success: true, tamam.MesajId ?? string.Empty, Target: "token");
                 case "olu":
                     logger.LogWarning("Geçersiz FCM token (UNREGISTERED, röle) — DB'den siliniyor.");
                     // If the delete fails, it is only logged. The exception below is still thrown,
@@ -345,5 +345,5 @@ public sealed class FcmRoleIstemcisi(
     /// <summary>
     /// One shared instance is used for every unsent token result, always with Target "token".
     /// </summary>
-    private static readonly SendNotificationResponse Gonderilmedi = new(Sent: false, string.Empty, Target: "token");
+    private static readonly SendNotificationResponse Gonderilmedi = new(Success: false, string.Empty, Target: "token");
 }

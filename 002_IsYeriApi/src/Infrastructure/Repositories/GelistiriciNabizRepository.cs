@@ -796,11 +796,11 @@ public class GelistiriciNabizRepository : IGelistiriciNabizRepository
                 reader["ad_soyad"] as string);
 
             birikim.Cihazlar.Add(new NabizCihazDto(
-                Id:             Convert.ToInt32(reader["id"]),
+                TokenId:        Convert.ToInt32(reader["id"]),
                 Platform:       reader["platform"].ToString() ?? "android",
                 CihazAdi:       reader["cihaz_adi"] as string,
                 OsSurum:        reader["os_surum"]  as string,
-                SonGuncelleme:  Convert.ToDateTime(reader["son_guncelleme"]),
+                SonGuncellemeUtc: Convert.ToDateTime(reader["son_guncelleme"]),
                 AppSurum:       null));
         }
 

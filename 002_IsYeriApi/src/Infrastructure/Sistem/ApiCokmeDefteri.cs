@@ -126,14 +126,14 @@ public sealed class ApiCokmeDefteri
 
                 return new NabizApiCokmeDto(
                     IzlemeBaslangicUtc: belge?.IzlemeBaslangicUtc,
-                    BuSurecinBaslangicUtc: surecBaslangicUtc,
+                    SurecBaslangicUtc: surecBaslangicUtc,
                     SonCokmeUtc: _son?.ZamanUtc,
                     SonCokmeSebep: _son?.Sebep,
-                    YediGunde: surecler.Count(k => k.ZamanUtc >= simdiUtc.AddDays(-7)),
-                    OtuzGunde: surecler.Count(k => k.ZamanUtc >= simdiUtc.AddDays(-30)),
-                    SonMakineRestartUtc: makineler.MaxBy(k => k.ZamanUtc)?.ZamanUtc,
-                    OtuzGundeMakineDustu: makineler.Count(k => k.ZamanUtc >= simdiUtc.AddDays(-30)),
-                    Kayitlar: kayitlar
+                    Son7Gun: surecler.Count(k => k.ZamanUtc >= simdiUtc.AddDays(-7)),
+                    Son30Gun: surecler.Count(k => k.ZamanUtc >= simdiUtc.AddDays(-30)),
+                    SonMakineKapanmasiUtc: makineler.MaxBy(k => k.ZamanUtc)?.ZamanUtc,
+                    MakineKapanmasi30Gun: makineler.Count(k => k.ZamanUtc >= simdiUtc.AddDays(-30)),
+                    SonKayitlar: kayitlar
                         .OrderByDescending(k => k.ZamanUtc)
                         .Take(NabizKayitSayisi)
                         .Select(k => new NabizApiCokmeKaydiDto(
@@ -149,7 +149,7 @@ public sealed class ApiCokmeDefteri
                                 : (int)Math.Max(0, (k.SonSinyalUtc.Value - k.SurecBaslangicUtc.Value).TotalMinutes),
                             k.Ayrinti))
                         .ToList(),
-                    OkuyamadiUyari: uyari);
+                    Uyari: uyari);
             }
         }
         catch (Exception ex)
