@@ -41,7 +41,7 @@ public static class YetkiOnarimiEndpoints
             }
             catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
             {
-                return Results.Json(ErrorResponse.Of("Yetkiler ölçülemedi: " + DestekTarama.TaramaSql.HataMetni(ex)), statusCode: 503);
+                return Results.Json(ErrorResponse.Of("Yetkiler ölçülemedi: " + Application.Services.DestekTarama.TaramaSql.HataMetni(ex)), statusCode: 503);
             }
         }).Produces<YetkiDurumuDto>();
 
@@ -98,18 +98,16 @@ public static class YetkiOnarimiEndpoints
                 IReadOnlyList<GrantSonucu>? grantler = null;
                 try
                 {
-                    var sonuc = await MikroYetkiOnarimi.OnarAsync(baglam.Dize, baglam.Firmalar, istek.Firma, istek.ElleGrant, baglam.Acik, ct);
+                    var sonuc = await MikroYetkiOnarimi.OnarAsync(baglam.Dize, baglam.Firmalar, baglam.Acik, istek.Kullanici, istek.Sifre, ct);
                     grantler = sonuc.Grantler;
                     // A successful run writes a log line only when at least one grant was
                     // attempted, so a run with nothing missing leaves no record.
-                    if (grantler.Count > 0) await GunlugeYazAsync(env, kimlik, Cfg.KullaniciAdi(baglam.Dize), grantler, null, null, null);
+                    if (grantler.Count > 0) await GunlugeYazAsync(env, kimlik, Cfg.Ad(baglam.Dize), grantler, null, null, null);
                     return Results.Json(new YetkiOnarimSonucuDto
                     {
-                        GrantHedefi = UygulamaSqlGirisi.GrantHedefi(baglam.Dize),
-                        Onarilan = grantler.Where(g => g.Hata is null).Select(g => new YetkiGrantDto(g.Veritabani, g.Metin, g.Hata)).ToList(),
-                        OnceEksik = sonuc.Once.Sum(f => f.Rapor.Eksikler.Count),
-                        SonraEksik = sonuc.Sonra.Sum(f => f.Rapor.Eksikler.Count),
-                        Firmalar = Dto(sonuc.Sonra, UygulamaSqlGirisi.GrantHedefi(baglam.Dize)).Firmalar,
+                        Once = Dto(sonuc.Once, UygulamaSqlGirisi.GrantHedefi(baglam.Dize)),
+                        Grantler = grantler.Select(g => new YetkiGrantDto(g.Veritabani, g.Metin, g.Hata)).ToList(),
+                        Sonra = Dto(sonuc.Sonra, UygulamaSqlGirisi.GrantHedefi(baglam.Dize)),
                     });
                 }
                 catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
@@ -119,9 +117,9 @@ public static class YetkiOnarimiEndpoints
                     // grantler is still null when OnarAsync itself throws, so the log gets an
                     // empty grant list. When the failure came after some grants, the first failed
                     // grant is named in the message.
-                    await GunlugeYazAsync(env, kimlik, Cfg.KullaniciAdi(baglam.Dize), grantler ?? [], null, null, DestekTarama.TaramaSql.HataMetni(ex));
+                    await GunlugeYazAsync(env, kimlik, Cfg.Ad(baglam.Dize), grantler ?? [], null, null, Application.Services.DestekTarama.TaramaSql.HataMetni(ex));
                     return Results.Json(
-                        ErrorResponse.Of((ilk is not null ? "Grant verilemedi — " + ilk.Metin + ": " : "") + DestekTarama.TaramaSql.HataMetni(ex)),
+                        ErrorResponse.Of((ilk is not null ? "Grant verilemedi — " + ilk.Metin + ": " : "") + Application.Services.DestekTarama.TaramaSql.HataMetni(ex)),
                         statusCode: 503);
                 }
             }

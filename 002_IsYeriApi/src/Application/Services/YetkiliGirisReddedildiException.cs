@@ -11,5 +11,6 @@ namespace IsYeriApi.Application.Services
             KimlikHatasi = kimlikHatasi;
         }
         public bool KimlikHatasi { get; }
+        public string? Kod { get; init; }
     }
 }
