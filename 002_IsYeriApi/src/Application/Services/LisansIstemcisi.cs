@@ -113,6 +113,30 @@ public sealed class LisansIstemcisi
         return CagirAsync<KurulumYardimYaniti>("kurulum/yardim", istek, seceneKacaklam.CurrentValue, ct);
     }
 
+    /// <summary>POST tarama/emir — panelde bekleyen destek taraması emrini sorar.</summary>
+    public Task<LisansCagriSonucu<TaramaEmirYaniti>> TaramaEmriAsync(string surum, CancellationToken ct = default)
+    {
+        LisansOptions opts = seceneKacaklam.CurrentValue;
+        return CagirAsync<TaramaEmirYaniti>("tarama/emir", new TaramaEmirIstegi(opts.Kod, opts.ApiAnahtari, surum), opts, ct);
+    }
+
+    /// <summary>POST tarama/durum — taramanın aşamasını bildirir; yanıt iptal ya da kapanış işareti taşır.</summary>
+    public Task<LisansCagriSonucu<TaramaDurumYaniti>> TaramaDurumAsync(string id, string durum, string? asama, string? mesaj,
+        CancellationToken ct = default)
+    {
+        LisansOptions opts = seceneKacaklam.CurrentValue;
+        return CagirAsync<TaramaDurumYaniti>("tarama/durum", new TaramaDurumIstegi(opts.Kod, opts.ApiAnahtari, id, durum, asama, mesaj), opts, ct);
+    }
+
+    /// <summary>POST tarama/yukle — tarama raporunu ve veri ağacını yükler.</summary>
+    public Task<LisansCagriSonucu<TaramaYukleYaniti>> TaramaYukleAsync(string id, string rapor, System.Text.Json.Nodes.JsonObject veri,
+        string betikSurumu, string? veritabani, string? makineOzeti, CancellationToken ct = default)
+    {
+        LisansOptions opts = seceneKacaklam.CurrentValue;
+        var istek = new TaramaYukleIstegi(opts.Kod, opts.ApiAnahtari, id, Guid.NewGuid().ToString("N"), rapor, veri, betikSurumu, veritabani, makineOzeti);
+        return CagirAsync<TaramaYukleYaniti>("tarama/yukle", istek, opts, ct);
+    }
+
     /// <summary>
     /// Every public call funnels here; the method never throws and the three catch branches map
     /// caller cancellation, timeout and any other failure to distinct results.
