@@ -62,7 +62,7 @@ public sealed class ApiKullanimLogWriter : BackgroundService
             {
                 return;
             }
-            catch (Exception ex) when (Common.VeritabaniErisilemezException.KurulumBekliyorMu(ex))
+            catch (Exception ex) when (IsYeriApi.Common.VeritabaniErisilemezException.KurulumBekliyorMu(ex))
             {
                 // Before setup finishes, every record fails the same way, so this is logged only
                 // once per process lifetime.
@@ -106,7 +106,7 @@ public sealed class ApiKullanimLogWriter : BackgroundService
                 yazilan++;
             }
         }
-        catch (Exception ex) when (Common.VeritabaniErisilemezException.KurulumBekliyorMu(ex))
+        catch (Exception ex) when (IsYeriApi.Common.VeritabaniErisilemezException.KurulumBekliyorMu(ex))
         {
             _logger.LogInformation("Kapanışta API kullanım logu yazılmadı: kurulum sihirbazı bitmemiş");
         }

@@ -77,7 +77,7 @@ public sealed class IadeFiyatlamaSupuruculService : BackgroundService
                 var etkin = await _kademeSaglayici.KademeAsync(ct);
                 // Salt and SadeceOku both block writes, so the round is skipped and only the
                 // interval is waited; other tiers fall through to a normal round.
-                if (etkin.Kademe is SistemAskiKademe.Salt or SistemAskiKademe.SadeceOku)
+                if (etkin.Kademe is SistemAskiKademe.SaltOkunur)
                 {
                     try { await Task.Delay(aralik, ct); } catch (OperationCanceledException) { break; }
                     continue;

@@ -524,6 +524,97 @@ public class KullaniciYonetimiRepository : IKullaniciYonetimiRepository, IGelist
     }
 
     /// <summary>
+    /// Kapalı personel hesabını kalıcı siler. Kullanıcıya bağlı her kolon sayılır: satırları yalnız
+    /// silinebilir tablolarda olan hesap o satırlarla birlikte silinir; başka geçmiş varsa Engelli döner.
+    /// </summary>
+    public async Task<KullaniciSilmeSonucu> KaliciSilAsync(int id, int yapanId, string yapanAdi, CancellationToken ct = default)
+    {
+        await using var conn = await _connectionFactory.CreateOpenConnectionAsync(ct);
+        await using var tx = (SqlTransaction)await conn.BeginTransactionAsync(ct);
+        try
+        {
+            string? kullaniciAdi = null, rol = null;
+            var aktif = false;
+            using (var cmd = new SqlCommand(
+                "SELECT kullanici_adi, rol, ISNULL(aktif, 0) AS aktif FROM dbo.APP_KULLANICILAR WITH (UPDLOCK, HOLDLOCK) WHERE id = @id AND " + PersonelGuard,
+                conn, tx) { CommandTimeout = 5 })
+            {
+                cmd.Parameters.AddWithValue("@id", id);
+                await using var r = await cmd.ExecuteReaderAsync(ct);
+                if (await r.ReadAsync(ct))
+                {
+                    kullaniciAdi = r.GetStringOrNull("kullanici_adi");
+                    rol = r.GetStringOrNull("rol");
+                    aktif = r.GetBoolean(r.GetOrdinal("aktif"));
+                }
+            }
+            if (kullaniciAdi is null)
+            {
+                await tx.RollbackAsync(ct);
+                return KullaniciSilmeSonucu.Yalnizca(KullaniciSilmeDurumu.Bulunamadi);
+            }
+            if (aktif || string.Equals(rol, "gelistirici", StringComparison.OrdinalIgnoreCase))
+            {
+                await tx.RollbackAsync(ct);
+                return KullaniciSilmeSonucu.Yalnizca(KullaniciSilmeDurumu.Uygunsuz);
+            }
+
+            var bagliKolonlar = new List<(string Tablo, string Kolon)>();
+            using (var cmd = new SqlCommand(KullaniciBagliTablolarSql, conn, tx) { CommandTimeout = 10 })
+            {
+                await using var r = await cmd.ExecuteReaderAsync(ct);
+                while (await r.ReadAsync(ct))
+                    bagliKolonlar.Add((r.GetString(0), r.GetString(1)));
+            }
+
+            var silinecek = new List<(string Kayit, int Adet)>();
+            var engel = new List<(string Kayit, int Adet)>();
+            foreach (var (tablo, kolon) in bagliKolonlar.Where(b => !SayilmayanTablolar.Contains(b.Tablo)))
+            {
+                using var cmd = new SqlCommand(
+                    $"SELECT COUNT(*) FROM dbo.{Koseli(tablo)} WHERE {Koseli(kolon)} = @id", conn, tx) { CommandTimeout = 10 };
+                cmd.Parameters.AddWithValue("@id", id);
+                var adet = Convert.ToInt32(await cmd.ExecuteScalarAsync(ct));
+                if (adet > 0)
+                    (SilinebilirMi(tablo, kolon) ? silinecek : engel).Add((tablo, adet));
+            }
+            if (engel.Count > 0)
+            {
+                await tx.RollbackAsync(ct);
+                return new KullaniciSilmeSonucu(KullaniciSilmeDurumu.Engelli, engel);
+            }
+
+            foreach (var (tablo, _) in silinecek)
+            {
+                using var cmd = new SqlCommand($"DELETE FROM dbo.{Koseli(tablo)} WHERE kullanici_id = @id", conn, tx) { CommandTimeout = 10 };
+                cmd.Parameters.AddWithValue("@id", id);
+                await cmd.ExecuteNonQueryAsync(ct);
+            }
+            using (var cmd = new SqlCommand(
+                "DELETE FROM dbo.APP_KULLANICILAR WHERE id = @id AND ISNULL(aktif, 0) = 0 AND " + PersonelGuard, conn, tx) { CommandTimeout = 10 })
+            {
+                cmd.Parameters.AddWithValue("@id", id);
+                await cmd.ExecuteNonQueryAsync(ct);
+            }
+            await LogYazAsync(conn, tx, yapanId, yapanAdi, id, kullaniciAdi, "kalici_silindi", rol, null, null,
+                string.Join(", ", silinecek.Select(k => $"{k.Kayit}={k.Adet}")), ct);
+            await tx.CommitAsync(ct);
+            return new KullaniciSilmeSonucu(KullaniciSilmeDurumu.Silindi, silinecek);
+        }
+        catch (SqlException e) when (e.Number == 229)
+        {
+            // DELETE yetkisi yok: hesap kapalı kalır.
+            await tx.RollbackAsync(ct);
+            return KullaniciSilmeSonucu.Yalnizca(KullaniciSilmeDurumu.YetkiYok);
+        }
+        catch
+        {
+            await tx.RollbackAsync(ct);
+            throw;
+        }
+    }
+
+    /// <summary>
     /// Creates or re-keys the vendor support account from a license panel command. UPDLOCK,
     /// HOLDLOCK on the username lookup locks that key even when no row exists yet, so two
     /// concurrent commands cannot both decide to create it. What is done depends only on the
