@@ -8,6 +8,7 @@ using IsYeriApi.Contracts.Teklif;
 using IsYeriApi.Security;
 using Microsoft.AspNetCore.Http.HttpResults;
 using Microsoft.Extensions.Options;
+using BrarodexAuthScope = IsYeriApi.Security.AuthScope;
 
 namespace IsYeriApi.Endpoints;
 

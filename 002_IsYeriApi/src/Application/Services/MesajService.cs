@@ -370,7 +370,7 @@ public sealed class MesajService : IMesajService
             konusmaId, gonderenKullaniciId,
             tip: "metin",
             icerik: Kirp(icerik),
-            ekUrl: null, ekMime: null, ekBoyut: null,
+            ekUrl: null, ekMime: null, ekBoyut: null, cevapMesajId: null,
             ct: ct);
 
         // Push (fire-and-forget): her üye için bildirim

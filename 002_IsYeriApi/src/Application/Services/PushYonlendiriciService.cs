@@ -4,6 +4,7 @@ using IsYeriApi.Application.Interfaces;
 using IsYeriApi.Common;
 using IsYeriApi.Contracts.Gelistirici;
 using IsYeriApi.Contracts.Notifications;
+using IsYeriApi.Infrastructure.Messaging;
 
 namespace IsYeriApi.Application.Services;
 
