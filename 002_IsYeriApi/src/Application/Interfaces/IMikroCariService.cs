@@ -51,6 +51,12 @@ public sealed record CariAcmaGirdisi
     Justification = "CariKoduUretilemediException: Mikro cari kodu null/bos dondurdugunde Fırlatılan domain-spesifik hata. Plaka property'si akıllı log ve frontend mesaj icin zorunlu.")]
 public sealed class CariKoduUretilemediException : Exception
 {
+    public CariKoduUretilemediException(string plaka)
+        : base($"{plaka} plakası için boş cari kodu kalmadı.")
+    {
+        Plaka = plaka;
+    }
+
     public string Plaka { get; }
 }
 
