@@ -160,7 +160,7 @@ public sealed class GeriBildirimRepository : IGeriBildirimRepository
         await using var cmd = new SqlCommand("""
             UPDATE dbo.APP_GERI_BILDIRIM
             SET durum = @durum,
-                cozen_id = CASE WHEN @cozen IS NULL THEN cozen_id ELSE @cozen END,
+                cozen_kullanici_id = CASE WHEN @cozen IS NULL THEN cozen_kullanici_id ELSE @cozen END,
                 cozulme_t = CASE WHEN @cozen IS NULL THEN cozulme_t ELSE SYSUTCDATETIME() END
             WHERE id = @id
             """, conn);
