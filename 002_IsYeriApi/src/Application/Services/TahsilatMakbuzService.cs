@@ -525,7 +525,7 @@ public sealed class TahsilatMakbuzService : ITahsilatMakbuzService
             Sube: Buyuk(istek.Sube),
             Borclu: Buyuk(istek.Borclu),
             Kesideyeri: Buyuk(istek.Kesideyeri),
-            HesapKod: hesapAd);
+            KasaAd: hesapAd);
         var sonuc = await _repo.KalemDuzeltAsync(kalemId, param, kullaniciId, kullaniciAdi, tamErisim, temsilciKodlari, ct);
         if (sonuc == MakbuzDuzeltSonuc.Guncellendi)
         {

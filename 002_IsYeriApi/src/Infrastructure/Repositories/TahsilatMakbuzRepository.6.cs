@@ -10,7 +10,7 @@ public sealed partial class TahsilatMakbuzRepository : ITahsilatMakbuzRepository
     /// <summary>
     /// 3 tabloya yazılan tüm kolonların isim + DEĞER ifade listesi.
     /// </summary>
-    private static (string Cha, string Cv, string Sck, string Scv, string Fis, string FvCari, string FvBanka) KolonListeleri()
+    internal static (string Cha, string Cv, string Sck, string Scv, string Fis, string FvCari, string FvBanka) KolonListeleri()
     {
         // Values are raw SQL fragments, not data: "@name" entries must be bound as parameters by
         // the caller, literals such as "0" or "N''" are inlined as written. A value with a typo in
