@@ -81,7 +81,7 @@ public static class PosEndpoints
         try
         {
             var oneriler = await cariService.AraKartOdemeAsync(metin, plasiyerKod: null, limit: limit ?? 0, ctx.RequestAborted);
-            if (login.MikroKullaniciKodu is not null)
+            if (login.MikroKullaniciNo is not null)
             {
                 oneriler = [.. oneriler.Where(dto
                     => scope.CanAccessCariAsync(dto.CariKod, login, ctx.RequestAborted).GetAwaiter().GetResult())];
