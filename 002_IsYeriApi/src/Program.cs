@@ -6,6 +6,10 @@ var builder = WebApplication.CreateBuilder(args);
 // ---- setup
 // ---- accounts
 // ---- payments
+builder.Services.Configure<IsYeriApi.Application.Options.WebOdemeOptions>(builder.Configuration.GetSection(IsYeriApi.Application.Options.WebOdemeOptions.SectionName));
+builder.Services.AddDataProtection();
+builder.Services.AddSingleton<IsYeriApi.Application.Services.WebOdemeKayitStore>();
+builder.Services.AddHttpClient<IsYeriApi.Application.Interfaces.IAkbankPosClient, IsYeriApi.Application.Services.AkbankPosClient>();
 // ---- invoices
 // ---- deliveries
 builder.Services.AddHttpContextAccessor();
@@ -25,6 +29,7 @@ var app = builder.Build();
 // ---- endpoints: setup
 // ---- endpoints: accounts
 // ---- endpoints: payments
+app.MapGroup("/odeme").MapWebOdemeEndpoints();
 // ---- endpoints: invoices
 // ---- endpoints: deliveries
 app.MapKatalogEndpoints();
