@@ -17,6 +17,10 @@ builder.Services.AddSingleton<IsYeriApi.Application.Interfaces.IServisKaydi, IsY
 builder.Services.AddSingleton<IsYeriApi.Application.Interfaces.ITunelHazirlik, IsYeriApi.Infrastructure.Sistem.CloudflaredHazirlik>();
 // ---- accounts
 // ---- payments
+builder.Services.Configure<IsYeriApi.Application.Options.WebOdemeOptions>(builder.Configuration.GetSection(IsYeriApi.Application.Options.WebOdemeOptions.SectionName));
+builder.Services.AddDataProtection();
+builder.Services.AddSingleton<IsYeriApi.Application.Services.WebOdemeKayitStore>();
+builder.Services.AddHttpClient<IsYeriApi.Application.Interfaces.IAkbankPosClient, IsYeriApi.Application.Services.AkbankPosClient>();
 // ---- invoices
 // ---- deliveries
 builder.Services.AddHttpContextAccessor();
@@ -37,6 +41,7 @@ var app = builder.Build();
 app.MapIstemciEndpoints();
 // ---- endpoints: accounts
 // ---- endpoints: payments
+app.MapGroup("/odeme").MapWebOdemeEndpoints();
 // ---- endpoints: invoices
 // ---- endpoints: deliveries
 app.MapKatalogEndpoints();
