@@ -9,8 +9,8 @@ namespace IsYeriApi.Infrastructure.Repositories;
 /// <summary>
 /// Yeni stok kartı açma. Kart, seçilen muhasebe grubundaki en yeni aktif kart şablon alınarak
 /// sunucu tarafında tüm sütunlarıyla kopyalanır; kimlik, yaratıcı/tarih, kod/ad/birim, vergi ve
-/// muhasebe kodları değişir. Her açma APP_STOK_ACMA_LOG'a istek kimliğiyle yazılır: aynı istek
-/// ikinci kez kart açmaz, eşzamanlı ikinci deneme uygulama kilidinde reddedilir.
+/// muhasebe kodları değişir. Her açma APP_STOK_ACMA_LOG'a yazılır; istek kimliği detay JSON'unda
+/// durur: aynı istek ikinci kez kart açmaz, eşzamanlı ikinci deneme uygulama kilidinde reddedilir.
 /// </summary>
 public class StokAcmaRepository : IStokAcmaRepository
 {
@@ -140,8 +140,8 @@ public class StokAcmaRepository : IStokAcmaRepository
     private static async Task<string?> IstekleAcilanAsync(SqlConnection conn, SqlTransaction? tx, Guid istekKimligi, CancellationToken ct)
     {
         await using var cmd = new SqlCommand(
-            "SELECT TOP 1 stok_kod FROM dbo.APP_STOK_ACMA_LOG WHERE istek_kimligi = @istek", conn, tx);
-        cmd.Parameters.Add("@istek", SqlDbType.UniqueIdentifier).Value = istekKimligi;
+            "SELECT TOP 1 stok_kod FROM dbo.APP_STOK_ACMA_LOG WHERE JSON_VALUE(detay, N'$.istekKimligi') = @istek", conn, tx);
+        cmd.Parameters.AddWithValue("@istek", istekKimligi.ToString());
         return await cmd.ExecuteScalarAsync(ct) as string;
     }
 
@@ -183,12 +183,8 @@ public class StokAcmaRepository : IStokAcmaRepository
         EXEC sp_executesql @ins;
         DROP TABLE #s;
 
-        INSERT INTO dbo.APP_STOK_ACMA_LOG
-            (istek_kimligi, stok_kod, stok_guid, stok_adi, birim, kdv_orani, vergi_pntr, muh_grup_kodu,
-             kullanici_id, kullanici_adi, mikro_kullanici_no, uyarilar)
-        VALUES
-            (@istek, @kod, @guid, @isim, @birim, @kdv, @pntr, @grup,
-             @kullaniciId, @kullaniciAdi, @mu, @uyarilar);
+        INSERT INTO dbo.APP_STOK_ACMA_LOG (kullanici_id, kullanici_adi, stok_kod, stok_adi, detay)
+        VALUES (@kullaniciId, @kullaniciAdi, @kod, @isim, @detay);
 
         SELECT COUNT(*) FROM dbo.STOKLAR WHERE sto_Guid = @guid AND sto_kod = @kod;
         """;
@@ -252,21 +248,32 @@ public class StokAcmaRepository : IStokAcmaRepository
                 .ToList();
             var hesaplar = atamalar.Count == 0 ? string.Empty : "UPDATE #s SET " + string.Join(", ", atamalar) + ";";
 
+            var guid = Guid.NewGuid();
+            var detay = System.Text.Json.JsonSerializer.Serialize(new
+            {
+                istekKimligi = girdi.IstekKimligi.ToString(),
+                stokGuid = guid,
+                birim = girdi.BirimAdi,
+                kdvOrani = girdi.KdvOrani,
+                vergiPntr = girdi.VergiPntr,
+                muhGrupKodu = g.Kod,
+                mikroKullaniciNo = girdi.MikroKullaniciNo,
+                uyarilar = girdi.Uyarilar,
+            });
+
             await using var cmd = new SqlCommand(YazmaSql.Replace("{hesaplar}", hesaplar), conn, tx) { CommandTimeout = 60 };
-            cmd.Parameters.Add("@istek", SqlDbType.UniqueIdentifier).Value = girdi.IstekKimligi;
-            cmd.Parameters.Add("@guid", SqlDbType.UniqueIdentifier).Value = Guid.NewGuid();
+            cmd.Parameters.Add("@guid", SqlDbType.UniqueIdentifier).Value = guid;
             cmd.Parameters.AddWithValue("@mu", girdi.MikroKullaniciNo);
             cmd.Parameters.AddWithValue("@kod", girdi.Kod);
             cmd.Parameters.AddWithValue("@isim", girdi.Isim);
             cmd.Parameters.AddWithValue("@birim", girdi.BirimAdi);
             cmd.Parameters.AddWithValue("@pntr", girdi.VergiPntr);
-            cmd.Parameters.AddWithValue("@kdv", girdi.KdvOrani);
             cmd.Parameters.AddWithValue("@grup", g.Kod);
             for (var i = 0; i < muhKodlari.Length; i++)
                 cmd.Parameters.AddWithValue($"@m{i}", muhKodlari[i] ?? string.Empty);
             cmd.Parameters.AddWithValue("@kullaniciId", girdi.KullaniciId);
             cmd.Parameters.AddWithValue("@kullaniciAdi", girdi.KullaniciAdi);
-            cmd.Parameters.AddWithValue("@uyarilar", string.Join("\n", girdi.Uyarilar));
+            cmd.Parameters.AddWithValue("@detay", detay);
 
             if (Convert.ToInt32(await cmd.ExecuteScalarAsync(ct)) != 1)
                 throw new InvalidOperationException("Stok kartı yazılamadı (kart doğrulaması tutmadı); işlem geri alındı.");
