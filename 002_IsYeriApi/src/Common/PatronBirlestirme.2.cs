@@ -79,10 +79,10 @@ public static partial class PatronBirlestirme
             ToplamIade = Y(d.Sum(x => x.ToplamIade)),
             Net = Y(d.Sum(x => x.Net)),
             CikarilanSatis = Topla(d.Select(x => x.CikarilanSatis)),
-            Kalemler = kalemler.OrderBy(k => k.Sira).ThenByDescending(k => k.Tutar)
+            Kalemler = kalemler.OrderBy(k => k.Kirilimsiz || k.Kod == "(diğer)" ? 1 : 0).ThenByDescending(k => k.Tutar)
                 .ThenBy(k => k.Ad, System.StringComparer.OrdinalIgnoreCase).ToList(),
-            AylikSeri = AyBirlestir(d.Select(x => x.AylikSeri), s => s.Ay, AylikBirlestir),
-            YillikSeri = AyBirlestir(d.Select(x => x.YillikSeri), s => s.Ay, YillikBirlestir),
+            AylikSeri = AyBirlestir(d.Select(x => x.AylikSeri), s => s.Etiket, AylikBirlestir),
+            YillikSeri = AyBirlestir(d.Select(x => x.YillikSeri), s => s.Etiket, YillikBirlestir),
             Merkez = ilk?.Merkez, Grup = ilk?.Grup,
             Tumu = d.Any(x => x.Tumu),
             MerkezSecenekleri = MasrafSecenekleri(d.Select(x => x.MerkezSecenekleri)),
@@ -93,6 +93,37 @@ public static partial class PatronBirlestirme
             GrupIciElenen = PatronGrupIci.Birlestir(sonuclar, x => x.GrupIciElenen)
         };
     }
+
+    /// <summary>
+    /// Aynı kodlu masraf kalemlerini tek satırda toplar; ad ve grup ilk dolu değerden, miktar
+    /// yalnız birimler aynıysa birleşir. Birleşik kalem firma kodu taşımaz.
+    /// </summary>
+    private static PatronMasrafKalemiDto Kalem(IGrouping<string, PatronMasrafKalemiDto> g) => new()
+    {
+        FirmaKod = "",
+        Kod = g.Key,
+        Ad = g.Select(x => x.Ad).FirstOrDefault(a => !string.IsNullOrWhiteSpace(a)) ?? g.Key,
+        GrupKod = g.Select(x => x.GrupKod).FirstOrDefault(a => !string.IsNullOrWhiteSpace(a)),
+        GrupAd = g.Select(x => x.GrupAd).FirstOrDefault(a => !string.IsNullOrWhiteSpace(a)),
+        Tutar = Y(g.Sum(x => x.Tutar)),
+        Adet = g.Sum(x => x.Adet),
+        Kirilimsiz = g.Any(x => x.Kirilimsiz),
+        Miktar = MiktarBirlestir(g.Select(x => (x.Miktar, x.Birim)), out var birim),
+        Birim = birim
+    };
+
+    /// <summary>Aynı aya düşen seri noktaları: gider, iade ve net ayrı ayrı toplanır.</summary>
+    private static PatronSeriNoktasiDto AylikBirlestir(string etiket, List<PatronSeriNoktasiDto> liste) => new()
+    {
+        Etiket = etiket,
+        Deger = Y(liste.Sum(x => x.Deger)),
+        IkinciDeger = Y(liste.Sum(x => x.IkinciDeger ?? 0m)),
+        UcuncuDeger = Y(liste.Sum(x => x.UcuncuDeger ?? 0m))
+    };
+
+    /// <summary>Yıllık seri aylıkla aynı kuralla birleşir.</summary>
+    private static PatronSeriNoktasiDto YillikBirlestir(string etiket, List<PatronSeriNoktasiDto> liste) =>
+        AylikBirlestir(etiket, liste);
 
     /// <summary>
     /// Options without a breakdown always sort last; the ranking uses the absolute amount, so a

@@ -32,55 +32,52 @@ public static partial class PatronBirlestirme
 
         var grupTumu = degerler
             .SelectMany(d => d.Gruplar)
-            .GroupBy(g => g.StokKodu, StringComparer.Ordinal)
+            .GroupBy(g => g.Kod, StringComparer.Ordinal)
             .Select(g => new PatronStokGrubuDto
             {
-                StokKodu = g.Key,
-                StokAdi = g.Select(x => x.StokAdi).FirstOrDefault(x => !string.IsNullOrEmpty(x)) ?? "",
+                Kod = g.Key,
+                Ad = g.Select(x => x.Ad).FirstOrDefault(x => !string.IsNullOrEmpty(x)) ?? "",
                 Miktar = g.Sum(x => x.Miktar),
-                VeriSayisi = g.Sum(x => x.VeriSayisi),
-                OrtalamaStok = g.Sum(x => x.OrtalamaStok) / Math.Max(1, g.Count()),
-                Tutar = g.Sum(x => x.Tutar),
-                MaliyetliTutar = g.Sum(x => x.MaliyetliTutar),
-                MaliyetKuru = g.Max(x => x.MaliyetKuru)
+                KalemSayisi = g.Sum(x => x.KalemSayisi),
+                Ciro = g.Sum(x => x.Ciro),
+                Deger = g.Any(x => x.Deger is not null) ? g.Sum(x => x.Deger ?? 0) : null,
             })
-            .OrderByDescending(g => g.MaliyetliTutar)
-            .ThenByDescending(g => g.Tutar)
+            .OrderByDescending(g => g.Deger ?? 0)
+            .ThenByDescending(g => g.Ciro)
             .ThenByDescending(g => g.Miktar)
-            .ThenBy(g => g.StokKodu, StringComparer.Ordinal)
+            .ThenBy(g => g.Kod, StringComparer.Ordinal)
             .ToList();
 
         var kalemlerTumu = degerler
             .SelectMany(d => d.Kalemler)
             .OrderByDescending(k => k.Miktar)
-            .ThenByDescending(k => k.Tutar)
-            .ThenBy(k => k.StokKodu, StringComparer.Ordinal)
-            .ThenBy(k => k.KaynakTablo, StringComparer.Ordinal)
+            .ThenByDescending(k => k.Ciro)
+            .ThenBy(k => k.Kod, StringComparer.Ordinal)
+            .ThenBy(k => k.FirmaKod, StringComparer.Ordinal)
             .ToList();
 
         // Unit names are matched case-insensitively, and the key of the first occurrence becomes
         // the displayed name.
         var birimlerTumu = degerler
             .SelectMany(d => d.Birimler)
-            .GroupBy(b => b.BirimAdi, StringComparer.OrdinalIgnoreCase)
+            .GroupBy(b => b.Birim, StringComparer.OrdinalIgnoreCase)
             .Select(g => new PatronStokBirimDto
             {
-                BirimAdi = g.Key,
+                Birim = g.Key,
                 Miktar = g.Sum(x => x.Miktar),
                 KalemSayisi = g.Sum(x => x.KalemSayisi),
-                Kaynaklar = g.SelectMany(x => x.Kaynaklar).Distinct().OrderBy(k => k).ToList()
             })
             .OrderByDescending(b => b.Miktar)
-            .ThenBy(b => b.BirimAdi, StringComparer.OrdinalIgnoreCase)
+            .ThenBy(b => b.Birim, StringComparer.OrdinalIgnoreCase)
             .ToList();
 
         var toplamKalem = maliyetli + maliyetsiz;
         // Profit is reported as closed, with zero coverage, when no company has a ready commercial
         // summary, and also when there are no results at all.
-        var ticariKapali = degerler.Count == 0 || degerler.All(d => !d.TicariOzetHazir);
+        var ticariKapali = degerler.Count == 0 || degerler.All(d => d.KarDurumu == PatronStokHesabi.KarKapali);
         var (karDurumu, karAciklamasi, karKapsamOrani) = ticariKapali
             ? ("kapali", "", 0)
-            : PatronStokHesabi.KarDurumu(degerler.Sum(d => d.ToplamCiro), degerler.Sum(d => d.ToplamSatisMaliyeti));
+            : PatronStokHesabi.KarDurumu(degerler.Sum(d => d.ToplamCiro), degerler.Sum(d => d.MaliyetliCiro));
 
         return new PatronStokDto
         {
@@ -124,21 +121,16 @@ public static partial class PatronBirlestirme
             KalemlerKirpildi = degerler.Any(d => d.KalemlerKirpildi) || (kalemSiniri > 0 && kalemlerTumu.Count > kalemSiniri),
             AylikSeri = AyBirlestir(
                 degerler.Select(d => d.AylikSeri),
-                n => n.Donem,
-                (donem, noktalar) => noktalar[0] with
+                n => n.Etiket,
+                (donem, noktalar) => new PatronSeriNoktasiDto
                 {
-                    Miktar = PatronStokHesabi.MiktarYuvarla(noktalar.Sum(x => x.Miktar)),
-                    Satis = PatronStokHesabi.MiktarYuvarla(noktalar.Sum(x => x.Satis)),
-                    TicariMiktarHazir = noktalar.Sum(x => x.Miktar) > 0 && noktalar.All(x => x.TicariMiktarHazir),
-                    TicariCiroHazir = noktalar.Sum(x => x.Satis) > 0 && noktalar.All(x => x.TicariCiroHazir),
-                    SatisKdvDahil = Y(noktalar.Sum(x => x.SatisKdvDahil)),
-                    MaliyetliSatis = Y(noktalar.Sum(x => x.MaliyetliSatis)),
-                    MaliyetliKalem = noktalar.Sum(x => x.MaliyetliKalem),
-                    MaliyetsizKalem = noktalar.Sum(x => x.MaliyetsizKalem)
+                    Etiket = donem,
+                    Deger = Y(noktalar.Sum(x => x.Deger)),
+                    IkinciDeger = PatronStokHesabi.MiktarYuvarla(noktalar.Sum(x => x.IkinciDeger ?? 0))
                 }),
             Doluluk = Doluluk(degerler.Select(d => d.Doluluk)),
             FirmaHatalari = Hatalar(sonuclar),
-            GrupIciElenen = PatronGrupIci.Birlestir(sonuclar, d => d.GrupIci, null)
+            GrupIciElenen = PatronGrupIci.Birlestir(sonuclar, d => d.GrupIciElenen, null)
         };
     }
 }

@@ -31,14 +31,21 @@ namespace IsYeriApi.Common
             // Grouping by currency code and ordering by key keeps the breakdown order stable
             // regardless of company order.
             var dovizliTaksitler = dolu.SelectMany(d => d.DovizliKrediTaksitleri)
-                .GroupBy(d => d.ParaBirimiKod).OrderBy(g => g.Key)
-                .Select(g => new PatronNakitDovizToplamiDto(g.Key,
-                    Y(g.Sum(d => d.AnaparaTutar)), Y(g.Sum(d => d.TluzunluguTutar)), Y(g.Sum(d => d.ToplamTutar))))
+                .GroupBy(d => d.DovizCinsi).OrderBy(g => g.Key)
+                .Select(g => new PatronNakitDovizToplamiDto
+                {
+                    DovizCinsi = g.Key, Toplam = Y(g.Sum(d => d.Toplam)), Adet = g.Sum(d => d.Adet),
+                    Gecikmis = Topla(g.Select(d => d.Gecikmis)),
+                    EskiKapatilmamis = Topla(g.Select(d => d.EskiKapatilmamis)),
+                    Sonra = Topla(g.Select(d => d.Sonra)),
+                })
                 .ToList();
             var cevrilenDovizler = dolu.SelectMany(d => d.CevrilenDovizler)
-                .GroupBy(d => d.ParaBirimiKod).OrderBy(g => g.Key)
-                .Select(g => new PatronNakitCevrilenDovizDto(g.Key,
-                    Y(g.Sum(d => d.DovizTutar)), Y(g.Sum(d => d.Tl))))
+                .GroupBy(d => d.DovizCinsi).OrderBy(g => g.Key)
+                .Select(g => new PatronNakitCevrilenDovizDto
+                {
+                    DovizCinsi = g.Key, Doviz = Y(g.Sum(d => d.Doviz)), Tl = Y(g.Sum(d => d.Tl)), Adet = g.Sum(d => d.Adet),
+                })
                 .ToList();
             // DefaultIfEmpty().Min() yields DateTime's default when no company carries a rate
             // date; that value is only passed on when some company has foreign-currency
@@ -48,7 +55,8 @@ namespace IsYeriApi.Common
             // Per-company foreign-currency notes are collected so they can be dropped from the
             // merged notes below; they describe single-company totals and are rebuilt from the
             // combined sums instead.
-            var firmaDovizliNotlari = dolu.Select(d => d.DovizliKrediNotu).Concat(dolu.Select(d => d.DovizliTlNotu))
+            var firmaDovizliNotlari = dolu.Select(d => PatronNakitAkisHesabi.DovizliKrediNotu(d.DovizliKrediTaksitleri))
+                .Concat(dolu.Select(d => PatronNakitAkisHesabi.DovizliTlNotu(d.CevrilenDovizler, d.DovizKuruTarihi)))
                 .OfType<string>().ToHashSet(StringComparer.Ordinal);
             // Ordinal distinct keeps the first occurrence order, so notes shared by several
             // companies appear once.
@@ -69,9 +77,14 @@ namespace IsYeriApi.Common
                 AyKovalari = NakitKovalari(dolu.Select(d => d.AyKovalari), acilis),
                 Kaynaklar = dolu.SelectMany(d => d.Kaynaklar)
                     .GroupBy(k => k.Kaynak, StringComparer.Ordinal)
-                    .Select(g => new PatronNakitKaynakDto(g.Key,
-                        Y(g.Sum(k => k.Tutar)), Y(g.Sum(k => k.AnaparaTutar)), Y(g.Sum(k => k.TutarEAridat))))
-                    .OrderByDescending(k => k.Tutar).ToList(),
+                    .Select(g => new PatronNakitKaynakDto
+                    {
+                        Kaynak = g.Key, Giris = Y(g.Sum(k => k.Giris)), Cikis = Y(g.Sum(k => k.Cikis)),
+                        Gecikmis = Y(g.Sum(k => k.Gecikmis)), GecikmisGiris = Y(g.Sum(k => k.GecikmisGiris)),
+                        GecikmisCikis = Y(g.Sum(k => k.GecikmisCikis)), GecikmisGirisAdet = g.Sum(k => k.GecikmisGirisAdet),
+                        GecikmisCikisAdet = g.Sum(k => k.GecikmisCikisAdet), Adet = g.Sum(k => k.Adet),
+                    })
+                    .OrderByDescending(k => k.Giris + k.Cikis).ToList(),
                 Kalemler = kalemSiniri > 0 && kalemler.Count > kalemSiniri
                     ? kalemler.Take(kalemSiniri).ToList() : kalemler,
                 KalemlerKirpildi = dolu.Any(d => d.KalemlerKirpildi)
@@ -88,8 +101,8 @@ namespace IsYeriApi.Common
                 GrupIciElenen = PatronGrupIci.Birlestir(sonuclar, d => d.GrupIciElenen),
                 // Kırılım doğası gereği şirkete özgü — her dönem anahtarı için ilk firmanın kaydı taşınır.
                 AyKaynaklari = dolu.SelectMany(d => d.AyKaynaklari)
-                    .GroupBy(k => (k.Donem, k.Donemi))
-                    .OrderBy(g => g.Key.Donem, StringComparer.Ordinal).ThenBy(g => g.Key.Donemi, StringComparer.Ordinal)
+                    .GroupBy(k => (k.Ay, k.Kaynak))
+                    .OrderBy(g => g.Key.Ay, StringComparer.Ordinal).ThenBy(g => g.Key.Kaynak, StringComparer.Ordinal)
                     .Select(g => g.First()).ToList(),
                 Mevcutlar = NakitMevcutlari(dolu),
                 DovizliTlCevrildi = dolu.Any(d => d.DovizliTlCevrildi),

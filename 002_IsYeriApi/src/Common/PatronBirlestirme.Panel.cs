@@ -54,9 +54,9 @@ public static partial class PatronBirlestirme
         // same order from one call to the next.
         var hesaplar = basarili
             .SelectMany(p => p.Hesaplar)
-            .OrderByDescending(h => h.GorunenBakiye)
-            .ThenBy(h => h.BankaAdi)
-            .ThenBy(h => h.HesapKodu)
+            .OrderByDescending(h => h.Bakiye)
+            .ThenBy(h => h.Ad)
+            .ThenBy(h => h.Kod)
             .ToList();
 
         // The earliest date is taken, so the panel shows the oldest data among the companies;
@@ -77,24 +77,23 @@ public static partial class PatronBirlestirme
                 .Select(p => p.SonKayitTarihi).Min(),
             Hesaplar = hesaplar,
             DovizliHesaplar = basarili.SelectMany(p => p.DovizliHesaplar)
-                .OrderByDescending(h => h.GorunenBakiye).ThenBy(h => h.BankaAdi).ThenBy(h => h.HesapKodu)
+                .OrderByDescending(h => h.Bakiye).ThenBy(h => h.Ad).ThenBy(h => h.Kod)
                 .ToList(),
             DovizliTl = DovizliTl(basarili),
             Gruplar = kaynak == "ticari"
                 ? PatronTicariHesabi.Gruplar(hesaplar)
                 : basarili.SelectMany(p => p.Gruplar)
-                    .GroupBy(g => g.Grup, StringComparer.OrdinalIgnoreCase)
+                    .GroupBy(g => g.Kod, StringComparer.OrdinalIgnoreCase)
                     .Select(g => g.First())
-                    .OrderBy(g => g.Grup, StringComparer.Ordinal)
+                    .OrderBy(g => g.Kod, StringComparer.Ordinal)
                     .ToList(),
             Notlar = FirmaOnekli(sonuclar, p => p.Notlar),
             Akis = AyBirlestir(basarili.Select(p => p.Akis), a => a.Ay, (ay, ls) => new PatronAkisAyiDto
             {
                 Ay = ay,
-                Yon = ls.First().Yon,
-                NetMuhasebe = Y(ls.Sum(a => a.NetMuhasebe)),
-                NetVadeli = Y(ls.Sum(a => a.NetVadeli)),
-                NetBakiyeFarki = Y(ls.Sum(a => a.NetBakiyeFarki)),
+                Artis = Y(ls.Sum(a => a.Artis)),
+                Azalis = Y(ls.Sum(a => a.Azalis)),
+                Net = Y(ls.Sum(a => a.Net)),
             }),
             Bankalar = PatronBankaDokumu.Birlestir(basarili.Select(p => p.Bankalar)),
             BakiyeSeriler = PatronBankaDokumu.BakiyeSerileri(basarili),

@@ -36,17 +36,17 @@ public static partial class PatronBirlestirme
         // values.
         return new PatronCekSenetYonuDto
         {
-            Toplam = Yuvarla(yonler.Sum(y => y.Toplam)),
+            Toplam = Y(yonler.Sum(y => y.Toplam)),
             Adet = yonler.Sum(y => y.Adet),
             Gecikmis = Topla(yonler.Select(y => y.Gecikmis)),
             EskiKapatilmamis = Topla(yonler.Select(y => y.EskiKapatilmamis)),
             Kovalar = AyBirlestir(yonler.Select(y => y.Kovalar), k => k.Ay, (ay, liste) => new PatronVadeKovasiDto
             {
                 Ay = ay,
-                Tutar = Yuvarla(liste.Sum(x => x.Tutar)),
+                Tutar = Y(liste.Sum(x => x.Tutar)),
                 Adet = liste.Sum(x => x.Adet),
-                CekTutar = Yuvarla(liste.Sum(x => x.CekTutar)),
-                SenetTutar = Yuvarla(liste.Sum(x => x.SenetTutar)),
+                CekTutar = Y(liste.Sum(x => x.CekTutar)),
+                SenetTutar = Y(liste.Sum(x => x.SenetTutar)),
             }),
             Kalemler = kalemler.Take(CekSenetKalemSiniri).ToList(),
             KalemlerKirpildi = kirpildi,
@@ -72,7 +72,7 @@ public static partial class PatronBirlestirme
         {
             Firma = secim,
             Konsolide = konsolide,
-            KalanAnapara = Yuvarla(degerler.Sum(x => x.KalanAnapara)),
+            KalanAnapara = Y(degerler.Sum(x => x.KalanAnapara)),
             AktifSozlesme = degerler.Sum(x => x.AktifSozlesme),
             Sozlesmeler = degerler.SelectMany(x => x.Sozlesmeler)
                 .OrderBy(s => s.SonrakiVade ?? DateTime.MaxValue)
@@ -81,8 +81,8 @@ public static partial class PatronBirlestirme
             Takvim = AyBirlestir(degerler.Select(x => x.Takvim), t => t.Ay, (ay, liste) => new PatronTaksitAyiDto
             {
                 Ay = ay,
-                Planlanan = Yuvarla(liste.Sum(x => x.Planlanan)),
-                Tahmini = Yuvarla(liste.Sum(x => x.Tahmini)),
+                Planlanan = Y(liste.Sum(x => x.Planlanan)),
+                Tahmini = Y(liste.Sum(x => x.Tahmini)),
                 Adet = liste.Sum(x => x.Adet),
             }),
             KayitsizGecmisTaksit = Topla(degerler.Select(x => x.KayitsizGecmisTaksit)),
@@ -96,7 +96,7 @@ public static partial class PatronBirlestirme
                 .Select(g => new PatronKrediDovizToplamiDto
                 {
                     DovizCinsi = g.Key,
-                    Kalan = Yuvarla(g.Sum(x => x.Kalan)),
+                    Kalan = Y(g.Sum(x => x.Kalan)),
                     Adet = g.Sum(x => x.Adet),
                     KayitsizGecmisTaksit = Topla(g.Select(x => x.KayitsizGecmisTaksit)),
                     VadesiBitmisAcikSozlesme = Topla(g.Select(x => x.VadesiBitmisAcikSozlesme)),
@@ -125,9 +125,9 @@ public static partial class PatronBirlestirme
         {
             Firma = secim,
             Konsolide = konsolide,
-            Alacagimiz = Yuvarla(degerler.Sum(x => x.Alacagimiz)),
+            Alacagimiz = Y(degerler.Sum(x => x.Alacagimiz)),
             BorcluSayisi = degerler.Sum(x => x.BorcluSayisi),
-            Borcumuz = Yuvarla(degerler.Sum(x => x.Borcumuz)),
+            Borcumuz = Y(degerler.Sum(x => x.Borcumuz)),
             AlacakliSayisi = degerler.Sum(x => x.AlacakliSayisi),
             EnBuyukBorclular = degerler.SelectMany(x => x.EnBuyukBorclular)
                 .OrderByDescending(c => c.Bakiye).Take(enBuyukSayisi).ToList(),

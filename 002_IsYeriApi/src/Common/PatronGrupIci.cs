@@ -171,7 +171,7 @@ public static class PatronGrupIci
 
     public static PatronGrupIciDto? Birlestir<T>(
         IReadOnlyList<PatronFirmaSonucu<T>> sonuclar, Func<T, PatronGrupIciDto?> sec,
-        Func<decimal, IReadOnlyList<PatronGrupIciKalemiDto>, string>? farkNotu) where T : class
+        Func<decimal, IReadOnlyList<PatronGrupIciKalemiDto>, string>? farkNotu = null) where T : class
     {
         // A firm counts as filled only when its value is non-null and the selector returns a
         // section. A null value alone marks the firm as unreadable.

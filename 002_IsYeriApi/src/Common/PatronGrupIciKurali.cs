@@ -54,7 +54,7 @@ public sealed class PatronGrupIciKurali
     /// The warnings list may be null; rules are still built, only the messages are dropped.
     /// </summary>
     public static PatronGrupIciKurali Coz(PatronKonsolideOptions o,
-        IReadOnlyList<CalismaFirmasi> firmalar, PatronTicariSecenekleri ticari, List<string>? uyarilar)
+        IReadOnlyList<CalismaFirmasi> firmalar, PatronTicariSecenekleri ticari, List<string>? uyarilar = null)
     {
         var firmaKodlari = firmalar.Select(f => f.Kod).ToList();
         var (onek, onekFirma, onekGirdi) = Ayikla(o?.SirketlerArasiCariOnekleri, OnekAdi, firmaKodlari, uyarilar);

@@ -338,10 +338,10 @@ public static class PatronMasrafHesabi
             // Süzgeçten bağımsız: aralıktaki tüm masraf satırları üzerinden ölçülür.
             Doluluk =
             [
-                PatronDoluluk.Olc(anahtar: "kart", etiket: "Masraf kartı kodu", dolu: kartluAdet, toplam: toplamAdet),
-                PatronDoluluk.Olc(anahtar: "grup", etiket: "Masraf kartı grup kodu", dolu: gruplu, toplam: toplamAdet),
-                PatronDoluluk.Olc(anahtar: "proje", etiket: "Proje kodu", dolu: projeli, toplam: toplamAdet),
-                PatronDoluluk.Olc(anahtar: "sorumluluk", etiket: "Sorumluluk merkezi kodu", dolu: merkezli, toplam: toplamAdet)
+                PatronDoluluk.Olc(alan: "kart", etiket: "Masraf kartı kodu", dolu: kartluAdet, toplam: toplamAdet),
+                PatronDoluluk.Olc(alan: "grup", etiket: "Masraf kartı grup kodu", dolu: gruplu, toplam: toplamAdet),
+                PatronDoluluk.Olc(alan: "proje", etiket: "Proje kodu", dolu: projeli, toplam: toplamAdet),
+                PatronDoluluk.Olc(alan: "sorumluluk", etiket: "Sorumluluk merkezi kodu", dolu: merkezli, toplam: toplamAdet)
             ],
             KalemlerKirpildi = kalemlerKirpildi,
             GrupIciElenen = grupIci == null

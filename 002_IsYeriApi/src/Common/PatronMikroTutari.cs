@@ -65,5 +65,5 @@ internal static class PatronMikroTutari
 /// <summary>mrpNakitAkis çıktısı — Kaynak/status düzenlemesi servis katmanında yapılır.</summary>
 public sealed record PatronNakitAkisHam(
     string Kaynak, bool Giris, DateTime Vade, decimal Tutar, string Kod, string Ad,
-    string? BelgeNo, string? ProjeKod, string? MerkezKod,
+    string? BelgeNo = null, string? ProjeKod = null, string? MerkezKod = null,
     string? EvrakGuid = null, int? DovizCinsi = null, string? MerkezAd = null);

@@ -693,6 +693,207 @@ public class RaporService : IRaporService
             .ToList();
 
     /// <summary>
+    /// Satış analizi: dönemin satışları seviyeye göre (plasiyer, cari, ürün, belge) kırılır. Ciro,
+    /// satıştan müşteri iadeleri düşülmüş net tutardır; kâr yalnız maliyet kaydı olan satırlardan
+    /// ve yalnız kâr görüntülenebilirken hesaplanır. Önceki dönem verilmişse aynı kırılımın cirosu
+    /// satırlara eklenir. Toplamlar satır tavanından önceki tüm satırları kapsar.
+    /// </summary>
+    public async Task<SatisAnalizi> GetSatisAnaliziAsync(SatisAnaliziSorgu sorgu, CancellationToken ct = default)
+    {
+        string seviye = SeviyeNormalize(sorgu.Seviye);
+        int limit = Math.Clamp(sorgu.Limit ?? SatisAnaliziVarsayilanLimit, 1, SatisAnaliziMaksLimit);
+        bool kar = sorgu.KarGoruntulenebilir;
+        await using var conn = await _connectionFactory.CreateOpenConnectionAsync(ct);
+
+        var (ham, belgeSayisi) = await SatisAnaliziOkuAsync(conn, sorgu, seviye, sorgu.Baslangic, sorgu.Bitis, ct);
+
+        // Belge seviyesinde anahtar dönemden döneme eşleşmez; karşılaştırma yalnız drill edilebilir seviyelerde.
+        List<SatisAnaliziHamSatir>? onceki = null;
+        if (sorgu.OncekiBaslangic is { } ob && sorgu.OncekiBitis is { } oe && SeviyeDrillEdilebilir(seviye))
+            (onceki, _) = await SatisAnaliziOkuAsync(conn, sorgu, seviye, ob, oe, ct);
+        var oncekiCiro = onceki?.GroupBy(x => x.Anahtar, StringComparer.Ordinal)
+            .ToDictionary(g => g.Key, g => g.Sum(x => x.CiroKdvHaric), StringComparer.Ordinal);
+
+        var satirlar = Sirala(ham, sorgu.Siralama).Take(limit).Select(x => new SatisAnaliziSatir(
+            Anahtar: SeviyeDrillEdilebilir(seviye) ? DrillAnahtari(x.Anahtar) : string.Empty,
+            Etiket: EtiketDuzelt(x.Etiket, x.Anahtar, seviye),
+            AltEtiket: x.AltEtiket,
+            CiroKdvHaric: Round(x.CiroKdvHaric),
+            CiroKdvDahil: Round(x.CiroKdvDahil),
+            IadeKdvHaric: Round(x.IadeKdvHaric),
+            BelgeSayisi: x.BelgeSayisi,
+            SatirSayisi: x.SatirSayisi,
+            MaliyetliCiro: kar ? Round(x.MaliyetliCiro) : null,
+            Kar: kar ? Round(x.MaliyetliCiro - x.Maliyet) : null,
+            KarYuzde: kar ? KarYuzdesi(x.MaliyetliCiro - x.Maliyet, x.Maliyet) : null,
+            OncekiCiroKdvHaric: oncekiCiro is null ? null : Round(oncekiCiro.GetValueOrDefault(x.Anahtar)),
+            Seri: x.Seri,
+            Sira: x.Sira,
+            Tarih: x.Tarih?.ToString("yyyy-MM-dd"),
+            FaturaGuid: x.FaturaGuid,
+            Iade: x.Iade)).ToList();
+
+        decimal maliyetliCiro = ham.Sum(x => x.MaliyetliCiro), maliyet = ham.Sum(x => x.Maliyet);
+        return new SatisAnalizi(
+            Seviye: seviye,
+            Baslangic: sorgu.Baslangic,
+            Bitis: sorgu.Bitis,
+            Plasiyerler: sorgu.Plasiyerler,
+            Cari: sorgu.Cari,
+            AnaGruplar: sorgu.AnaGruplar,
+            Markalar: sorgu.Markalar,
+            StokArama: sorgu.StokArama,
+            StokKodu: sorgu.StokKodu,
+            KarGoruntulenebilir: kar,
+            DrillEdilebilir: SeviyeDrillEdilebilir(seviye),
+            ToplamCiroKdvHaric: Round(ham.Sum(x => x.CiroKdvHaric)),
+            ToplamCiroKdvDahil: Round(ham.Sum(x => x.CiroKdvDahil)),
+            ToplamIadeKdvHaric: Round(ham.Sum(x => x.IadeKdvHaric)),
+            ToplamBelgeSayisi: belgeSayisi,
+            ToplamMaliyetliCiro: kar ? Round(maliyetliCiro) : null,
+            ToplamKar: kar ? Round(maliyetliCiro - maliyet) : null,
+            ToplamKarYuzde: kar ? KarYuzdesi(maliyetliCiro - maliyet, maliyet) : null,
+            OncekiBaslangic: onceki is null ? null : sorgu.OncekiBaslangic,
+            OncekiBitis: onceki is null ? null : sorgu.OncekiBitis,
+            OncekiToplamCiroKdvHaric: onceki is null ? null : Round(onceki.Sum(x => x.CiroKdvHaric)),
+            Kirpildi: ham.Count > limit,
+            Satirlar: satirlar);
+    }
+
+    /// <summary>
+    /// Bir dönemin satış analizi satırlarını seviyenin anahtarına göre gruplanmış okur; ikinci
+    /// sonuç kümesi dönemdeki tekil belge sayısıdır (satırlarda bir belge birden çok anahtara düşebilir).
+    /// </summary>
+    private async Task<(List<SatisAnaliziHamSatir> Satirlar, int BelgeSayisi)> SatisAnaliziOkuAsync(
+        SqlConnection conn, SatisAnaliziSorgu sorgu, string seviye, DateOnly bas, DateOnly bit, CancellationToken ct)
+    {
+        var ayarlar = _stokMaliyetOptions.CurrentValue;
+        string? notrIfade = KarNotrStok.Ifade("x.stok_kod", ayarlar.KarNotrStokKodlari, ayarlar.KarNotrStokKodOnekleri);
+        DateTime? beyazEsik = BeyazEsik(ayarlar.BeyazKagitHaricGunSayisi);
+        var (kosul, parametreler) = FiltreYuklemi(sorgu);
+
+        // Kâr-nötr stokta maliyet satış tutarına eşittir; yakın tarihli beyaz kağıt faturaya bağlı
+        // satır maliyetsiz sayılır (ciroda kalır, kâra girmez).
+        string maliyet = "m.maliyet";
+        if (notrIfade != null) maliyet = $"CASE WHEN {notrIfade} THEN x.kdv_haric ELSE {maliyet} END";
+        if (beyazEsik.HasValue) maliyet = $"CASE WHEN {BeyazHaricYuklem("x")} THEN {maliyet} END";
+
+        string cte = $@"
+            WITH h0 AS (
+                SELECT sth.sth_Guid AS sth_guid,
+                       ISNULL(NULLIF(LTRIM(RTRIM(sth.sth_plasiyer_kodu)), ''), '') AS plasiyer,
+                       ISNULL(LTRIM(RTRIM(sth.sth_cari_kodu)), '') AS cari_kod,
+                       sth.sth_stok_kod AS stok_kod,
+                       sth.sth_evrakno_seri AS seri,
+                       sth.sth_evrakno_sira AS sira,
+                       sth.sth_tarih AS tarih,
+                       sth.sth_fat_uid AS fat_uid,
+                       CAST(sth.sth_evraktip AS varchar(10)) + ':' + ISNULL(sth.sth_evrakno_seri, '') + ':'
+                           + CAST(sth.sth_evrakno_sira AS varchar(20)) AS belge,
+                       CASE WHEN ISNULL(sth.sth_normal_iade, 0) = 1 THEN 1 ELSE 0 END AS iade,
+                       -- İade satırının tutarı pozitif durur; mal içeri (sth_tip = 0) iade, dışarı iadenin iptalidir.
+                       CASE WHEN ISNULL(sth.sth_normal_iade, 0) = 1 AND sth.sth_tip = 0 THEN -1 ELSE 1 END AS isaret,
+                       sth.sth_tutar
+                         - ISNULL(sth.sth_iskonto1, 0) - ISNULL(sth.sth_iskonto2, 0) - ISNULL(sth.sth_iskonto3, 0)
+                         - ISNULL(sth.sth_iskonto4, 0) - ISNULL(sth.sth_iskonto5, 0) - ISNULL(sth.sth_iskonto6, 0) AS kdv_haric,
+                       ISNULL(sth.sth_vergi, 0) AS vergi
+                FROM dbo.STOK_HAREKETLERI sth
+                WHERE sth.sth_iptal = 0
+                  AND sth.sth_tarih >= @bas AND sth.sth_tarih < @bitSonrasi
+                  AND ((sth.sth_tip = 1 AND sth.sth_evraktip IN (1, 4) AND ISNULL(sth.sth_normal_iade, 0) = 0)
+                    OR (ISNULL(sth.sth_normal_iade, 0) = 1 AND sth.sth_cari_kodu LIKE '120%'
+                        AND sth.sth_evraktip IN (1, 3, 4, 13, 16)))
+            ),
+            h AS (
+                SELECT x.*, {maliyet} AS maliyet
+                FROM h0 x
+                OUTER APPLY (SELECT SUM(lg.miktar * lg.tl_maliyeti_aninda) AS maliyet
+                             FROM dbo.STOK_MALIYET_HAREKET_LOG lg
+                             WHERE lg.sth_guid = x.sth_guid AND lg.tl_maliyeti_aninda > 0) m
+            )";
+        string kaynak = @"
+            FROM h
+            LEFT JOIN dbo.STOKLAR s ON s.sto_kod = h.stok_kod
+            LEFT JOIN dbo.CARI_HESAPLAR c ON c.cari_kod = h.cari_kod
+            " + kosul;
+
+        string anahtar = seviye switch
+        {
+            "cari" => TemelCariIfade("h.cari_kod"),
+            "urun" => "ISNULL(h.stok_kod, '')",
+            "belge" => "h.belge",
+            _ => "h.plasiyer",
+        };
+        string etiket = seviye switch
+        {
+            "cari" => "MAX(c.cari_unvan1)",
+            "urun" => "MAX(s.sto_isim)",
+            "belge" => BelgeEtiketIfadesi,
+            _ => "MAX(h.plasiyer)",
+        };
+
+        string sql = $@"{cte}
+            SELECT {anahtar} AS anahtar,
+                   {etiket} AS etiket,
+                   MAX(c.cari_unvan1) AS cari_unvan,
+                   SUM(h.isaret * h.kdv_haric) AS ciro_haric,
+                   SUM(h.isaret * (h.kdv_haric + h.vergi)) AS ciro_dahil,
+                   SUM(CASE WHEN h.iade = 1 THEN -h.isaret * h.kdv_haric ELSE 0 END) AS iade_haric,
+                   SUM(CASE WHEN h.maliyet IS NOT NULL THEN h.isaret * h.kdv_haric ELSE 0 END) AS maliyetli_ciro,
+                   SUM(h.isaret * ISNULL(h.maliyet, 0)) AS maliyet,
+                   COUNT(DISTINCT h.belge) AS belge_sayisi,
+                   COUNT(*) AS satir_sayisi,
+                   MIN(h.seri) AS seri,
+                   MIN(h.sira) AS sira,
+                   MIN(h.tarih) AS tarih,
+                   MIN(CASE WHEN h.fat_uid <> '{Guid.Empty}' THEN CAST(h.fat_uid AS nvarchar(50)) END) AS fatura_guid,
+                   MAX(h.iade) AS iade
+            {kaynak}
+            GROUP BY {anahtar};
+            {cte}
+            SELECT COUNT(DISTINCT h.belge) {kaynak};";
+
+        await using var cmd = new SqlCommand(sql, conn) { CommandTimeout = 120 };
+        cmd.Parameters.Add("@bas", SqlDbType.Date).Value = bas.ToDateTime(TimeOnly.MinValue);
+        cmd.Parameters.Add("@bitSonrasi", SqlDbType.Date).Value = bit.AddDays(1).ToDateTime(TimeOnly.MinValue);
+        foreach (var (ad, deger) in parametreler)
+            cmd.Parameters.AddWithValue(ad, deger);
+        KarNotrStok.ParametreEkle(cmd, ayarlar.KarNotrStokKodlari, ayarlar.KarNotrStokKodOnekleri);
+        if (beyazEsik.HasValue)
+            cmd.Parameters.Add("@beyazEsik", SqlDbType.Date).Value = beyazEsik.Value;
+
+        var satirlar = new List<SatisAnaliziHamSatir>();
+        int belgeSayisi = 0;
+        await using var reader = await cmd.ExecuteReaderAsync(ct);
+        while (await reader.ReadAsync(ct))
+        {
+            var key = ((reader["anahtar"] as string) ?? string.Empty).Trim();
+            bool belge = seviye == "belge";
+            satirlar.Add(new SatisAnaliziHamSatir(
+                Anahtar: key,
+                Etiket: ((reader["etiket"] as string) ?? string.Empty).Trim(),
+                // Cari ve üründe kod, belgede müşteri ünvanı alt etikettir.
+                AltEtiket: belge ? (reader["cari_unvan"] as string)?.Trim()
+                    : seviye is "cari" or "urun" && key.Length > 0 ? key : null,
+                CiroKdvHaric: reader.GetDecimalOrZero("ciro_haric"),
+                CiroKdvDahil: reader.GetDecimalOrZero("ciro_dahil"),
+                IadeKdvHaric: reader.GetDecimalOrZero("iade_haric"),
+                MaliyetliCiro: reader.GetDecimalOrZero("maliyetli_ciro"),
+                Maliyet: reader.GetDecimalOrZero("maliyet"),
+                BelgeSayisi: reader.GetInt32OrZero("belge_sayisi"),
+                SatirSayisi: reader.GetInt32OrZero("satir_sayisi"),
+                Seri: belge ? (reader["seri"] as string)?.Trim() : null,
+                Sira: belge ? reader.GetInt32OrNull("sira") : null,
+                Tarih: belge && reader["tarih"] != DBNull.Value ? Convert.ToDateTime(reader["tarih"]) : null,
+                FaturaGuid: belge ? reader["fatura_guid"] as string : null,
+                Iade: reader.GetInt32OrZero("iade") == 1));
+        }
+        if (await reader.NextResultAsync(ct) && await reader.ReadAsync(ct))
+            belgeSayisi = reader.IsDBNull(0) ? 0 : reader.GetInt32(0);
+        return (satirlar, belgeSayisi);
+    }
+
+    /// <summary>
     /// Satış analizi filtre seçenekleri: son bir yılın satışlarından ana grup, marka ve plasiyer listeleri
     /// tek sorguda okunur. Plasiyerler kullanıcının kapsamındakilerle sınırlanır.
     /// </summary>

@@ -233,11 +233,11 @@ public partial class PatronRepository : IPatronRepository
                         Kod: Kirp(r, "kod"),
                         Ad: Kirp(r, "ad"),
                         BelgeNo: Kirp(r, "belge_no"),
-                        ProjeKodu: Kirp(r, "proje_kod"),
-                        MerkezKodu: Kirp(r, "merkez_kod"),
+                        ProjeKod: Kirp(r, "proje_kod"),
+                        MerkezKod: Kirp(r, "merkez_kod"),
                         EvrakGuid: Kirp(r, "evrak_guid"),
-                        DovizKodu: PatronDovizEslemesi.Kanonik(r.GetInt32OrNull("doviz_cinsi")),
-                        MerkezAdi: Kirp(r, "merkez_ad")));
+                        DovizCinsi: PatronDovizEslemesi.Kanonik(r.GetInt32OrNull("doviz_cinsi")),
+                        MerkezAd: Kirp(r, "merkez_ad")));
                 }
             }
             // Kredi kartı harcama borcu ayrı okunur: arızası nakit-akış sonucunu düşürmez,

@@ -208,7 +208,7 @@ public partial class PatronRepository : IPatronRepository
     /// Returns null when the rate query yields no row. GBP rates are filled only when the rate
     /// table has GBP columns; otherwise they stay unset.
     /// </summary>
-    internal static async Task<PatronDovizKuru?> DovizKurlariAsync(SqlConnection conn, CancellationToken ct)
+    internal static async Task<PatronDovizKuru?> DovizKuruOkuAsync(SqlConnection conn, CancellationToken ct = default)
     {
         PatronDovizKuru kur;
         // The first reader is disposed at the end of this block, before the next commands run. A

@@ -45,19 +45,19 @@ public partial class PatronRepository
             return new PatronVeriSayimlari(null, 0, hareket, proje, srm, doviz, 0, 0, 0, 0, 0, 0, 0);
 
         return new PatronVeriSayimlari(
-            MuhasebeSon: reader.GetDateTimeOrNull("muhasebe_son"),
-            MuhasebeSatir: reader.GetInt32OrZero("muhasebe_satir"),
-            FinansHareket: hareket,
-            Proje: proje,
-            Srm: srm,
-            DovizHareket: doviz,
+            MuhasebeSonFisTarihi: reader.GetDateTimeOrNull("muhasebe_son"),
+            MuhasebeSatir12Ay: reader.GetInt32OrZero("muhasebe_satir"),
+            CariHareket12Ay: hareket,
+            ProjeKodluHareket12Ay: proje,
+            SrmKodluHareket12Ay: srm,
+            DovizliHareket12Ay: doviz,
             KrediSozlesmesi: reader.GetInt32OrZero("kredi_sozlesmesi"),
-            KrediTaksit: reader.GetInt32OrZero("kredi_taksit"),
-            FirmaKarti: reader.GetInt32OrZero("firma_karti"),
+            KrediTaksitPlaniSatiri: reader.GetInt32OrZero("kredi_taksit"),
+            FirmaKrediKarti: reader.GetInt32OrZero("firma_karti"),
             AcikCekSenet: reader.GetInt32OrZero("acik_cek_senet"),
-            Masraf: reader.GetInt32OrZero("masraf"),
-            MasrafGrup: reader.GetInt32OrZero("masraf_grup"),
-            ProjeTanimi: reader.GetInt32OrZero("proje_tanimi"));
+            MasrafKarti: reader.GetInt32OrZero("masraf"),
+            GrupKodluMasrafKarti: reader.GetInt32OrZero("masraf_grup"),
+            Proje: reader.GetInt32OrZero("proje_tanimi"));
     }
 
     private static async Task<HashSet<string>> KasaNakitAkisDisiAsync(
@@ -120,9 +120,9 @@ public partial class PatronRepository
                 Tip: reader.GetInt32OrZero("tip"),
                 MuhKod: Kirp(reader, "muh_kod"),
                 Iptal: reader.GetInt32OrZero("iptal") != 0,
-                Doviz: PatronDovizEslemesi.Kanonik(reader.GetInt32OrNull("doviz")),
-                SonTarih: reader.GetDateTimeOrNull("son_tarih"),
-                NakitAkisina: cins == 4 && nakitAkisDisi.Contains(kod)));
+                DovizCinsi: PatronDovizEslemesi.Kanonik(reader.GetInt32OrNull("doviz")),
+                SonHareketTarihi: reader.GetDateTimeOrNull("son_tarih"),
+                NakitAkisDisi: cins == 4 && nakitAkisDisi.Contains(kod)));
         }
 
         // The second result set holds monthly totals and is read only after every card row is
@@ -176,7 +176,7 @@ public partial class PatronRepository
         while (await reader.ReadAsync(ct))
         {
             satirlar.Add(new PatronTicariSatiri(
-                T: reader.GetDateTimeOrNull("tarih") ?? baslangic,
+                Tarih: reader.GetDateTimeOrNull("tarih") ?? baslangic,
                 EvrakTip: reader.GetInt32OrZero("evrak_tip"),
                 Iade: reader.GetInt32OrZero("iade") != 0,
                 Cinsi: reader.GetInt32OrZero("cinsi"),
@@ -188,7 +188,7 @@ public partial class PatronRepository
                 KarsiCins: reader.GetInt32OrZero("karsi_cins"),
                 KarsiKod: Kirp(reader, "karsi_kod"),
                 KarsiAd: Kirp(reader, "karsi_ad"),
-                Tutar: reader.GetDecimalOrZero("tutar"),
+                BorcEksiAlacak: reader.GetDecimalOrZero("tutar"),
                 MerkezKod: Kirp(reader, "merkez_kod"),
                 MerkezAd: Kirp(reader, "merkez_ad")));
         }
@@ -327,18 +327,18 @@ public partial class PatronRepository
                 SinifKod: Kirp(reader, "sinif_kod"),
                 TipKod: Kirp(reader, "tip_kod"),
                 ProjeKod: Kirp(reader, "proje_kod"),
-                SorumluKod: Kirp(reader, "sorumluluk_kod"),
+                SorumlulukKod: Kirp(reader, "sorumluluk_kod"),
                 Tip: reader.GetInt32OrZero("tip"),
                 Meblag: reader.GetDecimalOrZero("meblag"),
                 Tarih: reader.GetDateTimeOrNull("tarih") ?? DateTime.MinValue,
-                MuhasebeKod: Kirp(reader, "muh_kod"),
+                MuhKod: Kirp(reader, "muh_kod"),
                 ProjeAd: Kirp(reader, "proje_ad"),
                 EvrakTip: reader.GetInt32OrZero("evrak_tip"),
                 Iade: reader.GetInt32OrZero("iade") != 0,
                 KdvHaric: reader.GetDecimalOrNull("kdv_haric"),
                 CariCins: reader.GetInt32OrNull("cari_cins"),
                 CariKod: Kirp(reader, "cari_kod"),
-                SorumluAd: Kirp(reader, "sorumluluk_ad"),
+                SorumlulukAd: Kirp(reader, "sorumluluk_ad"),
                 Aciklama: Kirp(reader, "aciklama"),
                 BelgeNo: Kirp(reader, "belge_no"),
                 EvrakSeri: Kirp(reader, "evrak_seri"),
