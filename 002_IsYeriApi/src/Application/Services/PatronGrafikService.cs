@@ -172,7 +172,7 @@ public sealed class PatronGrafikService : IPatronGrafikService
         // 36 is passed to PatronKrediHesabi.Kur together with today and the clamped window.
         var dtolar = ham.Select(x => (x.Firma.Kod, PatronKrediHesabi.Kur(x.Firma.Kod, x.Deger.Sozlesmeler, x.Deger.Taksitler, bugun, 36, pencere))).ToList();
         PatronDovizKuru? kur = null;
-        if (dtolar.Any(d => d.Item2.Sozlesmeler.Any(s => s.DovizCinsi != PatronKur.KurluCinsTl)))
+        if (dtolar.Any(d => d.Item2.Sozlesmeler.Any(s => s.DovizCinsi is not null)))
         {
             kur = await KurAsync(ct);
         }
@@ -208,7 +208,7 @@ public sealed class PatronGrafikService : IPatronGrafikService
         }
 
         var bugun = TrZaman.Simdi().Date;
-        var aralik = PatronTarihAraligi.Coz(baslangic, bitis, bugun, maxAralikGun: 1098);
+        var aralik = PatronTarihAraligi.Coz(baslangic, bitis, bugun, azamiGun: 1098);
         var satirlar = new List<PatronBankaHareketiDto>();
         var notlar = new List<string>();
         var devir = 0m;
@@ -806,7 +806,7 @@ public sealed class PatronGrafikService : IPatronGrafikService
         // "tumu" reads from TumuBaslangici up to the end date, with a limit of 40000 days;
         // otherwise the default twelve-month window is used.
         PatronTarihAraligi.Aralik aralik = tumu
-            ? PatronTarihAraligi.Coz(TumuBaslangici.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture), bitis, bugun, maxAralikGun: 40000)
+            ? PatronTarihAraligi.Coz(TumuBaslangici.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture), bitis, bugun, azamiGun: 40000)
             : YillikAralik(baslangic, bitis);
         var suzgec = new PatronMasrafHesabi.Suzgec(merkez, grup);
         var kural = PatronGrupIciKurali.Coz(o.Konsolide, CalismaFirmalari.Coz(_yapilandirma), PatronTicariSecenekleri.Coz(o.Ticari, null), null);
@@ -863,7 +863,7 @@ public sealed class PatronGrafikService : IPatronGrafikService
             ? new DateTime(son.Year, son.Month, 1).AddMonths(-(VarsayilanAySayisi - 1))
                 .ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture)
             : baslangic;
-        return PatronTarihAraligi.Coz(ilk, son.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture), bugun, maxAralikGun: 1098);
+        return PatronTarihAraligi.Coz(ilk, son.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture), bugun, azamiGun: 1098);
     }
 
     private PatronFirmaSecimi.Sonuc Sec(string firma)

@@ -749,7 +749,7 @@ public sealed class PatronRaporService(
         // have a cost.
         var maliyeti = satis && maliyetli.Count > 0
             ? PatronHesapHesabi.Yuvarla(maliyetli.Sum(s => s.Maliyet!.Value)) : (decimal?)null;
-        var kar = maliyeti is null ? null : PatronHesapHesabi.Yuvarla(maliyetli.Sum(s => s.Tutar) - maliyeti.Value);
+        decimal? kar = maliyeti is null ? null : PatronHesapHesabi.Yuvarla(maliyetli.Sum(s => s.Tutar) - maliyeti.Value);
 
         // Kâr kapsam oranı: maliyeti bilinen satırların tutarının toplam tutara oranı.
         var kapsam = satis && toplamTutar > 0
