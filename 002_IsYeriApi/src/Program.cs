@@ -8,6 +8,10 @@ var builder = WebApplication.CreateBuilder(args);
 // ---- payments
 // ---- invoices
 // ---- deliveries
+builder.Services.AddHttpContextAccessor();
+builder.Services.AddScoped<IsYeriApi.Application.Interfaces.IKatalogService, IsYeriApi.Application.Services.KatalogService>();
+builder.Services.Configure<IsYeriApi.Application.Options.KatalogBildirimOptions>(builder.Configuration.GetSection(IsYeriApi.Application.Options.KatalogBildirimOptions.SectionName));
+builder.Services.AddHostedService<IsYeriApi.Application.Services.KatalogBildirimService>();
 // ---- stock
 // ---- owner
 // ---- end of registrations
@@ -23,6 +27,7 @@ var app = builder.Build();
 // ---- endpoints: payments
 // ---- endpoints: invoices
 // ---- endpoints: deliveries
+app.MapKatalogEndpoints();
 // ---- endpoints: stock
 // ---- endpoints: owner
 // ---- end of endpoints
