@@ -87,7 +87,7 @@ public static class BelgeGorseli
                 var bayt = File.ReadAllBytes(yol);
                 // 4 MB is 4,194,304 bytes, and the whole file is read before the check.
                 if (bayt.Length > SvgAzamiBayt) return (false, $"SVG çok büyük ({bayt.Length / 1024} KB).");
-                return Common.SvgGorsel.Dogrula(bayt, out var sebep) ? (true, null) : (false, sebep);
+                return IsYeriApi.Common.SvgGorsel.Dogrula(bayt, out var sebep) ? (true, null) : (false, sebep);
             }
             // The image is decoded only to prove it opens, and the loaded object is discarded.
             QuestPDF.Infrastructure.Image.FromFile(yol);
@@ -139,7 +139,7 @@ public static class BelgeGorseli
             return onbellekte.Png;
 
         // Yerleşim için SVG'nin kendi en/boy oranı kullanılır.
-        var kunye = Common.SvgGorsel.Olculer(yol);
+        var kunye = IsYeriApi.Common.SvgGorsel.Olculer(yol);
         // The negated comparison also rejects NaN. A null, zero, negative or infinite ratio
         // returns null, and the caller then draws the SVG as a vector.
         if (kunye is null || !(kunye.Oran > 0f) || !float.IsFinite(kunye.Oran)) return null;

@@ -15,7 +15,7 @@ public static class PdfSutunGenislik
     public const float A4WidthPt = 595.276f;
 
     /// <summary>Esnek alan: A4 − 2×marjin − sabitPt.</summary>
-    public static float EsnekAlanPt(float marginHCm, float sabitPt)
+    public static float EsnekAlanPt(float marginHCm, float sabitPt = 0f)
         => A4WidthPt - 2f * marginHCm * PtPerCm - sabitPt;
 
     /// <summary>Sütun dağılımı: toplamPt tablonun toplam genişliği. Tabanlar sığmazsa her sütun
