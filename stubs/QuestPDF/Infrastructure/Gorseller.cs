@@ -1,6 +1,7 @@
 // Stands in for QuestPDF (not served by the package registry here): raster and SVG images.
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.Formats.Jpeg;
+using SixLabors.ImageSharp.Formats.Png;
 using SixLabors.ImageSharp.Processing;
 using Isg = SixLabors.ImageSharp.Image;
 
@@ -9,6 +10,9 @@ namespace QuestPDF.Infrastructure;
 /// <summary>Çözülmüş raster görsel. JPEG olduğu gibi gömülür; diğer biçimler PNG'ye çevrilir.</summary>
 public class Image : IDisposable
 {
+    /// <summary>PDFsharp'ın okuyabildiği tek PNG biçimi: 8 bit RGBA (kaynağın biçimi korunmaz).</summary>
+    private static readonly PngEncoder Png = new() { ColorType = PngColorType.RgbWithAlpha, BitDepth = PngBitDepth.Bit8 };
+
     private readonly byte[] _veri;
     private readonly bool _jpeg;
     internal int GenislikPx { get; }
@@ -30,7 +34,7 @@ public class Image : IDisposable
         using var img = Isg.Load(imageData, out var bicim);
         if (bicim.Name == "JPEG") return new Image(imageData, true, img.Width, img.Height);
         using var ms = new MemoryStream();
-        img.SaveAsPng(ms);
+        img.SaveAsPng(ms, Png);
         return new Image(ms.ToArray(), false, img.Width, img.Height);
     }
 
@@ -42,7 +46,7 @@ public class Image : IDisposable
         img.Mutate(x => x.Resize(genislikPx, 0));
         using var ms = new MemoryStream();
         if (_jpeg) img.SaveAsJpeg(ms, new JpegEncoder { Quality = 90 });
-        else img.SaveAsPng(ms);
+        else img.SaveAsPng(ms, Png);
         return ms.ToArray();
     }
 

@@ -132,8 +132,7 @@ internal sealed partial class SvgBelge
                     var yon = Bayrak();
                     var q = Nokta(goreli);
                     if (rx == 0 || ry == 0) yol.AddLine(p, q);
-                    else if (q != p)
-                        yol.AddArc(p, q, new XSize(rx, ry), aci, buyuk, yon ? XSweepDirection.Clockwise : XSweepDirection.Counterclockwise);
+                    else if (q != p) Yay(yol, p, q, rx, ry, aci, buyuk, yon);
                     p = q;
                     break;
                 }
@@ -149,5 +148,37 @@ internal sealed partial class SvgBelge
             if (onceki == 'Z' && SayiVar()) break;
         }
         return yol;
+    }
+
+    /// <summary>Uç noktalarıyla verilen eliptik yayı merkezine çevirip çeyrek dilimlik kübik eğrilerle çizer.</summary>
+    private static void Yay(XGraphicsPath yol, XPoint p, XPoint q, double rx, double ry, double aciDerece, bool buyuk, bool yon)
+    {
+        var fi = aciDerece * Math.PI / 180;
+        double cos = Math.Cos(fi), sin = Math.Sin(fi);
+        double dx = (p.X - q.X) / 2, dy = (p.Y - q.Y) / 2;
+        double x1 = cos * dx + sin * dy, y1 = -sin * dx + cos * dy;
+        var l = x1 * x1 / (rx * rx) + y1 * y1 / (ry * ry);
+        if (l > 1) { rx *= Math.Sqrt(l); ry *= Math.Sqrt(l); }
+        var pay = rx * rx * ry * ry - rx * rx * y1 * y1 - ry * ry * x1 * x1;
+        var payda = rx * rx * y1 * y1 + ry * ry * x1 * x1;
+        var k = Math.Sqrt(Math.Max(0, pay / payda)) * (buyuk == yon ? -1 : 1);
+        double cx1 = k * rx * y1 / ry, cy1 = -k * ry * x1 / rx;
+        double cx = cos * cx1 - sin * cy1 + (p.X + q.X) / 2, cy = sin * cx1 + cos * cy1 + (p.Y + q.Y) / 2;
+        static double Aci(double ux, double uy, double vx, double vy) => Math.Atan2(ux * vy - uy * vx, ux * vx + uy * vy);
+        double ux = (x1 - cx1) / rx, uy = (y1 - cy1) / ry, vx = (-x1 - cx1) / rx, vy = (-y1 - cy1) / ry;
+        var bas = Aci(1, 0, ux, uy);
+        var fark = Aci(ux, uy, vx, vy);
+        if (!yon && fark > 0) fark -= 2 * Math.PI;
+        else if (yon && fark < 0) fark += 2 * Math.PI;
+        var n = Math.Max(1, (int)Math.Ceiling(Math.Abs(fark) / (Math.PI / 2) - 1e-9));
+        var d = fark / n;
+        var t = 4 / 3d * Math.Tan(d / 4);
+        XPoint N(double a) => new(cx + rx * Math.Cos(a) * cos - ry * Math.Sin(a) * sin, cy + rx * Math.Cos(a) * sin + ry * Math.Sin(a) * cos);
+        XVector T(double a) => new(-rx * Math.Sin(a) * cos - ry * Math.Cos(a) * sin, -rx * Math.Sin(a) * sin + ry * Math.Cos(a) * cos);
+        for (var i = 0; i < n; i++)
+        {
+            double a1 = bas + i * d, a2 = a1 + d;
+            yol.AddBezier(i == 0 ? p : N(a1), N(a1) + t * T(a1), N(a2) - t * T(a2), i == n - 1 ? q : N(a2));
+        }
     }
 }
