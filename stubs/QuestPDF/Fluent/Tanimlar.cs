@@ -108,7 +108,6 @@ public class TextSpanDescriptor
 
     public TextSpanDescriptor FontSize(float value) => Degistir(s => s with { Boyut = value });
     public TextSpanDescriptor FontColor(string color) => Degistir(s => s with { Renk = color });
-    public TextSpanDescriptor FontFamily(string family) => Degistir(s => s with { Aile = family });
     public TextSpanDescriptor Bold() => Degistir(s => s with { Kalin = true });
     public TextSpanDescriptor SemiBold() => Bold();
     public TextSpanDescriptor Italic() => Degistir(s => s with { Italik = true });

@@ -6,8 +6,8 @@ namespace QuestPDF.Helpers;
 
 public class PageSize
 {
-    public float Width { get; }
-    public float Height { get; }
+    internal float Width { get; }
+    internal float Height { get; }
 
     public PageSize(float width, float height, Unit unit = Unit.Point)
     {

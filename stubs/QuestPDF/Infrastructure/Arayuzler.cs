@@ -43,10 +43,9 @@ internal static class Birimler
     internal static float Nokta(float deger, Unit birim) => birim == Unit.Centimetre ? deger * 72f / 2.54f : deger;
 }
 
-/// <summary>Yazı biçimi; boş alanlar üstteki biçimden gelir.</summary>
+/// <summary>Yazı biçimi; boş alanlar üstteki biçimden gelir. Her aile DejaVu Sans ile basılır.</summary>
 public record TextStyle
 {
-    internal string? Aile { get; init; }
     internal float? Boyut { get; init; }
     internal string? Renk { get; init; }
     internal bool? Kalin { get; init; }
@@ -56,9 +55,9 @@ public record TextStyle
     internal float? SatirYuksekligi { get; init; }
     internal float? HarfAraligi { get; init; }
 
-    public static TextStyle Default { get; } = new();
+    internal static TextStyle Default { get; } = new();
 
-    public TextStyle FontFamily(string aile) => this with { Aile = aile };
+    public TextStyle FontFamily(string aile) => this;
     public TextStyle FontSize(float boyut) => this with { Boyut = boyut };
     public TextStyle FontColor(string renk) => this with { Renk = renk };
     public TextStyle LineHeight(float oran) => this with { SatirYuksekligi = oran };
@@ -66,7 +65,6 @@ public record TextStyle
     /// <summary>Bu biçimin üstüne <paramref name="ust"/>'in dolu alanlarını yazar.</summary>
     internal TextStyle Ustune(TextStyle? ust) => ust is null ? this : new TextStyle
     {
-        Aile = ust.Aile ?? Aile,
         Boyut = ust.Boyut ?? Boyut,
         Renk = ust.Renk ?? Renk,
         Kalin = ust.Kalin ?? Kalin,
