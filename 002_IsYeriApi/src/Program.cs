@@ -15,6 +15,16 @@ builder.Services.AddSingleton<IsYeriApi.Application.Interfaces.ICokmeKanitKaynag
 builder.Services.AddSingleton<IsYeriApi.Application.Interfaces.IGuncelleyiciGorevi, IsYeriApi.Infrastructure.Sistem.ZamanlayiciGuncelleyiciGorevi>();
 builder.Services.AddSingleton<IsYeriApi.Application.Interfaces.IServisKaydi, IsYeriApi.Infrastructure.Sistem.WindowsServisKaydi>();
 builder.Services.AddSingleton<IsYeriApi.Application.Interfaces.ITunelHazirlik, IsYeriApi.Infrastructure.Sistem.CloudflaredHazirlik>();
+builder.Services.Configure<IsYeriApi.Application.Options.LogRetentionOptions>(builder.Configuration.GetSection(IsYeriApi.Application.Options.LogRetentionOptions.SectionName));
+builder.Services.AddSingleton<IsYeriApi.Application.Interfaces.ISurecCalistirici, IsYeriApi.Infrastructure.Sistem.SurecCalistirici>();
+builder.Services.AddSingleton<IsYeriApi.Application.Services.SqlOrnekKesfi>();
+builder.Services.AddSingleton<IsYeriApi.Application.Services.TunelKurucu>();
+builder.Services.AddSingleton<IsYeriApi.Security.LisansSaglayici>();
+builder.Services.AddSingleton<IsYeriApi.Security.SistemAskiSaglayici>();
+builder.Services.AddSingleton<IsYeriApi.Security.EtkinKademeSaglayici>();
+Microsoft.Extensions.DependencyInjection.Extensions.ServiceCollectionDescriptorExtensions.TryAddSingleton<IsYeriApi.Application.Services.KritikIsSayaci>(builder.Services);
+builder.Services.AddHostedService<IsYeriApi.Application.Services.LogRetentionService>();
+builder.Services.AddHostedService<IsYeriApi.Application.Services.KilitCozucuService>();
 // ---- accounts
 // ---- payments
 builder.Services.Configure<IsYeriApi.Application.Options.WebOdemeOptions>(builder.Configuration.GetSection(IsYeriApi.Application.Options.WebOdemeOptions.SectionName));

@@ -168,14 +168,14 @@ public sealed class KilitCozucuService : BackgroundService
                 // Send type 2 is what this repair passes for a document already at the tax
                 // authority. The result is only logged; success is decided by the GİB number read
                 // afterwards.
-                var sonuc = await mikro.FaturaToEFaturaAsync(aday.Seri, aday.Sira, gonderimTipi: 2, durum.SubeNo, ct);
+                var sonuc = await mikro.FaturaToEFaturaAsync(aday.Seri, aday.Sira, islemTipi: 2, durum.SubeNo, ct);
 
                 var gibNo = await repo.GibNoAsync(aday.Seri, aday.Sira, ct);
                 // Without a GİB number the queue row is not marked sent. The document stays a
                 // candidate for later runs, within the 7-day window and the 200-row limit.
                 if (gibNo is not null)
                 {
-                    await kuyruk.DurumYazAsync(aday.Id, "GONDERILDI", gibNo, kaynak: null, ct: ct);
+                    await kuyruk.DurumYazAsync(aday.Id, "GONDERILDI", gibNo, hata: null, ct: ct);
                     onarilan++;
                     _logger.LogWarning("MUTABAKAT TAMAM — {Seri}-{Sira} → {GibNo} (EFR damgası {Damga} satır).", aday.Seri, aday.Sira, gibNo, damga);
                 }
