@@ -63,3 +63,18 @@ public class KurulumKurallariTests
         Assert.Equal("1.2.31 (abc)", SurumKarsilastirma.Gosterim("1.2.31+abc/1234"));
     }
 }
+
+public class LisansKademeTests
+{
+    [Theory]
+    [InlineData(" Salt_Okunur ", SistemAskiKademe.SaltOkunur, false)]
+    [InlineData("ASKI", SistemAskiKademe.Aski, false)]
+    [InlineData("", SistemAskiKademe.Normal, false)]
+    [InlineData(null, SistemAskiKademe.Normal, false)]
+    [InlineData("kapali", SistemAskiKademe.Normal, true)]
+    public void Ham_kademe_cozulur_taninmayan_isaretlenir(string? ham, SistemAskiKademe beklenen, bool taninmadi)
+    {
+        Assert.Equal(beklenen, LisansKademeEslemesi.Coz(ham, out var t));
+        Assert.Equal(taninmadi, t);
+    }
+}
