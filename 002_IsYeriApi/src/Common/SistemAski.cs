@@ -11,19 +11,6 @@ public enum SistemAskiKademe
     SaltOkunur = 3,
 }
 
-public sealed record SistemAskiDurumu(SistemAskiKademe Kademe, string? Mesaj)
-{
-    public static SistemAskiDurumu Normal { get; } = new(SistemAskiKademe.Normal, null);
-}
-
-public enum AskiKarari
-{
-    Gec,
-    UyariBasligiEkle,
-    SaltOkunur403,
-    Aski503,
-}
-
 /// <summary>Askı kapısının karar tablosu: kademe, metot ve yol sonucu belirler.</summary>
 public static class SistemAski
 {
