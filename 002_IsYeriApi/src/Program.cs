@@ -1,8 +1,57 @@
+using System.Threading.RateLimiting;
+using IsYeriApi.Application.Interfaces;
+using IsYeriApi.Application.Options;
+using IsYeriApi.Application.Services;
+using IsYeriApi.Common;
 using IsYeriApi.Endpoints;
+using IsYeriApi.Infrastructure.Data;
+using IsYeriApi.Infrastructure.Repositories;
+using IsYeriApi.Middleware;
+using IsYeriApi.Security;
 
 var builder = WebApplication.CreateBuilder(args);
 
 // ---- core: options, connection factory, authentication, logging
+var yapilandirma = builder.Configuration;
+builder.Services.Configure<ApiSecurityOptions>(yapilandirma.GetSection(ApiSecurityOptions.SectionName));
+builder.Services.Configure<MikroApiOptions>(yapilandirma.GetSection(MikroApiOptions.SectionName));
+builder.Services.Configure<SaticiOptions>(yapilandirma.GetSection(SaticiOptions.SectionName));
+builder.Services.Configure<IstemciHizLimitiOptions>(yapilandirma.GetSection(IstemciHizLimitiOptions.SectionName));
+builder.Services.AyarOkuyucuKaydet(yapilandirma, MikroDamgaKurali.Oku);
+var dosyaLogu = new FileLoggerProvider(Path.Combine(builder.Environment.ContentRootPath, "logs"));
+builder.Logging.AddProvider(dosyaLogu);
+builder.Services.AddSingleton(dosyaLogu);
+builder.Services.AddHostedService<FileLoggerFlushService>();
+builder.Services.AddMemoryCache();
+builder.Services.AddSingleton<SqlConnectionFactory>();
+builder.Services.AddScoped<IAuthRepository, AuthRepository>();
+builder.Services.AddScoped<IAuthTokenRepository, AuthTokenRepository>();
+builder.Services.AddScoped<IAuthService, AuthService>();
+builder.Services.AddScoped<IAuthScopeService, AuthScopeService>();
+builder.Services.AddSingleton<ILoginAttemptTracker, LoginAttemptTracker>();
+builder.Services.AddScoped<KullaniciYonetimiRepository>();
+builder.Services.AddScoped<IKullaniciYonetimiRepository>(sp => sp.GetRequiredService<KullaniciYonetimiRepository>());
+builder.Services.AddScoped<IGelistiriciHesabiRepository>(sp => sp.GetRequiredService<KullaniciYonetimiRepository>());
+builder.Services.AddScoped<KullaniciYonetimiService>();
+builder.Services.AddScoped<IApiKullanimLogRepository, ApiKullanimLogRepository>();
+builder.Services.AddSingleton<ApiKullanimLogWriter>();
+builder.Services.AddHostedService(sp => sp.GetRequiredService<ApiKullanimLogWriter>());
+builder.Services.AddTransient<MikroApiSiraHandler>();
+builder.Services.AddHttpClient(MikroApiClient.HttpClientName).AddHttpMessageHandler<MikroApiSiraHandler>();
+builder.Services.AddSingleton<IMikroApiClient, MikroApiClient>();
+builder.Services.AddSingleton<IKullaniciHizLimiti, KullaniciHizLimiti>();
+builder.Services.AddScoped<ISistemAskiRepository, SistemAskiRepository>();
+builder.Services.AddScoped<ILisansRepository, LisansRepository>();
+builder.Services.AddSingleton<SistemAskiSaglayici>();
+builder.Services.AddSingleton<LisansSaglayici>();
+builder.Services.AddSingleton<EtkinKademeSaglayici>();
+builder.Services.AddRateLimiter(o =>
+{
+    o.RejectionStatusCode = StatusCodes.Status429TooManyRequests;
+    foreach (var (ad, dakikalik) in new[] { ("login", 10), ("messaging", 60), ("notifications", 30), ("pos-non3d", 10) })
+        o.AddPolicy(ad, ctx => RateLimitPartition.GetFixedWindowLimiter(IstemciIpCozumleyici.Coz(ctx) ?? "",
+            _ => new FixedWindowRateLimiterOptions { PermitLimit = dakikalik, Window = TimeSpan.FromMinutes(1) }));
+});
 // ---- setup
 builder.Services.Configure<IsYeriApi.Application.Options.LisansOptions>(builder.Configuration.GetSection(IsYeriApi.Application.Options.LisansOptions.SectionName));
 builder.Services.Configure<IsYeriApi.Application.Options.ModulOptions>(builder.Configuration.GetSection(IsYeriApi.Application.Options.ModulOptions.SectionName));
@@ -34,9 +83,21 @@ builder.Services.AddHostedService<IsYeriApi.Application.Services.KatalogBildirim
 var app = builder.Build();
 
 // ---- middlewares (core), in the order their comments imply
+app.UseApiKullanimLogging();
+app.UseCalismaFirmasi();
+app.UseApiKeyAuthentication();
+app.UseRouting();
+app.UseAppVersionGate();
+app.UseLisansModulGate();
+app.UseSistemAskiGate();
+app.UseRateLimiter();
+app.UsePresencePiggyback();
 // ---- end of middlewares
 
 // ---- endpoints: core
+app.MapHealthEndpoints();
+app.MapAuthEndpoints();
+app.MapKullaniciYonetimiEndpoints();
 // ---- endpoints: setup
 app.MapIstemciEndpoints();
 // ---- endpoints: accounts
