@@ -46,3 +46,6 @@ public sealed record GeriBildirimMesajDto(
     bool Gelistirici,
     string Icerik,
     DateTime OlusturmaT);
+
+/// <summary>Konuya yazılan mesaj.</summary>
+public sealed record GeriBildirimMesajIstek(string? Icerik);
