@@ -80,7 +80,7 @@ public static class PosEndpoints
 
         try
         {
-            var oneriler = await cariService.AraKartOdemeAsync(metin, plasiyerKod: null, limit: limit ?? 0, ctx.RequestAborted);
+            var oneriler = await cariService.PosCariAraAsync(metin!, limit ?? 0, null!);
             if (login.MikroKullaniciNo is not null)
             {
                 oneriler = [.. oneriler.Where(dto
