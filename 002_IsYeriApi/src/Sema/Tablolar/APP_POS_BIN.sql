@@ -4,6 +4,6 @@ CREATE TABLE dbo.APP_POS_BIN (
     banka_kodu nvarchar(20),
     banka_adi nvarchar(100),
     kart_tipi nvarchar(20),
-    kart_markasi nvarchar(20),
-    ticari bit NOT NULL DEFAULT (0)
+    kart_kategori nvarchar(20),
+    logo_dosya nvarchar(100)
 );

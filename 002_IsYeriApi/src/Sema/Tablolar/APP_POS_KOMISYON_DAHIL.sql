@@ -1,7 +1,10 @@
 IF OBJECT_ID(N'dbo.APP_POS_KOMISYON_DAHIL', N'U') IS NULL
 CREATE TABLE dbo.APP_POS_KOMISYON_DAHIL (
-    banka_kod nvarchar(20) NOT NULL PRIMARY KEY,
-    dahil bit NOT NULL DEFAULT (0),
+    scope_tip nvarchar(1) NOT NULL,
+    scope_deger nvarchar(40) NOT NULL,
+    taksitler nvarchar(100),
+    configured bit NOT NULL DEFAULT (1),
     guncelleyen_id int,
-    guncelleme_tarih datetime2(0)
+    guncelleme_t datetime2(0),
+    PRIMARY KEY (scope_tip, scope_deger)
 );
