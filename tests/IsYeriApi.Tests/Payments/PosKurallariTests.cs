@@ -7,6 +7,34 @@ namespace IsYeriApi.Tests.Payments;
 
 public sealed class PosKurallariTests
 {
+    private static BinAralikSonucRow Aralik(int banka = 1, int kategori = 1, string kategoriAd = "CREDIT", bool aktif = true)
+        => new("Ziraat", "ZIRAAT", "VISA", kategoriAd, "Bankkart", "ziraat.png", aktif, banka, kategori);
+
+    [Fact]
+    public void Bin_karari_banka_ve_kategori_belirsizliginde_taksit_kapali()
+    {
+        var tam = PosService.BinKarariVer("45436012", true, Aralik(banka: 3, kategori: 2), null);
+        Assert.True(tam.Taninan);
+        Assert.True(tam.TaksitYapilabilir);
+        Assert.Equal("logo_banka/ziraat.png", tam.LogoUrl);
+
+        var cokBanka = PosService.BinKarariVer("454360", false, Aralik(banka: 2), "VISA");
+        Assert.False(cokBanka.Taninan);
+        Assert.False(cokBanka.TaksitYapilabilir);
+
+        Assert.False(PosService.BinKarariVer("454360", false, Aralik(kategori: 2), null).TaksitYapilabilir);
+        Assert.False(PosService.BinKarariVer("45436012", true, Aralik(kategoriAd: "DEBIT"), null).TaksitYapilabilir);
+        Assert.False(PosService.BinKarariVer("45436012", true, Aralik(aktif: false), null).TaksitYapilabilir);
+    }
+
+    [Fact]
+    public void Mutabakat_tutari_kurus_ya_da_lira_olarak_eslesir()
+    {
+        Assert.True(Pos3dMutabakatService.TutarEsitMi(125.50m, 125.50m));
+        Assert.True(Pos3dMutabakatService.TutarEsitMi(12550m, 125.50m));
+        Assert.False(Pos3dMutabakatService.TutarEsitMi(125.52m, 125.50m));
+    }
+
     [Fact]
     public void Portal_taksit_tavani_banka_ozel_yalniz_acquirer_ayniysa()
     {
