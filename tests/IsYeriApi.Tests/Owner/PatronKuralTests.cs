@@ -36,6 +36,13 @@ public class PatronKuralTests
         Assert.Equal(new PatronProjeRolu.Sonuc(null, false), PatronProjeRolu.Coz("X1", "Genel", siniflar));
     }
 
+    [Theory]
+    [InlineData(2, 10, true)]   // %20 sınırı dahil
+    [InlineData(1, 10, false)]
+    [InlineData(5, 0, false)]   // hareket yoksa ölçülemez
+    public void Doluluk_yuzde_yirmiden_anlamlidir(int dolu, int toplam, bool anlamli)
+        => Assert.Equal(anlamli, PatronDoluluk.Olc("proje", "Proje kodu", dolu, toplam).Anlamli);
+
     [Fact]
     public void Cari_anahtari_gecerli_vergi_nosunu_unvana_tercih_eder()
     {
