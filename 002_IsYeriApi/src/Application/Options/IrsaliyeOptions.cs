@@ -17,8 +17,8 @@ public sealed class IrsaliyeOptions
     /// These defaults use the current Turkish year when the object is built. Coz replaces them with
     /// the year it is given.
     /// </summary>
-    public string? Seri { get; init; } = Common.SeriYili.Coz(LorrelinSeri, Common.TrZaman.Simdi().Year);
-    public string? OncekiYilSerisi { get; init; } = Common.SeriYili.Coz(LorrelinSeri, Common.TrZaman.Simdi().Year - 1);
+    public string? Seri { get; init; } = IsYeriApi.Common.SeriYili.Coz(LorrelinSeri, IsYeriApi.Common.TrZaman.Simdi().Year);
+    public string? OncekiYilSerisi { get; init; } = IsYeriApi.Common.SeriYili.Coz(LorrelinSeri, IsYeriApi.Common.TrZaman.Simdi().Year - 1);
     public IReadOnlyList<int> Depolar { get; init; } = LorrelinDepolar;
     public bool? EIrsaliyeKaydi { get; init; } = true;
     public bool? TasiyiciAliciCari { get; init; } = true;
@@ -27,18 +27,18 @@ public sealed class IrsaliyeOptions
     public string PdfXsltGuid { get; init; } = LorrelinPdfXsltGuid;
 
     public static IrsaliyeOptions Oku(IConfiguration yapilandirma, int? yil = null) =>
-        Coz(Common.AyarBolumu.Ac(yapilandirma, SectionName), yil);
+        Coz(IsYeriApi.Common.AyarBolumu.Ac(yapilandirma, SectionName), yil);
 
     /// Geçersiz yazılmış ayarlar boş bırakılır ve Gecersizler'e eklenir.
-    public static IrsaliyeOptions Coz(Common.AyarBolumu bolum, int? yil = null)
+    public static IrsaliyeOptions Coz(IsYeriApi.Common.AyarBolumu bolum, int? yil = null)
     {
         var gecersizler = new HashSet<string>(StringComparer.Ordinal);
         // Passing yil pins the year, and the previous-year series uses yil - 1.
-        var yilDegeri = yil ?? Common.TrZaman.Simdi().Year;
+        var yilDegeri = yil ?? IsYeriApi.Common.TrZaman.Simdi().Year;
         var sablon = bolum.Metin("Seri", LorrelinSeri);
-        var seri = sablon is null ? null : Common.SeriYili.Coz(sablon, yilDegeri);
+        var seri = sablon is null ? null : IsYeriApi.Common.SeriYili.Coz(sablon, yilDegeri);
         // A previous-year series exists only for a template that depends on the year.
-        var oncekiSeri = Common.SeriYili.YilliMi(sablon) ? Common.SeriYili.Coz(sablon, yilDegeri - 1) : null;
+        var oncekiSeri = IsYeriApi.Common.SeriYili.YilliMi(sablon) ? IsYeriApi.Common.SeriYili.Coz(sablon, yilDegeri - 1) : null;
         // A series over 20 characters or with leftover braces, meaning an unresolved placeholder,
         // clears both the current and previous series.
         if ((seri is not null && seri.Length > SeriAzamiUzunluk) || seri?.IndexOfAny(['{', '}']) >= 0)
