@@ -11,6 +11,21 @@ public enum SistemAskiKademe
     SaltOkunur = 3,
 }
 
+public sealed record SistemAskiDurumu(SistemAskiKademe Kademe, string? Mesaj)
+{
+    /// <summary>Kayıt yokken ya da okunamadığında geçerli olan durum.</summary>
+    public static SistemAskiDurumu Normal { get; } = new(SistemAskiKademe.Normal, null);
+}
+
+/// <summary>Askı kapısının bir istek için kararı.</summary>
+public enum AskiKarari
+{
+    Gec,
+    UyariBasligiEkle,
+    SaltOkunur403,
+    Aski503,
+}
+
 /// <summary>Askı kapısının karar tablosu: kademe, metot ve yol sonucu belirler.</summary>
 public static class SistemAski
 {
