@@ -13,9 +13,11 @@ public enum SistemAskiKademe
 
 public sealed record SistemAskiDurumu(SistemAskiKademe Kademe, string? Mesaj)
 {
+    /// <summary>Kayıt yokken ya da okunamadığında geçerli olan durum.</summary>
     public static SistemAskiDurumu Normal { get; } = new(SistemAskiKademe.Normal, null);
 }
 
+/// <summary>Askı kapısının bir istek için kararı.</summary>
 public enum AskiKarari
 {
     Gec,
