@@ -61,6 +61,7 @@ builder.Services.AddSingleton<IsYeriApi.Application.Services.LisansIstemcisi>();
 builder.Services.AddSingleton<IsYeriApi.Application.Services.SemaKurucu>();
 builder.Services.AddSingleton<IsYeriApi.Application.Services.BakimDurumu>();
 builder.Services.AddSingleton<IsYeriApi.Application.Interfaces.ICokmeKanitKaynagi, IsYeriApi.Infrastructure.Sistem.OlayGunluguKanitKaynagi>();
+builder.Services.AddSingleton<IsYeriApi.Infrastructure.Sistem.ApiCokmeDefteri>();
 builder.Services.AddSingleton<IsYeriApi.Application.Interfaces.IGuncelleyiciGorevi, IsYeriApi.Infrastructure.Sistem.ZamanlayiciGuncelleyiciGorevi>();
 builder.Services.AddSingleton<IsYeriApi.Application.Interfaces.IServisKaydi, IsYeriApi.Infrastructure.Sistem.WindowsServisKaydi>();
 builder.Services.AddSingleton<IsYeriApi.Application.Interfaces.ITunelHazirlik, IsYeriApi.Infrastructure.Sistem.CloudflaredHazirlik>();
@@ -68,12 +69,12 @@ builder.Services.Configure<IsYeriApi.Application.Options.LogRetentionOptions>(bu
 builder.Services.AddSingleton<IsYeriApi.Application.Interfaces.ISurecCalistirici, IsYeriApi.Infrastructure.Sistem.SurecCalistirici>();
 builder.Services.AddSingleton<IsYeriApi.Application.Services.SqlOrnekKesfi>();
 builder.Services.AddSingleton<IsYeriApi.Application.Services.TunelKurucu>();
-builder.Services.AddSingleton<IsYeriApi.Security.LisansSaglayici>();
-builder.Services.AddSingleton<IsYeriApi.Security.SistemAskiSaglayici>();
-builder.Services.AddSingleton<IsYeriApi.Security.EtkinKademeSaglayici>();
 Microsoft.Extensions.DependencyInjection.Extensions.ServiceCollectionDescriptorExtensions.TryAddSingleton<IsYeriApi.Application.Services.KritikIsSayaci>(builder.Services);
 builder.Services.AddHostedService<IsYeriApi.Application.Services.LogRetentionService>();
 builder.Services.AddHostedService<IsYeriApi.Application.Services.KilitCozucuService>();
+builder.Services.AddScoped<IsYeriApi.Application.Interfaces.IKilitCozucuRepository, IsYeriApi.Infrastructure.Repositories.KilitCozucuRepository>();
+builder.Services.AddScoped<IsYeriApi.Application.Interfaces.IKilitOlcumRepository, IsYeriApi.Infrastructure.Repositories.KilitOlcumRepository>();
+builder.Services.AddScoped<IsYeriApi.Application.Interfaces.ISistemUyariAliciRepository, IsYeriApi.Infrastructure.Repositories.SistemUyariAliciRepository>();
 // ---- accounts
 // ---- payments
 builder.Services.Configure<IsYeriApi.Application.Options.WebOdemeOptions>(builder.Configuration.GetSection(IsYeriApi.Application.Options.WebOdemeOptions.SectionName));
