@@ -53,6 +53,8 @@ builder.Services.AddRateLimiter(o =>
             _ => new FixedWindowRateLimiterOptions { PermitLimit = dakikalik, Window = TimeSpan.FromMinutes(1) }));
 });
 // ---- setup
+// The wizard writes its choices (connection string, keys, licence) to appsettings.Kurulum.json beside the program; it is read and reloaded as configuration.
+builder.Configuration.AddJsonFile(IsYeriApi.Common.Kurulum.DosyaYolu(AppContext.BaseDirectory), optional: true, reloadOnChange: true);
 builder.Services.Configure<IsYeriApi.Application.Options.LisansOptions>(builder.Configuration.GetSection(IsYeriApi.Application.Options.LisansOptions.SectionName));
 builder.Services.Configure<IsYeriApi.Application.Options.ModulOptions>(builder.Configuration.GetSection(IsYeriApi.Application.Options.ModulOptions.SectionName));
 builder.Services.Configure<IsYeriApi.Application.Options.AppVersionGateOptions>(builder.Configuration.GetSection(IsYeriApi.Application.Options.AppVersionGateOptions.SectionName));
