@@ -84,6 +84,7 @@ var app = builder.Build();
 
 // ---- middlewares (core), in the order their comments imply
 app.UseApiKullanimLogging();
+app.UseSistemAskiYonetimUcu();
 app.UseCalismaFirmasi();
 app.UseApiKeyAuthentication();
 app.UseRouting();

@@ -68,6 +68,18 @@ public class KimlikTests(ApiFabrikasi fabrika)
     }
 
     [Fact]
+    public async Task Aski_ucu_anahtarsiz_gorunmez()
+    {
+        using var kapali = fabrika.CreateClient();
+        Assert.Equal(HttpStatusCode.NotFound, (await kapali.GetAsync("/sistem/aski")).StatusCode);
+        using var istemci = Istemci(("Security:AskiKey", "aski-anahtari"));
+        var yanlis = new HttpRequestMessage(HttpMethod.Get, "/sistem/aski") { Headers = { { "x-aski-key", "baska" } } };
+        Assert.Equal(HttpStatusCode.NotFound, (await istemci.SendAsync(yanlis)).StatusCode);
+        var gecersiz = new HttpRequestMessage(HttpMethod.Post, "/sistem/aski?kademe=7") { Headers = { { "x-aski-key", "aski-anahtari" } } };
+        Assert.Equal(HttpStatusCode.BadRequest, (await istemci.SendAsync(gecersiz)).StatusCode);
+    }
+
+    [Fact]
     public async Task Giris_eksik_alanla_400_ve_hiz_siniri_429()
     {
         using var istemci = fabrika.CreateClient();
