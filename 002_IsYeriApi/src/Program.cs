@@ -65,6 +65,40 @@ builder.Services.AddSingleton<IsYeriApi.Application.Interfaces.IGuncelleyiciGore
 builder.Services.AddSingleton<IsYeriApi.Application.Interfaces.IServisKaydi, IsYeriApi.Infrastructure.Sistem.WindowsServisKaydi>();
 builder.Services.AddSingleton<IsYeriApi.Application.Interfaces.ITunelHazirlik, IsYeriApi.Infrastructure.Sistem.CloudflaredHazirlik>();
 // ---- accounts
+builder.Services.Configure<CariOptions>(yapilandirma.GetSection(CariOptions.SectionName));
+builder.Services.Configure<PortalDavetOptions>(yapilandirma.GetSection(PortalDavetOptions.SectionName));
+builder.Services.Configure<FirebaseOptions>(yapilandirma.GetSection(FirebaseOptions.SectionName));
+builder.Services.Configure<WnsOptions>(yapilandirma.GetSection(WnsOptions.SectionName));
+builder.Services.AddSingleton(TimeProvider.System);
+builder.Services.AddHttpClient();
+builder.Services.AddHttpClient(IsYeriApi.Infrastructure.Messaging.FcmRoleIstemcisi.HttpClientAdi);
+builder.Services.AddScoped<ICariAcmaRepository, CariAcmaRepository>();
+builder.Services.AddScoped<ICariAcmaService, CariAcmaService>();
+builder.Services.AddScoped<ICariNotRepository, CariNotRepository>();
+builder.Services.AddScoped<CariNotService>();
+builder.Services.AddScoped<ICariVirmanRepository, CariVirmanRepository>();
+builder.Services.AddScoped<IBelgeCariTasimaRepository, BelgeCariTasimaRepository>();
+builder.Services.AddScoped<IPortalHesapRepository, PortalHesapRepository>();
+builder.Services.AddScoped<IPortalHesapService, PortalHesapService>();
+builder.Services.AddScoped<IPortalBildirimAliciRepository, PortalBildirimAliciRepository>();
+builder.Services.AddScoped<IPlasiyerRepository, PlasiyerRepository>();
+builder.Services.AddScoped<IPlasiyerService, PlasiyerService>();
+builder.Services.AddScoped<IDeviceTokenRepository, DeviceTokenRepository>();
+builder.Services.AddScoped<IEventLogRepository, EventLogRepository>();
+builder.Services.AddScoped<IMesajRepository, MesajRepository>();
+builder.Services.AddScoped<IMesajService, MesajService>();
+builder.Services.AddScoped<IPresenceRepository, PresenceRepository>();
+builder.Services.AddSingleton<IPresenceService, PresenceService>();
+builder.Services.AddSingleton<IsYeriApi.Infrastructure.Messaging.FcmKanalSaglayici>();
+builder.Services.AddSingleton<IsYeriApi.Infrastructure.Messaging.FcmRoleDurumu>();
+builder.Services.AddScoped<IsYeriApi.Infrastructure.Messaging.FcmRoleIstemcisi>();
+builder.Services.AddScoped<FirebaseNotificationService>();
+builder.Services.AddScoped<WnsNotificationService>();
+builder.Services.AddScoped(sp => new Lazy<FirebaseNotificationService>(sp.GetRequiredService<FirebaseNotificationService>));
+builder.Services.AddScoped(sp => new Lazy<IsYeriApi.Infrastructure.Messaging.FcmRoleIstemcisi>(sp.GetRequiredService<IsYeriApi.Infrastructure.Messaging.FcmRoleIstemcisi>));
+builder.Services.AddScoped<INotificationService, PushYonlendiriciService>();
+builder.Services.AddScoped<KullaniciPushGonderici>();
+builder.Services.AddSingleton<FirebaseIstemciAyariSaglayici>();
 // ---- payments
 builder.Services.Configure<IsYeriApi.Application.Options.WebOdemeOptions>(builder.Configuration.GetSection(IsYeriApi.Application.Options.WebOdemeOptions.SectionName));
 builder.Services.AddDataProtection();
@@ -101,6 +135,17 @@ app.MapKullaniciYonetimiEndpoints();
 // ---- endpoints: setup
 app.MapIstemciEndpoints();
 // ---- endpoints: accounts
+app.MapCariVirmanEndpoints();
+app.MapBelgeCariTasimaEndpoints();
+app.MapPortalHesapEndpoints();
+app.MapPlasiyerEndpoints();
+app.MapNotificationEndpoints();
+app.MapPushIstemciAyariEndpoints();
+app.MapMessagingEndpoints();
+app.MapMessagingUploadEndpoints();
+app.MapPresenceEndpoints();
+app.MapDeviceTokenEndpoints();
+app.MapEventEndpoints();
 // ---- endpoints: payments
 app.MapGroup("/odeme").MapWebOdemeEndpoints();
 // ---- endpoints: invoices

@@ -3,6 +3,7 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using IsYeriApi.Application.Options;
 using IsYeriApi.Contracts.Notifications;
+using IsYeriApi.Infrastructure.Messaging;
 using Microsoft.Extensions.Options;
 
 namespace IsYeriApi.Application.Services;

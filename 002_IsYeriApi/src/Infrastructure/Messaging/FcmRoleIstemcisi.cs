@@ -9,6 +9,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using IsYeriApi.Application.Interfaces;
 using IsYeriApi.Application.Options;
+using IsYeriApi.Application.Services;
 using IsYeriApi.Contracts.Notifications;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
