@@ -66,10 +66,34 @@ builder.Services.AddSingleton<IsYeriApi.Application.Interfaces.IServisKaydi, IsY
 builder.Services.AddSingleton<IsYeriApi.Application.Interfaces.ITunelHazirlik, IsYeriApi.Infrastructure.Sistem.CloudflaredHazirlik>();
 // ---- accounts
 // ---- payments
-builder.Services.Configure<IsYeriApi.Application.Options.WebOdemeOptions>(builder.Configuration.GetSection(IsYeriApi.Application.Options.WebOdemeOptions.SectionName));
+builder.Services.Configure<WebOdemeOptions>(yapilandirma.GetSection(WebOdemeOptions.SectionName));
+builder.Services.Configure<PosNon3dOptions>(yapilandirma.GetSection(PosNon3dOptions.SectionName));
+builder.Services.Configure<BkmBinOptions>(yapilandirma.GetSection(BkmBinOptions.SectionName));
 builder.Services.AddDataProtection();
-builder.Services.AddSingleton<IsYeriApi.Application.Services.WebOdemeKayitStore>();
-builder.Services.AddHttpClient<IsYeriApi.Application.Interfaces.IAkbankPosClient, IsYeriApi.Application.Services.AkbankPosClient>();
+builder.Services.AddSingleton<WebOdemeKayitStore>();
+builder.Services.AddScoped<IKasaRepository, KasaRepository>();
+builder.Services.AddScoped<IKasaService, KasaService>();
+builder.Services.AddSingleton<KasaDefteriExcelService>();
+builder.Services.AddSingleton<KasaPersonelExcelService>();
+builder.Services.AddSingleton(sp => new CekGorselDeposu(
+    Path.Combine(sp.GetRequiredService<IHostEnvironment>().ContentRootPath, "data", "cek-gorselleri")));
+builder.Services.AddScoped<ICekSenetRepository, CekSenetRepository>();
+builder.Services.AddScoped<ICekSenetService, CekSenetService>();
+builder.Services.AddScoped<ICekKarneRepository, CekKarneRepository>();
+builder.Services.AddScoped<IBankaRepository, BankaRepository>();
+builder.Services.AddScoped<IBankaService, BankaService>();
+builder.Services.AddScoped<IKartTahsilatRepository, KartTahsilatRepository>();
+builder.Services.AddScoped<IPosRepository, PosRepository>();
+builder.Services.AddSingleton<CardEncryptionService>();
+builder.Services.AddHttpClient<INestPayClient, NestPayClient>();
+builder.Services.AddHttpClient<IQnbVposClient, QnbVposClient>();
+builder.Services.AddHttpClient<IKuveytTurkClient, KuveytTurkClient>();
+builder.Services.AddHttpClient<IAkbankPosClient, AkbankPosClient>();
+builder.Services.AddScoped<IPosNon3dService, PosNon3dService>();
+builder.Services.AddHttpClient(BkmBinService.HttpClientName);
+builder.Services.AddScoped<IBkmBinService, BkmBinService>();
+builder.Services.AddHostedService<Pos3dTimeoutSweeperService>();
+builder.Services.AddHostedService<BkmBinFetcherService>();
 // ---- invoices
 // ---- deliveries
 builder.Services.AddHttpContextAccessor();
@@ -103,6 +127,12 @@ app.MapIstemciEndpoints();
 // ---- endpoints: accounts
 // ---- endpoints: payments
 app.MapGroup("/odeme").MapWebOdemeEndpoints();
+app.MapKasaEndpoints();
+app.MapCekSenetEndpoints();
+app.MapCekKarneEndpoints();
+app.MapBankaEndpoints();
+app.MapKartTahsilatEndpoints();
+app.MapPosNon3dEndpoints();
 // ---- endpoints: invoices
 // ---- endpoints: deliveries
 app.MapKatalogEndpoints();

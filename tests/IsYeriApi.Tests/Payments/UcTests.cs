@@ -1,0 +1,74 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Net.Sockets;
+using System.Text.Json;
+using Microsoft.AspNetCore.Hosting;
+using Xunit;
+
+namespace IsYeriApi.Tests.Payments;
+
+/// <summary>
+/// Kısmın uçları kendi başlangıcıyla: kimliksiz istek reddedilir; veritabanı isteyen uç, ayarlı
+/// bağlantı dizesiyle (bu makinede kapalı bir port) SQL Server'a gider ve ulaşamaz.
+/// </summary>
+[Collection("Api")]
+public sealed class UcTests(ApiFabrikasi fabrika)
+{
+    private HttpClient KapaliSqlIle()
+    {
+        var tcp = new TcpListener(IPAddress.Loopback, 0);
+        tcp.Start();
+        var port = ((IPEndPoint)tcp.LocalEndpoint).Port;
+        tcp.Stop();
+        return fabrika.WithWebHostBuilder(b =>
+        {
+            b.UseSetting("ConnectionStrings:DefaultConnection",
+                $"Server=127.0.0.1,{port};Database=isyeri;User ID=a;Password=b;Encrypt=False;Connect Timeout=1");
+            b.UseSetting("Security:ApiKey", "anahtar");
+        }).CreateClient();
+    }
+
+    private static async Task<string> Mesaj(HttpResponseMessage yanit)
+        => (await yanit.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("mesaj").GetString()!;
+
+    [Theory]
+    [InlineData("/kasa/tanimlar")]
+    [InlineData("/kasa/hareketler/excel")]
+    [InlineData("/cek-senet/portfoy")]
+    [InlineData("/cek-senet/karneler")]
+    [InlineData("/raporlar/kart-tahsilat/gunluk")]
+    [InlineData("/pos/gelistirici/non3d/durum")]
+    public async Task Kimliksiz_istek_reddedilir(string yol)
+    {
+        using var istemci = fabrika.CreateClient();
+        Assert.Equal(HttpStatusCode.Unauthorized, (await istemci.GetAsync(yol)).StatusCode);
+    }
+
+    [Fact]
+    public async Task Veritabani_isteyen_uc_ayarli_sql_servera_gider()
+    {
+        using var istemci = KapaliSqlIle();
+        var istek = new HttpRequestMessage(HttpMethod.Get, "/cek-senet/portfoy") { Headers = { { "x-api-key", "anahtar" } } };
+        var yanit = await istemci.SendAsync(istek);
+        Assert.True((int)yanit.StatusCode >= 500);
+        Assert.StartsWith("Sunucu şu anda kapalı", await Mesaj(yanit));
+    }
+
+    [Fact]
+    public async Task Banka_listesi_kimlik_istemez_veritabanina_gider()
+    {
+        using var istemci = fabrika.CreateClient();
+        var yanit = await istemci.GetAsync("/bankalar");
+        Assert.Equal(HttpStatusCode.InternalServerError, yanit.StatusCode);
+        Assert.StartsWith("Sunucu şu anda kapalı", await Mesaj(yanit));
+    }
+
+    [Fact]
+    public async Task Kart_tahsilat_raporu_gecersiz_tarihi_veritabanina_gitmeden_reddeder()
+    {
+        using var istemci = fabrika.WithWebHostBuilder(b => b.UseSetting("Security:ApiKey", "anahtar")).CreateClient();
+        var istek = new HttpRequestMessage(HttpMethod.Get, "/raporlar/kart-tahsilat/gunluk?tarih=31.12.2024")
+            { Headers = { { "x-api-key", "anahtar" } } };
+        Assert.Equal(HttpStatusCode.BadRequest, (await istemci.SendAsync(istek)).StatusCode);
+    }
+}
