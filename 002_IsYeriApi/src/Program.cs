@@ -94,6 +94,9 @@ builder.Services.AddHttpClient(BkmBinService.HttpClientName);
 builder.Services.AddScoped<IBkmBinService, BkmBinService>();
 builder.Services.AddHostedService<Pos3dTimeoutSweeperService>();
 builder.Services.AddHostedService<BkmBinFetcherService>();
+builder.Services.AyarOkuyucuKaydet(yapilandirma, TahsilatMakbuzOptions.Oku);
+builder.Services.AddScoped<ITahsilatMakbuzRepository, TahsilatMakbuzRepository>();
+builder.Services.AddScoped<ITahsilatMakbuzService, TahsilatMakbuzService>();
 // ---- invoices
 // ---- deliveries
 builder.Services.AddHttpContextAccessor();
@@ -133,6 +136,7 @@ app.MapCekKarneEndpoints();
 app.MapBankaEndpoints();
 app.MapKartTahsilatEndpoints();
 app.MapPosNon3dEndpoints();
+app.MapTahsilatMakbuzEndpoints();
 // ---- endpoints: invoices
 // ---- endpoints: deliveries
 app.MapKatalogEndpoints();

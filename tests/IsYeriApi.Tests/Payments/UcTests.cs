@@ -38,6 +38,7 @@ public sealed class UcTests(ApiFabrikasi fabrika)
     [InlineData("/cek-senet/karneler")]
     [InlineData("/raporlar/kart-tahsilat/gunluk")]
     [InlineData("/pos/gelistirici/non3d/durum")]
+    [InlineData("/pos/tahsilat-makbuz/listele")]
     public async Task Kimliksiz_istek_reddedilir(string yol)
     {
         using var istemci = fabrika.CreateClient();
