@@ -10,9 +10,6 @@ public interface IGelenBelgeRepository
 
     Task<string?> CariVknAsync(string cariKod, CancellationToken ct = default);
 
-    /// <summary>Boş liste firma geneli tarama demektir.</summary>
-    Task<IReadOnlyList<BekleyenIadeKaydi>> BekleyenIadeBelgeleriAsync(IReadOnlyCollection<string> cariKodlari, CancellationToken ct = default);
-
     Task<IReadOnlyList<DefterDalrezaFaturasi>> DefterdekiDalrezaFaturalariAsync(
         IReadOnlyCollection<string> vknler, DateTime baslangic, DateTime bitis, CancellationToken ct = default);
 }
