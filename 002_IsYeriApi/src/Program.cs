@@ -78,6 +78,8 @@ builder.Services.Configure<IsYeriApi.Application.Options.KatalogBildirimOptions>
 builder.Services.AddHostedService<IsYeriApi.Application.Services.KatalogBildirimService>();
 // ---- stock
 // ---- owner
+builder.Services.AddScoped<IRaporService, RaporService>();
+builder.Services.AddScoped<IPrimHesaplamaRepository, PrimHesaplamaRepository>();
 // ---- end of registrations
 
 var app = builder.Build();
@@ -108,6 +110,7 @@ app.MapGroup("/odeme").MapWebOdemeEndpoints();
 app.MapKatalogEndpoints();
 // ---- endpoints: stock
 // ---- endpoints: owner
+app.MapPrimHesaplamaEndpoints();
 // ---- end of endpoints
 
 app.Run();

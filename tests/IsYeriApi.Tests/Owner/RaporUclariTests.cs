@@ -1,0 +1,44 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json;
+using Microsoft.AspNetCore.TestHost;
+using Xunit;
+
+namespace IsYeriApi.Tests.Owner;
+
+/// <summary>Rapor uçları programın kendi başlangıcıyla: kimliksiz ret, girdi denetimi ve kapalı SQL sunucusuna gidiş.</summary>
+[Collection("Api")]
+public class RaporUclariTests(ApiFabrikasi fabrika)
+{
+    private const string Anahtar = "owner-test-anahtari";
+
+    /// <summary>Eski anahtarla tam yetkili istemci; bağlantı dizesi kapalı bir yerel porta, 1 sn zaman aşımıyla.</summary>
+    private HttpClient Istemci()
+    {
+        var istemci = fabrika.WithWebHostBuilder(b =>
+        {
+            b.UseSetting("Security:ApiKey", Anahtar);
+            b.UseSetting("ConnectionStrings:DefaultConnection",
+                "Server=127.0.0.1,1;Database=Mikro;User Id=u;Password=p;Connect Timeout=1;TrustServerCertificate=true");
+        }).CreateClient();
+        istemci.DefaultRequestHeaders.Add("x-api-key", Anahtar);
+        return istemci;
+    }
+
+    [Fact]
+    public async Task Prim_ozeti_kimliksiz_reddedilir_ters_aralik_400_gecerli_istek_sql_servera_gider()
+    {
+        const string Yol = "/raporlar/prim/ozet?baslangic=2026-01-01&bitis=2026-01-31";
+        using (var kimliksiz = fabrika.CreateClient())
+            Assert.Equal(HttpStatusCode.Unauthorized, (await kimliksiz.GetAsync(Yol)).StatusCode);
+
+        using var istemci = Istemci();
+        Assert.Equal(HttpStatusCode.BadRequest, (await istemci.GetAsync("/raporlar/prim/ozet?baslangic=2026-02-01&bitis=2026-01-01")).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await istemci.GetAsync("/raporlar/prim/detay?plasiyer=%20&baslangic=2026-01-01&bitis=2026-01-31")).StatusCode);
+
+        var yanit = await istemci.GetAsync(Yol);
+        Assert.Equal(HttpStatusCode.InternalServerError, yanit.StatusCode);
+        var govde = await yanit.Content.ReadFromJsonAsync<JsonElement>();
+        Assert.Equal("Veritabanı sunucusuna ulaşılamıyor.", govde.GetProperty("detay").GetString());
+    }
+}
