@@ -149,6 +149,8 @@ builder.Services.Configure<IsYeriApi.Application.Options.KatalogBildirimOptions>
 builder.Services.AddHostedService<IsYeriApi.Application.Services.KatalogBildirimService>();
 // ---- stock
 // ---- owner
+builder.Services.AddScoped<IRaporService, RaporService>();
+builder.Services.AddScoped<IPrimHesaplamaRepository, PrimHesaplamaRepository>();
 // ---- end of registrations
 
 var app = builder.Build();
@@ -198,6 +200,7 @@ app.MapTahsilatMakbuzEndpoints();
 app.MapKatalogEndpoints();
 // ---- endpoints: stock
 // ---- endpoints: owner
+app.MapPrimHesaplamaEndpoints();
 // ---- end of endpoints
 
 app.Run();
