@@ -64,6 +64,16 @@ builder.Services.AddSingleton<IsYeriApi.Application.Interfaces.ICokmeKanitKaynag
 builder.Services.AddSingleton<IsYeriApi.Application.Interfaces.IGuncelleyiciGorevi, IsYeriApi.Infrastructure.Sistem.ZamanlayiciGuncelleyiciGorevi>();
 builder.Services.AddSingleton<IsYeriApi.Application.Interfaces.IServisKaydi, IsYeriApi.Infrastructure.Sistem.WindowsServisKaydi>();
 builder.Services.AddSingleton<IsYeriApi.Application.Interfaces.ITunelHazirlik, IsYeriApi.Infrastructure.Sistem.CloudflaredHazirlik>();
+builder.Services.Configure<IsYeriApi.Application.Options.LogRetentionOptions>(builder.Configuration.GetSection(IsYeriApi.Application.Options.LogRetentionOptions.SectionName));
+builder.Services.AddSingleton<IsYeriApi.Application.Interfaces.ISurecCalistirici, IsYeriApi.Infrastructure.Sistem.SurecCalistirici>();
+builder.Services.AddSingleton<IsYeriApi.Application.Services.SqlOrnekKesfi>();
+builder.Services.AddSingleton<IsYeriApi.Application.Services.TunelKurucu>();
+builder.Services.AddSingleton<IsYeriApi.Security.LisansSaglayici>();
+builder.Services.AddSingleton<IsYeriApi.Security.SistemAskiSaglayici>();
+builder.Services.AddSingleton<IsYeriApi.Security.EtkinKademeSaglayici>();
+Microsoft.Extensions.DependencyInjection.Extensions.ServiceCollectionDescriptorExtensions.TryAddSingleton<IsYeriApi.Application.Services.KritikIsSayaci>(builder.Services);
+builder.Services.AddHostedService<IsYeriApi.Application.Services.LogRetentionService>();
+builder.Services.AddHostedService<IsYeriApi.Application.Services.KilitCozucuService>();
 // ---- accounts
 builder.Services.Configure<CariOptions>(yapilandirma.GetSection(CariOptions.SectionName));
 builder.Services.Configure<PortalDavetOptions>(yapilandirma.GetSection(PortalDavetOptions.SectionName));
@@ -100,10 +110,37 @@ builder.Services.AddScoped<INotificationService, PushYonlendiriciService>();
 builder.Services.AddScoped<KullaniciPushGonderici>();
 builder.Services.AddSingleton<FirebaseIstemciAyariSaglayici>();
 // ---- payments
-builder.Services.Configure<IsYeriApi.Application.Options.WebOdemeOptions>(builder.Configuration.GetSection(IsYeriApi.Application.Options.WebOdemeOptions.SectionName));
+builder.Services.Configure<WebOdemeOptions>(yapilandirma.GetSection(WebOdemeOptions.SectionName));
+builder.Services.Configure<PosNon3dOptions>(yapilandirma.GetSection(PosNon3dOptions.SectionName));
+builder.Services.Configure<BkmBinOptions>(yapilandirma.GetSection(BkmBinOptions.SectionName));
 builder.Services.AddDataProtection();
-builder.Services.AddSingleton<IsYeriApi.Application.Services.WebOdemeKayitStore>();
-builder.Services.AddHttpClient<IsYeriApi.Application.Interfaces.IAkbankPosClient, IsYeriApi.Application.Services.AkbankPosClient>();
+builder.Services.AddSingleton<WebOdemeKayitStore>();
+builder.Services.AddScoped<IKasaRepository, KasaRepository>();
+builder.Services.AddScoped<IKasaService, KasaService>();
+builder.Services.AddSingleton<KasaDefteriExcelService>();
+builder.Services.AddSingleton<KasaPersonelExcelService>();
+builder.Services.AddSingleton(sp => new CekGorselDeposu(
+    Path.Combine(sp.GetRequiredService<IHostEnvironment>().ContentRootPath, "data", "cek-gorselleri")));
+builder.Services.AddScoped<ICekSenetRepository, CekSenetRepository>();
+builder.Services.AddScoped<ICekSenetService, CekSenetService>();
+builder.Services.AddScoped<ICekKarneRepository, CekKarneRepository>();
+builder.Services.AddScoped<IBankaRepository, BankaRepository>();
+builder.Services.AddScoped<IBankaService, BankaService>();
+builder.Services.AddScoped<IKartTahsilatRepository, KartTahsilatRepository>();
+builder.Services.AddScoped<IPosRepository, PosRepository>();
+builder.Services.AddSingleton<CardEncryptionService>();
+builder.Services.AddHttpClient<INestPayClient, NestPayClient>();
+builder.Services.AddHttpClient<IQnbVposClient, QnbVposClient>();
+builder.Services.AddHttpClient<IKuveytTurkClient, KuveytTurkClient>();
+builder.Services.AddHttpClient<IAkbankPosClient, AkbankPosClient>();
+builder.Services.AddScoped<IPosNon3dService, PosNon3dService>();
+builder.Services.AddHttpClient(BkmBinService.HttpClientName);
+builder.Services.AddScoped<IBkmBinService, BkmBinService>();
+builder.Services.AddHostedService<Pos3dTimeoutSweeperService>();
+builder.Services.AddHostedService<BkmBinFetcherService>();
+builder.Services.AyarOkuyucuKaydet(yapilandirma, TahsilatMakbuzOptions.Oku);
+builder.Services.AddScoped<ITahsilatMakbuzRepository, TahsilatMakbuzRepository>();
+builder.Services.AddScoped<ITahsilatMakbuzService, TahsilatMakbuzService>();
 // ---- invoices
 // ---- deliveries
 builder.Services.AddHttpContextAccessor();
@@ -112,12 +149,15 @@ builder.Services.Configure<IsYeriApi.Application.Options.KatalogBildirimOptions>
 builder.Services.AddHostedService<IsYeriApi.Application.Services.KatalogBildirimService>();
 // ---- stock
 // ---- owner
+builder.Services.AddScoped<IRaporService, RaporService>();
+builder.Services.AddScoped<IPrimHesaplamaRepository, PrimHesaplamaRepository>();
 // ---- end of registrations
 
 var app = builder.Build();
 
 // ---- middlewares (core), in the order their comments imply
 app.UseApiKullanimLogging();
+app.UseSistemAskiYonetimUcu();
 app.UseCalismaFirmasi();
 app.UseApiKeyAuthentication();
 app.UseRouting();
@@ -148,11 +188,19 @@ app.MapDeviceTokenEndpoints();
 app.MapEventEndpoints();
 // ---- endpoints: payments
 app.MapGroup("/odeme").MapWebOdemeEndpoints();
+app.MapKasaEndpoints();
+app.MapCekSenetEndpoints();
+app.MapCekKarneEndpoints();
+app.MapBankaEndpoints();
+app.MapKartTahsilatEndpoints();
+app.MapPosNon3dEndpoints();
+app.MapTahsilatMakbuzEndpoints();
 // ---- endpoints: invoices
 // ---- endpoints: deliveries
 app.MapKatalogEndpoints();
 // ---- endpoints: stock
 // ---- endpoints: owner
+app.MapPrimHesaplamaEndpoints();
 // ---- end of endpoints
 
 app.Run();
