@@ -109,6 +109,9 @@ builder.Services.AddScoped(sp => new Lazy<IsYeriApi.Infrastructure.Messaging.Fcm
 builder.Services.AddScoped<INotificationService, PushYonlendiriciService>();
 builder.Services.AddScoped<KullaniciPushGonderici>();
 builder.Services.AddSingleton<FirebaseIstemciAyariSaglayici>();
+builder.Services.AddScoped<IBildirimRepository, BildirimRepository>();
+builder.Services.AddScoped<IGeriBildirimRepository, GeriBildirimRepository>();
+builder.Services.AddScoped<IGeriBildirimService, GeriBildirimService>();
 // ---- payments
 builder.Services.Configure<WebOdemeOptions>(yapilandirma.GetSection(WebOdemeOptions.SectionName));
 builder.Services.Configure<PosNon3dOptions>(yapilandirma.GetSection(PosNon3dOptions.SectionName));
@@ -186,6 +189,7 @@ app.MapMessagingUploadEndpoints();
 app.MapPresenceEndpoints();
 app.MapDeviceTokenEndpoints();
 app.MapEventEndpoints();
+app.MapGeriBildirimEndpoints();
 // ---- endpoints: payments
 app.MapGroup("/odeme").MapWebOdemeEndpoints();
 app.MapKasaEndpoints();

@@ -37,6 +37,7 @@ public class UcTests(ApiFabrikasi fabrika)
     [InlineData("POST", "/presence/heartbeat")]
     [InlineData("POST", "/device-tokens")]
     [InlineData("POST", "/events")]
+    [InlineData("GET", "/geri-bildirim")]
     public async Task Kimliksiz_istek_reddedilir(string metot, string yol)
     {
         using var istemci = fabrika.CreateClient();

@@ -99,6 +99,54 @@ public sealed class BildirimRepository : IBildirimRepository
         return Convert.ToInt32(await cmd.ExecuteScalarAsync(ct));
     }
 
+    /// <summary>Kesilmiş çek (1) ve senet (2) makbuzları; müdür ve plasiyer kapsamı satıcı koduyla süzülür.</summary>
+    private static string TahsilatSql(BildirimFiltreScope scope) => $"""
+        FROM dbo.APP_TAHSILAT_MAKBUZ m
+        WHERE m.makbuz_tip IN (1, 2) AND m.durum = N'KESILDI' AND m.olusturma_t >= @since{KapsamSuzgeci(scope, "m.satici_kodu")}
+        """;
+
+    public async Task<IReadOnlyList<TahsilatCekSenetBildirimDto>> GetTahsilatCekSenetAsync(BildirimFiltreScope scope, int currentUserId, DateTime sinceUtc, CancellationToken ct = default)
+    {
+        await using var conn = await _connectionFactory.CreateOpenConnectionAsync(ct);
+        await using var cmd = new SqlCommand("""
+            SELECT m.id, m.olusturma_t, m.cha_seri, m.cha_sira, m.makbuz_tip, m.tutar, m.vade,
+                   m.cari_kod, m.cari_unvan, m.satici_kodu, m.olusturan_adi
+            """ + TahsilatSql(scope) + " ORDER BY m.olusturma_t DESC", conn);
+        cmd.Parameters.AddWithValue("@kid", currentUserId);
+        cmd.Parameters.AddWithValue("@since", sinceUtc);
+
+        var liste = new List<TahsilatCekSenetBildirimDto>();
+        await using var r = await cmd.ExecuteReaderAsync(ct);
+        while (await r.ReadAsync(ct))
+        {
+            liste.Add(new TahsilatCekSenetBildirimDto
+            {
+                MakbuzId = Convert.ToInt64(r["id"]),
+                Zaman = DateTime.SpecifyKind(r.GetDateTime(r.GetOrdinal("olusturma_t")), DateTimeKind.Utc),
+                Seri = r.GetStringOrNull("cha_seri")?.Trim() ?? string.Empty,
+                Sira = r.GetInt32OrNull("cha_sira"),
+                Tip = Convert.ToInt32(r["makbuz_tip"]),
+                Tutar = r.GetDecimalOrZero("tutar"),
+                Vade = r.GetDateTimeOrNull("vade"),
+                CariKod = r.GetStringOrNull("cari_kod")?.Trim(),
+                CariUnvan = r.GetStringOrNull("cari_unvan")?.Trim(),
+                SaticiKodu = r.GetStringOrNull("satici_kodu")?.Trim(),
+                OlusturanAdi = r.GetStringOrNull("olusturan_adi")?.Trim(),
+            });
+        }
+        return liste;
+    }
+
+    public async Task<int> GetTahsilatCekSenetOkunmamisSayiAsync(BildirimFiltreScope scope, int currentUserId, DateTime sinceUtc, DateTime? sonGorulenUtc, CancellationToken ct = default)
+    {
+        await using var conn = await _connectionFactory.CreateOpenConnectionAsync(ct);
+        await using var cmd = new SqlCommand("SELECT COUNT(*) " + TahsilatSql(scope) + " AND m.olusturma_t > @esik", conn);
+        cmd.Parameters.AddWithValue("@kid", currentUserId);
+        cmd.Parameters.AddWithValue("@since", sinceUtc);
+        cmd.Parameters.AddWithValue("@esik", Esik(sinceUtc, sonGorulenUtc));
+        return Convert.ToInt32(await cmd.ExecuteScalarAsync(ct));
+    }
+
     private const string KagitBittiSql = """
         FROM dbo.APP_KAGIT_BITIRME_BILDIRIM b
         JOIN dbo.APP_KULLANICILAR k ON k.id = b.kullanici_id
