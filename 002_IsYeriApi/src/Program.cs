@@ -69,6 +69,7 @@ builder.Services.AddSingleton<IsYeriApi.Application.Interfaces.ITunelHazirlik, I
 builder.Services.Configure<WebOdemeOptions>(yapilandirma.GetSection(WebOdemeOptions.SectionName));
 builder.Services.Configure<PosNon3dOptions>(yapilandirma.GetSection(PosNon3dOptions.SectionName));
 builder.Services.Configure<BkmBinOptions>(yapilandirma.GetSection(BkmBinOptions.SectionName));
+builder.Services.Configure<FaturaBankasiOptions>(yapilandirma.GetSection(FaturaBankasiOptions.SectionName));
 builder.Services.AddDataProtection();
 builder.Services.AddSingleton<WebOdemeKayitStore>();
 builder.Services.AddScoped<IKasaRepository, KasaRepository>();
