@@ -142,6 +142,13 @@ builder.Services.AddHostedService<BkmBinFetcherService>();
 builder.Services.AyarOkuyucuKaydet(yapilandirma, TahsilatMakbuzOptions.Oku);
 builder.Services.AddScoped<ITahsilatMakbuzRepository, TahsilatMakbuzRepository>();
 builder.Services.AddScoped<ITahsilatMakbuzService, TahsilatMakbuzService>();
+builder.Services.AddSingleton<MakbuzPdfService>();
+builder.Services.AddSingleton<PosSlipPdfService>();
+builder.Services.AddScoped(sp => new Lazy<KullaniciPushGonderici>(sp.GetRequiredService<KullaniciPushGonderici>));
+builder.Services.AddScoped<IPortalKartOdemeBildirimi, PortalKartOdemeBildirimService>();
+builder.Services.AddScoped<IPosService, PosService>();
+builder.Services.AddHostedService<Pos3dMutabakatService>();
+builder.Services.AddHostedService<MakbuzBildirimService>();
 // ---- invoices
 // ---- deliveries
 builder.Services.AddHttpContextAccessor();
