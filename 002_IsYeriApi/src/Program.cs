@@ -119,6 +119,7 @@ builder.Services.AddScoped<IGeriBildirimService, GeriBildirimService>();
 builder.Services.Configure<WebOdemeOptions>(yapilandirma.GetSection(WebOdemeOptions.SectionName));
 builder.Services.Configure<PosNon3dOptions>(yapilandirma.GetSection(PosNon3dOptions.SectionName));
 builder.Services.Configure<BkmBinOptions>(yapilandirma.GetSection(BkmBinOptions.SectionName));
+builder.Services.Configure<FaturaBankasiOptions>(yapilandirma.GetSection(FaturaBankasiOptions.SectionName));
 builder.Services.AddDataProtection();
 builder.Services.AddSingleton<WebOdemeKayitStore>();
 builder.Services.AddScoped<IKasaRepository, KasaRepository>();
@@ -147,6 +148,13 @@ builder.Services.AddHostedService<BkmBinFetcherService>();
 builder.Services.AyarOkuyucuKaydet(yapilandirma, TahsilatMakbuzOptions.Oku);
 builder.Services.AddScoped<ITahsilatMakbuzRepository, TahsilatMakbuzRepository>();
 builder.Services.AddScoped<ITahsilatMakbuzService, TahsilatMakbuzService>();
+builder.Services.AddSingleton<MakbuzPdfService>();
+builder.Services.AddSingleton<PosSlipPdfService>();
+builder.Services.AddScoped(sp => new Lazy<KullaniciPushGonderici>(sp.GetRequiredService<KullaniciPushGonderici>));
+builder.Services.AddScoped<IPortalKartOdemeBildirimi, PortalKartOdemeBildirimService>();
+builder.Services.AddScoped<IPosService, PosService>();
+builder.Services.AddHostedService<Pos3dMutabakatService>();
+builder.Services.AddHostedService<MakbuzBildirimService>();
 // ---- invoices
 // ---- deliveries
 builder.Services.AddHttpContextAccessor();
