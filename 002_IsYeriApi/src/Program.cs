@@ -71,6 +71,22 @@ builder.Services.AddDataProtection();
 builder.Services.AddSingleton<IsYeriApi.Application.Services.WebOdemeKayitStore>();
 builder.Services.AddHttpClient<IsYeriApi.Application.Interfaces.IAkbankPosClient, IsYeriApi.Application.Services.AkbankPosClient>();
 // ---- invoices
+builder.Services.AddSingleton<KritikIsSayaci>();
+builder.Services.AddSingleton<FaturaGibNoOnaylari>();
+builder.Services.AddScoped<IFaturaGonderimRepository, FaturaGonderimRepository>();
+builder.Services.AddScoped<IFaturaKuyrukRepository, FaturaKuyrukRepository>();
+builder.Services.AddScoped<IFaturaGonderimService, FaturaGonderimService>();
+builder.Services.AddScoped<IFaturaFisRepository, FaturaFisRepository>();
+builder.Services.AddScoped<IFaturaFisYenileyici, FaturaFisYenileyici>();
+builder.Services.AddScoped<IGelenBelgeRepository, GelenBelgeRepository>();
+builder.Services.AddScoped<IGelenBelgeService, GelenBelgeService>();
+builder.Services.AddScoped<IKdvIndirimiRepository, KdvIndirimiRepository>();
+builder.Services.AddScoped<IKdvTakipRepository, KdvTakipRepository>();
+builder.Services.AddScoped<IFirmaRepository, FirmaRepository>();
+builder.Services.AddScoped<IFirmaService, FirmaService>();
+builder.Services.AddHostedService<FaturaKuyrukService>();
+builder.Services.AddHostedService<FaturaBaglamaService>();
+builder.Services.AddHostedService<GelenBelgeOzetIsiticiService>();
 // ---- deliveries
 builder.Services.AddHttpContextAccessor();
 builder.Services.AddScoped<IsYeriApi.Application.Interfaces.IKatalogService, IsYeriApi.Application.Services.KatalogService>();
@@ -104,6 +120,12 @@ app.MapIstemciEndpoints();
 // ---- endpoints: payments
 app.MapGroup("/odeme").MapWebOdemeEndpoints();
 // ---- endpoints: invoices
+app.MapFaturaFisEndpoints();
+app.MapFaturaGonderimEndpoints();
+app.MapKdvIndirimiEndpoints();
+app.MapKdvTakipEndpoints();
+app.MapFirmaEndpoints();
+app.MapFirmaKimligiEndpoints();
 // ---- endpoints: deliveries
 app.MapKatalogEndpoints();
 // ---- endpoints: stock

@@ -1,0 +1,113 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Net.Sockets;
+using System.Text.Json;
+using IsYeriApi.Application.Services;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.TestHost;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Xunit;
+
+namespace IsYeriApi.Tests.Invoices;
+
+[Collection("Api")]
+public class FaturaApiTests(ApiFabrikasi fabrika)
+{
+    private const string Anahtar = "fatura-test-anahtari";
+
+    /// <summary>Bağlantıyı kabul edip hemen kapatan yerel port: SQL Server el sıkışması anında düşer.</summary>
+    private static readonly int SqlPortu = KapatanDinleyici();
+    private static int _baglanti;
+
+    private static int KapatanDinleyici()
+    {
+        var dinleyici = new TcpListener(IPAddress.Loopback, 0);
+        dinleyici.Start();
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                (await dinleyici.AcceptTcpClientAsync()).Close();
+                Interlocked.Increment(ref _baglanti);
+            }
+        });
+        return ((IPEndPoint)dinleyici.LocalEndpoint).Port;
+    }
+
+    /// <summary>API anahtarıyla gelen istek; veritabanı el sıkışmayı kesen yerel porta gösterilir.</summary>
+    private HttpClient Istemci(params (string, string)[] ek)
+    {
+        var api = fabrika.WithWebHostBuilder(b =>
+        {
+            b.UseSetting("Security:ApiKey", Anahtar);
+            b.UseSetting("ConnectionStrings:DefaultConnection", $"Server=127.0.0.1,{SqlPortu};Database=yok;User Id=sa;Password=x;TrustServerCertificate=true");
+            foreach (var (a, d) in ek) b.UseSetting(a, d);
+        });
+        var istemci = api.CreateClient();
+        istemci.DefaultRequestHeaders.Add("x-api-key", Anahtar);
+        return istemci;
+    }
+
+    /// <summary>İstek ayarlı bağlantı dizesiyle SQL Server'a gitti ve hatası 500 olarak döndü.</summary>
+    private static async Task VeritabaniKapali(Func<Task<HttpResponseMessage>> istek)
+    {
+        var once = Volatile.Read(ref _baglanti);
+        var yanit = await istek();
+        Assert.True(Volatile.Read(ref _baglanti) > once);
+        Assert.Equal(HttpStatusCode.InternalServerError, yanit.StatusCode);
+        var govde = await yanit.Content.ReadFromJsonAsync<JsonElement>();
+        Assert.Contains("kapalı", govde.GetProperty("mesaj").GetString());
+    }
+
+    [Fact]
+    public async Task Uclar_kimliksiz_reddedilir()
+    {
+        using var istemci = fabrika.CreateClient();
+        foreach (var yol in new[] { "/faturalar/gib/durum?seri=TEK26&sira=1", "/faturalar/fis/ayar", "/patron/kdv-takip",
+                     "/belge/kdv-indirimi/onizleme?seri=A&sira=1", "/firmalar?kullaniciId=1" })
+            Assert.Equal(HttpStatusCode.Unauthorized, (await istemci.GetAsync(yol)).StatusCode);
+    }
+
+    [Fact]
+    public async Task Fatura_gonderim_ve_kuyruk_veritabanina_gider()
+    {
+        using var istemci = Istemci();
+        await VeritabaniKapali(() => istemci.GetAsync("/faturalar/gib/durum?seri=TEK26&sira=1"));
+        await VeritabaniKapali(() => istemci.GetAsync("/faturalar/gib/kuyruk"));
+        // Gönderim kimlik ister: anahtar tek başına yetmez.
+        Assert.Equal(HttpStatusCode.Unauthorized,
+            (await istemci.PostAsJsonAsync("/faturalar/gib/gonder", new { seri = "TEK26", sira = 1 })).StatusCode);
+    }
+
+    [Fact]
+    public async Task Fis_kdv_ve_firma_uclari_veritabanina_gider()
+    {
+        using var istemci = Istemci();
+        await VeritabaniKapali(() => istemci.GetAsync("/faturalar/fis/ayar"));
+        await VeritabaniKapali(() => istemci.GetAsync("/belge/kdv-indirimi/onizleme?seri=A&sira=1"));
+        await VeritabaniKapali(() => istemci.GetAsync($"/patron/kdv-takip?yil={DateTime.Today.Year}"));
+        await VeritabaniKapali(() => istemci.GetAsync("/firmalar/tumu?kullaniciId=1"));
+        Assert.Equal(HttpStatusCode.BadRequest, (await istemci.GetAsync("/patron/kdv-takip?yil=1999")).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest,
+            (await istemci.PostAsync("/faturalar/fis/yenile?seri=A&sira=1&onay=evet", null)).StatusCode);
+    }
+
+    [Fact]
+    public async Task Firma_kimligi_ve_logosu_veritabanisiz_okunur()
+    {
+        using var istemci = Istemci(("Marka:Ad", "Örnek Ticaret"));
+        var kimlik = await istemci.GetFromJsonAsync<JsonElement>("/firma");
+        Assert.Equal("Örnek Ticaret", kimlik.GetProperty("ad").GetString());
+        Assert.Equal(HttpStatusCode.NotFound, (await istemci.GetAsync("/firma/logo")).StatusCode);
+    }
+
+    [Fact]
+    public void Fatura_arka_plan_donguleri_kayitli()
+    {
+        var donguler = fabrika.Services.GetServices<IHostedService>().Select(s => s.GetType()).ToList();
+        Assert.Contains(typeof(FaturaKuyrukService), donguler);
+        Assert.Contains(typeof(FaturaBaglamaService), donguler);
+        Assert.Contains(typeof(GelenBelgeOzetIsiticiService), donguler);
+    }
+}
