@@ -64,12 +64,83 @@ builder.Services.AddSingleton<IsYeriApi.Application.Interfaces.ICokmeKanitKaynag
 builder.Services.AddSingleton<IsYeriApi.Application.Interfaces.IGuncelleyiciGorevi, IsYeriApi.Infrastructure.Sistem.ZamanlayiciGuncelleyiciGorevi>();
 builder.Services.AddSingleton<IsYeriApi.Application.Interfaces.IServisKaydi, IsYeriApi.Infrastructure.Sistem.WindowsServisKaydi>();
 builder.Services.AddSingleton<IsYeriApi.Application.Interfaces.ITunelHazirlik, IsYeriApi.Infrastructure.Sistem.CloudflaredHazirlik>();
+builder.Services.Configure<IsYeriApi.Application.Options.LogRetentionOptions>(builder.Configuration.GetSection(IsYeriApi.Application.Options.LogRetentionOptions.SectionName));
+builder.Services.AddSingleton<IsYeriApi.Application.Interfaces.ISurecCalistirici, IsYeriApi.Infrastructure.Sistem.SurecCalistirici>();
+builder.Services.AddSingleton<IsYeriApi.Application.Services.SqlOrnekKesfi>();
+builder.Services.AddSingleton<IsYeriApi.Application.Services.TunelKurucu>();
+builder.Services.AddSingleton<IsYeriApi.Security.LisansSaglayici>();
+builder.Services.AddSingleton<IsYeriApi.Security.SistemAskiSaglayici>();
+builder.Services.AddSingleton<IsYeriApi.Security.EtkinKademeSaglayici>();
+Microsoft.Extensions.DependencyInjection.Extensions.ServiceCollectionDescriptorExtensions.TryAddSingleton<IsYeriApi.Application.Services.KritikIsSayaci>(builder.Services);
+builder.Services.AddHostedService<IsYeriApi.Application.Services.LogRetentionService>();
+builder.Services.AddHostedService<IsYeriApi.Application.Services.KilitCozucuService>();
 // ---- accounts
+builder.Services.Configure<CariOptions>(yapilandirma.GetSection(CariOptions.SectionName));
+builder.Services.Configure<PortalDavetOptions>(yapilandirma.GetSection(PortalDavetOptions.SectionName));
+builder.Services.Configure<FirebaseOptions>(yapilandirma.GetSection(FirebaseOptions.SectionName));
+builder.Services.Configure<WnsOptions>(yapilandirma.GetSection(WnsOptions.SectionName));
+builder.Services.AddSingleton(TimeProvider.System);
+builder.Services.AddHttpClient();
+builder.Services.AddHttpClient(IsYeriApi.Infrastructure.Messaging.FcmRoleIstemcisi.HttpClientAdi);
+builder.Services.AddScoped<ICariAcmaRepository, CariAcmaRepository>();
+builder.Services.AddScoped<ICariAcmaService, CariAcmaService>();
+builder.Services.AddScoped<ICariNotRepository, CariNotRepository>();
+builder.Services.AddScoped<CariNotService>();
+builder.Services.AddScoped<ICariVirmanRepository, CariVirmanRepository>();
+builder.Services.AddScoped<IBelgeCariTasimaRepository, BelgeCariTasimaRepository>();
+builder.Services.AddScoped<IPortalHesapRepository, PortalHesapRepository>();
+builder.Services.AddScoped<IPortalHesapService, PortalHesapService>();
+builder.Services.AddScoped<IPortalBildirimAliciRepository, PortalBildirimAliciRepository>();
+builder.Services.AddScoped<IPlasiyerRepository, PlasiyerRepository>();
+builder.Services.AddScoped<IPlasiyerService, PlasiyerService>();
+builder.Services.AddScoped<IDeviceTokenRepository, DeviceTokenRepository>();
+builder.Services.AddScoped<IEventLogRepository, EventLogRepository>();
+builder.Services.AddScoped<IMesajRepository, MesajRepository>();
+builder.Services.AddScoped<IMesajService, MesajService>();
+builder.Services.AddScoped<IPresenceRepository, PresenceRepository>();
+builder.Services.AddSingleton<IPresenceService, PresenceService>();
+builder.Services.AddSingleton<IsYeriApi.Infrastructure.Messaging.FcmKanalSaglayici>();
+builder.Services.AddSingleton<IsYeriApi.Infrastructure.Messaging.FcmRoleDurumu>();
+builder.Services.AddScoped<IsYeriApi.Infrastructure.Messaging.FcmRoleIstemcisi>();
+builder.Services.AddScoped<FirebaseNotificationService>();
+builder.Services.AddScoped<WnsNotificationService>();
+builder.Services.AddScoped(sp => new Lazy<FirebaseNotificationService>(sp.GetRequiredService<FirebaseNotificationService>));
+builder.Services.AddScoped(sp => new Lazy<IsYeriApi.Infrastructure.Messaging.FcmRoleIstemcisi>(sp.GetRequiredService<IsYeriApi.Infrastructure.Messaging.FcmRoleIstemcisi>));
+builder.Services.AddScoped<INotificationService, PushYonlendiriciService>();
+builder.Services.AddScoped<KullaniciPushGonderici>();
+builder.Services.AddSingleton<FirebaseIstemciAyariSaglayici>();
 // ---- payments
-builder.Services.Configure<IsYeriApi.Application.Options.WebOdemeOptions>(builder.Configuration.GetSection(IsYeriApi.Application.Options.WebOdemeOptions.SectionName));
+builder.Services.Configure<WebOdemeOptions>(yapilandirma.GetSection(WebOdemeOptions.SectionName));
+builder.Services.Configure<PosNon3dOptions>(yapilandirma.GetSection(PosNon3dOptions.SectionName));
+builder.Services.Configure<BkmBinOptions>(yapilandirma.GetSection(BkmBinOptions.SectionName));
 builder.Services.AddDataProtection();
-builder.Services.AddSingleton<IsYeriApi.Application.Services.WebOdemeKayitStore>();
-builder.Services.AddHttpClient<IsYeriApi.Application.Interfaces.IAkbankPosClient, IsYeriApi.Application.Services.AkbankPosClient>();
+builder.Services.AddSingleton<WebOdemeKayitStore>();
+builder.Services.AddScoped<IKasaRepository, KasaRepository>();
+builder.Services.AddScoped<IKasaService, KasaService>();
+builder.Services.AddSingleton<KasaDefteriExcelService>();
+builder.Services.AddSingleton<KasaPersonelExcelService>();
+builder.Services.AddSingleton(sp => new CekGorselDeposu(
+    Path.Combine(sp.GetRequiredService<IHostEnvironment>().ContentRootPath, "data", "cek-gorselleri")));
+builder.Services.AddScoped<ICekSenetRepository, CekSenetRepository>();
+builder.Services.AddScoped<ICekSenetService, CekSenetService>();
+builder.Services.AddScoped<ICekKarneRepository, CekKarneRepository>();
+builder.Services.AddScoped<IBankaRepository, BankaRepository>();
+builder.Services.AddScoped<IBankaService, BankaService>();
+builder.Services.AddScoped<IKartTahsilatRepository, KartTahsilatRepository>();
+builder.Services.AddScoped<IPosRepository, PosRepository>();
+builder.Services.AddSingleton<CardEncryptionService>();
+builder.Services.AddHttpClient<INestPayClient, NestPayClient>();
+builder.Services.AddHttpClient<IQnbVposClient, QnbVposClient>();
+builder.Services.AddHttpClient<IKuveytTurkClient, KuveytTurkClient>();
+builder.Services.AddHttpClient<IAkbankPosClient, AkbankPosClient>();
+builder.Services.AddScoped<IPosNon3dService, PosNon3dService>();
+builder.Services.AddHttpClient(BkmBinService.HttpClientName);
+builder.Services.AddScoped<IBkmBinService, BkmBinService>();
+builder.Services.AddHostedService<Pos3dTimeoutSweeperService>();
+builder.Services.AddHostedService<BkmBinFetcherService>();
+builder.Services.AyarOkuyucuKaydet(yapilandirma, TahsilatMakbuzOptions.Oku);
+builder.Services.AddScoped<ITahsilatMakbuzRepository, TahsilatMakbuzRepository>();
+builder.Services.AddScoped<ITahsilatMakbuzService, TahsilatMakbuzService>();
 // ---- invoices
 builder.Services.AddSingleton<KritikIsSayaci>();
 builder.Services.AddSingleton<FaturaGibNoOnaylari>();
@@ -94,12 +165,15 @@ builder.Services.Configure<IsYeriApi.Application.Options.KatalogBildirimOptions>
 builder.Services.AddHostedService<IsYeriApi.Application.Services.KatalogBildirimService>();
 // ---- stock
 // ---- owner
+builder.Services.AddScoped<IRaporService, RaporService>();
+builder.Services.AddScoped<IPrimHesaplamaRepository, PrimHesaplamaRepository>();
 // ---- end of registrations
 
 var app = builder.Build();
 
 // ---- middlewares (core), in the order their comments imply
 app.UseApiKullanimLogging();
+app.UseSistemAskiYonetimUcu();
 app.UseCalismaFirmasi();
 app.UseApiKeyAuthentication();
 app.UseRouting();
@@ -117,8 +191,26 @@ app.MapKullaniciYonetimiEndpoints();
 // ---- endpoints: setup
 app.MapIstemciEndpoints();
 // ---- endpoints: accounts
+app.MapCariVirmanEndpoints();
+app.MapBelgeCariTasimaEndpoints();
+app.MapPortalHesapEndpoints();
+app.MapPlasiyerEndpoints();
+app.MapNotificationEndpoints();
+app.MapPushIstemciAyariEndpoints();
+app.MapMessagingEndpoints();
+app.MapMessagingUploadEndpoints();
+app.MapPresenceEndpoints();
+app.MapDeviceTokenEndpoints();
+app.MapEventEndpoints();
 // ---- endpoints: payments
 app.MapGroup("/odeme").MapWebOdemeEndpoints();
+app.MapKasaEndpoints();
+app.MapCekSenetEndpoints();
+app.MapCekKarneEndpoints();
+app.MapBankaEndpoints();
+app.MapKartTahsilatEndpoints();
+app.MapPosNon3dEndpoints();
+app.MapTahsilatMakbuzEndpoints();
 // ---- endpoints: invoices
 app.MapFaturaFisEndpoints();
 app.MapFaturaGonderimEndpoints();
@@ -130,6 +222,7 @@ app.MapFirmaKimligiEndpoints();
 app.MapKatalogEndpoints();
 // ---- endpoints: stock
 // ---- endpoints: owner
+app.MapPrimHesaplamaEndpoints();
 // ---- end of endpoints
 
 app.Run();
