@@ -156,6 +156,22 @@ builder.Services.AddScoped<IPosService, PosService>();
 builder.Services.AddHostedService<Pos3dMutabakatService>();
 builder.Services.AddHostedService<MakbuzBildirimService>();
 // ---- invoices
+builder.Services.AddSingleton<KritikIsSayaci>();
+builder.Services.AddSingleton<FaturaGibNoOnaylari>();
+builder.Services.AddScoped<IFaturaGonderimRepository, FaturaGonderimRepository>();
+builder.Services.AddScoped<IFaturaKuyrukRepository, FaturaKuyrukRepository>();
+builder.Services.AddScoped<IFaturaGonderimService, FaturaGonderimService>();
+builder.Services.AddScoped<IFaturaFisRepository, FaturaFisRepository>();
+builder.Services.AddScoped<IFaturaFisYenileyici, FaturaFisYenileyici>();
+builder.Services.AddScoped<IGelenBelgeRepository, GelenBelgeRepository>();
+builder.Services.AddScoped<IGelenBelgeService, GelenBelgeService>();
+builder.Services.AddScoped<IKdvIndirimiRepository, KdvIndirimiRepository>();
+builder.Services.AddScoped<IKdvTakipRepository, KdvTakipRepository>();
+builder.Services.AddScoped<IFirmaRepository, FirmaRepository>();
+builder.Services.AddScoped<IFirmaService, FirmaService>();
+builder.Services.AddHostedService<FaturaKuyrukService>();
+builder.Services.AddHostedService<FaturaBaglamaService>();
+builder.Services.AddHostedService<GelenBelgeOzetIsiticiService>();
 // ---- deliveries
 builder.Services.AddHttpContextAccessor();
 builder.Services.AddScoped<IsYeriApi.Application.Interfaces.IKatalogService, IsYeriApi.Application.Services.KatalogService>();
@@ -211,6 +227,12 @@ app.MapKartTahsilatEndpoints();
 app.MapPosNon3dEndpoints();
 app.MapTahsilatMakbuzEndpoints();
 // ---- endpoints: invoices
+app.MapFaturaFisEndpoints();
+app.MapFaturaGonderimEndpoints();
+app.MapKdvIndirimiEndpoints();
+app.MapKdvTakipEndpoints();
+app.MapFirmaEndpoints();
+app.MapFirmaKimligiEndpoints();
 // ---- endpoints: deliveries
 app.MapKatalogEndpoints();
 // ---- endpoints: stock
