@@ -77,6 +77,21 @@ builder.Services.AddScoped<IsYeriApi.Application.Interfaces.IKatalogService, IsY
 builder.Services.Configure<IsYeriApi.Application.Options.KatalogBildirimOptions>(builder.Configuration.GetSection(IsYeriApi.Application.Options.KatalogBildirimOptions.SectionName));
 builder.Services.AddHostedService<IsYeriApi.Application.Services.KatalogBildirimService>();
 // ---- stock
+builder.Services.AyarOkuyucuKaydet(yapilandirma, StokOptions.Oku);
+builder.Services.AyarOkuyucuKaydet(yapilandirma, StokMaliyetOptions.Oku);
+builder.Services.Configure<TcmbKurOptions>(yapilandirma.GetSection(TcmbKurOptions.SectionName));
+builder.Services.AddScoped<IStokRepository, StokRepository>();
+builder.Services.AddScoped<IStokService, StokService>();
+builder.Services.AddScoped<IStokResimService, StokResimService>();
+builder.Services.AddScoped<StokListePdfService>();
+builder.Services.AddScoped<IStokAcmaRepository, StokAcmaRepository>();
+builder.Services.AddScoped<IStokAcmaService, StokAcmaService>();
+builder.Services.AddScoped<IStokMaliyetRepository, StokMaliyetRepository>();
+builder.Services.AddScoped<IStokMaliyetService, StokMaliyetService>();
+builder.Services.AddSingleton<MaliyetSyncKoordinator>();
+builder.Services.AddHostedService<StokMaliyetSyncService>();
+builder.Services.AddScoped<ITcmbKurRepository, TcmbKurRepository>();
+builder.Services.AddHttpClient<ITcmbKurService, TcmbKurService>();
 // ---- owner
 // ---- end of registrations
 
@@ -107,6 +122,8 @@ app.MapGroup("/odeme").MapWebOdemeEndpoints();
 // ---- endpoints: deliveries
 app.MapKatalogEndpoints();
 // ---- endpoints: stock
+app.MapStokAcmaEndpoints();
+app.MapGroup("/api/v1").MapTcmbKurEndpoints();
 // ---- endpoints: owner
 // ---- end of endpoints
 
