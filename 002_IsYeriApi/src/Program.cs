@@ -178,6 +178,21 @@ builder.Services.AddScoped<IsYeriApi.Application.Interfaces.IKatalogService, IsY
 builder.Services.Configure<IsYeriApi.Application.Options.KatalogBildirimOptions>(builder.Configuration.GetSection(IsYeriApi.Application.Options.KatalogBildirimOptions.SectionName));
 builder.Services.AddHostedService<IsYeriApi.Application.Services.KatalogBildirimService>();
 // ---- stock
+builder.Services.AyarOkuyucuKaydet(yapilandirma, StokOptions.Oku);
+builder.Services.AyarOkuyucuKaydet(yapilandirma, StokMaliyetOptions.Oku);
+builder.Services.Configure<TcmbKurOptions>(yapilandirma.GetSection(TcmbKurOptions.SectionName));
+builder.Services.AddScoped<IStokRepository, StokRepository>();
+builder.Services.AddScoped<IStokService, StokService>();
+builder.Services.AddScoped<IStokResimService, StokResimService>();
+builder.Services.AddScoped<StokListePdfService>();
+builder.Services.AddScoped<IStokAcmaRepository, StokAcmaRepository>();
+builder.Services.AddScoped<IStokAcmaService, StokAcmaService>();
+builder.Services.AddScoped<IStokMaliyetRepository, StokMaliyetRepository>();
+builder.Services.AddScoped<IStokMaliyetService, StokMaliyetService>();
+builder.Services.AddSingleton<MaliyetSyncKoordinator>();
+builder.Services.AddHostedService<StokMaliyetSyncService>();
+builder.Services.AddScoped<ITcmbKurRepository, TcmbKurRepository>();
+builder.Services.AddHttpClient<ITcmbKurService, TcmbKurService>();
 // ---- owner
 builder.Services.AddScoped<IRaporService, RaporService>();
 builder.Services.AddScoped<IPrimHesaplamaRepository, PrimHesaplamaRepository>();
@@ -236,6 +251,8 @@ app.MapFirmaKimligiEndpoints();
 // ---- endpoints: deliveries
 app.MapKatalogEndpoints();
 // ---- endpoints: stock
+app.MapStokAcmaEndpoints();
+app.MapGroup("/api/v1").MapTcmbKurEndpoints();
 // ---- endpoints: owner
 app.MapPrimHesaplamaEndpoints();
 // ---- end of endpoints
