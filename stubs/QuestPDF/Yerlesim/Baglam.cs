@@ -109,7 +109,9 @@ internal sealed class Tuval
     }
 }
 
-/// <summary>Makinedeki DejaVu yazı tipleri; her aile adı DejaVu Sans'a çözülür.</summary>
+/// <summary>Makinedeki DejaVu yazı tipleri; her aile adı DejaVu Sans Condensed'a çözülür (belgelerin
+/// sütun ölçüleri Arial genişliğine göre hesaplanır, en yakını dar kesimdir). Dar kesim yoksa
+/// DejaVu Sans, eğik/kalın dosyası yoksa düz ya da kalın yazı tipinden benzetilir.</summary>
 internal sealed class DejaVu : IFontResolver
 {
     internal const string Aile = "DejaVu Sans";
@@ -122,19 +124,21 @@ internal sealed class DejaVu : IFontResolver
             GlobalFontSettings.FontResolver ??= new DejaVu();
     }
 
+    private static bool Var(string ad) => File.Exists(Path.Combine(Klasor, ad + ".ttf"));
+
     public FontResolverInfo? ResolveTypeface(string familyName, bool bold, bool italic)
     {
-        var ad = (bold, italic) switch
+        var kok = Var("DejaVuSansCondensed") ? "DejaVuSansCondensed" : "DejaVuSans";
+        var ad = kok + (bold, italic) switch
         {
-            (true, true) => "DejaVuSans-BoldOblique",
-            (true, false) => "DejaVuSans-Bold",
-            (false, true) => "DejaVuSans-Oblique",
-            _ => "DejaVuSans",
+            (true, true) => "-BoldOblique",
+            (true, false) => "-Bold",
+            (false, true) => "-Oblique",
+            _ => "",
         };
-        if (File.Exists(Path.Combine(Klasor, ad + ".ttf"))) return new FontResolverInfo(ad);
-        // Eğik/kalın dosyası yoksa düz ya da kalın yazı tipinden benzetilir.
-        var kalinVar = bold && File.Exists(Path.Combine(Klasor, "DejaVuSans-Bold.ttf"));
-        return new FontResolverInfo(kalinVar ? "DejaVuSans-Bold" : "DejaVuSans", bold && !kalinVar, italic);
+        if (Var(ad)) return new FontResolverInfo(ad);
+        var kalinVar = bold && Var(kok + "-Bold");
+        return new FontResolverInfo(kalinVar ? kok + "-Bold" : kok, bold && !kalinVar, italic);
     }
 
     public byte[]? GetFont(string faceName) => File.ReadAllBytes(Path.Combine(Klasor, faceName + ".ttf"));
