@@ -85,12 +85,15 @@ builder.Services.Configure<WnsOptions>(yapilandirma.GetSection(WnsOptions.Sectio
 builder.Services.AddSingleton(TimeProvider.System);
 builder.Services.AddHttpClient();
 builder.Services.AddHttpClient(IsYeriApi.Infrastructure.Messaging.FcmRoleIstemcisi.HttpClientAdi);
+builder.Services.AddScoped<ICariRepository, CariRepository>();
+builder.Services.AddScoped<ICariService, CariService>();
 builder.Services.AddScoped<ICariAcmaRepository, CariAcmaRepository>();
 builder.Services.AddScoped<ICariAcmaService, CariAcmaService>();
 builder.Services.AddScoped<ICariNotRepository, CariNotRepository>();
 builder.Services.AddScoped<CariNotService>();
 builder.Services.AddScoped<ICariVirmanRepository, CariVirmanRepository>();
 builder.Services.AddScoped<IBelgeCariTasimaRepository, BelgeCariTasimaRepository>();
+builder.Services.AddScoped<IMusteriRepository, MusteriRepository>();
 builder.Services.AddScoped<IPortalHesapRepository, PortalHesapRepository>();
 builder.Services.AddScoped<IPortalHesapService, PortalHesapService>();
 builder.Services.AddScoped<IPortalBildirimAliciRepository, PortalBildirimAliciRepository>();
@@ -220,6 +223,8 @@ app.MapKullaniciYonetimiEndpoints();
 // ---- endpoints: setup
 app.MapIstemciEndpoints();
 // ---- endpoints: accounts
+app.MapCariEndpoints();
+app.MapCariAcmaEndpoints();
 app.MapCariVirmanEndpoints();
 app.MapBelgeCariTasimaEndpoints();
 app.MapPortalHesapEndpoints();

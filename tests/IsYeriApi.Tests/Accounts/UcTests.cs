@@ -26,6 +26,9 @@ public class UcTests(ApiFabrikasi fabrika)
     }
 
     [Theory]
+    [InlineData("GET", "/cariler")]
+    [InlineData("GET", "/cariler/120.01.0001/hareketler")]
+    [InlineData("POST", "/cariler")]
     [InlineData("POST", "/belge/cari-virman/onizleme")]
     [InlineData("GET", "/belge/cari-tasima/hedefler?cariKod=120.01.0001")]
     [InlineData("GET", "/portal-hesap/liste")]
@@ -77,5 +80,14 @@ public class UcTests(ApiFabrikasi fabrika)
     {
         using var istemci = AnahtarliIstemci();
         Assert.Equal(HttpStatusCode.BadRequest, (await istemci.SendAsync(Istek(HttpMethod.Get, "/push/firebase-istemci?paket=uygulama"))).StatusCode);
+    }
+
+    [Theory]
+    [InlineData("/cariler/kod-onizleme?plaka=82")]
+    [InlineData("/cariler/mukellef-sorgu?vkn=123")]
+    public async Task Cari_acma_gecersiz_girdiyi_veritabanina_gitmeden_400_ile_reddeder(string yol)
+    {
+        using var istemci = AnahtarliIstemci();
+        Assert.Equal(HttpStatusCode.BadRequest, (await istemci.SendAsync(Istek(HttpMethod.Get, yol))).StatusCode);
     }
 }
