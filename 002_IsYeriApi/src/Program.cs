@@ -253,6 +253,8 @@ app.MapKatalogEndpoints();
 // ---- endpoints: stock
 app.MapStokAcmaEndpoints();
 app.MapGroup("/api/v1").MapTcmbKurEndpoints();
+app.MapStokEndpoints();
+app.MapStokMaliyetEndpoints();
 // ---- endpoints: owner
 app.MapPrimHesaplamaEndpoints();
 // ---- end of endpoints

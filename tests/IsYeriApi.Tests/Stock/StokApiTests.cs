@@ -83,5 +83,24 @@ public sealed class StokApiTests(ApiFabrikasi fabrika) : IDisposable
         await SqlServeraGiderAsync(istemci, Istek(HttpMethod.Get, "/api/v1/tcmb-kur/latest"));
     }
 
+    [Fact]
+    public async Task Stok_kimliksiz_reddedilir_bos_pdf_listesi_400_metadata_sql_servera_gider()
+    {
+        using var istemci = Istemci();
+        Assert.Equal(HttpStatusCode.Unauthorized, (await istemci.SendAsync(Istek(HttpMethod.Get, "/stoklar/metadata", false))).StatusCode);
+        var bos = Istek(HttpMethod.Post, "/stoklar/liste/pdf");
+        bos.Content = JsonContent.Create(new { satirlar = Array.Empty<object>() });
+        Assert.Equal(HttpStatusCode.BadRequest, (await istemci.SendAsync(bos)).StatusCode);
+        await SqlServeraGiderAsync(istemci, Istek(HttpMethod.Get, "/stoklar/metadata"));
+    }
+
+    [Fact]
+    public async Task Stok_maliyeti_kimliksiz_reddedilir_maliyetler_sql_servera_gider()
+    {
+        using var istemci = Istemci();
+        Assert.Equal(HttpStatusCode.Unauthorized, (await istemci.SendAsync(Istek(HttpMethod.Get, "/stoklar/maliyetler", false))).StatusCode);
+        await SqlServeraGiderAsync(istemci, Istek(HttpMethod.Get, "/stoklar/maliyetler"));
+    }
+
     public void Dispose() => _sql.Stop();
 }
