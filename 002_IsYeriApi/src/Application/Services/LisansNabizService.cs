@@ -4,6 +4,7 @@ using IsYeriApi.Application.Options;
 using IsYeriApi.Common;
 using IsYeriApi.Contracts.Lisans;
 using IsYeriApi.Endpoints;
+using IsYeriApi.Infrastructure.Messaging;
 using IsYeriApi.Security;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.Configuration;
