@@ -77,6 +77,21 @@ builder.Services.AddHostedService<IsYeriApi.Application.Services.KilitCozucuServ
 builder.Services.AddScoped<IsYeriApi.Application.Interfaces.IKilitCozucuRepository, IsYeriApi.Infrastructure.Repositories.KilitCozucuRepository>();
 builder.Services.AddScoped<IsYeriApi.Application.Interfaces.IKilitOlcumRepository, IsYeriApi.Infrastructure.Repositories.KilitOlcumRepository>();
 builder.Services.AddScoped<IsYeriApi.Application.Interfaces.ISistemUyariAliciRepository, IsYeriApi.Infrastructure.Repositories.SistemUyariAliciRepository>();
+builder.Services.Configure<IsYeriApi.Application.Options.NabizUyariOptions>(builder.Configuration.GetSection(IsYeriApi.Application.Options.NabizUyariOptions.SectionName));
+builder.Services.Configure<IsYeriApi.Application.Options.DestekTaramaOptions>(builder.Configuration.GetSection(IsYeriApi.Application.Options.DestekTaramaOptions.SectionName));
+builder.Services.AddSingleton<IsYeriApi.Application.Services.KurulumService>();
+builder.Services.AddHostedService<IsYeriApi.Application.Services.KurulumBakimServisi>();
+builder.Services.AddSingleton<IsYeriApi.Application.Services.LisansNabizService>();
+builder.Services.AddHostedService(sp => sp.GetRequiredService<IsYeriApi.Application.Services.LisansNabizService>());
+builder.Services.AddScoped<IsYeriApi.Application.Services.GelistiriciHesapEmri>();
+builder.Services.AddScoped<IsYeriApi.Application.Interfaces.INabizUyariRepository, IsYeriApi.Infrastructure.Repositories.NabizUyariRepository>();
+builder.Services.AddScoped(sp => new Lazy<IsYeriApi.Application.Services.KullaniciPushGonderici>(sp.GetRequiredService<IsYeriApi.Application.Services.KullaniciPushGonderici>));
+builder.Services.AddScoped<IsYeriApi.Application.Services.NabizUyariBildirici>();
+builder.Services.AddHostedService<IsYeriApi.Application.Services.NabizUyariService>();
+builder.Services.AddScoped<IsYeriApi.Application.Interfaces.IGelistiriciNabizRepository, IsYeriApi.Infrastructure.Repositories.GelistiriciNabizRepository>();
+builder.Services.AddHostedService<IsYeriApi.Infrastructure.Sistem.ApiCokmeIzleyici>();
+builder.Services.AddSingleton<IsYeriApi.Application.Services.DestekTarama.KurulumTaramasi>();
+builder.Services.AddHostedService<IsYeriApi.Application.Services.DestekTarama.DestekTaramaService>();
 // ---- accounts
 builder.Services.Configure<CariOptions>(yapilandirma.GetSection(CariOptions.SectionName));
 builder.Services.Configure<PortalDavetOptions>(yapilandirma.GetSection(PortalDavetOptions.SectionName));
@@ -159,6 +174,10 @@ builder.Services.AddScoped<IPrimHesaplamaRepository, PrimHesaplamaRepository>();
 var app = builder.Build();
 
 // ---- middlewares (core), in the order their comments imply
+// Terminal branches that must answer without a database, an app version header or an open suspension gate:
+// the setup wizard (/kurulum, this machine only) and the key-gated licence management endpoint (/sistem/lisans).
+app.UseKurulumSihirbazi();
+app.UseLisansYonetimUcu();
 app.UseApiKullanimLogging();
 app.UseSistemAskiYonetimUcu();
 app.UseCalismaFirmasi();
@@ -177,6 +196,11 @@ app.MapAuthEndpoints();
 app.MapKullaniciYonetimiEndpoints();
 // ---- endpoints: setup
 app.MapIstemciEndpoints();
+app.MapDerinSaglikEndpoints();
+app.MapGelistiriciNabizEndpoints();
+app.MapGuncelleyiciTetikEndpoints();
+app.MapSqlKonsoluEndpoints();
+app.MapYetkiOnarimiEndpoints();
 // ---- endpoints: accounts
 app.MapCariVirmanEndpoints();
 app.MapBelgeCariTasimaEndpoints();
