@@ -127,10 +127,14 @@ builder.Services.AddScoped(sp => new Lazy<IsYeriApi.Infrastructure.Messaging.Fcm
 builder.Services.AddScoped<INotificationService, PushYonlendiriciService>();
 builder.Services.AddScoped<KullaniciPushGonderici>();
 builder.Services.AddSingleton<FirebaseIstemciAyariSaglayici>();
+builder.Services.AddScoped<IBildirimRepository, BildirimRepository>();
+builder.Services.AddScoped<IGeriBildirimRepository, GeriBildirimRepository>();
+builder.Services.AddScoped<IGeriBildirimService, GeriBildirimService>();
 // ---- payments
 builder.Services.Configure<WebOdemeOptions>(yapilandirma.GetSection(WebOdemeOptions.SectionName));
 builder.Services.Configure<PosNon3dOptions>(yapilandirma.GetSection(PosNon3dOptions.SectionName));
 builder.Services.Configure<BkmBinOptions>(yapilandirma.GetSection(BkmBinOptions.SectionName));
+builder.Services.Configure<FaturaBankasiOptions>(yapilandirma.GetSection(FaturaBankasiOptions.SectionName));
 builder.Services.AddDataProtection();
 builder.Services.AddSingleton<WebOdemeKayitStore>();
 builder.Services.AddScoped<IKasaRepository, KasaRepository>();
@@ -159,13 +163,51 @@ builder.Services.AddHostedService<BkmBinFetcherService>();
 builder.Services.AyarOkuyucuKaydet(yapilandirma, TahsilatMakbuzOptions.Oku);
 builder.Services.AddScoped<ITahsilatMakbuzRepository, TahsilatMakbuzRepository>();
 builder.Services.AddScoped<ITahsilatMakbuzService, TahsilatMakbuzService>();
+builder.Services.AddSingleton<MakbuzPdfService>();
+builder.Services.AddSingleton<PosSlipPdfService>();
+builder.Services.AddScoped(sp => new Lazy<KullaniciPushGonderici>(sp.GetRequiredService<KullaniciPushGonderici>));
+builder.Services.AddScoped<IPortalKartOdemeBildirimi, PortalKartOdemeBildirimService>();
+builder.Services.AddScoped<IPosService, PosService>();
+builder.Services.AddHostedService<Pos3dMutabakatService>();
+builder.Services.AddHostedService<MakbuzBildirimService>();
 // ---- invoices
+builder.Services.AddSingleton<KritikIsSayaci>();
+builder.Services.AddSingleton<FaturaGibNoOnaylari>();
+builder.Services.AddScoped<IFaturaGonderimRepository, FaturaGonderimRepository>();
+builder.Services.AddScoped<IFaturaKuyrukRepository, FaturaKuyrukRepository>();
+builder.Services.AddScoped<IFaturaGonderimService, FaturaGonderimService>();
+builder.Services.AddScoped<IFaturaFisRepository, FaturaFisRepository>();
+builder.Services.AddScoped<IFaturaFisYenileyici, FaturaFisYenileyici>();
+builder.Services.AddScoped<IGelenBelgeRepository, GelenBelgeRepository>();
+builder.Services.AddScoped<IGelenBelgeService, GelenBelgeService>();
+builder.Services.AddScoped<IKdvIndirimiRepository, KdvIndirimiRepository>();
+builder.Services.AddScoped<IKdvTakipRepository, KdvTakipRepository>();
+builder.Services.AddScoped<IFirmaRepository, FirmaRepository>();
+builder.Services.AddScoped<IFirmaService, FirmaService>();
+builder.Services.AddHostedService<FaturaKuyrukService>();
+builder.Services.AddHostedService<FaturaBaglamaService>();
+builder.Services.AddHostedService<GelenBelgeOzetIsiticiService>();
 // ---- deliveries
 builder.Services.AddHttpContextAccessor();
 builder.Services.AddScoped<IsYeriApi.Application.Interfaces.IKatalogService, IsYeriApi.Application.Services.KatalogService>();
 builder.Services.Configure<IsYeriApi.Application.Options.KatalogBildirimOptions>(builder.Configuration.GetSection(IsYeriApi.Application.Options.KatalogBildirimOptions.SectionName));
 builder.Services.AddHostedService<IsYeriApi.Application.Services.KatalogBildirimService>();
 // ---- stock
+builder.Services.AyarOkuyucuKaydet(yapilandirma, StokOptions.Oku);
+builder.Services.AyarOkuyucuKaydet(yapilandirma, StokMaliyetOptions.Oku);
+builder.Services.Configure<TcmbKurOptions>(yapilandirma.GetSection(TcmbKurOptions.SectionName));
+builder.Services.AddScoped<IStokRepository, StokRepository>();
+builder.Services.AddScoped<IStokService, StokService>();
+builder.Services.AddScoped<IStokResimService, StokResimService>();
+builder.Services.AddScoped<StokListePdfService>();
+builder.Services.AddScoped<IStokAcmaRepository, StokAcmaRepository>();
+builder.Services.AddScoped<IStokAcmaService, StokAcmaService>();
+builder.Services.AddScoped<IStokMaliyetRepository, StokMaliyetRepository>();
+builder.Services.AddScoped<IStokMaliyetService, StokMaliyetService>();
+builder.Services.AddSingleton<MaliyetSyncKoordinator>();
+builder.Services.AddHostedService<StokMaliyetSyncService>();
+builder.Services.AddScoped<ITcmbKurRepository, TcmbKurRepository>();
+builder.Services.AddHttpClient<ITcmbKurService, TcmbKurService>();
 // ---- owner
 builder.Services.AddScoped<IRaporService, RaporService>();
 builder.Services.AddScoped<IPrimHesaplamaRepository, PrimHesaplamaRepository>();
@@ -213,6 +255,7 @@ app.MapMessagingUploadEndpoints();
 app.MapPresenceEndpoints();
 app.MapDeviceTokenEndpoints();
 app.MapEventEndpoints();
+app.MapGeriBildirimEndpoints();
 // ---- endpoints: payments
 app.MapGroup("/odeme").MapWebOdemeEndpoints();
 app.MapKasaEndpoints();
@@ -223,9 +266,17 @@ app.MapKartTahsilatEndpoints();
 app.MapPosNon3dEndpoints();
 app.MapTahsilatMakbuzEndpoints();
 // ---- endpoints: invoices
+app.MapFaturaFisEndpoints();
+app.MapFaturaGonderimEndpoints();
+app.MapKdvIndirimiEndpoints();
+app.MapKdvTakipEndpoints();
+app.MapFirmaEndpoints();
+app.MapFirmaKimligiEndpoints();
 // ---- endpoints: deliveries
 app.MapKatalogEndpoints();
 // ---- endpoints: stock
+app.MapStokAcmaEndpoints();
+app.MapGroup("/api/v1").MapTcmbKurEndpoints();
 // ---- endpoints: owner
 app.MapPrimHesaplamaEndpoints();
 // ---- end of endpoints
