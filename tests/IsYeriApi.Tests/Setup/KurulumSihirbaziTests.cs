@@ -68,6 +68,19 @@ public sealed class KurulumSihirbaziTests(ApiFabrikasi fabrika) : IDisposable
         Assert.Equal("etkinlestirilemedi", (await ret.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("hata").GetString());
         Assert.False(File.Exists(Kurulum.DosyaYolu(klasor)));
 
+        // Önizleme lisans sunucusuna ulaşamazsa koddan türetilen, doğrulanmamış önizlemeyi verir.
+        var onizleme = await (await yerel.PostAsync("/kurulum/lisans-onizle", Json("{\"kod\":\"AbcTicaret-K7M2Q9\"}"))).Content.ReadFromJsonAsync<JsonElement>();
+        Assert.Equal(("abcticaret", false), (onizleme.GetProperty("kod").GetString(), onizleme.GetProperty("dogrulandi").GetBoolean()));
+
+        // Sonraki adımlar öncekiler bitmeden reddedilir; DBA betiği gömülü şemayı taşır.
+        Assert.Equal(HttpStatusCode.BadRequest, (await yerel.PostAsync("/kurulum/veritabani", Json("{}"))).StatusCode);
+        Assert.Equal(HttpStatusCode.Conflict, (await yerel.PostAsync("/kurulum/yonetici", Json("{}"))).StatusCode);
+        Assert.Equal(HttpStatusCode.Conflict, (await yerel.PostAsync("/kurulum/tamamla", Json("{}"))).StatusCode);
+        Assert.Equal(HttpStatusCode.Conflict, (await yerel.GetAsync("/kurulum/mikro-kullanicilari")).StatusCode);
+        var dba = await yerel.GetStringAsync("/kurulum/dba-betigi?veritabani=MikroDB_F1");
+        Assert.Contains("CREATE TABLE dbo.APP_KULLANICILAR", dba);
+        Assert.Contains("USE [MikroDB_F1];", dba);
+
         // SQL denemesi gerçek SqlConnection'a gider ve teşhisle döner.
         var sql = await (await yerel.PostAsync("/kurulum/sql-dene", Json("{\"sunucu\":\"127.0.0.1,1\",\"kullanici\":\"sa\",\"sifre\":\"x\"}")))
             .Content.ReadFromJsonAsync<JsonElement>();
@@ -96,9 +109,15 @@ public sealed class KurulumSihirbaziTests(ApiFabrikasi fabrika) : IDisposable
     {
         using var istemci = Yerel().CreateClient();
         Assert.Equal(HttpStatusCode.NotFound, (await istemci.GetAsync("/sistem/lisans")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await istemci.GetAsync("/sistem/aski")).StatusCode);
         istemci.DefaultRequestHeaders.Add("x-aski-key", "aski-test");
-        var yanit = await istemci.GetAsync("/sistem/lisans");
-        Assert.True((int)yanit.StatusCode >= 500, yanit.StatusCode.ToString());
+        foreach (var yol in new[] { "/sistem/lisans", "/sistem/aski" })
+        {
+            var yanit = await istemci.GetAsync(yol);
+            Assert.True((int)yanit.StatusCode >= 500, yol + ": " + yanit.StatusCode);
+        }
+        var kademe = await istemci.PostAsync("/sistem/aski?kademe=7", null);
+        Assert.Equal(HttpStatusCode.BadRequest, kademe.StatusCode);
     }
 
     [Theory]
