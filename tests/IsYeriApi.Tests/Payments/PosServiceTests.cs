@@ -84,4 +84,14 @@ public sealed class PosServiceTests
         Assert.Contains("Banka POS ayarı bulunamadı", bankasiz.Message);
         Assert.DoesNotContain(nameof(IPosRepository.Insert3dHazirlikAsync), repo.Cagrilar);
     }
+
+    [Fact]
+    public async Task Bilinmeyen_ya_da_numarasiz_3d_donusu_satira_dokunmaz()
+    {
+        var (servis, repo) = Kur((_, _) => null);
+        Assert.Null(await servis.Process3dCallbackAsync(new Dictionary<string, string>(), "http://x"));
+        Assert.Null(await servis.Process3dCallbackAsync(new Dictionary<string, string> { ["oid"] = "TS9" }, "http://x"));
+        Assert.DoesNotContain(nameof(IPosRepository.Update3dCallbackAsync), repo.Cagrilar);
+        Assert.DoesNotContain(nameof(IPosRepository.GetBankaAyarAsync), repo.Cagrilar);
+    }
 }
