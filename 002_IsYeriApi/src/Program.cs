@@ -53,6 +53,8 @@ builder.Services.AddRateLimiter(o =>
             _ => new FixedWindowRateLimiterOptions { PermitLimit = dakikalik, Window = TimeSpan.FromMinutes(1) }));
 });
 // ---- setup
+// The wizard writes its choices (connection string, keys, licence) to appsettings.Kurulum.json beside the program; it is read and reloaded as configuration.
+builder.Configuration.AddJsonFile(IsYeriApi.Common.Kurulum.DosyaYolu(AppContext.BaseDirectory), optional: true, reloadOnChange: true);
 builder.Services.Configure<IsYeriApi.Application.Options.LisansOptions>(builder.Configuration.GetSection(IsYeriApi.Application.Options.LisansOptions.SectionName));
 builder.Services.Configure<IsYeriApi.Application.Options.ModulOptions>(builder.Configuration.GetSection(IsYeriApi.Application.Options.ModulOptions.SectionName));
 builder.Services.Configure<IsYeriApi.Application.Options.AppVersionGateOptions>(builder.Configuration.GetSection(IsYeriApi.Application.Options.AppVersionGateOptions.SectionName));
@@ -61,6 +63,7 @@ builder.Services.AddSingleton<IsYeriApi.Application.Services.LisansIstemcisi>();
 builder.Services.AddSingleton<IsYeriApi.Application.Services.SemaKurucu>();
 builder.Services.AddSingleton<IsYeriApi.Application.Services.BakimDurumu>();
 builder.Services.AddSingleton<IsYeriApi.Application.Interfaces.ICokmeKanitKaynagi, IsYeriApi.Infrastructure.Sistem.OlayGunluguKanitKaynagi>();
+builder.Services.AddSingleton<IsYeriApi.Infrastructure.Sistem.ApiCokmeDefteri>();
 builder.Services.AddSingleton<IsYeriApi.Application.Interfaces.IGuncelleyiciGorevi, IsYeriApi.Infrastructure.Sistem.ZamanlayiciGuncelleyiciGorevi>();
 builder.Services.AddSingleton<IsYeriApi.Application.Interfaces.IServisKaydi, IsYeriApi.Infrastructure.Sistem.WindowsServisKaydi>();
 builder.Services.AddSingleton<IsYeriApi.Application.Interfaces.ITunelHazirlik, IsYeriApi.Infrastructure.Sistem.CloudflaredHazirlik>();
@@ -68,12 +71,12 @@ builder.Services.Configure<IsYeriApi.Application.Options.LogRetentionOptions>(bu
 builder.Services.AddSingleton<IsYeriApi.Application.Interfaces.ISurecCalistirici, IsYeriApi.Infrastructure.Sistem.SurecCalistirici>();
 builder.Services.AddSingleton<IsYeriApi.Application.Services.SqlOrnekKesfi>();
 builder.Services.AddSingleton<IsYeriApi.Application.Services.TunelKurucu>();
-builder.Services.AddSingleton<IsYeriApi.Security.LisansSaglayici>();
-builder.Services.AddSingleton<IsYeriApi.Security.SistemAskiSaglayici>();
-builder.Services.AddSingleton<IsYeriApi.Security.EtkinKademeSaglayici>();
 Microsoft.Extensions.DependencyInjection.Extensions.ServiceCollectionDescriptorExtensions.TryAddSingleton<IsYeriApi.Application.Services.KritikIsSayaci>(builder.Services);
 builder.Services.AddHostedService<IsYeriApi.Application.Services.LogRetentionService>();
 builder.Services.AddHostedService<IsYeriApi.Application.Services.KilitCozucuService>();
+builder.Services.AddScoped<IsYeriApi.Application.Interfaces.IKilitCozucuRepository, IsYeriApi.Infrastructure.Repositories.KilitCozucuRepository>();
+builder.Services.AddScoped<IsYeriApi.Application.Interfaces.IKilitOlcumRepository, IsYeriApi.Infrastructure.Repositories.KilitOlcumRepository>();
+builder.Services.AddScoped<IsYeriApi.Application.Interfaces.ISistemUyariAliciRepository, IsYeriApi.Infrastructure.Repositories.SistemUyariAliciRepository>();
 // ---- accounts
 builder.Services.Configure<CariOptions>(yapilandirma.GetSection(CariOptions.SectionName));
 builder.Services.Configure<PortalDavetOptions>(yapilandirma.GetSection(PortalDavetOptions.SectionName));
@@ -109,10 +112,14 @@ builder.Services.AddScoped(sp => new Lazy<IsYeriApi.Infrastructure.Messaging.Fcm
 builder.Services.AddScoped<INotificationService, PushYonlendiriciService>();
 builder.Services.AddScoped<KullaniciPushGonderici>();
 builder.Services.AddSingleton<FirebaseIstemciAyariSaglayici>();
+builder.Services.AddScoped<IBildirimRepository, BildirimRepository>();
+builder.Services.AddScoped<IGeriBildirimRepository, GeriBildirimRepository>();
+builder.Services.AddScoped<IGeriBildirimService, GeriBildirimService>();
 // ---- payments
 builder.Services.Configure<WebOdemeOptions>(yapilandirma.GetSection(WebOdemeOptions.SectionName));
 builder.Services.Configure<PosNon3dOptions>(yapilandirma.GetSection(PosNon3dOptions.SectionName));
 builder.Services.Configure<BkmBinOptions>(yapilandirma.GetSection(BkmBinOptions.SectionName));
+builder.Services.Configure<FaturaBankasiOptions>(yapilandirma.GetSection(FaturaBankasiOptions.SectionName));
 builder.Services.AddDataProtection();
 builder.Services.AddSingleton<WebOdemeKayitStore>();
 builder.Services.AddScoped<IKasaRepository, KasaRepository>();
@@ -141,6 +148,13 @@ builder.Services.AddHostedService<BkmBinFetcherService>();
 builder.Services.AyarOkuyucuKaydet(yapilandirma, TahsilatMakbuzOptions.Oku);
 builder.Services.AddScoped<ITahsilatMakbuzRepository, TahsilatMakbuzRepository>();
 builder.Services.AddScoped<ITahsilatMakbuzService, TahsilatMakbuzService>();
+builder.Services.AddSingleton<MakbuzPdfService>();
+builder.Services.AddSingleton<PosSlipPdfService>();
+builder.Services.AddScoped(sp => new Lazy<KullaniciPushGonderici>(sp.GetRequiredService<KullaniciPushGonderici>));
+builder.Services.AddScoped<IPortalKartOdemeBildirimi, PortalKartOdemeBildirimService>();
+builder.Services.AddScoped<IPosService, PosService>();
+builder.Services.AddHostedService<Pos3dMutabakatService>();
+builder.Services.AddHostedService<MakbuzBildirimService>();
 // ---- invoices
 builder.Services.AddSingleton<KritikIsSayaci>();
 builder.Services.AddSingleton<FaturaGibNoOnaylari>();
@@ -168,6 +182,21 @@ builder.Services.AddScoped<IsYeriApi.Application.Interfaces.IKatalogService, IsY
 builder.Services.Configure<IsYeriApi.Application.Options.KatalogBildirimOptions>(builder.Configuration.GetSection(IsYeriApi.Application.Options.KatalogBildirimOptions.SectionName));
 builder.Services.AddHostedService<IsYeriApi.Application.Services.KatalogBildirimService>();
 // ---- stock
+builder.Services.AyarOkuyucuKaydet(yapilandirma, StokOptions.Oku);
+builder.Services.AyarOkuyucuKaydet(yapilandirma, StokMaliyetOptions.Oku);
+builder.Services.Configure<TcmbKurOptions>(yapilandirma.GetSection(TcmbKurOptions.SectionName));
+builder.Services.AddScoped<IStokRepository, StokRepository>();
+builder.Services.AddScoped<IStokService, StokService>();
+builder.Services.AddScoped<IStokResimService, StokResimService>();
+builder.Services.AddScoped<StokListePdfService>();
+builder.Services.AddScoped<IStokAcmaRepository, StokAcmaRepository>();
+builder.Services.AddScoped<IStokAcmaService, StokAcmaService>();
+builder.Services.AddScoped<IStokMaliyetRepository, StokMaliyetRepository>();
+builder.Services.AddScoped<IStokMaliyetService, StokMaliyetService>();
+builder.Services.AddSingleton<MaliyetSyncKoordinator>();
+builder.Services.AddHostedService<StokMaliyetSyncService>();
+builder.Services.AddScoped<ITcmbKurRepository, TcmbKurRepository>();
+builder.Services.AddHttpClient<ITcmbKurService, TcmbKurService>();
 // ---- owner
 builder.Services.AddScoped<IRaporService, RaporService>();
 builder.Services.AddScoped<IPrimHesaplamaRepository, PrimHesaplamaRepository>();
@@ -206,6 +235,7 @@ app.MapMessagingUploadEndpoints();
 app.MapPresenceEndpoints();
 app.MapDeviceTokenEndpoints();
 app.MapEventEndpoints();
+app.MapGeriBildirimEndpoints();
 // ---- endpoints: payments
 app.MapGroup("/odeme").MapWebOdemeEndpoints();
 app.MapKasaEndpoints();
@@ -225,6 +255,8 @@ app.MapFirmaKimligiEndpoints();
 // ---- endpoints: deliveries
 app.MapKatalogEndpoints();
 // ---- endpoints: stock
+app.MapStokAcmaEndpoints();
+app.MapGroup("/api/v1").MapTcmbKurEndpoints();
 // ---- endpoints: owner
 app.MapPrimHesaplamaEndpoints();
 // ---- end of endpoints
