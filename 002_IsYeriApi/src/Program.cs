@@ -173,9 +173,12 @@ builder.Services.Configure<FaturaBankasiOptions>(yapilandirma.GetSection(FaturaB
 builder.Services.AddScoped<IFaturaRepository, FaturaRepository>();
 builder.Services.AddScoped<IFaturaService, FaturaService>();
 builder.Services.AddSingleton<FaturaPdfService>();
+builder.Services.AddScoped<IEIrsaliyeGonderimRepository, EIrsaliyeGonderimRepository>();
+builder.Services.AddScoped<EIrsaliyeDuraklatmaBildirici>();
 builder.Services.AddHostedService<FaturaKuyrukService>();
 builder.Services.AddHostedService<FaturaBaglamaService>();
 builder.Services.AddHostedService<GelenBelgeOzetIsiticiService>();
+builder.Services.AddHostedService<EIrsaliyeGonderimService>();
 // ---- deliveries
 builder.Services.AddHttpContextAccessor();
 builder.Services.AddScoped<IsYeriApi.Application.Interfaces.IKatalogService, IsYeriApi.Application.Services.KatalogService>();

@@ -109,5 +109,6 @@ public class FaturaApiTests(ApiFabrikasi fabrika)
         Assert.Contains(typeof(FaturaKuyrukService), donguler);
         Assert.Contains(typeof(FaturaBaglamaService), donguler);
         Assert.Contains(typeof(GelenBelgeOzetIsiticiService), donguler);
+        Assert.Contains(typeof(EIrsaliyeGonderimService), donguler);
     }
 }
