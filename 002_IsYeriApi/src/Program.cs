@@ -184,9 +184,16 @@ builder.Services.AddScoped<IKdvIndirimiRepository, KdvIndirimiRepository>();
 builder.Services.AddScoped<IKdvTakipRepository, KdvTakipRepository>();
 builder.Services.AddScoped<IFirmaRepository, FirmaRepository>();
 builder.Services.AddScoped<IFirmaService, FirmaService>();
+builder.Services.Configure<FaturaBankasiOptions>(yapilandirma.GetSection(FaturaBankasiOptions.SectionName));
+builder.Services.AddScoped<IFaturaRepository, FaturaRepository>();
+builder.Services.AddScoped<IFaturaService, FaturaService>();
+builder.Services.AddSingleton<FaturaPdfService>();
+builder.Services.AddScoped<IEIrsaliyeGonderimRepository, EIrsaliyeGonderimRepository>();
+builder.Services.AddScoped<EIrsaliyeDuraklatmaBildirici>();
 builder.Services.AddHostedService<FaturaKuyrukService>();
 builder.Services.AddHostedService<FaturaBaglamaService>();
 builder.Services.AddHostedService<GelenBelgeOzetIsiticiService>();
+builder.Services.AddHostedService<EIrsaliyeGonderimService>();
 // ---- deliveries
 builder.Services.AddHttpContextAccessor();
 builder.Services.AddScoped<IsYeriApi.Application.Interfaces.IKatalogService, IsYeriApi.Application.Services.KatalogService>();
