@@ -42,7 +42,7 @@ public static class BekleyenSiparisEndpoints
                 var kodHint = httpContext.IsOzelGizliYetkisiz()
                     ? oturumTemsilciKodu!
                     : (string.IsNullOrWhiteSpace(oturumTemsilciKodu) ? temsilciKodu : oturumTemsilciKodu);
-                return Results.Json(await service.GetBekleyenSiparislerAsync(kodHint, baslangic));
+                return Results.Json(await service.GetBekleyenSiparislerAsync(kodHint, baslangic ?? DateTime.Today.AddMonths(-3)));
             }
             catch (Exception ex)
             {

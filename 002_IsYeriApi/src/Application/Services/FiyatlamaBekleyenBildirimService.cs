@@ -90,9 +90,9 @@ public sealed class FiyatlamaBekleyenBildirimService : BackgroundService
                 }
 
                 // The stamp is written even when nothing was sent, so the rule can track state;
-                // saatGecmisti records whether an action was taken.
+                // gonderimYapildi records whether an action was taken.
                 if (karar.YazilacakDamga is { } yazilacak)
-                    await repo.FiyatlamaDamgasiYazAsync(yazilacak, saatGecmisti: karar.Tur != FiyatlamaBildirimTuru.Yok, ct);
+                    await repo.FiyatlamaDamgasiYazAsync(yazilacak, gonderimYapildi: karar.Tur != FiyatlamaBildirimTuru.Yok, ct);
             }
 
             if (gonderim > 0)

@@ -229,7 +229,7 @@ public class IrsaliyeFiyatlamaService : IIrsaliyeFiyatlamaService
                 {
                     await _notificationService.SendAsync(new SendNotificationRequest(
                         baslik, govde,
-                        DeviceToken: hedef.Token,
+                        Token: hedef.Token,
                         AppId: hedef.AppId,
                         Type: "kagit_bitti"), CancellationToken.None);
                 }

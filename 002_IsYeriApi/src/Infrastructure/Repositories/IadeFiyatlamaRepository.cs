@@ -403,7 +403,7 @@ public class IadeFiyatlamaRepository : IIadeFiyatlamaRepository
             // Only a fully or partly closed LIFO match gives a price; every other outcome becomes
             // ESLESME_YOK with a new price of zero.
             var lifo = IadeLifoEslestirme.Coz(hareketler, s.SthGuid);
-            if (lifo.Durum != IadeLifoEslestirme.Sonuc.Kapandi)
+            if (lifo.Durum != IadeLifoEslestirme.IadeLifoDurum.Cozuldu)
             {
                 // Eşleşmeyen satır atlanmaz; ESLESME_YOK olarak sonuca girer.
                 sonuc.Add(Karar(taban, s, 0m, yaz, "ESLESME_YOK"));

@@ -28,13 +28,13 @@ public partial class IrsaliyeFiyatlamaRepository : IIrsaliyeFiyatlamaRepository
                 gonderimler.TryAdd(b.FaturaGuid, b.Dto.GonderimT);
         }
 
-        var (satirMap, fiyatlananlar) = await GunlukSatirlariOkuAsync(conn, faturaGuidleri, gonderimler, logger);
+        var (satirMap, fiyatlananlar) = await GunlukFiyatDegisimleriAsync(conn, faturaGuidleri, gonderimler, logger);
         var (cariler, cariNotlar) = await CariKunyeToplu(conn, cariKodlari);
         var bakiyeler = await BakiyeToplu(conn, cariKodlari);
         var bekleyenEkler = await BekleyenBakiyeEkiToplu(conn, cariKodlari);
         var belgeEtkileri = await BelgeChaEtkiToplu(conn, cariKodlari, belgeTarihleri);
-        var kaynakIrsaliyeleri = await KaynakIrsaliyeToplu(conn, faturaGuidleri);
-        var duzenleyenler = await DuzenleyenToplu(conn, fiyatlamaIdleri);
+        var kaynakIrsaliyeleri = await IrsaliyelerTopluAsync(faturaGuidleri, conn);
+        var duzenleyenler = await RevizyonListeleriAsync(conn, fiyatlamaIdleri);
         // Headers whose key is not a parsable GUID are left out of the change-author lookup, and
         // their changes get no author map.
         var degistirenler = await DegisenKimToplu(conn, basliklar

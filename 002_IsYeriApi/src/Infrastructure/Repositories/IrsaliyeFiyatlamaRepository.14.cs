@@ -45,7 +45,7 @@ public partial class IrsaliyeFiyatlamaRepository : IIrsaliyeFiyatlamaRepository
     }
 
     /// <summary>Birden cok fiyatlamanin revizyon listeleri — N+1 yerine parca basina tek sorgu.</summary>
-    private async Task<Dictionary<long, List<KagitDuzenleyenDto>>> RevizyonListeleriAsync(
+    private static async Task<Dictionary<long, List<KagitDuzenleyenDto>>> RevizyonListeleriAsync(
         SqlConnection conn, List<long> fiyatlamaIdleri)
     {
         var cikti = new Dictionary<long, List<KagitDuzenleyenDto>>();

@@ -11,9 +11,9 @@ namespace IsYeriApi.Infrastructure.Repositories;
 /// </summary>
 public partial class IrsaliyeFiyatlamaRepository : IIrsaliyeFiyatlamaRepository
 {
-    public async Task<GunlukFiyatDegisimBelgeDto?> DetayAsync(
-        string? seri, int sira, string? cariKod, DateTime tarih, CancellationToken ct, int? revizyonNo = null,
-        bool tamErisim = true, string[]? temsilciKodlari = null)
+    public async Task<GunlukFiyatDegisimBelgeDto?> GetKagitFiyatDegisimAsync(
+        string seri, int sira, string cariKod, DateTime tarih,
+        bool tamErisim, string? temsilciKodlari, int? revizyonNo)
     {
         await using var baglanti = await _factory.CreateOpenConnectionAsync();
 
@@ -173,10 +173,10 @@ public partial class IrsaliyeFiyatlamaRepository : IIrsaliyeFiyatlamaRepository
             satirlar[i] = s with { FiyatListeAdi = yeni, EskiFiyatListeAdi = eski };
         }
 
-        var kagit = await KagitOkuAsync(baglanti, belge, baslik.SrmrkKodu, false);
+        var kagit = await KagitOkuAsync(belge, baglanti, baslik.SrmrkKodu, false);
         var cariNot = await CariNotOkuAsync(baglanti, belge.Cari);
 
-        var duzenleyenler = await DuzenleyenOkuAsync(baglanti, belge);
+        var duzenleyenler = await RevizyonListesiAsync(baglanti, belge);
         var degistirenIzi = await DegisenKimOkuAsync(baglanti, belge);
         var degisimler = SatirDegisimleri(satirlar, degistirenIzi);
         return new GunlukFiyatDegisimBelgeDto

@@ -8,10 +8,9 @@ namespace IsYeriApi.Infrastructure.Repositories;
 
 public partial class IrsaliyeFiyatlamaRepository : IIrsaliyeFiyatlamaRepository
 {
-    public async Task<IReadOnlyList<OncekiFiyatDto>> GetOncekiFiyatlarByStokCariAsync(
-        string cariKod, string stokKod, string? temsilciKodu, bool tamErisim,
-        string? aktifSeri, int? aktifSira, DateTime? aktifTarih,
-        string? srmrkKodu, DateTime baslangic)
+    public async Task<IReadOnlyList<OncekiFiyatDto>> GetOncekiFiyatlarAsync(
+        string cariKod, string stokKod, DateTime baslangic, bool tamErisim, string? temsilciKodu,
+        string? aktifSeri, int? aktifSira, DateTime? aktifTarih, string? srmrkKodu)
     {
         var gk = (cariKod ?? "").Trim();
         var sk = (stokKod ?? "").Trim();

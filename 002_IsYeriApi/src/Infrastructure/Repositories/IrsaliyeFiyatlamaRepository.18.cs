@@ -146,7 +146,7 @@ namespace IsYeriApi.Infrastructure.Repositories
             };
 
             // ── 5) İade eşleme ─────────────────────────────────────────────────
-            kagit = await IadeOkuAsync(conn, belge, stoksuz, kagit);
+            kagit = await SatisIadeBilgiAsync(conn, belge, stoksuz, kagit);
 
             // The delivery note carrying this document's own series and number is filtered out of
             // the linked list.

@@ -289,7 +289,7 @@ COMMIT TRANSACTION;";
             throw new GecersizIrsaliyeException($"{belge.Seri}-{belge.Sira} e-Fatura/e-Arşiv sistemine gönderilmiş — iade edilen fatura bilgisi değiştirilemez.");
 
         var (stoksuz, _) = await StoksuzOzetOkuAsync(conn, belge);
-        var mevcut = await IadeOkuAsync(conn, belge, stoksuz, new FiyatlamaKagitDto());
+        var mevcut = await SatisIadeBilgiAsync(conn, belge, stoksuz, new FiyatlamaKagitDto());
         // The reference is written only to return invoices; the existing values read here are also
         // the baseline for the no-change check and the log text.
         if (!mevcut.Iade)

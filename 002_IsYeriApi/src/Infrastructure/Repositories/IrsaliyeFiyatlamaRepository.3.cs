@@ -181,8 +181,8 @@ public partial class IrsaliyeFiyatlamaRepository : IIrsaliyeFiyatlamaRepository
         // An unknown base quantity falls back to the current one. Base price 10 with current
         // quantity 3 gives a base amount from 30.
         var bTutar = IskontoKademe.KademeBazlari(R2(bBf.Value * bMik.GetValueOrDefault(yMik)),
-            [bI1.GetValueOrDefault(), bI2.GetValueOrDefault(), bI3.GetValueOrDefault()]);
-        var yTutar = IskontoKademe.KademeBazlari(R2(yBf * yMik), [yI1, yI2, yI3]);
+            [bI1.GetValueOrDefault(), bI2.GetValueOrDefault(), bI3.GetValueOrDefault()], 3);
+        var yTutar = IskontoKademe.KademeBazlari(R2(yBf * yMik), [yI1, yI2, yI3], 3);
         // Her kademede oran, kendi kademe tabanıyla birlikte karşılaştırılır; yalnız
         // gerçekten farklı olan oran değişiklik sayılır.
         return IskontoKademe.OranGercektenFarkli(bI1.GetValueOrDefault(), yI1, bTutar[0], yTutar[0])

@@ -139,7 +139,7 @@ END".Replace("''", "'"), conn) { CommandTimeout = 60 };
         using var r = await cmd.ExecuteReaderAsync();
         if (!await r.ReadAsync())
             return (false, 0m);
-        return (Convert.ToInt32(r["stoksuz"]) == 1, GetDecimalOrZero(r, "toplam"));
+        return (Convert.ToInt32(r["stoksuz"]) == 1, r.GetDecimalOrZero("toplam"));
     }
 
     /// <summary>
@@ -205,8 +205,8 @@ END".Replace("''", "'"), conn) { CommandTimeout = 60 };
             {
                 Id = Convert.ToInt64(r["id"]),
                 Seri = r["seri"]?.ToString()?.Trim(),
-                Sira = GetInt32OrZero(r, "sira"),
-                SatirNo = GetInt32OrNull(r, "satirno"),
+                Sira = r.GetInt32OrZero("sira"),
+                SatirNo = r.GetInt32OrNull("satirno"),
                 StokKod = r["stok_kod"]?.ToString()?.Trim(),
                 Aksiyon = r["aksiyon"]?.ToString()?.Trim(),
                 Detay = r["detay"]?.ToString(),
@@ -293,8 +293,8 @@ END".Replace("''", "'"), conn) { CommandTimeout = 60 };
                 RevizyonNo = Convert.ToInt32(r["revizyon_no"]),
                 Aksiyon = r["aksiyon"]?.ToString()?.Trim(),
                 Durum = r["durum"]?.ToString()?.Trim(),
-                ToplamTutar = GetDecimalOrZero(r, "toplam_tutar"),
-                DegisenSatir = GetInt32OrZero(r, "degisen_satir"),
+                ToplamTutar = r.GetDecimalOrZero("toplam_tutar"),
+                DegisenSatir = r.GetInt32OrZero("degisen_satir"),
                 KullaniciAdi = r["kullanici_adi"]?.ToString()?.Trim(),
                 Zaman = UtcOrNull(r["olusturma_t"])
             });
@@ -362,7 +362,7 @@ END".Replace("''", "'"), conn) { CommandTimeout = 60 };
             {
                 snap.Satirlar.Add(new RevizyonSatir(
                     (Guid)r["sth_guid"],
-                    GetInt32OrZero(r, "satirno"),
+                    r.GetInt32OrZero("satirno"),
                     Metin("stok_kod"),
                     Metin("stok_isim"),
                     Metin("birim"),
@@ -375,10 +375,10 @@ END".Replace("''", "'"), conn) { CommandTimeout = 60 };
                     Sayi("kdv_tutar"),
                     Sayi("kdv_orani"),
                     Metin("teklif_seri"),
-                    GetInt32OrNull(r, "teklif_sira"),
-                    GetInt32OrNull(r, "siparisten").GetValueOrDefault() == 1,
+                    r.GetInt32OrNull("teklif_sira"),
+                    r.GetInt32OrNull("siparisten").GetValueOrDefault() == 1,
                     Sayi("birimMaliyet"),
-                    GetInt32OrZero(r, "tevkifat_turu")));
+                    r.GetInt32OrZero("tevkifat_turu")));
             }
         }
         return snap;
@@ -386,7 +386,7 @@ END".Replace("''", "'"), conn) { CommandTimeout = 60 };
         // These local functions read the current row of r, so they are only valid inside the read
         // loop.
         string Metin(string kolon) => r[kolon] is DBNull ? null : r[kolon]?.ToString()?.Trim();
-        decimal Sayi(string kolon) => GetDecimalOrZero(r, kolon);
+        decimal Sayi(string kolon) => r.GetDecimalOrZero(kolon);
     }
 
     private static string TeklifAdayOlcutuSql() => @"s.sip_iptal = 0

@@ -195,12 +195,12 @@ public partial class IrsaliyeFiyatlamaRepository : IIrsaliyeFiyatlamaRepository
         for (int i = 0; i < kodlar.Count; i++) cmd.Parameters.AddWithValue($"@pk{i}", kodlar[i]);
         for (int i = 0; i < secilenler.Count; i++) cmd.Parameters.AddWithValue($"@ps{i}", secilenler[i]);
 
-        basliklar.AddRange(await BasliklariOkuAsync(cmd, trGun));
+        basliklar.AddRange(await GunlukBaslikTaraAsync(cmd, trGun));
         // An empty header list returns early, so the enrichment step never runs with zero
         // documents.
         if (basliklar.Count == 0) return Array.Empty<GunlukFiyatDegisimBelgeDto>();
 
-        return await BasliklariZenginlestirAsync(conn, basliklar, _logger);
+        return await GunlukBelgeleriAsync(conn, basliklar, _logger);
     }
 
     /// <summary>Bitirme bildirimi işareti — kullanıcı + gün başına tek kayıt.
@@ -257,9 +257,9 @@ public partial class IrsaliyeFiyatlamaRepository : IIrsaliyeFiyatlamaRepository
         await using var cmd = new SqlCommand(sql, conn) { CommandTimeout = AppDamgaToleransSn };
         cmd.Parameters.AddWithValue("@gun", gun);
         cmd.Parameters.AddWithValue("@kid", kullaniciId);
-        var basliklar = await BasliklariOkuAsync(cmd, gun);
+        var basliklar = await GunlukBaslikTaraAsync(cmd, gun);
         if (basliklar.Count == 0) return Array.Empty<GunlukFiyatDegisimBelgeDto>();
-        return await BasliklariZenginlestirAsync(conn, basliklar, _logger);
+        return await GunlukBelgeleriAsync(conn, basliklar, _logger);
     }
 
     /// <summary>Onaylarım sayısı — aynı kapsam/filtre, hafif sayım.

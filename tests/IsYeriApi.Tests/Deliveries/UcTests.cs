@@ -1,0 +1,119 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Net.Sockets;
+using System.Text.Json;
+using IsYeriApi.Application.Interfaces;
+using IsYeriApi.Application.Services;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.TestHost;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Xunit;
+
+namespace IsYeriApi.Tests.Deliveries;
+
+/// <summary>
+/// Kısmın uçları kendi başlangıcıyla: kimliksiz istek reddedilir; veritabanı isteyen uç, ayarlı
+/// bağlantı dizesiyle (bu makinede kapalı bir port) SQL Server'a gider ve ulaşamaz.
+/// </summary>
+[Collection("Api")]
+public sealed class UcTests(ApiFabrikasi fabrika)
+{
+    /// <summary>Kapalı SQL portu; kimlik olarak ya eski anahtar ya da verilen kapsamlı token.</summary>
+    private HttpClient KapaliSqlIle(string? kapsam = null)
+    {
+        var tcp = new TcpListener(IPAddress.Loopback, 0);
+        tcp.Start();
+        var port = ((IPEndPoint)tcp.LocalEndpoint).Port;
+        tcp.Stop();
+        return fabrika.WithWebHostBuilder(b =>
+        {
+            b.UseSetting("ConnectionStrings:DefaultConnection",
+                $"Server=127.0.0.1,{port};Database=isyeri;User ID=a;Password=b;Encrypt=False;Connect Timeout=1");
+            b.UseSetting("Security:ApiKey", "anahtar");
+            if (kapsam is not null)
+                b.ConfigureTestServices(s => s.AddScoped<IAuthTokenRepository>(_ => new SabitToken(
+                    new TokenValidationResult(7, "teknosatis", kapsam, DateTime.UtcNow.AddHours(1), "ayse", 12, "AYSE"))));
+        }).CreateClient();
+    }
+
+    private static HttpRequestMessage Istek(HttpMethod metot, string yol, bool token, object? govde = null)
+    {
+        var istek = new HttpRequestMessage(metot, yol);
+        if (token) istek.Headers.Add("Authorization", "Bearer t");
+        else istek.Headers.Add("x-api-key", "anahtar");
+        if (govde is not null) istek.Content = JsonContent.Create(govde);
+        return istek;
+    }
+
+    private static async Task SqlServeraGitti(HttpResponseMessage yanit)
+    {
+        Assert.Equal(HttpStatusCode.InternalServerError, yanit.StatusCode);
+        var json = await yanit.Content.ReadFromJsonAsync<JsonElement>();
+        Assert.StartsWith("Sunucu şu anda kapalı", json.GetProperty("mesaj").GetString());
+    }
+
+    [Theory]
+    [InlineData("GET", "/teklifler", HttpStatusCode.Unauthorized)]
+    [InlineData("GET", "/bekleyen-siparisler?temsilciKodu=P1", HttpStatusCode.Forbidden)]
+    [InlineData("GET", "/muadil-gruplar", HttpStatusCode.Unauthorized)]
+    [InlineData("GET", "/irsaliyeler/fiyatlandirma/liste", HttpStatusCode.Unauthorized)]
+    [InlineData("POST", "/siparisler/kapat", HttpStatusCode.Unauthorized)]
+    public async Task Kimliksiz_istek_reddedilir(string metot, string yol, HttpStatusCode beklenen)
+    {
+        using var istemci = fabrika.CreateClient();
+        var istek = new HttpRequestMessage(new HttpMethod(metot), yol);
+        if (metot == "POST") istek.Content = JsonContent.Create(new { satirlar = Array.Empty<object>() });
+        Assert.Equal(beklenen, (await istemci.SendAsync(istek)).StatusCode);
+    }
+
+    [Theory]
+    [InlineData("/teklifler")]
+    [InlineData("/muadil-gruplar")]
+    [InlineData("/bekleyen-siparisler?temsilciKodu=P1")]
+    public async Task Anahtarla_okuma_uclari_sql_servera_gider(string yol)
+    {
+        using var istemci = KapaliSqlIle();
+        await SqlServeraGitti(await istemci.SendAsync(Istek(HttpMethod.Get, yol, token: false)));
+    }
+
+    [Fact]
+    public async Task Fiyatlandirma_listesi_ve_siparis_kapatma_kimlikle_sql_servera_gider()
+    {
+        using var istemci = KapaliSqlIle("sales:yonetici");
+        await SqlServeraGitti(await istemci.SendAsync(Istek(HttpMethod.Get, "/irsaliyeler/fiyatlandirma/liste", token: true)));
+
+        var kapat = Istek(HttpMethod.Post, "/siparisler/kapat", token: true,
+            new { satirlar = new[] { new { seri = "SP", sira = 5, satirNo = 0 } } });
+        await SqlServeraGitti(await istemci.SendAsync(kapat));
+    }
+
+    [Fact]
+    public async Task Fiyat_onayi_bos_satirla_veritabanina_gitmeden_reddedilir()
+    {
+        using var istemci = KapaliSqlIle("sales:yonetici");
+        var yanit = await istemci.SendAsync(Istek(HttpMethod.Post, "/irsaliyeler/fiyatlandirma/onayla", token: true,
+            new { seri = "TEK", sira = 1, cariKod = "120.01", tarih = "2026-03-10", satirlar = Array.Empty<object>() }));
+        Assert.Equal(HttpStatusCode.BadRequest, yanit.StatusCode);
+    }
+
+    [Fact]
+    public void Arka_plan_donguleri_baslangicta_kayitli()
+    {
+        var donguler = fabrika.Services.GetServices<IHostedService>().Select(h => h.GetType()).ToList();
+        Assert.Contains(typeof(AliasSenkronService), donguler);
+        Assert.Contains(typeof(IadeFiyatlamaSupuruculService), donguler);
+        Assert.Contains(typeof(FiyatlamaBekleyenBildirimService), donguler);
+        Assert.Contains(typeof(KatalogBildirimService), donguler);
+        Assert.Contains(typeof(MikroOnaySyncService), donguler);
+    }
+
+    private sealed class SabitToken(TokenValidationResult kimlik) : IAuthTokenRepository
+    {
+        public Task<TokenValidationResult?> ValidateAsync(string token, CancellationToken ct = default) => Task.FromResult<TokenValidationResult?>(kimlik);
+        public Task<string> IssueAsync(int kullaniciId, string appId, string scope, DateTime sonKullanmaUtc, CancellationToken ct = default) => throw new NotSupportedException();
+        public Task RevokeAsync(string token, CancellationToken ct = default) => throw new NotSupportedException();
+        public Task<int> RevokeAllForUserAsync(int kullaniciId, Microsoft.Data.SqlClient.SqlConnection conn, Microsoft.Data.SqlClient.SqlTransaction? tx, CancellationToken ct = default) => throw new NotSupportedException();
+        public Task<int> PurgeExpiredAsync(CancellationToken ct = default) => throw new NotSupportedException();
+    }
+}
