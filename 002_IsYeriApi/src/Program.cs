@@ -6,6 +6,7 @@ using IsYeriApi.Common;
 using IsYeriApi.Endpoints;
 using IsYeriApi.Infrastructure.Data;
 using IsYeriApi.Infrastructure.Repositories;
+using IsYeriApi.Infrastructure.Sistem;
 using IsYeriApi.Middleware;
 using IsYeriApi.Security;
 
@@ -244,6 +245,7 @@ builder.Services.AddHttpClient<ITcmbKurService, TcmbKurService>();
 builder.Services.AddScoped<IRaporService, RaporService>();
 builder.Services.AddScoped<IPrimHesaplamaRepository, PrimHesaplamaRepository>();
 // ---- end of registrations
+if (DerlemeZamaniBelgeUretimi.SuAnMi()) DerlemeZamaniBelgeUretimi.UygulamaServisleriniCikar(builder.Services, typeof(Program).Assembly);
 
 var app = builder.Build();
 
