@@ -132,6 +132,8 @@ builder.Services.AddScoped<INotificationService, PushYonlendiriciService>();
 builder.Services.AddScoped<KullaniciPushGonderici>();
 builder.Services.AddSingleton<FirebaseIstemciAyariSaglayici>();
 builder.Services.AddScoped<IBildirimRepository, BildirimRepository>();
+builder.Services.AddScoped<IBildirimService, BildirimService>();
+builder.Services.AddScoped<IPlasiyerBildirimRepository, PlasiyerBildirimRepository>();
 builder.Services.AddScoped<IGeriBildirimRepository, GeriBildirimRepository>();
 builder.Services.AddScoped<IGeriBildirimService, GeriBildirimService>();
 // ---- payments
@@ -283,6 +285,7 @@ app.MapYetkiOnarimiEndpoints();
 // ---- endpoints: accounts
 app.MapCariEndpoints();
 app.MapCariAcmaEndpoints();
+app.MapMusteriEndpoints();
 app.MapCariVirmanEndpoints();
 app.MapBelgeCariTasimaEndpoints();
 app.MapPortalHesapEndpoints();
@@ -295,6 +298,7 @@ app.MapPresenceEndpoints();
 app.MapDeviceTokenEndpoints();
 app.MapEventEndpoints();
 app.MapGeriBildirimEndpoints();
+app.MapBildirimEndpoints();
 // ---- endpoints: payments
 app.MapGroup("/odeme").MapWebOdemeEndpoints();
 app.MapKasaEndpoints();

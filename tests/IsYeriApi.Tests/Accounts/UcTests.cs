@@ -41,6 +41,10 @@ public class UcTests(ApiFabrikasi fabrika)
     [InlineData("POST", "/device-tokens")]
     [InlineData("POST", "/events")]
     [InlineData("GET", "/geri-bildirim")]
+    [InlineData("GET", "/bildirimler/onaylar")]
+    [InlineData("POST", "/bildirimler/okundu")]
+    [InlineData("GET", "/musteri/carilerim")]
+    [InlineData("POST", "/musteri/bekleyen-siparislerim/iptal")]
     public async Task Kimliksiz_istek_reddedilir(string metot, string yol)
     {
         using var istemci = fabrika.CreateClient();
