@@ -188,6 +188,7 @@ builder.Services.Configure<FaturaBankasiOptions>(yapilandirma.GetSection(FaturaB
 builder.Services.AddScoped<IFaturaRepository, FaturaRepository>();
 builder.Services.AddScoped<IFaturaService, FaturaService>();
 builder.Services.AddSingleton<FaturaPdfService>();
+builder.Services.AddSingleton<IrsaliyePdfService>();
 builder.Services.AddScoped<IEIrsaliyeGonderimRepository, EIrsaliyeGonderimRepository>();
 builder.Services.AddScoped<EIrsaliyeDuraklatmaBildirici>();
 builder.Services.AddHostedService<FaturaKuyrukService>();
@@ -298,12 +299,14 @@ app.MapKartTahsilatEndpoints();
 app.MapPosNon3dEndpoints();
 app.MapTahsilatMakbuzEndpoints();
 // ---- endpoints: invoices
+app.MapFaturaEndpoints();
 app.MapFaturaFisEndpoints();
 app.MapFaturaGonderimEndpoints();
 app.MapKdvIndirimiEndpoints();
 app.MapKdvTakipEndpoints();
 app.MapFirmaEndpoints();
 app.MapFirmaKimligiEndpoints();
+app.MapGelenBelgeEndpoints();
 // ---- endpoints: deliveries
 app.MapKatalogEndpoints();
 app.MapTeklifEndpoints();

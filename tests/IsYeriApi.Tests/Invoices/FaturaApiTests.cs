@@ -65,8 +65,46 @@ public class FaturaApiTests(ApiFabrikasi fabrika)
     {
         using var istemci = fabrika.CreateClient();
         foreach (var yol in new[] { "/faturalar/gib/durum?seri=TEK26&sira=1", "/faturalar/fis/ayar", "/patron/kdv-takip",
+                     "/cariler/120.01/faturalar", "/gelen-belgeler", "/faturalar/e-belgeler",
                      "/belge/kdv-indirimi/onizleme?seri=A&sira=1", "/firmalar?kullaniciId=1" })
             Assert.Equal(HttpStatusCode.Unauthorized, (await istemci.GetAsync(yol)).StatusCode);
+    }
+
+    [Fact]
+    public async Task Fatura_listesi_satirlari_detayi_ve_pdf_veritabanina_gider()
+    {
+        using var istemci = Istemci();
+        await VeritabaniKapali(() => istemci.GetAsync("/cariler/120.01.0001/faturalar"));
+        await VeritabaniKapali(() => istemci.GetAsync($"/faturalar/{Guid.NewGuid()}/detay"));
+        await VeritabaniKapali(() => istemci.GetAsync("/faturalar/TEK26/42/pdf"));
+        await VeritabaniKapali(() => istemci.GetAsync("/faturalar/e-belgeler?yon=SATIS"));
+        Assert.Equal(HttpStatusCode.BadRequest, (await istemci.GetAsync("/faturalar/satirlar?seri=TEK26")).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest,
+            (await istemci.GetAsync("/faturalar/e-belgeler?baslangic=2026-03-10&bitis=2026-03-01")).StatusCode);
+    }
+
+    [Fact]
+    public async Task E_belge_xml_mikro_ayarsizken_kapali_doner()
+    {
+        using var istemci = Istemci();
+        Assert.Equal(HttpStatusCode.BadRequest, (await istemci.GetAsync("/faturalar/e-belgeler/abc/xml")).StatusCode);
+        Assert.Equal(HttpStatusCode.ServiceUnavailable, (await istemci.GetAsync($"/faturalar/e-belgeler/{Guid.NewGuid()}/xml")).StatusCode);
+    }
+
+    [Fact]
+    public async Task Gelen_belgeler_mikro_ayarsizken_kapali_ayarliyken_veritabanina_gider()
+    {
+        using (var kapali = Istemci())
+        {
+            Assert.Equal(HttpStatusCode.BadRequest, (await kapali.GetAsync("/gelen-belgeler?tip=xyz")).StatusCode);
+            Assert.Equal(HttpStatusCode.ServiceUnavailable, (await kapali.GetAsync("/gelen-belgeler?tip=fatura")).StatusCode);
+            var toplam = await kapali.GetFromJsonAsync<JsonElement>("/gelen-belgeler/cari-toplamlari");
+            Assert.Equal(0, toplam.GetProperty("toplamlar").GetArrayLength());
+        }
+
+        using var acik = Istemci(("MikroApi:Aktif", "true"), ("MikroApi:ApiKey", "k"), ("MikroApi:FirmaKodu", "F"),
+            ("MikroApi:CalismaYili", "2026"), ("MikroApi:KullaniciKodu", "u"), ("MikroApi:Sifre", "s"));
+        await VeritabaniKapali(() => acik.GetAsync("/cariler/120.01/gelen-taslak-faturalar"));
     }
 
     [Fact]
