@@ -224,6 +224,10 @@ builder.Services.AddHostedService<AliasSenkronService>();
 builder.Services.AddHostedService<IadeFiyatlamaSupuruculService>();
 builder.Services.AddHostedService<FiyatlamaBekleyenBildirimService>();
 builder.Services.AddHostedService<MikroOnaySyncService>();
+builder.Services.AddScoped<IIrsaliyeRepository, IrsaliyeRepository>();
+builder.Services.AddScoped<IIrsaliyeService, IrsaliyeService>();
+builder.Services.AddScoped<IAracSevkRaporRepository, AracSevkRaporRepository>();
+builder.Services.AddScoped<IAracSevkRaporService, AracSevkRaporService>();
 // ---- stock
 builder.Services.AyarOkuyucuKaydet(yapilandirma, StokOptions.Oku);
 builder.Services.AyarOkuyucuKaydet(yapilandirma, StokMaliyetOptions.Oku);
@@ -311,6 +315,8 @@ app.MapSiparisAksiyonEndpoints();
 app.MapBekleyenSiparisEndpoints();
 app.MapMuadilEndpoints();
 app.MapIrsaliyeFiyatlamaEndpoints();
+app.MapIrsaliyeEndpoints();
+app.MapAracSevkRaporuEndpoints();
 // ---- endpoints: stock
 app.MapStokAcmaEndpoints();
 app.MapGroup("/api/v1").MapTcmbKurEndpoints();

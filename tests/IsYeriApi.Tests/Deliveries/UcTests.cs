@@ -59,6 +59,8 @@ public sealed class UcTests(ApiFabrikasi fabrika)
     [InlineData("GET", "/muadil-gruplar", HttpStatusCode.Unauthorized)]
     [InlineData("GET", "/irsaliyeler/fiyatlandirma/liste", HttpStatusCode.Unauthorized)]
     [InlineData("POST", "/siparisler/kapat", HttpStatusCode.Unauthorized)]
+    [InlineData("GET", "/irsaliyeler", HttpStatusCode.Unauthorized)]
+    [InlineData("GET", "/arac-sevk-raporu/plakalar", HttpStatusCode.Unauthorized)]
     public async Task Kimliksiz_istek_reddedilir(string metot, string yol, HttpStatusCode beklenen)
     {
         using var istemci = fabrika.CreateClient();
@@ -71,6 +73,8 @@ public sealed class UcTests(ApiFabrikasi fabrika)
     [InlineData("/teklifler")]
     [InlineData("/muadil-gruplar")]
     [InlineData("/bekleyen-siparisler?temsilciKodu=P1")]
+    [InlineData("/irsaliyeler")]
+    [InlineData("/arac-sevk-raporu/plakalar")]
     public async Task Anahtarla_okuma_uclari_sql_servera_gider(string yol)
     {
         using var istemci = KapaliSqlIle();
@@ -89,11 +93,25 @@ public sealed class UcTests(ApiFabrikasi fabrika)
     }
 
     [Fact]
-    public async Task Fiyat_onayi_bos_satirla_veritabanina_gitmeden_reddedilir()
+    public async Task Fiyat_onayi_ve_irsaliye_bos_kalemle_veritabanina_gitmeden_reddedilir()
     {
         using var istemci = KapaliSqlIle("sales:yonetici");
-        var yanit = await istemci.SendAsync(Istek(HttpMethod.Post, "/irsaliyeler/fiyatlandirma/onayla", token: true,
+        var onay = await istemci.SendAsync(Istek(HttpMethod.Post, "/irsaliyeler/fiyatlandirma/onayla", token: true,
             new { seri = "TEK", sira = 1, cariKod = "120.01", tarih = "2026-03-10", satirlar = Array.Empty<object>() }));
+        Assert.Equal(HttpStatusCode.BadRequest, onay.StatusCode);
+
+        var irsaliye = await istemci.SendAsync(Istek(HttpMethod.Post, "/irsaliyeler", token: true,
+            new { cariKod = "120.01", satirlar = new[] { new { stokKodu = "ST-1", miktar = 0 } } }));
+        Assert.Equal(HttpStatusCode.BadRequest, irsaliye.StatusCode);
+        Assert.Equal("Miktar 0'dan büyük olmalı.", (await irsaliye.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("mesaj").GetString());
+    }
+
+    [Fact]
+    public async Task Arac_raporu_ters_tarih_araligini_veritabanina_gitmeden_reddeder()
+    {
+        using var istemci = KapaliSqlIle();
+        var yanit = await istemci.SendAsync(Istek(HttpMethod.Get,
+            "/arac-sevk-raporu/arac?plaka=20%20ADH%20124&baslangic=2026-03-10&bitis=2026-03-01", token: false));
         Assert.Equal(HttpStatusCode.BadRequest, yanit.StatusCode);
     }
 
