@@ -194,6 +194,21 @@ builder.Services.AddHostedService<StokMaliyetSyncService>();
 builder.Services.AddScoped<ITcmbKurRepository, TcmbKurRepository>();
 builder.Services.AddHttpClient<ITcmbKurService, TcmbKurService>();
 // ---- owner
+builder.Services.Configure<PatronOptions>(yapilandirma.GetSection(PatronOptions.SectionName));
+builder.Services.AddScoped<IPatronRepository, PatronRepository>();
+builder.Services.AddScoped<IPatronRaporRepository, PatronRaporRepository>();
+builder.Services.AddScoped<IPatronGrafikRepository, PatronGrafikRepository>();
+builder.Services.AddScoped<IPatronService, PatronService>();
+builder.Services.AddScoped<IPatronRaporService, PatronRaporService>();
+builder.Services.AddScoped<IPatronGrafikService, PatronGrafikService>();
+builder.Services.AddScoped<ICariRaporRepository, CariRaporRepository>();
+builder.Services.AddScoped<IFabrikaSiparisRepository, FabrikaSiparisRepository>();
+builder.Services.AddScoped<ICariRepository, CariRepository>();
+builder.Services.AddScoped<IMuadilRepository, MuadilRepository>();
+builder.Services.AddSingleton<CariRaporExcelService>();
+builder.Services.AddSingleton<CariRaporPdfService>();
+builder.Services.AddSingleton<CariMutabakatPdfService>();
+builder.Services.AddSingleton<SatisAnaliziDisaAktarmaService>();
 builder.Services.AddScoped<IRaporService, RaporService>();
 builder.Services.AddScoped<IPrimHesaplamaRepository, PrimHesaplamaRepository>();
 // ---- end of registrations
@@ -254,6 +269,9 @@ app.MapKatalogEndpoints();
 app.MapStokAcmaEndpoints();
 app.MapGroup("/api/v1").MapTcmbKurEndpoints();
 // ---- endpoints: owner
+// MapPatronEndpoints maps the /patron/grafik and /patron report routes itself (MapPatronGrafikEndpoints, MapPatronRaporEndpoints).
+app.MapPatronEndpoints();
+app.MapRaporEndpoints();
 app.MapPrimHesaplamaEndpoints();
 // ---- end of endpoints
 
