@@ -36,6 +36,22 @@ public sealed class PatronUclariTests(ApiFabrikasi fabrika) : IDisposable
         public Task<int> PurgeExpiredAsync(CancellationToken ct = default) => throw new NotSupportedException();
     }
 
+    /// <summary>Her kullanıcının temsilci kapsamı "A01,A02"; diğer kapsam soruları bu testlerde sorulmaz.</summary>
+    private sealed class KapsamServisi : IAuthScopeService
+    {
+        public Task<string> GetTemsilciKodlariAsync(int kullaniciId, CancellationToken ct = default) => Task.FromResult("A01, A02");
+        public Task<bool> CanAccessCariAsync(string cariKod, TokenValidationResult identity, CancellationToken ct = default) => throw new NotSupportedException();
+        public Task<bool> CanAccessCariEkraniAsync(string cariKod, TokenValidationResult identity, CancellationToken ct = default) => throw new NotSupportedException();
+        public Task<bool> CanAccessGRFirmaAsync(string cariKod, TokenValidationResult identity, CancellationToken ct = default) => throw new NotSupportedException();
+        public Task<bool> CanAccessPlasiyerAsync(string plasiyer, TokenValidationResult identity, CancellationToken ct = default) => throw new NotSupportedException();
+        public Task<string> GetMusteriSrmrkAsync(int kullaniciId, string cariKod, CancellationToken ct = default) => throw new NotSupportedException();
+        public Task<MusteriMerkezSonucu> MerkezCozAsync(int kullaniciId, string cariKod, string? istemciSecimi, CancellationToken ct = default) => throw new NotSupportedException();
+        public Task<string> GetBeyazKagitKendiKoduAsync(int kullaniciId, CancellationToken ct = default) => throw new NotSupportedException();
+        public Task<string> GetKullaniciAdiAsync(int kullaniciId, CancellationToken ct = default) => throw new NotSupportedException();
+        public Task<IReadOnlyList<int>> GetEkipKullaniciIdleriAsync(int mudurId, CancellationToken ct = default) => throw new NotSupportedException();
+        public Task<bool> IsEkipUyesiAsync(int mudurId, int hedefKullaniciId, CancellationToken ct = default) => throw new NotSupportedException();
+    }
+
     private HttpClient Istemci()
     {
         _sql.Start();
@@ -45,7 +61,7 @@ public sealed class PatronUclariTests(ApiFabrikasi fabrika) : IDisposable
                 .UseSetting("Security:ApiKey", Anahtar)
                 .UseSetting("ConnectionStrings:DefaultConnection",
                     $"Server=127.0.0.1,{port};Database=PATRON;User Id=u;Password=p;TrustServerCertificate=true")
-                .ConfigureTestServices(s => s.AddScoped<IAuthTokenRepository, TokenDeposu>()))
+                .ConfigureTestServices(s => s.AddScoped<IAuthTokenRepository, TokenDeposu>().AddScoped<IAuthScopeService, KapsamServisi>()))
             .CreateClient();
     }
 
@@ -127,6 +143,11 @@ public sealed class PatronUclariTests(ApiFabrikasi fabrika) : IDisposable
 
         var govde = await SqlServeraGiderAsync(istemci, "/raporlar/cari-bakiye/excel?plasiyer=P01", "anahtar");
         Assert.Equal("Sunucu şu anda kapalı. Lütfen birazdan tekrar deneyin.", govde.GetProperty("mesaj").GetString());
+
+        // Temsilci yalnız kendi kapsamındaki plasiyerleri ister; kapsam dışı süzgeç "hepsi"ne
+        // genişlemez, reddedilir. Kapsam içi süzgeç (büyük/küçük harf farkıyla) sorguya gider.
+        Assert.Equal(HttpStatusCode.Forbidden, await DurumAsync(istemci, Istek("/raporlar/satis-analizi?plasiyerler=B05", "plasiyer")));
+        await SqlServeraGiderAsync(istemci, "/raporlar/satis-analizi?plasiyerler=a02,B05", "plasiyer");
     }
 
     public void Dispose() => _sql.Stop();
