@@ -6,6 +6,7 @@ using IsYeriApi.Common;
 using IsYeriApi.Endpoints;
 using IsYeriApi.Infrastructure.Data;
 using IsYeriApi.Infrastructure.Repositories;
+using IsYeriApi.Infrastructure.Sistem;
 using IsYeriApi.Middleware;
 using IsYeriApi.Security;
 
@@ -77,6 +78,21 @@ builder.Services.AddHostedService<IsYeriApi.Application.Services.KilitCozucuServ
 builder.Services.AddScoped<IsYeriApi.Application.Interfaces.IKilitCozucuRepository, IsYeriApi.Infrastructure.Repositories.KilitCozucuRepository>();
 builder.Services.AddScoped<IsYeriApi.Application.Interfaces.IKilitOlcumRepository, IsYeriApi.Infrastructure.Repositories.KilitOlcumRepository>();
 builder.Services.AddScoped<IsYeriApi.Application.Interfaces.ISistemUyariAliciRepository, IsYeriApi.Infrastructure.Repositories.SistemUyariAliciRepository>();
+builder.Services.Configure<IsYeriApi.Application.Options.NabizUyariOptions>(builder.Configuration.GetSection(IsYeriApi.Application.Options.NabizUyariOptions.SectionName));
+builder.Services.Configure<IsYeriApi.Application.Options.DestekTaramaOptions>(builder.Configuration.GetSection(IsYeriApi.Application.Options.DestekTaramaOptions.SectionName));
+builder.Services.AddSingleton<IsYeriApi.Application.Services.KurulumService>();
+builder.Services.AddHostedService<IsYeriApi.Application.Services.KurulumBakimServisi>();
+builder.Services.AddSingleton<IsYeriApi.Application.Services.LisansNabizService>();
+builder.Services.AddHostedService(sp => sp.GetRequiredService<IsYeriApi.Application.Services.LisansNabizService>());
+builder.Services.AddScoped<IsYeriApi.Application.Services.GelistiriciHesapEmri>();
+builder.Services.AddScoped<IsYeriApi.Application.Interfaces.INabizUyariRepository, IsYeriApi.Infrastructure.Repositories.NabizUyariRepository>();
+builder.Services.AddScoped(sp => new Lazy<IsYeriApi.Application.Services.KullaniciPushGonderici>(sp.GetRequiredService<IsYeriApi.Application.Services.KullaniciPushGonderici>));
+builder.Services.AddScoped<IsYeriApi.Application.Services.NabizUyariBildirici>();
+builder.Services.AddHostedService<IsYeriApi.Application.Services.NabizUyariService>();
+builder.Services.AddScoped<IsYeriApi.Application.Interfaces.IGelistiriciNabizRepository, IsYeriApi.Infrastructure.Repositories.GelistiriciNabizRepository>();
+builder.Services.AddHostedService<IsYeriApi.Infrastructure.Sistem.ApiCokmeIzleyici>();
+builder.Services.AddSingleton<IsYeriApi.Application.Services.DestekTarama.KurulumTaramasi>();
+builder.Services.AddHostedService<IsYeriApi.Application.Services.DestekTarama.DestekTaramaService>();
 // ---- accounts
 builder.Services.Configure<CariOptions>(yapilandirma.GetSection(CariOptions.SectionName));
 builder.Services.Configure<PortalDavetOptions>(yapilandirma.GetSection(PortalDavetOptions.SectionName));
@@ -169,14 +185,46 @@ builder.Services.AddScoped<IKdvIndirimiRepository, KdvIndirimiRepository>();
 builder.Services.AddScoped<IKdvTakipRepository, KdvTakipRepository>();
 builder.Services.AddScoped<IFirmaRepository, FirmaRepository>();
 builder.Services.AddScoped<IFirmaService, FirmaService>();
+builder.Services.Configure<FaturaBankasiOptions>(yapilandirma.GetSection(FaturaBankasiOptions.SectionName));
+builder.Services.AddScoped<IFaturaRepository, FaturaRepository>();
+builder.Services.AddScoped<IFaturaService, FaturaService>();
+builder.Services.AddSingleton<FaturaPdfService>();
+builder.Services.AddScoped<IEIrsaliyeGonderimRepository, EIrsaliyeGonderimRepository>();
+builder.Services.AddScoped<EIrsaliyeDuraklatmaBildirici>();
 builder.Services.AddHostedService<FaturaKuyrukService>();
 builder.Services.AddHostedService<FaturaBaglamaService>();
 builder.Services.AddHostedService<GelenBelgeOzetIsiticiService>();
+builder.Services.AddHostedService<EIrsaliyeGonderimService>();
 // ---- deliveries
 builder.Services.AddHttpContextAccessor();
 builder.Services.AddScoped<IsYeriApi.Application.Interfaces.IKatalogService, IsYeriApi.Application.Services.KatalogService>();
 builder.Services.Configure<IsYeriApi.Application.Options.KatalogBildirimOptions>(builder.Configuration.GetSection(IsYeriApi.Application.Options.KatalogBildirimOptions.SectionName));
 builder.Services.AddHostedService<IsYeriApi.Application.Services.KatalogBildirimService>();
+builder.Services.AyarOkuyucuKaydet(yapilandirma, TeklifOptions.Oku);
+builder.Services.Configure<IadeFiyatlamaOptions>(yapilandirma.GetSection(IadeFiyatlamaOptions.SectionName));
+builder.Services.Configure<AliasSenkronOptions>(yapilandirma.GetSection(AliasSenkronOptions.SectionName));
+builder.Services.AddScoped<ITeklifRepository, TeklifRepository>();
+builder.Services.AddScoped<ITeklifService, TeklifService>();
+builder.Services.AddSingleton<TeklifPdfService>();
+builder.Services.AddScoped<IPortalSiparisBildirimi, PortalSiparisBildirimService>();
+builder.Services.AddScoped<ISiparisAksiyonRepository, SiparisAksiyonRepository>();
+builder.Services.AddScoped<ISiparisAksiyonService, SiparisAksiyonService>();
+builder.Services.AddScoped<IMusteriSiparisIptalService, MusteriSiparisIptalService>();
+builder.Services.AddScoped<IBekleyenSiparisRepository, BekleyenSiparisRepository>();
+builder.Services.AddScoped<IBekleyenSiparisService, BekleyenSiparisService>();
+builder.Services.AddScoped<IMuadilRepository, MuadilRepository>();
+builder.Services.AddScoped<IIrsaliyeFiyatlamaRepository, IrsaliyeFiyatlamaRepository>();
+builder.Services.AddScoped<IIrsaliyeFiyatlamaService, IrsaliyeFiyatlamaService>();
+builder.Services.AddSingleton<GunlukFiyatlamaPdfService>();
+builder.Services.AddScoped<IIadeFiyatlamaRepository, IadeFiyatlamaRepository>();
+builder.Services.AddScoped<IIadeFiyatlamaService, IadeFiyatlamaService>();
+builder.Services.AddSingleton<IadeTalimatPdfService>();
+builder.Services.AddSingleton<IadeSupurmeKosucusu>();
+builder.Services.AddScoped<IAliasSenkronRepository, AliasSenkronRepository>();
+builder.Services.AddHostedService<AliasSenkronService>();
+builder.Services.AddHostedService<IadeFiyatlamaSupuruculService>();
+builder.Services.AddHostedService<FiyatlamaBekleyenBildirimService>();
+builder.Services.AddHostedService<MikroOnaySyncService>();
 // ---- stock
 builder.Services.AyarOkuyucuKaydet(yapilandirma, StokOptions.Oku);
 builder.Services.AyarOkuyucuKaydet(yapilandirma, StokMaliyetOptions.Oku);
@@ -212,10 +260,15 @@ builder.Services.AddSingleton<SatisAnaliziDisaAktarmaService>();
 builder.Services.AddScoped<IRaporService, RaporService>();
 builder.Services.AddScoped<IPrimHesaplamaRepository, PrimHesaplamaRepository>();
 // ---- end of registrations
+if (DerlemeZamaniBelgeUretimi.SuAnMi()) DerlemeZamaniBelgeUretimi.UygulamaServisleriniCikar(builder.Services, typeof(Program).Assembly);
 
 var app = builder.Build();
 
 // ---- middlewares (core), in the order their comments imply
+// Terminal branches that must answer without a database, an app version header or an open suspension gate:
+// the setup wizard (/kurulum, this machine only) and the key-gated licence management endpoint (/sistem/lisans).
+app.UseKurulumSihirbazi();
+app.UseLisansYonetimUcu();
 app.UseApiKullanimLogging();
 app.UseSistemAskiYonetimUcu();
 app.UseCalismaFirmasi();
@@ -234,6 +287,11 @@ app.MapAuthEndpoints();
 app.MapKullaniciYonetimiEndpoints();
 // ---- endpoints: setup
 app.MapIstemciEndpoints();
+app.MapDerinSaglikEndpoints();
+app.MapGelistiriciNabizEndpoints();
+app.MapGuncelleyiciTetikEndpoints();
+app.MapSqlKonsoluEndpoints();
+app.MapYetkiOnarimiEndpoints();
 // ---- endpoints: accounts
 app.MapCariVirmanEndpoints();
 app.MapBelgeCariTasimaEndpoints();
@@ -265,9 +323,16 @@ app.MapFirmaEndpoints();
 app.MapFirmaKimligiEndpoints();
 // ---- endpoints: deliveries
 app.MapKatalogEndpoints();
+app.MapTeklifEndpoints();
+app.MapSiparisAksiyonEndpoints();
+app.MapBekleyenSiparisEndpoints();
+app.MapMuadilEndpoints();
+app.MapIrsaliyeFiyatlamaEndpoints();
 // ---- endpoints: stock
 app.MapStokAcmaEndpoints();
 app.MapGroup("/api/v1").MapTcmbKurEndpoints();
+app.MapStokEndpoints();
+app.MapStokMaliyetEndpoints();
 // ---- endpoints: owner
 // MapPatronEndpoints maps the /patron/grafik and /patron report routes itself (MapPatronGrafikEndpoints, MapPatronRaporEndpoints).
 app.MapPatronEndpoints();
