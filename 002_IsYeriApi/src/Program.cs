@@ -302,6 +302,7 @@ app.MapGelistiriciNabizEndpoints();
 app.MapGuncelleyiciTetikEndpoints();
 app.MapSqlKonsoluEndpoints();
 app.MapYetkiOnarimiEndpoints();
+app.MapGelistiriciEndpoints();
 // ---- endpoints: accounts
 app.MapCariEndpoints();
 app.MapCariAcmaEndpoints();
