@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Xunit;
@@ -8,6 +10,20 @@ namespace IsYeriApi.Tests;
 public sealed class ApiFabrikasi : WebApplicationFactory<Program>
 {
     protected override void ConfigureWebHost(IWebHostBuilder builder) => builder.UseEnvironment("Development");
+
+    /// <summary>
+    /// SQL Server yerine bağlantıyı kabul edip hemen kapatan bir loopback dinleyicisinin bağlantı dizesi: SqlClient
+    /// oraya gerçekten gider ve hemen hata alır (kapalı portta olduğu gibi saniyelerce beklemez).
+    /// </summary>
+    public static string SqlDizesi { get; } = SqlDinleyiciBaslat();
+
+    private static string SqlDinleyiciBaslat()
+    {
+        var dinleyici = new TcpListener(IPAddress.Loopback, 0);
+        dinleyici.Start();
+        _ = Task.Run(async () => { while (true) (await dinleyici.AcceptSocketAsync()).Dispose(); });
+        return $"Server=127.0.0.1,{((IPEndPoint)dinleyici.LocalEndpoint).Port};Database=x;User Id=u;Password=p;TrustServerCertificate=true";
+    }
 }
 
 [CollectionDefinition("Api")]

@@ -15,7 +15,7 @@ public class UcTests(ApiFabrikasi fabrika)
     {
         b.UseSetting("Security:ApiKey", Anahtar);
         if (kapaliSql)
-            b.UseSetting("ConnectionStrings:DefaultConnection", "Server=127.0.0.1,1;Database=x;User Id=x;Password=x;Connect Timeout=1;TrustServerCertificate=true");
+            b.UseSetting("ConnectionStrings:DefaultConnection", ApiFabrikasi.SqlDizesi);
     }).CreateClient();
 
     private static HttpRequestMessage Istek(HttpMethod metot, string yol, object? govde = null)

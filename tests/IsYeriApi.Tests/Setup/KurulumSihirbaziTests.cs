@@ -31,7 +31,7 @@ public sealed class KurulumSihirbaziTests(ApiFabrikasi fabrika) : IDisposable
     {
         b.UseSetting("Lisans:BaseUrl", "http://127.0.0.1:1");
         b.UseSetting("Security:AskiKey", "aski-test");
-        b.UseSetting("ConnectionStrings:DefaultConnection", "Server=127.0.0.1,1;Database=x;User ID=u;Password=p;Connect Timeout=1;TrustServerCertificate=true");
+        b.UseSetting("ConnectionStrings:DefaultConnection", ApiFabrikasi.SqlDizesi);
         b.ConfigureServices(s =>
         {
             s.AddSingleton(new KurulumDizini(klasor));
