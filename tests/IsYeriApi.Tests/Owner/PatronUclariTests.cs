@@ -4,6 +4,7 @@ using System.Net.Sockets;
 using System.Text.Json;
 using IsYeriApi.Application.Interfaces;
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.AspNetCore.TestHost;
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.DependencyInjection;
@@ -22,6 +23,7 @@ public sealed class PatronUclariTests(ApiFabrikasi fabrika) : IDisposable
     private const string Anahtar = "patron-test-anahtari";
     private readonly TcpListener _sql = new(IPAddress.Loopback, 0);
     private int _baglanti;
+    private WebApplicationFactory<Program>? _uygulama;
 
     /// <summary>"yonetici" ve "plasiyer" token'larını o kapsamla tanıyan token deposu.</summary>
     private sealed class TokenDeposu : IAuthTokenRepository
@@ -57,12 +59,13 @@ public sealed class PatronUclariTests(ApiFabrikasi fabrika) : IDisposable
         _sql.Start();
         _ = KabulEtAsync();
         var port = ((IPEndPoint)_sql.LocalEndpoint).Port;
-        return fabrika.WithWebHostBuilder(b => b
+        // Test sonunda kapatılır: açık kalan her sunucu dosya izleyicilerini tutar.
+        _uygulama = fabrika.WithWebHostBuilder(b => b
                 .UseSetting("Security:ApiKey", Anahtar)
                 .UseSetting("ConnectionStrings:DefaultConnection",
                     $"Server=127.0.0.1,{port};Database=PATRON;User Id=u;Password=p;TrustServerCertificate=true")
-                .ConfigureTestServices(s => s.AddScoped<IAuthTokenRepository, TokenDeposu>().AddScoped<IAuthScopeService, KapsamServisi>()))
-            .CreateClient();
+                .ConfigureTestServices(s => s.AddScoped<IAuthTokenRepository, TokenDeposu>().AddScoped<IAuthScopeService, KapsamServisi>()));
+        return _uygulama.CreateClient();
     }
 
     /// <summary>Bağlantıyı kabul edip hemen kapatan "SQL Server": SqlClient'ın gelişini sayar.</summary>
@@ -150,5 +153,9 @@ public sealed class PatronUclariTests(ApiFabrikasi fabrika) : IDisposable
         await SqlServeraGiderAsync(istemci, "/raporlar/satis-analizi?plasiyerler=a02,B05", "plasiyer");
     }
 
-    public void Dispose() => _sql.Stop();
+    public void Dispose()
+    {
+        _uygulama?.Dispose();
+        _sql.Stop();
+    }
 }

@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.AspNetCore.TestHost;
 using Xunit;
 
@@ -8,19 +9,22 @@ namespace IsYeriApi.Tests.Owner;
 
 /// <summary>Rapor uçları programın kendi başlangıcıyla: kimliksiz ret, girdi denetimi ve kapalı SQL sunucusuna gidiş.</summary>
 [Collection("Api")]
-public class RaporUclariTests(ApiFabrikasi fabrika)
+public sealed class RaporUclariTests(ApiFabrikasi fabrika) : IDisposable
 {
+    private WebApplicationFactory<Program>? _uygulama;
+
     private const string Anahtar = "owner-test-anahtari";
 
     /// <summary>Eski anahtarla tam yetkili istemci; bağlantı dizesi kapalı bir yerel porta, 1 sn zaman aşımıyla.</summary>
     private HttpClient Istemci()
     {
-        var istemci = fabrika.WithWebHostBuilder(b =>
+        _uygulama = fabrika.WithWebHostBuilder(b =>
         {
             b.UseSetting("Security:ApiKey", Anahtar);
             b.UseSetting("ConnectionStrings:DefaultConnection",
                 "Server=127.0.0.1,1;Database=Mikro;User Id=u;Password=p;Connect Timeout=1;TrustServerCertificate=true");
-        }).CreateClient();
+        });
+        var istemci = _uygulama.CreateClient();
         istemci.DefaultRequestHeaders.Add("x-api-key", Anahtar);
         return istemci;
     }
@@ -41,4 +45,6 @@ public class RaporUclariTests(ApiFabrikasi fabrika)
         var govde = await yanit.Content.ReadFromJsonAsync<JsonElement>();
         Assert.Equal("Veritabanı sunucusuna ulaşılamıyor.", govde.GetProperty("detay").GetString());
     }
+
+    public void Dispose() => _uygulama?.Dispose();
 }
