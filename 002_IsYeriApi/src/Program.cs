@@ -101,12 +101,15 @@ builder.Services.Configure<WnsOptions>(yapilandirma.GetSection(WnsOptions.Sectio
 builder.Services.AddSingleton(TimeProvider.System);
 builder.Services.AddHttpClient();
 builder.Services.AddHttpClient(IsYeriApi.Infrastructure.Messaging.FcmRoleIstemcisi.HttpClientAdi);
+builder.Services.AddScoped<ICariRepository, CariRepository>();
+builder.Services.AddScoped<ICariService, CariService>();
 builder.Services.AddScoped<ICariAcmaRepository, CariAcmaRepository>();
 builder.Services.AddScoped<ICariAcmaService, CariAcmaService>();
 builder.Services.AddScoped<ICariNotRepository, CariNotRepository>();
 builder.Services.AddScoped<CariNotService>();
 builder.Services.AddScoped<ICariVirmanRepository, CariVirmanRepository>();
 builder.Services.AddScoped<IBelgeCariTasimaRepository, BelgeCariTasimaRepository>();
+builder.Services.AddScoped<IMusteriRepository, MusteriRepository>();
 builder.Services.AddScoped<IPortalHesapRepository, PortalHesapRepository>();
 builder.Services.AddScoped<IPortalHesapService, PortalHesapService>();
 builder.Services.AddScoped<IPortalBildirimAliciRepository, PortalBildirimAliciRepository>();
@@ -129,6 +132,8 @@ builder.Services.AddScoped<INotificationService, PushYonlendiriciService>();
 builder.Services.AddScoped<KullaniciPushGonderici>();
 builder.Services.AddSingleton<FirebaseIstemciAyariSaglayici>();
 builder.Services.AddScoped<IBildirimRepository, BildirimRepository>();
+builder.Services.AddScoped<IBildirimService, BildirimService>();
+builder.Services.AddScoped<IPlasiyerBildirimRepository, PlasiyerBildirimRepository>();
 builder.Services.AddScoped<IGeriBildirimRepository, GeriBildirimRepository>();
 builder.Services.AddScoped<IGeriBildirimService, GeriBildirimService>();
 // ---- payments
@@ -189,6 +194,7 @@ builder.Services.Configure<FaturaBankasiOptions>(yapilandirma.GetSection(FaturaB
 builder.Services.AddScoped<IFaturaRepository, FaturaRepository>();
 builder.Services.AddScoped<IFaturaService, FaturaService>();
 builder.Services.AddSingleton<FaturaPdfService>();
+builder.Services.AddSingleton<IrsaliyePdfService>();
 builder.Services.AddScoped<IEIrsaliyeGonderimRepository, EIrsaliyeGonderimRepository>();
 builder.Services.AddScoped<EIrsaliyeDuraklatmaBildirici>();
 builder.Services.AddHostedService<FaturaKuyrukService>();
@@ -225,6 +231,10 @@ builder.Services.AddHostedService<AliasSenkronService>();
 builder.Services.AddHostedService<IadeFiyatlamaSupuruculService>();
 builder.Services.AddHostedService<FiyatlamaBekleyenBildirimService>();
 builder.Services.AddHostedService<MikroOnaySyncService>();
+builder.Services.AddScoped<IIrsaliyeRepository, IrsaliyeRepository>();
+builder.Services.AddScoped<IIrsaliyeService, IrsaliyeService>();
+builder.Services.AddScoped<IAracSevkRaporRepository, AracSevkRaporRepository>();
+builder.Services.AddScoped<IAracSevkRaporService, AracSevkRaporService>();
 // ---- stock
 builder.Services.AyarOkuyucuKaydet(yapilandirma, StokOptions.Oku);
 builder.Services.AyarOkuyucuKaydet(yapilandirma, StokMaliyetOptions.Oku);
@@ -293,6 +303,9 @@ app.MapGuncelleyiciTetikEndpoints();
 app.MapSqlKonsoluEndpoints();
 app.MapYetkiOnarimiEndpoints();
 // ---- endpoints: accounts
+app.MapCariEndpoints();
+app.MapCariAcmaEndpoints();
+app.MapMusteriEndpoints();
 app.MapCariVirmanEndpoints();
 app.MapBelgeCariTasimaEndpoints();
 app.MapPortalHesapEndpoints();
@@ -305,6 +318,7 @@ app.MapPresenceEndpoints();
 app.MapDeviceTokenEndpoints();
 app.MapEventEndpoints();
 app.MapGeriBildirimEndpoints();
+app.MapBildirimEndpoints();
 // ---- endpoints: payments
 app.MapGroup("/odeme").MapWebOdemeEndpoints();
 app.MapKasaEndpoints();
@@ -315,12 +329,14 @@ app.MapKartTahsilatEndpoints();
 app.MapPosNon3dEndpoints();
 app.MapTahsilatMakbuzEndpoints();
 // ---- endpoints: invoices
+app.MapFaturaEndpoints();
 app.MapFaturaFisEndpoints();
 app.MapFaturaGonderimEndpoints();
 app.MapKdvIndirimiEndpoints();
 app.MapKdvTakipEndpoints();
 app.MapFirmaEndpoints();
 app.MapFirmaKimligiEndpoints();
+app.MapGelenBelgeEndpoints();
 // ---- endpoints: deliveries
 app.MapKatalogEndpoints();
 app.MapTeklifEndpoints();
@@ -328,6 +344,8 @@ app.MapSiparisAksiyonEndpoints();
 app.MapBekleyenSiparisEndpoints();
 app.MapMuadilEndpoints();
 app.MapIrsaliyeFiyatlamaEndpoints();
+app.MapIrsaliyeEndpoints();
+app.MapAracSevkRaporuEndpoints();
 // ---- endpoints: stock
 app.MapStokAcmaEndpoints();
 app.MapGroup("/api/v1").MapTcmbKurEndpoints();
