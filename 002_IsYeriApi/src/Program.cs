@@ -261,8 +261,6 @@ builder.Services.AddScoped<IPatronRaporService, PatronRaporService>();
 builder.Services.AddScoped<IPatronGrafikService, PatronGrafikService>();
 builder.Services.AddScoped<ICariRaporRepository, CariRaporRepository>();
 builder.Services.AddScoped<IFabrikaSiparisRepository, FabrikaSiparisRepository>();
-builder.Services.AddScoped<ICariRepository, CariRepository>();
-builder.Services.AddScoped<IMuadilRepository, MuadilRepository>();
 builder.Services.AddSingleton<CariRaporExcelService>();
 builder.Services.AddSingleton<CariRaporPdfService>();
 builder.Services.AddSingleton<CariMutabakatPdfService>();
