@@ -9,6 +9,9 @@ namespace IsYeriApi.Tests;
 /// <summary>The API through its own Program, in Development so that every registration is checked at the start.</summary>
 public sealed class ApiFabrikasi : WebApplicationFactory<Program>
 {
+    // Her test sunucusu ayar dosyalarını izler; inotify yerine yoklama, kullanıcı başına 128 izleyici sınırına takılmaz.
+    static ApiFabrikasi() => Environment.SetEnvironmentVariable("DOTNET_USE_POLLING_FILE_WATCHER", "true");
+
     protected override void ConfigureWebHost(IWebHostBuilder builder) => builder.UseEnvironment("Development");
 
     /// <summary>
