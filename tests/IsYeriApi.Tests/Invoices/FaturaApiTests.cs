@@ -12,7 +12,7 @@ using Xunit;
 namespace IsYeriApi.Tests.Invoices;
 
 [Collection("Api")]
-public class FaturaApiTests(ApiFabrikasi fabrika)
+public sealed class FaturaApiTests(ApiFabrikasi fabrika) : IDisposable
 {
     private const string Anahtar = "fatura-test-anahtari";
 
@@ -35,6 +35,10 @@ public class FaturaApiTests(ApiFabrikasi fabrika)
         return ((IPEndPoint)dinleyici.LocalEndpoint).Port;
     }
 
+    private readonly List<IDisposable> _apiler = [];
+
+    public void Dispose() => _apiler.ForEach(a => a.Dispose());
+
     /// <summary>API anahtarıyla gelen istek; veritabanı el sıkışmayı kesen yerel porta gösterilir.</summary>
     private HttpClient Istemci(params (string, string)[] ek)
     {
@@ -44,6 +48,7 @@ public class FaturaApiTests(ApiFabrikasi fabrika)
             b.UseSetting("ConnectionStrings:DefaultConnection", $"Server=127.0.0.1,{SqlPortu};Database=yok;User Id=sa;Password=x;TrustServerCertificate=true");
             foreach (var (a, d) in ek) b.UseSetting(a, d);
         });
+        _apiler.Add(api);
         var istemci = api.CreateClient();
         istemci.DefaultRequestHeaders.Add("x-api-key", Anahtar);
         return istemci;

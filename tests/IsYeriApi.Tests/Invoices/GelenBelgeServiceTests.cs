@@ -1,5 +1,6 @@
 using IsYeriApi.Application.Interfaces;
 using IsYeriApi.Application.Services;
+using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
 
@@ -40,7 +41,7 @@ public class GelenBelgeServiceTests
         Ekle(mikro, "1111111111", "SATIS", "AAA2026000000005", 10m, "EUR"); // dövizli: atlanır
         repo.Beklemeyenler.Add(islenmis);
         repo.Defter.Add(new("1111111111", "320.01", "A", 1, new DateTime(2026, 3, 9), 200m, "AAA2026000000002"));
-        var servis = new GelenBelgeService(mikro, repo, NullLogger<GelenBelgeService>.Instance);
+        var servis = new GelenBelgeService(mikro, repo, new MemoryCache(new MemoryCacheOptions()), NullLogger<GelenBelgeService>.Instance);
 
         var liste = await servis.ListeleAsync(MikroGelenBelgeTuru.Fatura, "p1", yenile: true);
         Assert.True(liste.Basarili);
@@ -62,7 +63,7 @@ public class GelenBelgeServiceTests
     public async Task Mikro_yapilandirilmamissa_liste_kapali_etki_yok()
     {
         var mikro = new SahteMikro { Kullanilabilir = false };
-        var servis = new GelenBelgeService(mikro, new SahteGelenBelgeRepo(), NullLogger<GelenBelgeService>.Instance);
+        var servis = new GelenBelgeService(mikro, new SahteGelenBelgeRepo(), new MemoryCache(new MemoryCacheOptions()), NullLogger<GelenBelgeService>.Instance);
         Assert.Equal(MikroBelgeDurum.Yapilandirilmamis, (await servis.CariTaslakFaturalarAsync("120.01")).Durum);
         Assert.Equal(0, await servis.OnbellegiIsitAsync());
     }

@@ -1,14 +1,14 @@
-using System.Collections.Concurrent;
 using IsYeriApi.Application.Interfaces;
 using IsYeriApi.Common;
 using IsYeriApi.Contracts.GelenBelge;
+using Microsoft.Extensions.Caching.Memory;
 
 namespace IsYeriApi.Application.Services;
 
 /// <summary>
 /// Tedarikçiden gelen e-belgeler (Mikro API'nin gelen fatura/irsaliye listeleri). Listedeki kaydın
 /// tarihi, tutarı ve kalem sayısı belgenin UBL'inden özetlenir (<see cref="GelenBelgeXmlOzetleyici"/>);
-/// özetler UUID başına süreç ömrü boyunca saklanır ve arka planda ısıtılır.
+/// özetler UUID başına bellekte saklanır ve arka planda ısıtılır.
 /// <para>Taslak: gelmiş ama ERP'ye henüz işlenmemiş alış faturası — reddedilmiş/iptal ya da cari
 /// harekete işlenmiş UUID'ler ve defterde belge no ya da tarih+tutarla eşleşenler
 /// (<see cref="IslenmisFaturaEslestirici"/>) taslak sayılmaz. Taslağın bakiye etkisi carinin
@@ -17,6 +17,7 @@ namespace IsYeriApi.Application.Services;
 public sealed class GelenBelgeService(
     IMikroApiClient mikro,
     IGelenBelgeRepository repo,
+    IMemoryCache onbellek,
     ILogger<GelenBelgeService> logger) : IGelenBelgeService
 {
     /// <summary>Listelerin geriye dönük penceresi (gün).</summary>
@@ -25,14 +26,11 @@ public sealed class GelenBelgeService(
     private static readonly TimeSpan ListeOmru = TimeSpan.FromMinutes(2);
     /// <summary>Bir istekte aynı anda çekilen UBL sayısı.</summary>
     private const int EsZamanliOzet = 4;
-    /// <summary>Özet saklığı bu sayıyı geçince boşaltılır.</summary>
-    private const int AzamiOzet = 20000;
+    /// <summary>Kullanılmayan özet bu süre sonra bellekten düşer.</summary>
+    private static readonly TimeSpan OzetOmru = TimeSpan.FromDays(2);
 
     private const string FaturaTuru = "Invoice";
     private const string IrsaliyeTuru = "DespatchAdvice";
-
-    private static readonly ConcurrentDictionary<string, GelenBelgeXmlOzet> Ozetler = new(StringComparer.OrdinalIgnoreCase);
-    private static readonly ConcurrentDictionary<string, (DateTime Alinma, IReadOnlyList<MikroGelenBelgeKaydi> Kayitlar)> Listeler = new(StringComparer.Ordinal);
 
     public async Task<GelenBelgeListeSonucu> ListeleAsync(MikroGelenBelgeTuru tur, string? plasiyerTemsilciKodlari,
         bool yenile, CancellationToken ct = default)
@@ -130,16 +128,16 @@ public sealed class GelenBelgeService(
             logger.LogWarning("Gelen belge ısıtma: liste alınamadı — {Mesaj}", liste.HataMesaji);
             return 0;
         }
-        var once = liste.Belgeler!.Count(k => Ozetler.ContainsKey(k.Uuid));
+        var once = liste.Belgeler!.Count(k => Ozet(k.Uuid) is not null);
         await OzetleAsync(liste.Belgeler!, MikroGelenBelgeTuru.Fatura, ct);
-        return liste.Belgeler!.Count(k => Ozetler.ContainsKey(k.Uuid)) - once;
+        return liste.Belgeler!.Count(k => Ozet(k.Uuid) is not null) - once;
     }
 
     /// <summary>
     /// Taslağın bakiye etkisi; etkiye katılamıyorsa null. İade faturası carinin bakiyesini ters
     /// yönde etkiler.
     /// </summary>
-    internal static TaslakBakiyeEtkisi? Etki(MikroGelenBelgeKaydi k, string? cariKod, GelenBelgeXmlOzet? ozet)
+    private static TaslakBakiyeEtkisi? Etki(MikroGelenBelgeKaydi k, string? cariKod, GelenBelgeXmlOzet? ozet)
     {
         if (cariKod is null || ozet?.Tutar is not { } tutar) return null;
         if (ozet.Doviz is { } doviz && !string.Equals(doviz, "TRY", StringComparison.OrdinalIgnoreCase)) return null;
@@ -169,28 +167,27 @@ public sealed class GelenBelgeService(
         return adaylar.Where(k => !islenmis.Contains(k.Uuid)).ToList();
     }
 
-    internal static IslenmisFaturaEslestirici.TaslakFatura TaslakFaturasi(MikroGelenBelgeKaydi k, GelenBelgeXmlOzet? ozet) => new(
+    private static IslenmisFaturaEslestirici.TaslakFatura TaslakFaturasi(MikroGelenBelgeKaydi k, GelenBelgeXmlOzet? ozet) => new(
         k.Uuid, Vkn(k.Vkn), ozet?.BelgeNo ?? Bos(k.BelgeNo),
         DateOnly.TryParseExact(ozet?.Tarih, "yyyy-MM-dd", out var t) ? t : null,
         ozet?.Tutar);
 
     private async Task<MikroGelenListeSonuc> ListeAsync(MikroGelenBelgeTuru tur, DateTime bas, DateTime bit, bool yenile, CancellationToken ct)
     {
-        var anahtar = $"{CalismaFirmasiBaglami.Kod}|{tur}|{bas:yyyyMMdd}";
-        if (!yenile && Listeler.TryGetValue(anahtar, out var sakli) && DateTime.UtcNow - sakli.Alinma < ListeOmru)
-            return MikroGelenListeSonuc.Tamam(sakli.Kayitlar);
+        var anahtar = $"gelen-belge-liste:{CalismaFirmasiBaglami.Kod}|{tur}|{bas:yyyyMMdd}";
+        if (!yenile && onbellek.TryGetValue(anahtar, out IReadOnlyList<MikroGelenBelgeKaydi>? sakli))
+            return MikroGelenListeSonuc.Tamam(sakli!);
         var sonuc = tur == MikroGelenBelgeTuru.Irsaliye
             ? await mikro.GelenIrsaliyeListesiAsync(bas, bit, ct)
             : await mikro.GelenFaturaListesiAsync(bas, bit, null, ct);
-        if (sonuc.Basarili) Listeler[anahtar] = (DateTime.UtcNow, sonuc.Belgeler!);
+        if (sonuc.Basarili) onbellek.Set(anahtar, sonuc.Belgeler!, ListeOmru);
         return sonuc;
     }
 
     /// <summary>Özeti olmayan kayıtların UBL'ini çeker ve özetler; özetlenemeyenlerin sayısını döner.</summary>
     private async Task<int> OzetleAsync(IReadOnlyList<MikroGelenBelgeKaydi> kayitlar, MikroGelenBelgeTuru tur, CancellationToken ct)
     {
-        if (Ozetler.Count > AzamiOzet) Ozetler.Clear();
-        var eksik = kayitlar.Where(k => !Ozetler.ContainsKey(k.Uuid)).Select(k => k.Uuid).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+        var eksik = kayitlar.Where(k => Ozet(k.Uuid) is null).Select(k => k.Uuid).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
         var ozetlenemeyen = 0;
         await Parallel.ForEachAsync(eksik, new ParallelOptions { MaxDegreeOfParallelism = EsZamanliOzet, CancellationToken = ct },
             async (uuid, c) =>
@@ -198,7 +195,7 @@ public sealed class GelenBelgeService(
                 var xml = await mikro.BelgeXmlAsync(uuid, MikroBelgeYonu.Gelen, tur, c);
                 var ozet = xml.Basarili ? GelenBelgeXmlOzetleyici.Ozetle(xml.Xml!) : null;
                 if (ozet is null) Interlocked.Increment(ref ozetlenemeyen);
-                else Ozetler[uuid] = ozet;
+                else onbellek.Set(OzetAnahtari(uuid), ozet, new MemoryCacheEntryOptions { SlidingExpiration = OzetOmru });
             });
         return ozetlenemeyen;
     }
@@ -215,7 +212,7 @@ public sealed class GelenBelgeService(
     /// <summary>
     /// VKN'ye eşleşen cari: temsilci süzgeci varsa süzgeçteki temsilcinin ilk carisi, yoksa ilk cari.
     /// </summary>
-    internal static GelenBelgeCariKaydi? CariSec(IReadOnlyDictionary<string, IReadOnlyList<GelenBelgeCariKaydi>> cariler,
+    private static GelenBelgeCariKaydi? CariSec(IReadOnlyDictionary<string, IReadOnlyList<GelenBelgeCariKaydi>> cariler,
         string? vkn, IReadOnlySet<string>? kodlar)
     {
         if (!cariler.TryGetValue(Vkn(vkn), out var adaylar)) return null;
@@ -225,12 +222,12 @@ public sealed class GelenBelgeService(
     }
 
     /// <summary>Virgülle ayrılmış temsilci kodları; süzgeç yoksa null.</summary>
-    internal static IReadOnlySet<string>? TemsilciKodlari(string? kodlar) =>
+    private static IReadOnlySet<string>? TemsilciKodlari(string? kodlar) =>
         string.IsNullOrWhiteSpace(kodlar)
             ? null
             : kodlar.Split(',').Select(k => k.Trim()).Where(k => k.Length > 0).ToHashSet(StringComparer.OrdinalIgnoreCase);
 
-    private static GelenBelgeDto Dto(MikroGelenBelgeKaydi k, MikroGelenBelgeTuru tur, string? cariKod, string? cariUnvan)
+    private GelenBelgeDto Dto(MikroGelenBelgeKaydi k, MikroGelenBelgeTuru tur, string? cariKod, string? cariUnvan)
     {
         var ozet = Ozet(k.Uuid);
         var fatura = tur == MikroGelenBelgeTuru.Fatura;
@@ -272,7 +269,8 @@ public sealed class GelenBelgeService(
         return (bugun.AddDays(-PencereGun), bugun);
     }
 
-    private static GelenBelgeXmlOzet? Ozet(string uuid) => Ozetler.GetValueOrDefault(uuid);
+    private GelenBelgeXmlOzet? Ozet(string uuid) => onbellek.Get<GelenBelgeXmlOzet>(OzetAnahtari(uuid));
+    private static string OzetAnahtari(string uuid) => "gelen-belge-ozet:" + uuid.Trim().ToLowerInvariant();
     private static string Vkn(string? vkn) => (vkn ?? "").Trim();
     private static bool VknEsit(string? a, string? b) => Vkn(a) == Vkn(b);
     private static string? Bos(string? s) => string.IsNullOrWhiteSpace(s) ? null : s.Trim();
