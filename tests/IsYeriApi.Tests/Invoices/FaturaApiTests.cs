@@ -137,12 +137,15 @@ public sealed class FaturaApiTests(ApiFabrikasi fabrika) : IDisposable
     }
 
     [Fact]
-    public async Task Firma_kimligi_ve_logosu_veritabanisiz_okunur()
+    public async Task Firma_kimligi_ve_logosu_veritabanisiz_okunur_kase_kimlik_ister()
     {
         using var istemci = Istemci(("Marka:Ad", "Örnek Ticaret"));
         var kimlik = await istemci.GetFromJsonAsync<JsonElement>("/firma");
         Assert.Equal("Örnek Ticaret", kimlik.GetProperty("ad").GetString());
         Assert.Equal(HttpStatusCode.NotFound, (await istemci.GetAsync("/firma/logo")).StatusCode);
+        // Kaşe ve logo yazımı kimliği belli bir geliştirici oturumu ister: anahtar yetmez.
+        Assert.Equal(HttpStatusCode.Unauthorized, (await istemci.GetAsync("/firma/kase")).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await istemci.DeleteAsync("/firma/logo")).StatusCode);
     }
 
     [Fact]
