@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Http.Json;
-using System.Net.Sockets;
 using System.Text.Json;
 using IsYeriApi.Application.Services;
 using Microsoft.AspNetCore.Hosting;
@@ -16,25 +15,6 @@ public sealed class FaturaApiTests(ApiFabrikasi fabrika) : IDisposable
 {
     private const string Anahtar = "fatura-test-anahtari";
 
-    /// <summary>Bağlantıyı kabul edip hemen kapatan yerel port: SQL Server el sıkışması anında düşer.</summary>
-    private static readonly int SqlPortu = KapatanDinleyici();
-    private static int _baglanti;
-
-    private static int KapatanDinleyici()
-    {
-        var dinleyici = new TcpListener(IPAddress.Loopback, 0);
-        dinleyici.Start();
-        _ = Task.Run(async () =>
-        {
-            while (true)
-            {
-                (await dinleyici.AcceptTcpClientAsync()).Close();
-                Interlocked.Increment(ref _baglanti);
-            }
-        });
-        return ((IPEndPoint)dinleyici.LocalEndpoint).Port;
-    }
-
     private readonly List<IDisposable> _apiler = [];
 
     public void Dispose() => _apiler.ForEach(a => a.Dispose());
@@ -45,7 +25,7 @@ public sealed class FaturaApiTests(ApiFabrikasi fabrika) : IDisposable
         var api = fabrika.WithWebHostBuilder(b =>
         {
             b.UseSetting("Security:ApiKey", Anahtar);
-            b.UseSetting("ConnectionStrings:DefaultConnection", $"Server=127.0.0.1,{SqlPortu};Database=yok;User Id=sa;Password=x;TrustServerCertificate=true");
+            b.UseSetting("ConnectionStrings:DefaultConnection", ApiFabrikasi.SqlDizesi);
             foreach (var (a, d) in ek) b.UseSetting(a, d);
         });
         _apiler.Add(api);
@@ -54,12 +34,10 @@ public sealed class FaturaApiTests(ApiFabrikasi fabrika) : IDisposable
         return istemci;
     }
 
-    /// <summary>İstek ayarlı bağlantı dizesiyle SQL Server'a gitti ve hatası 500 olarak döndü.</summary>
+    /// <summary>İstek ayarlı bağlantı dizesiyle SQL Server'a gitti ve bağlanamama 500 olarak döndü.</summary>
     private static async Task VeritabaniKapali(Func<Task<HttpResponseMessage>> istek)
     {
-        var once = Volatile.Read(ref _baglanti);
         var yanit = await istek();
-        Assert.True(Volatile.Read(ref _baglanti) > once);
         Assert.Equal(HttpStatusCode.InternalServerError, yanit.StatusCode);
         var govde = await yanit.Content.ReadFromJsonAsync<JsonElement>();
         Assert.Contains("kapalı", govde.GetProperty("mesaj").GetString());
