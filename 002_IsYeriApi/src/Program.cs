@@ -228,6 +228,7 @@ builder.Services.AddScoped<IIrsaliyeRepository, IrsaliyeRepository>();
 builder.Services.AddScoped<IIrsaliyeService, IrsaliyeService>();
 builder.Services.AddScoped<IAracSevkRaporRepository, AracSevkRaporRepository>();
 builder.Services.AddScoped<IAracSevkRaporService, AracSevkRaporService>();
+builder.Services.AddScoped<IFabrikaSiparisRepository, FabrikaSiparisRepository>();
 // ---- stock
 builder.Services.AyarOkuyucuKaydet(yapilandirma, StokOptions.Oku);
 builder.Services.AyarOkuyucuKaydet(yapilandirma, StokMaliyetOptions.Oku);
@@ -317,6 +318,7 @@ app.MapMuadilEndpoints();
 app.MapIrsaliyeFiyatlamaEndpoints();
 app.MapIrsaliyeEndpoints();
 app.MapAracSevkRaporuEndpoints();
+app.MapIadeFiyatlamaEndpoints();
 // ---- endpoints: stock
 app.MapStokAcmaEndpoints();
 app.MapGroup("/api/v1").MapTcmbKurEndpoints();

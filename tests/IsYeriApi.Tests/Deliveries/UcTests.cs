@@ -61,6 +61,7 @@ public sealed class UcTests(ApiFabrikasi fabrika)
     [InlineData("POST", "/siparisler/kapat", HttpStatusCode.Unauthorized)]
     [InlineData("GET", "/irsaliyeler", HttpStatusCode.Unauthorized)]
     [InlineData("GET", "/arac-sevk-raporu/plakalar", HttpStatusCode.Unauthorized)]
+    [InlineData("GET", "/irsaliyeler/iade-fiyatlama/bekleyenler", HttpStatusCode.Unauthorized)]
     public async Task Kimliksiz_istek_reddedilir(string metot, string yol, HttpStatusCode beklenen)
     {
         using var istemci = fabrika.CreateClient();
@@ -82,10 +83,12 @@ public sealed class UcTests(ApiFabrikasi fabrika)
     }
 
     [Fact]
-    public async Task Fiyatlandirma_listesi_ve_siparis_kapatma_kimlikle_sql_servera_gider()
+    public async Task Fiyatlandirma_iade_listesi_ve_siparis_kapatma_kimlikle_sql_servera_gider()
     {
         using var istemci = KapaliSqlIle("sales:yonetici");
         await SqlServeraGitti(await istemci.SendAsync(Istek(HttpMethod.Get, "/irsaliyeler/fiyatlandirma/liste", token: true)));
+
+        await SqlServeraGitti(await istemci.SendAsync(Istek(HttpMethod.Get, "/irsaliyeler/iade-fiyatlama/bekleyenler", token: true)));
 
         var kapat = Istek(HttpMethod.Post, "/siparisler/kapat", token: true,
             new { satirlar = new[] { new { seri = "SP", sira = 5, satirNo = 0 } } });

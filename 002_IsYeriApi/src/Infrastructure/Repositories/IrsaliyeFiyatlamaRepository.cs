@@ -214,9 +214,9 @@ public partial class IrsaliyeFiyatlamaRepository : IIrsaliyeFiyatlamaRepository
         await using var conn = await _factory.CreateOpenConnectionAsync();
         // The existence check and the insert run as one batch. Two concurrent calls can both pass
         // the NOT EXISTS check, so uniqueness per user and day also depends on the table itself.
-        const string sql = @"IF NOT EXISTS (SELECT 1 FROM dbo.APP_FIYAT_BITIRME_BILDIRIM
+        const string sql = @"IF NOT EXISTS (SELECT 1 FROM dbo.APP_KAGIT_BITIRME_BILDIRIM
                                            WHERE kullanici_id = @k AND gun = @g)
-                             INSERT INTO dbo.APP_FIYAT_BITIRME_BILDIRIM (kullanici_id, gun)
+                             INSERT INTO dbo.APP_KAGIT_BITIRME_BILDIRIM (kullanici_id, gun)
                              VALUES (@k, @g)";
         await using var cmd = new SqlCommand(sql, conn);
         cmd.Parameters.AddWithValue("@k", kullaniciId);

@@ -383,8 +383,11 @@ public class IrsaliyeRepository : IIrsaliyeRepository
             for (int i = bas; i < Math.Min(bas + 100, satirlar.Count); i++)
             {
                 sb.AppendLine($@"IF NOT EXISTS (SELECT 1 FROM dbo.STOKLAR WHERE sto_kod = @stok{i})
-                    THROW 51000, N'Stok bulunamadı: ' + @stok{i}, 1;");
-                sb.AppendLine($"INSERT INTO dbo.STOK_HAREKETLERI ({kolonlar}) VALUES ({string.Join(", ", SatirKolonlari.Select(k => k.Deger.Replace("{i}", i.ToString())))});");
+                BEGIN
+                    DECLARE @yok{i} nvarchar(100) = N'Stok bulunamadı: ' + @stok{i};
+                    THROW 51000, @yok{i}, 1;
+                END");
+                sb.AppendLine($"INSERT INTO dbo.STOK_HAREKETLERI ({kolonlar}) SELECT {string.Join(", ", SatirKolonlari.Select(k => k.Deger.Replace("{i}", i.ToString())))};");
                 cmd.Parameters.Add($"@satirno{i}", SqlDbType.Int).Value = i;
                 cmd.Parameters.Add($"@stok{i}", SqlDbType.NVarChar, 25).Value = satirlar[i].StokKodu;
                 cmd.Parameters.Add(new SqlParameter($"@miktar{i}", SqlDbType.Decimal) { Precision = 28, Scale = 6, Value = satirlar[i].Miktar });
@@ -422,11 +425,11 @@ public class IrsaliyeRepository : IIrsaliyeRepository
                  eir_MainProgramNo, eir_VersionNo, eir_MenuNo, eir_MikroSpecial1, eir_MikroSpecial2, eir_MikroSpecial3,
                  eir_evrak_tip, eir_evrakno_seri, eir_evrakno_sira, eir_tip, eir_normal_iade, eir_stok_konsinye,
                  eir_tipi, eir_gonderildi_fl, eir_tasiyici_firma_kodu, eir_tasiyici_arac_plaka, eir_matbu_tarih)
-            VALUES (NEWID(), 0, 0, 0, ISNULL((SELECT TOP 1 eir_fileid FROM dbo.E_IRSALIYE_DETAYLARI), 0), 0, 0, 0, 0,
+            SELECT NEWID(), 0, 0, 0, ISNULL((SELECT TOP 1 eir_fileid FROM dbo.E_IRSALIYE_DETAYLARI), 0), 0, 0, 0, 0,
                  @mu, @now, @mu, @now, N'', N'', N'',
                  21, N'{FaturaFisRepository.MikroSurumu}', N'{IrsaliyeMenuNo}', N'', N'', N'',
                  1, @seri, @sira, 1, 0, 0,
-                 0, 0, @tasiyici, @plaka, @now);", conn, tx) { CommandTimeout = 60 };
+                 0, 0, @tasiyici, @plaka, @now;", conn, tx) { CommandTimeout = 60 };
         cmd.Parameters.Add("@seri", SqlDbType.NVarChar, 20).Value = seri;
         cmd.Parameters.Add("@sira", SqlDbType.Int).Value = sira;
         cmd.Parameters.Add("@now", SqlDbType.DateTime).Value = simdi;
