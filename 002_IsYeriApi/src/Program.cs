@@ -6,6 +6,7 @@ using IsYeriApi.Common;
 using IsYeriApi.Endpoints;
 using IsYeriApi.Infrastructure.Data;
 using IsYeriApi.Infrastructure.Repositories;
+using IsYeriApi.Infrastructure.Sistem;
 using IsYeriApi.Middleware;
 using IsYeriApi.Security;
 
@@ -100,12 +101,15 @@ builder.Services.Configure<WnsOptions>(yapilandirma.GetSection(WnsOptions.Sectio
 builder.Services.AddSingleton(TimeProvider.System);
 builder.Services.AddHttpClient();
 builder.Services.AddHttpClient(IsYeriApi.Infrastructure.Messaging.FcmRoleIstemcisi.HttpClientAdi);
+builder.Services.AddScoped<ICariRepository, CariRepository>();
+builder.Services.AddScoped<ICariService, CariService>();
 builder.Services.AddScoped<ICariAcmaRepository, CariAcmaRepository>();
 builder.Services.AddScoped<ICariAcmaService, CariAcmaService>();
 builder.Services.AddScoped<ICariNotRepository, CariNotRepository>();
 builder.Services.AddScoped<CariNotService>();
 builder.Services.AddScoped<ICariVirmanRepository, CariVirmanRepository>();
 builder.Services.AddScoped<IBelgeCariTasimaRepository, BelgeCariTasimaRepository>();
+builder.Services.AddScoped<IMusteriRepository, MusteriRepository>();
 builder.Services.AddScoped<IPortalHesapRepository, PortalHesapRepository>();
 builder.Services.AddScoped<IPortalHesapService, PortalHesapService>();
 builder.Services.AddScoped<IPortalBildirimAliciRepository, PortalBildirimAliciRepository>();
@@ -128,6 +132,8 @@ builder.Services.AddScoped<INotificationService, PushYonlendiriciService>();
 builder.Services.AddScoped<KullaniciPushGonderici>();
 builder.Services.AddSingleton<FirebaseIstemciAyariSaglayici>();
 builder.Services.AddScoped<IBildirimRepository, BildirimRepository>();
+builder.Services.AddScoped<IBildirimService, BildirimService>();
+builder.Services.AddScoped<IPlasiyerBildirimRepository, PlasiyerBildirimRepository>();
 builder.Services.AddScoped<IGeriBildirimRepository, GeriBildirimRepository>();
 builder.Services.AddScoped<IGeriBildirimService, GeriBildirimService>();
 // ---- payments
@@ -188,6 +194,7 @@ builder.Services.Configure<FaturaBankasiOptions>(yapilandirma.GetSection(FaturaB
 builder.Services.AddScoped<IFaturaRepository, FaturaRepository>();
 builder.Services.AddScoped<IFaturaService, FaturaService>();
 builder.Services.AddSingleton<FaturaPdfService>();
+builder.Services.AddSingleton<IrsaliyePdfService>();
 builder.Services.AddScoped<IEIrsaliyeGonderimRepository, EIrsaliyeGonderimRepository>();
 builder.Services.AddScoped<EIrsaliyeDuraklatmaBildirici>();
 builder.Services.AddHostedService<FaturaKuyrukService>();
@@ -246,9 +253,25 @@ builder.Services.AddHostedService<StokMaliyetSyncService>();
 builder.Services.AddScoped<ITcmbKurRepository, TcmbKurRepository>();
 builder.Services.AddHttpClient<ITcmbKurService, TcmbKurService>();
 // ---- owner
+builder.Services.Configure<PatronOptions>(yapilandirma.GetSection(PatronOptions.SectionName));
+builder.Services.AddScoped<IPatronRepository, PatronRepository>();
+builder.Services.AddScoped<IPatronRaporRepository, PatronRaporRepository>();
+builder.Services.AddScoped<IPatronGrafikRepository, PatronGrafikRepository>();
+builder.Services.AddScoped<IPatronService, PatronService>();
+builder.Services.AddScoped<IPatronRaporService, PatronRaporService>();
+builder.Services.AddScoped<IPatronGrafikService, PatronGrafikService>();
+builder.Services.AddScoped<ICariRaporRepository, CariRaporRepository>();
+builder.Services.AddScoped<IFabrikaSiparisRepository, FabrikaSiparisRepository>();
+builder.Services.AddScoped<ICariRepository, CariRepository>();
+builder.Services.AddScoped<IMuadilRepository, MuadilRepository>();
+builder.Services.AddSingleton<CariRaporExcelService>();
+builder.Services.AddSingleton<CariRaporPdfService>();
+builder.Services.AddSingleton<CariMutabakatPdfService>();
+builder.Services.AddSingleton<SatisAnaliziDisaAktarmaService>();
 builder.Services.AddScoped<IRaporService, RaporService>();
 builder.Services.AddScoped<IPrimHesaplamaRepository, PrimHesaplamaRepository>();
 // ---- end of registrations
+if (DerlemeZamaniBelgeUretimi.SuAnMi()) DerlemeZamaniBelgeUretimi.UygulamaServisleriniCikar(builder.Services, typeof(Program).Assembly);
 
 var app = builder.Build();
 
@@ -280,7 +303,11 @@ app.MapGelistiriciNabizEndpoints();
 app.MapGuncelleyiciTetikEndpoints();
 app.MapSqlKonsoluEndpoints();
 app.MapYetkiOnarimiEndpoints();
+app.MapGelistiriciEndpoints();
 // ---- endpoints: accounts
+app.MapCariEndpoints();
+app.MapCariAcmaEndpoints();
+app.MapMusteriEndpoints();
 app.MapCariVirmanEndpoints();
 app.MapBelgeCariTasimaEndpoints();
 app.MapPortalHesapEndpoints();
@@ -293,6 +320,7 @@ app.MapPresenceEndpoints();
 app.MapDeviceTokenEndpoints();
 app.MapEventEndpoints();
 app.MapGeriBildirimEndpoints();
+app.MapBildirimEndpoints();
 // ---- endpoints: payments
 app.MapGroup("/odeme").MapWebOdemeEndpoints();
 app.MapKasaEndpoints();
@@ -303,12 +331,14 @@ app.MapKartTahsilatEndpoints();
 app.MapPosNon3dEndpoints();
 app.MapTahsilatMakbuzEndpoints();
 // ---- endpoints: invoices
+app.MapFaturaEndpoints();
 app.MapFaturaFisEndpoints();
 app.MapFaturaGonderimEndpoints();
 app.MapKdvIndirimiEndpoints();
 app.MapKdvTakipEndpoints();
 app.MapFirmaEndpoints();
 app.MapFirmaKimligiEndpoints();
+app.MapGelenBelgeEndpoints();
 // ---- endpoints: deliveries
 app.MapKatalogEndpoints();
 app.MapTeklifEndpoints();
@@ -325,6 +355,9 @@ app.MapGroup("/api/v1").MapTcmbKurEndpoints();
 app.MapStokEndpoints();
 app.MapStokMaliyetEndpoints();
 // ---- endpoints: owner
+// MapPatronEndpoints maps the /patron/grafik and /patron report routes itself (MapPatronGrafikEndpoints, MapPatronRaporEndpoints).
+app.MapPatronEndpoints();
+app.MapRaporEndpoints();
 app.MapPrimHesaplamaEndpoints();
 // ---- end of endpoints
 
