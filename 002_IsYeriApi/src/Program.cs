@@ -177,7 +177,6 @@ builder.Services.AddScoped<IPosService, PosService>();
 builder.Services.AddHostedService<Pos3dMutabakatService>();
 builder.Services.AddHostedService<MakbuzBildirimService>();
 // ---- invoices
-builder.Services.AddSingleton<KritikIsSayaci>();
 builder.Services.AddSingleton<FaturaGibNoOnaylari>();
 builder.Services.AddScoped<IFaturaGonderimRepository, FaturaGonderimRepository>();
 builder.Services.AddScoped<IFaturaKuyrukRepository, FaturaKuyrukRepository>();
@@ -261,7 +260,6 @@ builder.Services.AddScoped<IPatronService, PatronService>();
 builder.Services.AddScoped<IPatronRaporService, PatronRaporService>();
 builder.Services.AddScoped<IPatronGrafikService, PatronGrafikService>();
 builder.Services.AddScoped<ICariRaporRepository, CariRaporRepository>();
-builder.Services.AddScoped<IFabrikaSiparisRepository, FabrikaSiparisRepository>();
 builder.Services.AddSingleton<CariRaporExcelService>();
 builder.Services.AddSingleton<CariRaporPdfService>();
 builder.Services.AddSingleton<CariMutabakatPdfService>();
