@@ -176,6 +176,9 @@ builder.Services.AddScoped<IPortalKartOdemeBildirimi, PortalKartOdemeBildirimSer
 builder.Services.AddScoped<IPosService, PosService>();
 builder.Services.AddHostedService<Pos3dMutabakatService>();
 builder.Services.AddHostedService<MakbuzBildirimService>();
+builder.Services.Configure<OdemePlaniOptions>(yapilandirma.GetSection(OdemePlaniOptions.SectionName));
+builder.Services.AddScoped<IOdemePlaniRepository, OdemePlaniRepository>();
+builder.Services.AddScoped<IOdemePlaniService, OdemePlaniService>();
 // ---- invoices
 builder.Services.AddSingleton<KritikIsSayaci>();
 builder.Services.AddSingleton<FaturaGibNoOnaylari>();
@@ -329,6 +332,8 @@ app.MapBankaEndpoints();
 app.MapKartTahsilatEndpoints();
 app.MapPosNon3dEndpoints();
 app.MapTahsilatMakbuzEndpoints();
+app.MapPosEndpoints();
+app.MapOdemePlaniEndpoints();
 // ---- endpoints: invoices
 app.MapFaturaEndpoints();
 app.MapFaturaFisEndpoints();

@@ -39,6 +39,10 @@ public sealed class UcTests(ApiFabrikasi fabrika)
     [InlineData("/raporlar/kart-tahsilat/gunluk")]
     [InlineData("/pos/gelistirici/non3d/durum")]
     [InlineData("/pos/tahsilat-makbuz/listele")]
+    [InlineData("/pos/gecilen-kartlar")]
+    [InlineData("/pos/odeme/kartlarim")]
+    [InlineData("/patron/odemeler")]
+    [InlineData("/patron/odemeler/erisim")]
     public async Task Kimliksiz_istek_reddedilir(string yol)
     {
         using var istemci = fabrika.CreateClient();
@@ -62,6 +66,16 @@ public sealed class UcTests(ApiFabrikasi fabrika)
         var yanit = await istemci.GetAsync("/bankalar");
         Assert.Equal(HttpStatusCode.InternalServerError, yanit.StatusCode);
         Assert.StartsWith("Sunucu şu anda kapalı", await Mesaj(yanit));
+    }
+
+    [Fact]
+    public async Task Uc_d_sonuc_sayfalari_siparis_numarasini_kacislayarak_gosterir()
+    {
+        using var istemci = fabrika.CreateClient();
+        var tamam = await (await istemci.GetAsync("/pos/odeme/3d-tamam/TS%3Cb%3E")).Content.ReadAsStringAsync();
+        Assert.Contains("Tahsilat tamamlandı", tamam);
+        Assert.Contains("TS&lt;b&gt;", tamam);
+        Assert.Contains("Tahsilat tamamlanamadı", await istemci.GetStringAsync("/pos/odeme/3d-hata/TS1"));
     }
 
     [Fact]
