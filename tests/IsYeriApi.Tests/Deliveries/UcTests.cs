@@ -127,6 +127,12 @@ public sealed class UcTests(ApiFabrikasi fabrika)
         Assert.Contains(typeof(FiyatlamaBekleyenBildirimService), donguler);
         Assert.Contains(typeof(KatalogBildirimService), donguler);
         Assert.Contains(typeof(MikroOnaySyncService), donguler);
+
+        // Döngülerin her turda kapsamdan çözdüğü servisler de kayıtlı.
+        using var kapsam = fabrika.Services.CreateScope();
+        foreach (var tur in new[] { typeof(IAliasSenkronRepository), typeof(IMikroApiClient), typeof(IPlasiyerBildirimRepository),
+                     typeof(KullaniciPushGonderici), typeof(IIadeFiyatlamaRepository), typeof(IBildirimRepository), typeof(IKatalogService) })
+            Assert.NotNull(kapsam.ServiceProvider.GetRequiredService(tur));
     }
 
     private sealed class SabitToken(TokenValidationResult kimlik) : IAuthTokenRepository
