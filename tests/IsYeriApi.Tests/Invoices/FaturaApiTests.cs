@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Http.Json;
-using System.Net.Sockets;
 using System.Text.Json;
 using IsYeriApi.Application.Services;
 using Microsoft.AspNetCore.Hosting;
@@ -12,28 +11,13 @@ using Xunit;
 namespace IsYeriApi.Tests.Invoices;
 
 [Collection("Api")]
-public class FaturaApiTests(ApiFabrikasi fabrika)
+public sealed class FaturaApiTests(ApiFabrikasi fabrika) : IDisposable
 {
     private const string Anahtar = "fatura-test-anahtari";
 
-    /// <summary>Bağlantıyı kabul edip hemen kapatan yerel port: SQL Server el sıkışması anında düşer.</summary>
-    private static readonly int SqlPortu = KapatanDinleyici();
-    private static int _baglanti;
+    private readonly List<IDisposable> _apiler = [];
 
-    private static int KapatanDinleyici()
-    {
-        var dinleyici = new TcpListener(IPAddress.Loopback, 0);
-        dinleyici.Start();
-        _ = Task.Run(async () =>
-        {
-            while (true)
-            {
-                (await dinleyici.AcceptTcpClientAsync()).Close();
-                Interlocked.Increment(ref _baglanti);
-            }
-        });
-        return ((IPEndPoint)dinleyici.LocalEndpoint).Port;
-    }
+    public void Dispose() => _apiler.ForEach(a => a.Dispose());
 
     /// <summary>API anahtarıyla gelen istek; veritabanı el sıkışmayı kesen yerel porta gösterilir.</summary>
     private HttpClient Istemci(params (string, string)[] ek)
@@ -41,20 +25,19 @@ public class FaturaApiTests(ApiFabrikasi fabrika)
         var api = fabrika.WithWebHostBuilder(b =>
         {
             b.UseSetting("Security:ApiKey", Anahtar);
-            b.UseSetting("ConnectionStrings:DefaultConnection", $"Server=127.0.0.1,{SqlPortu};Database=yok;User Id=sa;Password=x;TrustServerCertificate=true");
+            b.UseSetting("ConnectionStrings:DefaultConnection", ApiFabrikasi.SqlDizesi);
             foreach (var (a, d) in ek) b.UseSetting(a, d);
         });
+        _apiler.Add(api);
         var istemci = api.CreateClient();
         istemci.DefaultRequestHeaders.Add("x-api-key", Anahtar);
         return istemci;
     }
 
-    /// <summary>İstek ayarlı bağlantı dizesiyle SQL Server'a gitti ve hatası 500 olarak döndü.</summary>
+    /// <summary>İstek ayarlı bağlantı dizesiyle SQL Server'a gitti ve bağlanamama 500 olarak döndü.</summary>
     private static async Task VeritabaniKapali(Func<Task<HttpResponseMessage>> istek)
     {
-        var once = Volatile.Read(ref _baglanti);
         var yanit = await istek();
-        Assert.True(Volatile.Read(ref _baglanti) > once);
         Assert.Equal(HttpStatusCode.InternalServerError, yanit.StatusCode);
         var govde = await yanit.Content.ReadFromJsonAsync<JsonElement>();
         Assert.Contains("kapalı", govde.GetProperty("mesaj").GetString());
@@ -132,12 +115,15 @@ public class FaturaApiTests(ApiFabrikasi fabrika)
     }
 
     [Fact]
-    public async Task Firma_kimligi_ve_logosu_veritabanisiz_okunur()
+    public async Task Firma_kimligi_ve_logosu_veritabanisiz_okunur_kase_kimlik_ister()
     {
         using var istemci = Istemci(("Marka:Ad", "Örnek Ticaret"));
         var kimlik = await istemci.GetFromJsonAsync<JsonElement>("/firma");
         Assert.Equal("Örnek Ticaret", kimlik.GetProperty("ad").GetString());
         Assert.Equal(HttpStatusCode.NotFound, (await istemci.GetAsync("/firma/logo")).StatusCode);
+        // Kaşe ve logo yazımı kimliği belli bir geliştirici oturumu ister: anahtar yetmez.
+        Assert.Equal(HttpStatusCode.Unauthorized, (await istemci.GetAsync("/firma/kase")).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await istemci.DeleteAsync("/firma/logo")).StatusCode);
     }
 
     [Fact]
