@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Http.Json;
-using System.Net.Sockets;
 using System.Text.Json;
 using IsYeriApi.Application.Interfaces;
 using IsYeriApi.Application.Services;
@@ -14,27 +13,28 @@ namespace IsYeriApi.Tests.Deliveries;
 
 /// <summary>
 /// Kısmın uçları kendi başlangıcıyla: kimliksiz istek reddedilir; veritabanı isteyen uç, ayarlı
-/// bağlantı dizesiyle (bu makinede kapalı bir port) SQL Server'a gider ve ulaşamaz.
+/// bağlantı dizesiyle (bağlantıyı hemen kapatan yerel dinleyici) SQL Server'a gider ve ulaşamaz.
 /// </summary>
 [Collection("Api")]
-public sealed class UcTests(ApiFabrikasi fabrika)
+public sealed class UcTests(ApiFabrikasi fabrika) : IDisposable
 {
-    /// <summary>Kapalı SQL portu; kimlik olarak ya eski anahtar ya da verilen kapsamlı token.</summary>
+    private readonly List<IDisposable> _apiler = [];
+
+    public void Dispose() => _apiler.ForEach(a => a.Dispose());
+
+    /// <summary>SQL dinleyicisine giden bağlantı dizesi; kimlik olarak ya eski anahtar ya da verilen kapsamlı token.</summary>
     private HttpClient KapaliSqlIle(string? kapsam = null)
     {
-        var tcp = new TcpListener(IPAddress.Loopback, 0);
-        tcp.Start();
-        var port = ((IPEndPoint)tcp.LocalEndpoint).Port;
-        tcp.Stop();
-        return fabrika.WithWebHostBuilder(b =>
+        var api = fabrika.WithWebHostBuilder(b =>
         {
-            b.UseSetting("ConnectionStrings:DefaultConnection",
-                $"Server=127.0.0.1,{port};Database=isyeri;User ID=a;Password=b;Encrypt=False;Connect Timeout=1");
+            b.UseSetting("ConnectionStrings:DefaultConnection", ApiFabrikasi.SqlDizesi);
             b.UseSetting("Security:ApiKey", "anahtar");
             if (kapsam is not null)
                 b.ConfigureTestServices(s => s.AddScoped<IAuthTokenRepository>(_ => new SabitToken(
                     new TokenValidationResult(7, "teknosatis", kapsam, DateTime.UtcNow.AddHours(1), "ayse", 12, "AYSE"))));
-        }).CreateClient();
+        });
+        _apiler.Add(api);
+        return api.CreateClient();
     }
 
     private static HttpRequestMessage Istek(HttpMethod metot, string yol, bool token, object? govde = null)
