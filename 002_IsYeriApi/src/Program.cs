@@ -281,6 +281,7 @@ app.UseKurulumSihirbazi();
 app.UseLisansYonetimUcu();
 app.UseApiKullanimLogging();
 app.UseSistemAskiYonetimUcu();
+app.UseStaticFiles();
 app.UseCalismaFirmasi();
 app.UseApiKeyAuthentication();
 app.UseRouting();
