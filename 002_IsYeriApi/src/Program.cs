@@ -293,6 +293,14 @@ app.UsePresencePiggyback();
 // ---- end of middlewares
 
 // ---- endpoints: core
+// The licence module gate (UseLisansModulGate) reads each endpoint's ModulEtiketi: a module's groups are mapped
+// under it, the module names being those of ModulOptions.
+RouteGroupBuilder Modul(params string[] adlar)
+{
+    var grup = app.MapGroup("");
+    foreach (var ad in adlar) grup.WithMetadata(new ModulEtiketi(ad));
+    return grup;
+}
 app.MapHealthEndpoints();
 app.MapAuthEndpoints();
 app.MapKullaniciYonetimiEndpoints();
@@ -303,63 +311,63 @@ app.MapGelistiriciNabizEndpoints();
 app.MapGuncelleyiciTetikEndpoints();
 app.MapSqlKonsoluEndpoints();
 app.MapYetkiOnarimiEndpoints();
-app.MapGelistiriciEndpoints();
+Modul("Gelistirici").MapGelistiriciEndpoints();
 // ---- endpoints: accounts
-app.MapCariEndpoints();
-app.MapCariAcmaEndpoints();
-app.MapMusteriEndpoints();
-app.MapCariVirmanEndpoints();
-app.MapBelgeCariTasimaEndpoints();
-app.MapPortalHesapEndpoints();
-app.MapPlasiyerEndpoints();
+Modul("Cari").MapCariEndpoints();
+Modul("Cari", "CariAcma").MapCariAcmaEndpoints();
+Modul("Portal").MapMusteriEndpoints();
+Modul("Cari").MapCariVirmanEndpoints();
+Modul("Cari").MapBelgeCariTasimaEndpoints();
+Modul("Portal").MapPortalHesapEndpoints();
+Modul("Plasiyer").MapPlasiyerEndpoints();
 app.MapNotificationEndpoints();
 app.MapPushIstemciAyariEndpoints();
-app.MapMessagingEndpoints();
-app.MapMessagingUploadEndpoints();
+Modul("Mesajlasma").MapMessagingEndpoints();
+Modul("Mesajlasma").MapMessagingUploadEndpoints();
 app.MapPresenceEndpoints();
 app.MapDeviceTokenEndpoints();
 app.MapEventEndpoints();
 app.MapGeriBildirimEndpoints();
 app.MapBildirimEndpoints();
 // ---- endpoints: payments
-app.MapGroup("/odeme").MapWebOdemeEndpoints();
-app.MapKasaEndpoints();
-app.MapCekSenetEndpoints();
-app.MapCekKarneEndpoints();
+Modul("Pos").MapGroup("/odeme").MapWebOdemeEndpoints();
+Modul("Kasa").MapKasaEndpoints();
+Modul("CekSenet").MapCekSenetEndpoints();
+Modul("CekSenet").MapCekKarneEndpoints();
 app.MapBankaEndpoints();
-app.MapKartTahsilatEndpoints();
-app.MapPosNon3dEndpoints();
-app.MapTahsilatMakbuzEndpoints();
-app.MapPosEndpoints();
+Modul("Pos").MapKartTahsilatEndpoints();
+Modul("Pos").MapPosNon3dEndpoints();
+Modul("Makbuz").MapTahsilatMakbuzEndpoints();
+Modul("Pos").MapPosEndpoints();
 app.MapOdemePlaniEndpoints();
 // ---- endpoints: invoices
-app.MapFaturaEndpoints();
-app.MapFaturaFisEndpoints();
-app.MapFaturaGonderimEndpoints();
+Modul("Fatura").MapFaturaEndpoints();
+Modul("Fatura").MapFaturaFisEndpoints();
+Modul("Fatura").MapFaturaGonderimEndpoints();
 app.MapKdvIndirimiEndpoints();
 app.MapKdvTakipEndpoints();
 app.MapFirmaEndpoints();
 app.MapFirmaKimligiEndpoints();
 app.MapGelenBelgeEndpoints();
 // ---- endpoints: deliveries
-app.MapKatalogEndpoints();
-app.MapTeklifEndpoints();
-app.MapSiparisAksiyonEndpoints();
-app.MapBekleyenSiparisEndpoints();
+Modul("Katalog").MapKatalogEndpoints();
+Modul("Teklif").MapTeklifEndpoints();
+Modul("Siparis").MapSiparisAksiyonEndpoints();
+Modul("Siparis").MapBekleyenSiparisEndpoints();
 app.MapMuadilEndpoints();
-app.MapIrsaliyeFiyatlamaEndpoints();
-app.MapIrsaliyeEndpoints();
+Modul("Fiyatlama").MapIrsaliyeFiyatlamaEndpoints();
+Modul("Irsaliye").MapIrsaliyeEndpoints();
 app.MapAracSevkRaporuEndpoints();
-app.MapIadeFiyatlamaEndpoints();
+Modul("Fiyatlama").MapIadeFiyatlamaEndpoints();
 // ---- endpoints: stock
-app.MapStokAcmaEndpoints();
+Modul("Stok", "StokAcma").MapStokAcmaEndpoints();
 app.MapGroup("/api/v1").MapTcmbKurEndpoints();
-app.MapStokEndpoints();
-app.MapStokMaliyetEndpoints();
+Modul("Stok").MapStokEndpoints();
+Modul("Stok").MapStokMaliyetEndpoints();
 // ---- endpoints: owner
 // MapPatronEndpoints maps the /patron/grafik and /patron report routes itself (MapPatronGrafikEndpoints, MapPatronRaporEndpoints).
-app.MapPatronEndpoints();
-app.MapRaporEndpoints();
+Modul("Patron").MapPatronEndpoints();
+Modul("Raporlar").MapRaporEndpoints();
 app.MapPrimHesaplamaEndpoints();
 // ---- end of endpoints
 
