@@ -1,13 +1,16 @@
 IF OBJECT_ID(N'dbo.APP_GERI_BILDIRIM', N'U') IS NULL
 CREATE TABLE dbo.APP_GERI_BILDIRIM (
-    id int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    id bigint IDENTITY(1,1) NOT NULL PRIMARY KEY,
     kullanici_id int NOT NULL,
-    kullanici_adi nvarchar(100),
-    konu nvarchar(200),
-    tip nvarchar(50),
-    durum nvarchar(20),
-    app_version nvarchar(50),
-    platform nvarchar(20),
+    kategori nvarchar(50) NOT NULL,
+    baslik nvarchar(200) NOT NULL,
+    icerik nvarchar(max) NOT NULL,
+    durum nvarchar(20) NOT NULL,
+    cihaz_meta nvarchar(max),
     olusturma_t datetime2(0) NOT NULL DEFAULT (SYSUTCDATETIME()),
-    guncelleme_t datetime2(0)
+    son_mesaj_t datetime2(0) NOT NULL,
+    kullanici_okudu_t datetime2(0),
+    gelistirici_okudu_t datetime2(0),
+    cozen_kullanici_id int,
+    cozulme_t datetime2(0)
 );

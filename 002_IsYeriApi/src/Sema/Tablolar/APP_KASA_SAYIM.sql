@@ -13,5 +13,8 @@ CREATE TABLE dbo.APP_KASA_SAYIM (
     silindi bit NOT NULL DEFAULT (0),
     silen_id int,
     silen_adi nvarchar(100),
-    silme_t datetime2(0)
+    silme_t datetime2(0),
+    duzelten_id int,
+    duzelten_adi nvarchar(100),
+    duzeltme_t datetime2(0)
 );

@@ -1,7 +1,7 @@
 IF OBJECT_ID(N'dbo.APP_KULLANICI_EVENT_LOG', N'U') IS NULL
 CREATE TABLE dbo.APP_KULLANICI_EVENT_LOG (
     id bigint IDENTITY(1,1) NOT NULL PRIMARY KEY,
-    zaman datetime2(0) NOT NULL DEFAULT (SYSUTCDATETIME()),
+    zaman_server datetime2(0) NOT NULL DEFAULT (SYSUTCDATETIME()),
     zaman_client datetime2(0),
     kullanici_id int,
     oturum_id nvarchar(100),
