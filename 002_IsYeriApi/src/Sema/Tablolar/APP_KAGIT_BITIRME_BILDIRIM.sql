@@ -3,8 +3,6 @@ CREATE TABLE dbo.APP_KAGIT_BITIRME_BILDIRIM (
     id int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     kullanici_id int NOT NULL,
     gun date NOT NULL,
-    fatura_guid uniqueidentifier,
-    seri nvarchar(20),
-    sira int,
-    gonderim_t datetime2(0) NOT NULL DEFAULT (SYSUTCDATETIME())
+    gonderim_t datetime2(0) NOT NULL DEFAULT (SYSUTCDATETIME()),
+    UNIQUE (kullanici_id, gun)
 );

@@ -5,5 +5,6 @@ CREATE TABLE dbo.APP_MAKBUZ_BILDIRIM (
     kullanici_id int NOT NULL,
     seri nvarchar(20),
     sira int,
-    olusturma_t datetime2(0) NOT NULL DEFAULT (SYSUTCDATETIME())
+    olusturma_t datetime2(0) NOT NULL DEFAULT (SYSUTCDATETIME()),
+    UNIQUE (cha_guid, kullanici_id)
 );
