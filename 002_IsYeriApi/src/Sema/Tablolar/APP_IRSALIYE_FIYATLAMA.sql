@@ -1,7 +1,7 @@
 IF OBJECT_ID(N'dbo.APP_IRSALIYE_FIYATLAMA', N'U') IS NULL
 CREATE TABLE dbo.APP_IRSALIYE_FIYATLAMA (
     id int IDENTITY(1,1) NOT NULL PRIMARY KEY,
-    fatura_guid uniqueidentifier NOT NULL,
+    fatura_guid uniqueidentifier NOT NULL UNIQUE,
     seri nvarchar(20),
     sira int,
     tarih date,
@@ -9,7 +9,7 @@ CREATE TABLE dbo.APP_IRSALIYE_FIYATLAMA (
     cari_unvan nvarchar(200),
     srmrk_kodu nvarchar(25),
     satici_kodu nvarchar(25),
-    durum nvarchar(20),
+    durum nvarchar(20) NOT NULL,
     toplam_tutar decimal(18,4),
     vade_override_gun int,
     fiyatlayan_id int,

@@ -7,7 +7,7 @@ CREATE TABLE dbo.APP_IRSALIYE_FIYAT_LOG (
     satirno int,
     stok_kod nvarchar(25),
     sth_guid uniqueidentifier,
-    aksiyon nvarchar(50),
+    aksiyon nvarchar(50) NOT NULL,
     detay nvarchar(max),
     kullanici_id int,
     kullanici_adi nvarchar(100),
