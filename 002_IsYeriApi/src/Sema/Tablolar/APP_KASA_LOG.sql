@@ -1,9 +1,9 @@
 IF OBJECT_ID(N'dbo.APP_KASA_LOG', N'U') IS NULL
 CREATE TABLE dbo.APP_KASA_LOG (
     id bigint IDENTITY(1,1) NOT NULL PRIMARY KEY,
-    tablo nvarchar(50),
-    kayit_id bigint,
-    islem nvarchar(20),
+    tablo nvarchar(50) NOT NULL,
+    kayit_id bigint NOT NULL,
+    islem nvarchar(20) NOT NULL,
     eski_tarih date,
     yeni_tarih date,
     eski_metin1 nvarchar(500),
