@@ -1,7 +1,7 @@
 IF OBJECT_ID(N'dbo.APP_KULLANICILAR', N'U') IS NULL
 CREATE TABLE dbo.APP_KULLANICILAR (
     id int IDENTITY(1,1) NOT NULL PRIMARY KEY,
-    kullanici_adi nvarchar(50) NOT NULL,
+    kullanici_adi nvarchar(50) NOT NULL UNIQUE,
     sifre_hash nvarchar(200),
     ad_soyad nvarchar(200),
     temsilci_kodu nvarchar(25),

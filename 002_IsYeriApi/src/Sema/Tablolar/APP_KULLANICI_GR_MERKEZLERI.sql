@@ -5,5 +5,6 @@ CREATE TABLE dbo.APP_KULLANICI_GR_MERKEZLERI (
     cari_kod nvarchar(25) NOT NULL,
     srmrk_kodu nvarchar(25) NOT NULL,
     ekleyen_id int,
-    olusturma_t datetime2(0) NOT NULL DEFAULT (SYSUTCDATETIME())
+    olusturma_t datetime2(0) NOT NULL DEFAULT (SYSUTCDATETIME()),
+    UNIQUE (kullanici_id, cari_kod, srmrk_kodu)
 );

@@ -6,5 +6,6 @@ CREATE TABLE dbo.APP_KULLANICI_VERGI_NOLARI (
     aktif bit NOT NULL DEFAULT (1),
     aciklama nvarchar(200),
     ekleyen nvarchar(100),
-    olusturma_t datetime2(0) NOT NULL DEFAULT (SYSUTCDATETIME())
+    olusturma_t datetime2(0) NOT NULL DEFAULT (SYSUTCDATETIME()),
+    UNIQUE (kullanici_id, vergi_no)
 );
