@@ -6,5 +6,6 @@ CREATE TABLE dbo.APP_PLASIYER_HEDEFLERI (
     plasiyer_kodu nvarchar(25) NOT NULL,
     nakit_kk_hedef decimal(18,2),
     cek_hedef decimal(18,2),
-    senet_hedef decimal(18,2)
+    senet_hedef decimal(18,2),
+    UNIQUE (ay, yil, plasiyer_kodu)
 );

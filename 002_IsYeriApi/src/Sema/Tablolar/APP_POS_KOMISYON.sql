@@ -1,6 +1,6 @@
 IF OBJECT_ID(N'dbo.APP_POS_KOMISYON', N'U') IS NULL
 CREATE TABLE dbo.APP_POS_KOMISYON (
-    banka_kod nvarchar(20) NOT NULL PRIMARY KEY,
+    banka_kod nvarchar(25) NOT NULL PRIMARY KEY,
     banka_ad nvarchar(100),
     oran1 decimal(9,4),
     oran2 decimal(9,4),

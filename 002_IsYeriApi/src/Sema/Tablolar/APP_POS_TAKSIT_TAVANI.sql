@@ -6,5 +6,6 @@ CREATE TABLE dbo.APP_POS_TAKSIT_TAVANI (
     max_taksit int NOT NULL,
     gecerli_bitis_utc datetime2(0),
     olusturan_id int,
-    olusturma_t datetime2(0) NOT NULL DEFAULT (SYSUTCDATETIME())
+    olusturma_t datetime2(0) NOT NULL DEFAULT (SYSUTCDATETIME()),
+    UNIQUE (kullanici_id, banka_kodu)
 );

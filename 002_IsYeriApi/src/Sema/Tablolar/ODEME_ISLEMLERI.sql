@@ -2,8 +2,8 @@ IF OBJECT_ID(N'dbo.ODEME_ISLEMLERI', N'U') IS NULL
 CREATE TABLE dbo.ODEME_ISLEMLERI (
     id int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     order_id nvarchar(64) NOT NULL UNIQUE,
-    kaynak nvarchar(10),
-    banka_pos_ayar_id int,
+    kaynak nvarchar(10) NOT NULL,
+    banka_pos_ayar_id int NOT NULL,
     cari_kod nvarchar(40),
     cari_unvan nvarchar(200),
     plasiyer_kod nvarchar(40),
