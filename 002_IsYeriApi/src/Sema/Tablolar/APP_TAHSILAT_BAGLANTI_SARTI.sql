@@ -6,11 +6,12 @@ CREATE TABLE dbo.APP_TAHSILAT_BAGLANTI_SARTI (
     cari_kod nvarchar(40),
     cha_seri nvarchar(20),
     cha_sira int,
-    metin nvarchar(2000),
+    metin nvarchar(max) NOT NULL,
     yazan_id int,
     yazan_adi nvarchar(64),
     yazma_t datetime2(0) NOT NULL DEFAULT (SYSUTCDATETIME()),
     guncelleyen_id int,
     guncelleyen_adi nvarchar(64),
-    guncelleme_t datetime2(0)
+    guncelleme_t datetime2(0),
+    UNIQUE (makbuz_olusturan_id, makbuz_olusturma_t)
 );

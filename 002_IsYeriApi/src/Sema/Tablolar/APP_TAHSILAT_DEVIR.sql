@@ -3,11 +3,11 @@ CREATE TABLE dbo.APP_TAHSILAT_DEVIR (
     id bigint IDENTITY(1,1) NOT NULL PRIMARY KEY,
     kullanici_id int NOT NULL,
     kullanici_adi nvarchar(64),
-    tutar decimal(18,2),
+    tutar decimal(18,2) NOT NULL,
     aciklama nvarchar(500),
     devir_tarihi date,
     ekleyen_id int,
     ekleyen_adi nvarchar(64),
-    olusturma_t datetime2(0) NOT NULL DEFAULT (SYSUTCDATETIME()),
+    tarih datetime2(0) NOT NULL DEFAULT (SYSUTCDATETIME()),
     kapatma_id bigint
 );
