@@ -15,14 +15,13 @@ public sealed class RaporUclariTests(ApiFabrikasi fabrika) : IDisposable
 
     private const string Anahtar = "owner-test-anahtari";
 
-    /// <summary>Eski anahtarla tam yetkili istemci; bağlantı dizesi kapalı bir yerel porta, 1 sn zaman aşımıyla.</summary>
+    /// <summary>Eski anahtarla tam yetkili istemci; bağlantı dizesi bu makinede hemen kapanan bir SQL dinleyicisine.</summary>
     private HttpClient Istemci()
     {
         _uygulama = fabrika.WithWebHostBuilder(b =>
         {
             b.UseSetting("Security:ApiKey", Anahtar);
-            b.UseSetting("ConnectionStrings:DefaultConnection",
-                "Server=127.0.0.1,1;Database=Mikro;User Id=u;Password=p;Connect Timeout=1;TrustServerCertificate=true");
+            b.UseSetting("ConnectionStrings:DefaultConnection", ApiFabrikasi.SqlDizesi);
         });
         var istemci = _uygulama.CreateClient();
         istemci.DefaultRequestHeaders.Add("x-api-key", Anahtar);

@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Http.Json;
-using System.Net.Sockets;
 using System.Text.Json;
 using Microsoft.AspNetCore.Hosting;
 using Xunit;
@@ -9,21 +8,16 @@ namespace IsYeriApi.Tests.Payments;
 
 /// <summary>
 /// Kısmın uçları kendi başlangıcıyla: kimliksiz istek reddedilir; veritabanı isteyen uç, ayarlı
-/// bağlantı dizesiyle (bu makinede kapalı bir port) SQL Server'a gider ve ulaşamaz.
+/// bağlantı dizesiyle (bu makinede hemen kapanan bir dinleyici) SQL Server'a gider ve ulaşamaz.
 /// </summary>
 [Collection("Api")]
 public sealed class UcTests(ApiFabrikasi fabrika)
 {
     private HttpClient KapaliSqlIle()
     {
-        var tcp = new TcpListener(IPAddress.Loopback, 0);
-        tcp.Start();
-        var port = ((IPEndPoint)tcp.LocalEndpoint).Port;
-        tcp.Stop();
         return fabrika.WithWebHostBuilder(b =>
         {
-            b.UseSetting("ConnectionStrings:DefaultConnection",
-                $"Server=127.0.0.1,{port};Database=isyeri;User ID=a;Password=b;Encrypt=False;Connect Timeout=1");
+            b.UseSetting("ConnectionStrings:DefaultConnection", ApiFabrikasi.SqlDizesi);
             b.UseSetting("Security:ApiKey", "anahtar");
         }).CreateClient();
     }
