@@ -134,13 +134,4 @@ public sealed class UcTests(ApiFabrikasi fabrika) : IDisposable
                      typeof(KullaniciPushGonderici), typeof(IIadeFiyatlamaRepository), typeof(IBildirimRepository), typeof(IKatalogService) })
             Assert.NotNull(kapsam.ServiceProvider.GetRequiredService(tur));
     }
-
-    private sealed class SabitToken(TokenValidationResult kimlik) : IAuthTokenRepository
-    {
-        public Task<TokenValidationResult?> ValidateAsync(string token, CancellationToken ct = default) => Task.FromResult<TokenValidationResult?>(kimlik);
-        public Task<string> IssueAsync(int kullaniciId, string appId, string scope, DateTime sonKullanmaUtc, CancellationToken ct = default) => throw new NotSupportedException();
-        public Task RevokeAsync(string token, CancellationToken ct = default) => throw new NotSupportedException();
-        public Task<int> RevokeAllForUserAsync(int kullaniciId, Microsoft.Data.SqlClient.SqlConnection conn, Microsoft.Data.SqlClient.SqlTransaction? tx, CancellationToken ct = default) => throw new NotSupportedException();
-        public Task<int> PurgeExpiredAsync(CancellationToken ct = default) => throw new NotSupportedException();
-    }
 }

@@ -6,7 +6,6 @@ using IsYeriApi.Application.Interfaces;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.AspNetCore.TestHost;
-using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
@@ -24,19 +23,6 @@ public sealed class PatronUclariTests(ApiFabrikasi fabrika) : IDisposable
     private readonly TcpListener _sql = new(IPAddress.Loopback, 0);
     private int _baglanti;
     private WebApplicationFactory<Program>? _uygulama;
-
-    /// <summary>"yonetici" ve "plasiyer" token'larını o kapsamla tanıyan token deposu.</summary>
-    private sealed class TokenDeposu : IAuthTokenRepository
-    {
-        public Task<TokenValidationResult?> ValidateAsync(string token, CancellationToken ct = default) =>
-            Task.FromResult<TokenValidationResult?>(token is "yonetici" or "plasiyer"
-                ? new TokenValidationResult(7, "test", "sales:" + token, DateTime.UtcNow.AddHours(1), "Ayşe")
-                : null);
-        public Task<string> IssueAsync(int kullaniciId, string appId, string scope, DateTime sonKullanmaUtc, CancellationToken ct = default) => throw new NotSupportedException();
-        public Task RevokeAsync(string token, CancellationToken ct = default) => throw new NotSupportedException();
-        public Task<int> RevokeAllForUserAsync(int kullaniciId, SqlConnection conn, SqlTransaction? tx, CancellationToken ct = default) => throw new NotSupportedException();
-        public Task<int> PurgeExpiredAsync(CancellationToken ct = default) => throw new NotSupportedException();
-    }
 
     /// <summary>Her kullanıcının temsilci kapsamı "A01,A02"; diğer kapsam soruları bu testlerde sorulmaz.</summary>
     private sealed class KapsamServisi : IAuthScopeService
@@ -64,7 +50,9 @@ public sealed class PatronUclariTests(ApiFabrikasi fabrika) : IDisposable
                 .UseSetting("Security:ApiKey", Anahtar)
                 .UseSetting("ConnectionStrings:DefaultConnection",
                     $"Server=127.0.0.1,{port};Database=PATRON;User Id=u;Password=p;TrustServerCertificate=true")
-                .ConfigureTestServices(s => s.AddScoped<IAuthTokenRepository, TokenDeposu>().AddScoped<IAuthScopeService, KapsamServisi>()));
+                .ConfigureTestServices(s => s.AddScoped<IAuthTokenRepository>(_ => new SabitToken(token => token is "yonetici" or "plasiyer"
+                    ? new TokenValidationResult(7, "test", "sales:" + token, DateTime.UtcNow.AddHours(1), "Ayşe")
+                    : null)).AddScoped<IAuthScopeService, KapsamServisi>()));
         return _uygulama.CreateClient();
     }
 
