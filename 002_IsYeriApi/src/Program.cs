@@ -274,11 +274,12 @@ if (DerlemeZamaniBelgeUretimi.SuAnMi()) DerlemeZamaniBelgeUretimi.UygulamaServis
 var app = builder.Build();
 
 // ---- middlewares (core), in the order their comments imply
+// The usage log sees every request, the setup wizard's too (its query string is logged as "?***").
 // Terminal branches that must answer without a database, an app version header or an open suspension gate:
 // the setup wizard (/kurulum, this machine only) and the key-gated licence management endpoint (/sistem/lisans).
+app.UseApiKullanimLogging();
 app.UseKurulumSihirbazi();
 app.UseLisansYonetimUcu();
-app.UseApiKullanimLogging();
 app.UseSistemAskiYonetimUcu();
 app.UseStaticFiles();
 app.UseCalismaFirmasi();
@@ -338,13 +339,13 @@ Modul("Pos").MapKartTahsilatEndpoints();
 Modul("Pos").MapPosNon3dEndpoints();
 Modul("Makbuz").MapTahsilatMakbuzEndpoints();
 Modul("Pos").MapPosEndpoints();
-app.MapOdemePlaniEndpoints();
+Modul("Patron").MapOdemePlaniEndpoints();
 // ---- endpoints: invoices
 Modul("Fatura").MapFaturaEndpoints();
 Modul("Fatura").MapFaturaFisEndpoints();
 Modul("Fatura").MapFaturaGonderimEndpoints();
 app.MapKdvIndirimiEndpoints();
-app.MapKdvTakipEndpoints();
+Modul("Patron").MapKdvTakipEndpoints();
 app.MapFirmaEndpoints();
 app.MapFirmaKimligiEndpoints();
 app.MapGelenBelgeEndpoints();
@@ -353,7 +354,7 @@ Modul("Katalog").MapKatalogEndpoints();
 Modul("Teklif").MapTeklifEndpoints();
 Modul("Siparis").MapSiparisAksiyonEndpoints();
 Modul("Siparis").MapBekleyenSiparisEndpoints();
-app.MapMuadilEndpoints();
+Modul("Stok").MapMuadilEndpoints();
 Modul("Fiyatlama").MapIrsaliyeFiyatlamaEndpoints();
 Modul("Irsaliye").MapIrsaliyeEndpoints();
 app.MapAracSevkRaporuEndpoints();
@@ -367,7 +368,7 @@ Modul("Stok").MapStokMaliyetEndpoints();
 // MapPatronEndpoints maps the /patron/grafik and /patron report routes itself (MapPatronGrafikEndpoints, MapPatronRaporEndpoints).
 Modul("Patron").MapPatronEndpoints();
 Modul("Raporlar").MapRaporEndpoints();
-app.MapPrimHesaplamaEndpoints();
+Modul("Raporlar").MapPrimHesaplamaEndpoints();
 // ---- end of endpoints
 
 app.Run();

@@ -16,6 +16,9 @@ public static class ApiResults
     public static IResult Unauthorized(string mesaj)
         => Results.Json(new { error = true, message = mesaj }, statusCode: 401);
 
+    public static IResult BadRequest(string mesaj)
+        => Results.Json(new { error = true, message = mesaj }, statusCode: 400);
+
     /// <summary>Müşteri (<c>customer:self</c>) kapsamında 404, diğer kapsamlarda 403 döner.</summary>
     public static IResult KapsamDisiCari(TokenValidationResult identity, string bulunamadiMesaj = null)
     {

@@ -55,13 +55,14 @@ public static class DerinSaglikEndpoints
                 var firmalar = CalismaFirmalari.Coz(cfg);
                 if (firmalar.Count > 1)
                 {
+                    var ortakVeritabani = conn.Database;
                     foreach (var f in firmalar)
                     {
-                        conn.ChangeDatabase(CalismaFirmalari.UygulamaVeritabaniAdi(f, conn.Database));
+                        conn.ChangeDatabase(CalismaFirmalari.UygulamaVeritabaniAdi(f, ortakVeritabani));
                         var sonuc = await MikroYoklaAsync(conn, ct);
                         mikroFirmalar.Add(new { kod = f.Kod, durum = sonuc.Durum, hata = sonuc.Hata });
                     }
-                    conn.ChangeDatabase(new SqlConnectionStringBuilder(dize).InitialCatalog);
+                    conn.ChangeDatabase(ortakVeritabani);
                 }
 
                 var acik = hizmetler.GetService<KurulumService>()?.AcikModuller() ?? new HashSet<string>();

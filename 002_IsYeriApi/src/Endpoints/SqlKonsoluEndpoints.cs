@@ -60,10 +60,10 @@ public static class SqlKonsoluEndpoints
             var firma = Firmalar(cfg).FirstOrDefault(f =>
                 string.Equals(f.Kod, istek.Firma.Trim(), StringComparison.OrdinalIgnoreCase));
             if (firma is null || string.IsNullOrWhiteSpace(firma.Veritabani))
-                return Results.BadRequest(ErrorResponse.Of("Firma seçilemedi — firma kapsamda bulunamadı veya kapanmış."));
+                return ApiResults.BadRequest("Firma seçilemedi — firma kapsamda bulunamadı veya kapanmış.");
             var set = SorguSetleri.Gomulu().FirstOrDefault(s =>
                 string.Equals(s.Ad, istek.Set.Trim(), StringComparison.OrdinalIgnoreCase));
-            if (set is null) return Results.BadRequest(ErrorResponse.Of("Sorgu seti bulunamadı."));
+            if (set is null) return ApiResults.BadRequest("Sorgu seti bulunamadı.");
 
             var sure = Stopwatch.StartNew();
             Exception? hatayla = null;

@@ -26,6 +26,7 @@ public class LisansModulTests(ApiFabrikasi fabrika)
         var kapali = await istemci.GetAsync("/cariler");
         Assert.Equal(HttpStatusCode.NotFound, kapali.StatusCode);
         Assert.Equal(0, (await kapali.Content.ReadAsByteArrayAsync()).Length);
+        Assert.Equal(HttpStatusCode.NotFound, (await istemci.GetAsync("/patron/kdv-takip")).StatusCode);
         Assert.NotEqual(HttpStatusCode.NotFound, (await istemci.GetAsync("/stoklar/metadata")).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await istemci.GetAsync("/")).StatusCode);
     }
