@@ -1,5 +1,7 @@
 using IsYeriApi.Application.Interfaces;
+using IsYeriApi.Application.Options;
 using IsYeriApi.Application.Services;
+using IsYeriApi.Tests.Stock;
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
@@ -25,6 +27,10 @@ public class GelenBelgeServiceTests
         return uuid;
     }
 
+    private static GelenBelgeService Servis(SahteMikro mikro, SahteGelenBelgeRepo repo, MikroApiOptions? ayar = null) =>
+        new(mikro, repo, new MemoryCache(new MemoryCacheOptions()), NullLogger<GelenBelgeService>.Instance,
+            new SabitAyar<MikroApiOptions>(ayar ?? new MikroApiOptions()));
+
     [Fact]
     public async Task Taslaklar_islenmis_ve_defterdekiler_dusulerek_cari_bakiyesine_yansir()
     {
@@ -41,7 +47,7 @@ public class GelenBelgeServiceTests
         Ekle(mikro, "1111111111", "SATIS", "AAA2026000000005", 10m, "EUR"); // dövizli: atlanır
         repo.Beklemeyenler.Add(islenmis);
         repo.Defter.Add(new("1111111111", "320.01", "A", 1, new DateTime(2026, 3, 9), 200m, "AAA2026000000002"));
-        var servis = new GelenBelgeService(mikro, repo, new MemoryCache(new MemoryCacheOptions()), NullLogger<GelenBelgeService>.Instance);
+        var servis = Servis(mikro, repo);
 
         var liste = await servis.ListeleAsync(MikroGelenBelgeTuru.Fatura, "p1", yenile: true);
         Assert.True(liste.Basarili);
@@ -63,8 +69,23 @@ public class GelenBelgeServiceTests
     public async Task Mikro_yapilandirilmamissa_liste_kapali_etki_yok()
     {
         var mikro = new SahteMikro { Kullanilabilir = false };
-        var servis = new GelenBelgeService(mikro, new SahteGelenBelgeRepo(), new MemoryCache(new MemoryCacheOptions()), NullLogger<GelenBelgeService>.Instance);
+        var servis = Servis(mikro, new SahteGelenBelgeRepo());
         Assert.Equal(MikroBelgeDurum.Yapilandirilmamis, (await servis.CariTaslakFaturalarAsync("120.01")).Durum);
         Assert.Equal(0, await servis.OnbellegiIsitAsync());
+    }
+
+    [Fact]
+    public async Task Liste_ozetlemeyi_butce_dolunca_birakir_kalani_sayar()
+    {
+        var mikro = new SahteMikro();
+        Ekle(mikro, "1111111111", "SATIS", "AAA2026000000001", 100m);
+        mikro.Gecikmeler[Ekle(mikro, "1111111111", "SATIS", "AAA2026000000002", 200m)] = TimeSpan.FromMinutes(1);
+        var servis = Servis(mikro, new SahteGelenBelgeRepo(), new MikroApiOptions { OzetButcesiSaniye = 1 });
+
+        var sure = System.Diagnostics.Stopwatch.StartNew();
+        var liste = await servis.ListeleAsync(MikroGelenBelgeTuru.Fatura, null, yenile: true);
+        Assert.True(sure.Elapsed < TimeSpan.FromSeconds(10));
+        Assert.Equal(1, liste.Yanit!.OzetlenemeyenSayisi);
+        Assert.Equal([100m, null], liste.Yanit.Belgeler.OrderBy(b => b.BelgeNo).Select(b => b.Tutar));
     }
 }

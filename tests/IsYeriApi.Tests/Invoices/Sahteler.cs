@@ -15,8 +15,14 @@ internal sealed class SahteMikro : IMikroApiClient
     public Task<MikroGelenListeSonuc> GelenFaturaListesiAsync(DateTime ilkTarih, DateTime sonTarih, string? vkno = null, CancellationToken ct = default)
         => Task.FromResult(MikroGelenListeSonuc.Tamam([.. GelenFaturalar.Where(k => vkno is null || k.Vkn == vkno)]));
 
-    public Task<MikroXmlSonuc> BelgeXmlAsync(string uuid, MikroBelgeYonu yon, MikroGelenBelgeTuru tur, CancellationToken ct = default)
-        => Task.FromResult(Xmller.TryGetValue(uuid, out var xml) ? MikroXmlSonuc.Tamam(xml) : MikroXmlSonuc.Bulunamadi("yok"));
+    /// <summary>UUID başına UBL cevabının gecikmesi (iptal edilebilir).</summary>
+    public Dictionary<string, TimeSpan> Gecikmeler { get; } = [];
+
+    public async Task<MikroXmlSonuc> BelgeXmlAsync(string uuid, MikroBelgeYonu yon, MikroGelenBelgeTuru tur, CancellationToken ct = default)
+    {
+        await Task.Delay(Gecikmeler.GetValueOrDefault(uuid), ct);
+        return Xmller.TryGetValue(uuid, out var xml) ? MikroXmlSonuc.Tamam(xml) : MikroXmlSonuc.Bulunamadi("yok");
+    }
 
     public Task<MikroFaturaGonderSonuc> FaturaToEFaturaAsync(string seri, int sira, int islemTipi = 1, int? subeNo = null, CancellationToken ct = default)
     {

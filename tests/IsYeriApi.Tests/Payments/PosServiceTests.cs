@@ -94,4 +94,14 @@ public sealed class PosServiceTests
         Assert.DoesNotContain(nameof(IPosRepository.Update3dCallbackAsync), repo.Cagrilar);
         Assert.DoesNotContain(nameof(IPosRepository.GetBankaAyarAsync), repo.Cagrilar);
     }
+
+    [Fact]
+    public async Task Bin_katalog_satirinda_sema_yoksa_kart_numarasinin_semasi_doner()
+    {
+        var satir = new BinAralikSonucRow("Ziraat", "ZIRAAT", null, "CREDIT", "Bankkart", null, true, 1, 1);
+        var (servis, _) = Kur((ad, _) => ad == nameof(IPosRepository.BinAralikBulAsync) ? (true, satir) : null);
+        var sonuc = await servis.BinSorgulaAsync("45436012");
+        Assert.True(sonuc.Taninan);
+        Assert.Equal("VISA", sonuc.KartTipi);
+    }
 }

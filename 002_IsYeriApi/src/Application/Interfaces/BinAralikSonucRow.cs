@@ -1,13 +1,13 @@
 namespace IsYeriApi.Application.Interfaces;
 
 /// <summary>
-/// Summary row per bank and brand for web clients; LogoDosya may be null, and counts are carried as
-/// given.
+/// Summary row per bank and brand for web clients; KartSemasi and LogoDosya may be null, and counts
+/// are carried as given.
 /// </summary>
 public sealed record BinAralikSonucRow(
     string BankaAd,
     string BankaKod,
-    string KartSemasi,
+    string? KartSemasi,
     string KartKategori,
     string Marka,
     string? LogoDosya,

@@ -1,14 +1,17 @@
 using IsYeriApi.Application.Interfaces;
+using IsYeriApi.Application.Options;
 using IsYeriApi.Common;
 using IsYeriApi.Contracts.GelenBelge;
 using Microsoft.Extensions.Caching.Memory;
+using Microsoft.Extensions.Options;
 
 namespace IsYeriApi.Application.Services;
 
 /// <summary>
 /// Tedarikçiden gelen e-belgeler (Mikro API'nin gelen fatura/irsaliye listeleri). Listedeki kaydın
 /// tarihi, tutarı ve kalem sayısı belgenin UBL'inden özetlenir (<see cref="GelenBelgeXmlOzetleyici"/>);
-/// özetler UUID başına bellekte saklanır ve arka planda ısıtılır.
+/// özetler UUID başına bellekte saklanır ve arka planda ısıtılır. Bir istek özetlemeye firmanın
+/// <see cref="MikroApiOptions.OzetButcesiSaniye"/>'si kadar bekler; kalanları ısıtıcı doldurur.
 /// <para>Taslak: gelmiş ama ERP'ye henüz işlenmemiş alış faturası — reddedilmiş/iptal ya da cari
 /// harekete işlenmiş UUID'ler ve defterde belge no ya da tarih+tutarla eşleşenler
 /// (<see cref="IslenmisFaturaEslestirici"/>) taslak sayılmaz. Taslağın bakiye etkisi carinin
@@ -18,12 +21,12 @@ public sealed class GelenBelgeService(
     IMikroApiClient mikro,
     IGelenBelgeRepository repo,
     IMemoryCache onbellek,
-    ILogger<GelenBelgeService> logger) : IGelenBelgeService
+    ILogger<GelenBelgeService> logger,
+    IOptionsMonitor<MikroApiOptions> ayarlar,
+    IConfiguration? yapilandirma = null) : IGelenBelgeService
 {
     /// <summary>Listelerin geriye dönük penceresi (gün).</summary>
     private const int PencereGun = 30;
-    /// <summary>Aynı firmanın aynı listesi bu süre içinde Mikro'ya yeniden sorulmaz (yenile hariç).</summary>
-    private static readonly TimeSpan ListeOmru = TimeSpan.FromMinutes(2);
     /// <summary>Bir istekte aynı anda çekilen UBL sayısı.</summary>
     private const int EsZamanliOzet = 4;
     /// <summary>Kullanılmayan özet bu süre sonra bellekten düşer.</summary>
@@ -40,7 +43,7 @@ public sealed class GelenBelgeService(
         if (!liste.Basarili) return Basarisiz(liste);
 
         var kayitlar = liste.Belgeler!;
-        var ozetlenemeyen = await OzetleAsync(kayitlar, tur, ct);
+        var ozetlenemeyen = await OzetleAsync(kayitlar, tur, OzetButcesi(), ct);
         var cariler = await CarilerAsync(kayitlar, ct);
         var kodlar = TemsilciKodlari(plasiyerTemsilciKodlari);
         var belgeler = new List<GelenBelgeDto>();
@@ -67,7 +70,7 @@ public sealed class GelenBelgeService(
         var liste = await mikro.GelenFaturaListesiAsync(bas, bit, vkn, ct);
         if (!liste.Basarili) return Basarisiz(liste);
         var kayitlar = liste.Belgeler!.Where(k => VknEsit(k.Vkn, vkn)).ToList();
-        var ozetlenemeyen = await OzetleAsync(kayitlar, MikroGelenBelgeTuru.Fatura, ct);
+        var ozetlenemeyen = await OzetleAsync(kayitlar, MikroGelenBelgeTuru.Fatura, OzetButcesi(), ct);
         var taslaklar = await TaslaklarAsync(kayitlar, bas, bit, ct);
         var belgeler = taslaklar.Select(k => Dto(k, MikroGelenBelgeTuru.Fatura, cariKod.Trim(), null)).ToList();
         return GelenBelgeListeSonucu.Tamam(Yanit(belgeler, bas, bit, ozetlenemeyen));
@@ -100,7 +103,7 @@ public sealed class GelenBelgeService(
         if (!liste.Basarili)
             throw new InvalidOperationException(liste.HataMesaji ?? "Gelen faturalar Mikro'dan alınamadı.");
 
-        await OzetleAsync(liste.Belgeler!, MikroGelenBelgeTuru.Fatura, ct);
+        await OzetleAsync(liste.Belgeler!, MikroGelenBelgeTuru.Fatura, OzetButcesi(), ct);
         var taslaklar = await TaslaklarAsync(liste.Belgeler!, bas, bit, ct);
         var cariler = await CarilerAsync(taslaklar, ct);
         var kodlar = TemsilciKodlari(plasiyerTemsilciKodlari);
@@ -129,7 +132,7 @@ public sealed class GelenBelgeService(
             return 0;
         }
         var once = liste.Belgeler!.Count(k => Ozet(k.Uuid) is not null);
-        await OzetleAsync(liste.Belgeler!, MikroGelenBelgeTuru.Fatura, ct);
+        await OzetleAsync(liste.Belgeler!, MikroGelenBelgeTuru.Fatura, null, ct);
         return liste.Belgeler!.Count(k => Ozet(k.Uuid) is not null) - once;
     }
 
@@ -180,25 +183,40 @@ public sealed class GelenBelgeService(
         var sonuc = tur == MikroGelenBelgeTuru.Irsaliye
             ? await mikro.GelenIrsaliyeListesiAsync(bas, bit, ct)
             : await mikro.GelenFaturaListesiAsync(bas, bit, null, ct);
-        if (sonuc.Basarili) onbellek.Set(anahtar, sonuc.Belgeler!, ListeOmru);
+        // Aynı firmanın aynı listesi ListeOnbellekSaniye içinde Mikro'ya yeniden sorulmaz (yenile hariç).
+        if (sonuc.Basarili) onbellek.Set(anahtar, sonuc.Belgeler!, TimeSpan.FromSeconds(FirmaAyari().ListeOnbellekSaniye));
         return sonuc;
     }
 
-    /// <summary>Özeti olmayan kayıtların UBL'ini çeker ve özetler; özetlenemeyenlerin sayısını döner.</summary>
-    private async Task<int> OzetleAsync(IReadOnlyList<MikroGelenBelgeKaydi> kayitlar, MikroGelenBelgeTuru tur, CancellationToken ct)
+    /// <summary>
+    /// Özeti olmayan kayıtların UBL'ini çeker ve özetler; <paramref name="butce"/> verilmişse o süre
+    /// dolunca bırakır. Özetlenemeyen ya da bütçeye yetişmeyenlerin sayısını döner.
+    /// </summary>
+    private async Task<int> OzetleAsync(IReadOnlyList<MikroGelenBelgeKaydi> kayitlar, MikroGelenBelgeTuru tur,
+        TimeSpan? butce, CancellationToken ct)
     {
         var eksik = kayitlar.Where(k => Ozet(k.Uuid) is null).Select(k => k.Uuid).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
-        var ozetlenemeyen = 0;
-        await Parallel.ForEachAsync(eksik, new ParallelOptions { MaxDegreeOfParallelism = EsZamanliOzet, CancellationToken = ct },
-            async (uuid, c) =>
-            {
-                var xml = await mikro.BelgeXmlAsync(uuid, MikroBelgeYonu.Gelen, tur, c);
-                var ozet = xml.Basarili ? GelenBelgeXmlOzetleyici.Ozetle(xml.Xml!) : null;
-                if (ozet is null) Interlocked.Increment(ref ozetlenemeyen);
-                else onbellek.Set(OzetAnahtari(uuid), ozet, new MemoryCacheEntryOptions { SlidingExpiration = OzetOmru });
-            });
-        return ozetlenemeyen;
+        using var sure = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        if (butce is { } b) sure.CancelAfter(b);
+        try
+        {
+            await Parallel.ForEachAsync(eksik, new ParallelOptions { MaxDegreeOfParallelism = EsZamanliOzet, CancellationToken = sure.Token },
+                async (uuid, c) =>
+                {
+                    var xml = await mikro.BelgeXmlAsync(uuid, MikroBelgeYonu.Gelen, tur, c);
+                    var ozet = xml.Basarili ? GelenBelgeXmlOzetleyici.Ozetle(xml.Xml!) : null;
+                    if (ozet is not null) onbellek.Set(OzetAnahtari(uuid), ozet, new MemoryCacheEntryOptions { SlidingExpiration = OzetOmru });
+                });
+        }
+        catch (OperationCanceledException) when (!ct.IsCancellationRequested) { } // bütçe doldu
+        return eksik.Count(u => Ozet(u) is null);
     }
+
+    /// <summary>Bu isteğin firmasının birleşik Mikro API ayarı.</summary>
+    private MikroApiOptions FirmaAyari() =>
+        MikroApiFirmaAyari.Coz(ayarlar.CurrentValue, yapilandirma, CalismaFirmasiBaglami.Kod).Ayar;
+
+    private TimeSpan OzetButcesi() => TimeSpan.FromSeconds(FirmaAyari().OzetButcesiSaniye);
 
     private async Task<IReadOnlyDictionary<string, IReadOnlyList<GelenBelgeCariKaydi>>> CarilerAsync(
         IReadOnlyList<MikroGelenBelgeKaydi> kayitlar, CancellationToken ct)

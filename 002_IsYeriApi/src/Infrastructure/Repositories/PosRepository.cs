@@ -895,7 +895,7 @@ public sealed class PosRepository : IPosRepository
         {
             await using var r = await cmd.ExecuteReaderAsync(ct);
             if (!await r.ReadAsync(ct)) return (true, null!);
-            return (true, new BinAralikSonucRow(Str(r, 0) ?? "", Str(r, 1) ?? "", Str(r, 2) ?? "", Str(r, 3) ?? "",
+            return (true, new BinAralikSonucRow(Str(r, 0) ?? "", Str(r, 1) ?? "", Str(r, 2), Str(r, 3) ?? "",
                 Str(r, 4) ?? "", Str(r, 5), r.GetInt32(6) == 1, r.GetInt32(7), r.GetInt32(8)));
         }
         catch (SqlException ex) when (ex.Number is 208 or 207)
