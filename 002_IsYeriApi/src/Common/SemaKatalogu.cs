@@ -78,6 +78,7 @@ public static class SemaKatalogu
         new AppTablosu("APP_CARI_NOT_LOG", "Cari", "SELECT,INSERT"),
         new AppTablosu("APP_ALIAS_SENKRON_LOG", "Cari", "SELECT,INSERT"),
         new AppTablosu("APP_ALIAS_SENKRON_DURUM", "Cari", "SELECT,INSERT,UPDATE"),
+        new AppTablosu("APP_BELGE_CARI_TASIMA_LOG", "Cari", "SELECT,INSERT"),
 
         // ── Stok modülü ──────────────────────────────────
         new AppTablosu("APP_STOK_ACMA_LOG", "Stok", "SELECT,INSERT"),
@@ -106,6 +107,12 @@ public static class SemaKatalogu
         new AppTablosu("APP_FATURA_ILK_FIYAT", "Fiyatlama", "SELECT,INSERT"),
         new AppTablosu("APP_FIYATLAMA_BILDIRIM", "Fiyatlama", Hepsi),
 
+        // ── Fatura modülü ────────────────────────────────
+        new AppTablosu("APP_FATURA_GONDERIM_KUYRUK", "Fatura", "SELECT,INSERT,UPDATE"),
+        new AppTablosu("APP_FATURA_GONDERIM_AYAR", "Fatura", "SELECT,UPDATE"),
+        new AppTablosu("APP_FATURA_FIS_AYAR", "Fatura", "SELECT"),
+        new AppTablosu("APP_FATURA_FIS_LOG", "Fatura", "SELECT,INSERT"),
+
         // ── Makbuz modülü ────────────────────────────────
         new AppTablosu("APP_TAHSILAT_MAKBUZ", "Makbuz", Hepsi),
         new AppTablosu("APP_TAHSILAT_MASRAF", "Makbuz", Hepsi),
@@ -115,6 +122,10 @@ public static class SemaKatalogu
         new AppTablosu("APP_TAHSILAT_MAKBUZ_DUZELTME_LOG", "Makbuz", "SELECT,INSERT"),
         new AppTablosu("APP_TAHSILAT_BAGLANTI_SARTI", "Makbuz", Hepsi),
         new AppTablosu("APP_MAKBUZ_BILDIRIM", "Makbuz", Hepsi),
+
+        // ── Çek/Senet modülü ─────────────────────────────
+        new AppTablosu("APP_CEK_KARNE", "CekSenet", "SELECT,INSERT,UPDATE"),
+        new AppTablosu("APP_CEK_KARNE_YAPRAK", "CekSenet", Hepsi),
 
         // ── Portal modülü ────────────────────────────────
         new AppTablosu("APP_PORTAL_HESAP_LOG", "Portal", "SELECT,INSERT"),

@@ -9,7 +9,7 @@ CREATE TABLE dbo.APP_CARI_ACMA_LOG (
     plaka nvarchar(10),
     vdaire_kodu nvarchar(20),
     temsilci_kodu nvarchar(25),
-    sirket_turu nvarchar(20),
+    sirket_turu tinyint,
     kullanici_id int,
     kullanici_adi nvarchar(100),
     mikro_kullanici_no int,

@@ -2,7 +2,7 @@ IF OBJECT_ID(N'dbo.APP_DEVICE_TOKENS', N'U') IS NULL
 CREATE TABLE dbo.APP_DEVICE_TOKENS (
     id int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     kullanici_id int NOT NULL,
-    token nvarchar(500) NOT NULL UNIQUE,
+    token nvarchar(512) NOT NULL UNIQUE,
     platform nvarchar(20) NOT NULL,
     app_id nvarchar(50),
     cihaz_adi nvarchar(200),

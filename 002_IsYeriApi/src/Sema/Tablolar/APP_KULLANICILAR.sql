@@ -14,6 +14,6 @@ CREATE TABLE dbo.APP_KULLANICILAR (
     son_aktiflik_tarihi datetime2(0),
     presence_durum nvarchar(20),
     demo_salt_okunur bit NOT NULL DEFAULT (0),
-    bk_kendi_satici_kodu bit NOT NULL DEFAULT (0),
+    bk_kendi_satici_kodu nvarchar(25),
     olusturma_t datetime2(0) NOT NULL DEFAULT (SYSUTCDATETIME())
 );
