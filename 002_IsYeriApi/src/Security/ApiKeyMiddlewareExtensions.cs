@@ -23,11 +23,11 @@ public static class ApiKeyMiddlewareExtensions
             var token = BearerToken(context);
             if (token is not null)
             {
+                var depo = context.RequestServices.GetRequiredService<IAuthTokenRepository>();
                 TokenValidationResult? kimlik;
                 try
                 {
-                    kimlik = await context.RequestServices.GetRequiredService<IAuthTokenRepository>()
-                        .ValidateAsync(token, context.RequestAborted);
+                    kimlik = await depo.ValidateAsync(token, context.RequestAborted);
                 }
                 catch (VeritabaniErisilemezException ex)
                 {
@@ -39,6 +39,13 @@ public static class ApiKeyMiddlewareExtensions
                 if (kimlik is not null)
                 {
                     context.Items[KimlikAnahtari] = kimlik;
+                    // Kayan oturum: kalan ömrü eşiğin altına inen token uzatılır; veritabanına ulaşılamazsa istek yine sürer.
+                    if (TokenOmru.KayanOturumAcik(context.RequestServices.GetRequiredService<IConfiguration>())
+                        && TokenOmru.YeniSonKullanma(kimlik.SonKullanmaUtc, DateTime.UtcNow) is { } yeniSonKullanma)
+                    {
+                        try { await depo.UzatAsync(token, yeniSonKullanma, context.RequestAborted); }
+                        catch (VeritabaniErisilemezException) { }
+                    }
                     // Demo hesabı salt okunur: izinli yollar dışındaki yazmalar reddedilir.
                     if (kimlik.DemoSaltOkunur && DemoSaltOkunurKapisi.YazmaSayilir(context.Request.Method, context.Request.Path.Value ?? "/"))
                     {
@@ -76,14 +83,14 @@ public static class ApiKeyMiddlewareExtensions
 
     /// <summary>
     /// Null: istek sürebilir. Kimlik de anahtar da yoksa 401; kimliğin kapsamı istenenler arasında
-    /// değilse 403. Muhasebeci yönetici kapsamını karşılar; kapsam verilmezse her kimlik geçer.
+    /// değilse 403. Geliştirici her kapsamı, muhasebeci yönetici kapsamını karşılar; kapsam verilmezse her kimlik geçer.
     /// </summary>
     public static IResult? RequireScope(this HttpContext context, params string[] scopes)
     {
         if (AnahtarlaGeldi(context)) return null;
         var kimlik = context.GetAuthIdentity();
         if (kimlik is null) return ApiResults.Unauthorized("Bu işlem için oturum gerekli.");
-        if (scopes.Length == 0 || scopes.Contains(kimlik.Scope, StringComparer.Ordinal)) return null;
+        if (scopes.Length == 0 || kimlik.Scope == AuthScope.SalesGelistirici || scopes.Contains(kimlik.Scope, StringComparer.Ordinal)) return null;
         if (kimlik.Scope == AuthScope.SalesMuhasebeci && scopes.Contains(AuthScope.SalesYonetici, StringComparer.Ordinal)) return null;
         return ApiResults.ScopeDenied("Bu işlem için yetkiniz yok.");
     }

@@ -2,10 +2,12 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using IsYeriApi.Application.Interfaces;
+using IsYeriApi.Common;
 using IsYeriApi.Security;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.TestHost;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
@@ -95,7 +97,8 @@ public class KimlikTests(ApiFabrikasi fabrika)
         if (kimlik is not null)
         {
             // Kimliği gerçek ara katmanın bağladığı yere koymak için ara katmanı sahte token deposuyla çalıştırırız.
-            var servisler = new ServiceCollection().AddSingleton<IAuthTokenRepository>(new SabitToken(kimlik)).BuildServiceProvider();
+            var servisler = new ServiceCollection().AddSingleton<IConfiguration>(new ConfigurationBuilder().Build())
+                .AddSingleton<IAuthTokenRepository>(new SabitToken(kimlik)).BuildServiceProvider();
             ctx.RequestServices = servisler;
             ctx.Request.Headers.Authorization = "Bearer t";
             new ApplicationBuilderFactory(servisler).Calistir(ctx);
@@ -112,15 +115,49 @@ public class KimlikTests(ApiFabrikasi fabrika)
         Assert.Null(Baglam(Kimlik(AuthScope.SalesPlasiyer)).RequireScope(AuthScope.SalesYonetici, AuthScope.SalesPlasiyer));
         Assert.Null(Baglam(Kimlik(AuthScope.SalesPlasiyer)).RequireScope());
         Assert.Equal(StatusCodes.Status403Forbidden, Durum(Baglam(Kimlik(AuthScope.SalesPlasiyer)).RequireScope(AuthScope.SalesYonetici)));
-        // Muhasebeci yönetici kapısından geçer, geliştirici ise yalnız kendi kapsamı yazılıysa.
+        // Muhasebeci yönetici kapısından geçer.
         Assert.Null(Baglam(Kimlik(AuthScope.SalesMuhasebeci)).RequireScope(AuthScope.SalesYonetici));
-        Assert.Equal(StatusCodes.Status403Forbidden, Durum(Baglam(Kimlik(AuthScope.SalesGelistirici)).RequireScope(AuthScope.SalesYonetici)));
 
         Assert.True(Kimlik(AuthScope.SalesGelistirici).HasFullAccess());
         Assert.False(Kimlik(AuthScope.SalesMudur).HasFullAccess());
         Assert.False(((TokenValidationResult?)null).HasFullAccess());
         Assert.True(Baglam(Kimlik(AuthScope.SalesDepocu)).IsOzelGizliYetkisiz());
         Assert.False(Baglam(Kimlik(AuthScope.SalesYonetici)).IsOzelGizliYetkisiz());
+    }
+
+    [Fact]
+    public async Task Gelistirici_oturumu_kapsaminin_yazilmadigi_uctan_gecer()
+    {
+        using var api = fabrika.WithWebHostBuilder(b => b.ConfigureTestServices(s =>
+            s.AddSingleton<IAuthTokenRepository>(new SabitToken(Kimlik(AuthScope.SalesGelistirici)))));
+        using var istemci = api.CreateClient();
+        // Fiyat onayı yalnız yönetici, plasiyer ve müdürü sayar; geliştirici kapıdan geçer, boş kalem 400 alır.
+        var istek = new HttpRequestMessage(HttpMethod.Post, "/irsaliyeler/fiyatlandirma/onayla")
+        {
+            Headers = { { "Authorization", "Bearer t" } },
+            Content = JsonContent.Create(new { seri = "TEK", sira = 1, cariKod = "120.01", tarih = "2026-03-10", satirlar = Array.Empty<object>() })
+        };
+        Assert.Equal(HttpStatusCode.BadRequest, (await istemci.SendAsync(istek)).StatusCode);
+    }
+
+    [Theory]
+    [InlineData("true", true)]
+    [InlineData("false", false)]
+    public async Task Kalan_omru_29_gunden_az_token_kayan_oturum_aciksa_uzatilir(string kayanOturum, bool uzatilir)
+    {
+        var depo = new SabitToken(Kimlik(AuthScope.SalesPlasiyer) with { SonKullanmaUtc = DateTime.UtcNow.AddDays(28) });
+        using var api = fabrika.WithWebHostBuilder(b => b.UseSetting(TokenOmru.KayanOturumAnahtari, kayanOturum)
+            .ConfigureTestServices(s => s.AddSingleton<IAuthTokenRepository>(depo)));
+        using var istemci = api.CreateClient();
+        var istek = new HttpRequestMessage(HttpMethod.Get, "/yerel-api") { Headers = { { "Authorization", "Bearer t" } } };
+        Assert.Equal(HttpStatusCode.OK, (await istemci.SendAsync(istek)).StatusCode);
+        if (uzatilir)
+        {
+            var (token, yeni) = Assert.Single(depo.Uzatilan);
+            Assert.Equal("t", token);
+            Assert.True(yeni > DateTime.UtcNow.AddDays(29));
+        }
+        else Assert.Empty(depo.Uzatilan);
     }
 
     [Fact]
@@ -136,7 +173,8 @@ public class KimlikTests(ApiFabrikasi fabrika)
 
     private static HttpContext Baglam(TokenValidationResult kimlik, string metot, string yol)
     {
-        var servisler = new ServiceCollection().AddLogging().AddSingleton<IAuthTokenRepository>(new SabitToken(kimlik)).BuildServiceProvider();
+        var servisler = new ServiceCollection().AddLogging().AddSingleton<IConfiguration>(new ConfigurationBuilder().Build())
+            .AddSingleton<IAuthTokenRepository>(new SabitToken(kimlik)).BuildServiceProvider();
         var ctx = new DefaultHttpContext { RequestServices = servisler };
         ctx.Request.Method = metot;
         ctx.Request.Path = yol;
