@@ -253,6 +253,7 @@ builder.Services.AddSingleton<MaliyetSyncKoordinator>();
 builder.Services.AddHostedService<StokMaliyetSyncService>();
 builder.Services.AddScoped<ITcmbKurRepository, TcmbKurRepository>();
 builder.Services.AddHttpClient<ITcmbKurService, TcmbKurService>();
+builder.Services.AddHostedService<TcmbKurFetcherService>();
 // ---- owner
 builder.Services.Configure<PatronOptions>(yapilandirma.GetSection(PatronOptions.SectionName));
 builder.Services.AddScoped<IPatronRepository, PatronRepository>();

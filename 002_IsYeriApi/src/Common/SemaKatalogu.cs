@@ -231,6 +231,7 @@ public static class SemaKatalogu
 
         // ── İrsaliye modülü ──────────────────────────────
         new MikroYetkisi("Irsaliye", "STOK_HAREKETLERI", "INSERT", null),
+        new MikroYetkisi("Irsaliye", "STOK_HAREKETLERI", "DELETE", null),
         new MikroYetkisi("Irsaliye", "STOK_HAREKETLERI", "UPDATE",
             ["sth_stok_kod", "sth_miktar", "sth_miktar2", "sth_iptal", "sth_aciklama", "sth_satirno",
              "sth_belge_no", "sth_kilitli", "sth_evrakno_sira", "sth_fiyat_liste_no", "sth_matbu_fl",

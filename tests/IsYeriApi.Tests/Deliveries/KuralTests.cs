@@ -1,5 +1,7 @@
 using IsYeriApi.Application.Interfaces;
 using IsYeriApi.Common;
+using IsYeriApi.Contracts.Irsaliye;
+using IsYeriApi.Infrastructure.Repositories;
 using Xunit;
 
 namespace IsYeriApi.Tests.Deliveries;
@@ -54,5 +56,21 @@ public class FiyatlamaBildirimKuraliTests
         var bugun = DateOnly.FromDateTime(Ogle);
         Assert.Equal(FiyatlamaBildirimTuru.Yok, FiyatlamaBildirimKurali.Ver(5, new FiyatlamaBildirimDamgasi(1, 5, bugun), Ogle, 1).Tur);
         Assert.Equal(FiyatlamaBildirimTuru.Hatirlatma, FiyatlamaBildirimKurali.Ver(5, new FiyatlamaBildirimDamgasi(1, 5, bugun.AddDays(-1)), Ogle, 1).Tur);
+    }
+}
+
+public class IrsaliyeDuzenlemeTests
+{
+    [Fact]
+    public void Duzenleme_satirlari_eski_satirlarin_tarihiyle_yazar()
+    {
+        Assert.Contains("DECLARE @gun datetime = (SELECT MIN(s.sth_tarih)", IrsaliyeRepository.DuzenleSilSql);
+
+        var simdi = new DateTime(2026, 3, 12, 10, 30, 0);
+        var gun = new DateTime(2026, 3, 10);
+        var req = new IrsaliyeOlusturRequest { CariKod = "120.01", Satirlar = [new IrsaliyeOlusturSatir { StokKodu = "ST-1", Miktar = 2 }] };
+        using var cmd = IrsaliyeRepository.SatirKomutu(0, "IRS", 5, simdi, gun, req, 1, "P1", req.Satirlar, 3);
+        Assert.Equal(gun, cmd.Parameters["@gun"].Value);
+        Assert.Equal(simdi, cmd.Parameters["@now"].Value);
     }
 }

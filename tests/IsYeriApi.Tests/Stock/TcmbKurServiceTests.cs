@@ -4,7 +4,9 @@ using System.Text;
 using IsYeriApi.Application.Interfaces;
 using IsYeriApi.Application.Options;
 using IsYeriApi.Application.Services;
+using IsYeriApi.Common;
 using IsYeriApi.Contracts.Tcmb;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
 
@@ -112,5 +114,51 @@ public sealed class TcmbKurServiceTests : IDisposable
         public Task<IReadOnlySet<DateOnly>> GetExistingDatesAsync(DateOnly baslangic, DateOnly bitis, CancellationToken ct = default) =>
             Task.FromResult<IReadOnlySet<DateOnly>>(Mevcut);
         public Task<IReadOnlyList<(DateOnly Tarih, decimal UsdSatis)>> GetAllUsdSatisAsync(CancellationToken ct = default) => throw new NotSupportedException();
+    }
+}
+
+/// <summary>Günlük kur döngüsünün bir turu: GBP durumuna göre eksik günler, sonra bugün.</summary>
+public sealed class TcmbKurFetcherServiceTests
+{
+    [Theory]
+    [InlineData(true, "2024-01-06")]
+    [InlineData(false, "2023-12-01")]
+    public async Task Tur_eksik_gunleri_dune_kadar_doldurur_sonra_bugunu_yazar(bool gbpHazir, string beklenenBaslangic)
+    {
+        var servis = new SahteKurServisi((gbpHazir, new DateOnly(2024, 1, 5)));
+        var dongu = new TcmbKurFetcherService(
+            new ServiceCollection().AddScoped<ITcmbKurService>(_ => servis).BuildServiceProvider(),
+            new SabitAyar<TcmbKurOptions>(new TcmbKurOptions { BootstrapStartDate = "2023-12-01" }),
+            NullLogger<TcmbKurFetcherService>.Instance);
+
+        await dongu.KosAsync(CancellationToken.None);
+
+        var dun = DateOnly.FromDateTime(TrZaman.Simdi()).AddDays(-1);
+        Assert.Equal((DateOnly.Parse(beklenenBaslangic), dun), Assert.Single(servis.Araliklar));
+        Assert.Equal(1, servis.BugunSayisi);
+    }
+
+    private sealed class SahteKurServisi((bool Olmali, DateOnly? Tarih) gbp) : ITcmbKurService
+    {
+        public List<(DateOnly, DateOnly)> Araliklar { get; } = [];
+        public int BugunSayisi { get; private set; }
+
+        public Task<(bool Olmali, DateOnly? Tarih)> GetGbpDurumuAsync(CancellationToken ct = default) => Task.FromResult(gbp);
+
+        public Task<TcmbKurBootstrapSonuc> BootstrapRangeAsync(DateOnly baslangic, DateOnly bitis, CancellationToken ct = default)
+        {
+            Araliklar.Add((baslangic, bitis));
+            return Task.FromResult(new TcmbKurBootstrapSonuc(baslangic, bitis, 0, 0, 0, 0, 0, 0));
+        }
+
+        public Task<bool> UpsertBugunAsync(CancellationToken ct = default)
+        {
+            BugunSayisi++;
+            return Task.FromResult(true);
+        }
+
+        public Task<TcmbKurKayit?> FetchFromTcmbAsync(DateOnly tarih, CancellationToken ct = default) => throw new NotSupportedException();
+        public Task<TcmbKurOkumaSonuc?> GetByDateOrPrevAsync(DateOnly tarih, CancellationToken ct = default) => throw new NotSupportedException();
+        public Task<TcmbKurOkumaSonuc?> GetLatestAsync(CancellationToken ct = default) => throw new NotSupportedException();
     }
 }

@@ -201,7 +201,7 @@ public class IrsaliyeRepository : IIrsaliyeRepository
             }
             if (unvan is null) throw new GecersizIrsaliyeException("Cari bulunamadı.");
 
-            await SatirlariYazAsync(conn, tx, seri, sira, simdi, req, depo, satici, satirlar, mikroKulNo);
+            await SatirlariYazAsync(conn, tx, seri, sira, simdi, simdi.Date, req, depo, satici, satirlar, mikroKulNo);
             if (ayar.EIrsaliyeKaydi == true)
                 await EIrsaliyeYazAsync(conn, tx, seri, sira, simdi, req, ayar.TasiyiciAliciCari == true, mikroKulNo);
 
@@ -228,6 +228,20 @@ public class IrsaliyeRepository : IIrsaliyeRepository
         }
     }
 
+    /// <summary>
+    /// Düzenlemede belgenin tarihi (APP_IRSALIYE eşleşmesi seri, sıra, cari ve tarihle yapılır) eski
+    /// satırlardan okunur, eski satırlar silinir: numarada iptalli kopyası kalmaz (NumaraTasiSql canlı
+    /// satırları sayıp hepsini taşır).
+    /// </summary>
+    public static readonly string DuzenleSilSql = $@"
+        SET XACT_ABORT ON; SET NOCOUNT ON;
+        DECLARE @now datetime = DATEADD(HOUR, 3, SYSUTCDATETIME());
+        DECLARE @gun datetime = (SELECT MIN(s.sth_tarih) FROM dbo.STOK_HAREKETLERI s
+                                  WHERE {IrsaliyeKosul("s")} AND s.sth_evrakno_seri = @seri AND s.sth_evrakno_sira = @sira);
+        DELETE s FROM dbo.STOK_HAREKETLERI s
+         WHERE {IrsaliyeKosul("s")} AND s.sth_evrakno_seri = @seri AND s.sth_evrakno_sira = @sira;
+        SELECT @now AS simdi, @gun AS gun;";
+
     public async Task<IrsaliyeOlusturResponse> DuzenleAsync(int sira, IrsaliyeOlusturRequest req, short mikroKulNo, string kullaniciAdi,
         int kullaniciId, bool tamErisim, string? temsilciKodlari)
     {
@@ -240,20 +254,17 @@ public class IrsaliyeRepository : IIrsaliyeRepository
             var sahip = await DegistirilebilirAsync(conn, tx, seri, sira, tamErisim, temsilciKodlari);
             if (!string.Equals(sahip.CariKod, req.CariKod.Trim(), StringComparison.OrdinalIgnoreCase))
                 throw new GecersizIrsaliyeException("İrsaliyenin carisi değiştirilemez.");
-            DateTime simdi;
-            await using (var iptal = new SqlCommand($@"
-                DECLARE @now datetime = DATEADD(HOUR, 3, SYSUTCDATETIME());
-                UPDATE s SET s.sth_iptal = 1, s.sth_lastup_user = @mu, s.sth_lastup_date = @now
-                  FROM dbo.STOK_HAREKETLERI s
-                 WHERE {IrsaliyeKosul("s")} AND s.sth_evrakno_seri = @seri AND s.sth_evrakno_sira = @sira;
-                SELECT @now;", conn, tx) { CommandTimeout = 60 })
+            DateTime simdi, gun;
+            await using (var sil = new SqlCommand(DuzenleSilSql, conn, tx) { CommandTimeout = 60 })
             {
-                iptal.Parameters.Add("@seri", SqlDbType.NVarChar, 20).Value = seri;
-                iptal.Parameters.Add("@sira", SqlDbType.Int).Value = sira;
-                iptal.Parameters.Add("@mu", SqlDbType.SmallInt).Value = mikroKulNo;
-                simdi = (DateTime)(await iptal.ExecuteScalarAsync())!;
+                sil.Parameters.Add("@seri", SqlDbType.NVarChar, 20).Value = seri;
+                sil.Parameters.Add("@sira", SqlDbType.Int).Value = sira;
+                await using var r = await sil.ExecuteReaderAsync();
+                await r.ReadAsync();
+                simdi = (DateTime)r["simdi"];
+                gun = (DateTime)r["gun"];
             }
-            await SatirlariYazAsync(conn, tx, seri, sira, simdi, req, depo, sahip.SaticiKodu, satirlar, mikroKulNo);
+            await SatirlariYazAsync(conn, tx, seri, sira, simdi, gun, req, depo, sahip.SaticiKodu, satirlar, mikroKulNo);
             await tx.CommitAsync();
             return new IrsaliyeOlusturResponse { Seri = seri, Sira = sira, SatirSayisi = satirlar.Count };
         }
@@ -371,38 +382,48 @@ public class IrsaliyeRepository : IIrsaliyeRepository
         ("sth_matbu_fl", "0"), ("sth_fiyat_liste_no", "0"),
     };
 
-    private static async Task SatirlariYazAsync(SqlConnection conn, SqlTransaction tx, string seri, int sira, DateTime simdi,
+    /// <summary>Satırları (bas'tan en çok 100) yazan komut; gun belgenin tarihi, simdi yazma anı.</summary>
+    public static SqlCommand SatirKomutu(int bas, string seri, int sira, DateTime simdi, DateTime gun,
         IrsaliyeOlusturRequest req, int depo, string satici, List<IrsaliyeOlusturSatir> satirlar, short mikroKulNo)
     {
         var kolonlar = string.Join(", ", SatirKolonlari.Select(k => k.Kolon));
+        var sb = new StringBuilder("SET XACT_ABORT ON; SET NOCOUNT ON;\n");
+        sb.AppendLine("DECLARE @fileid smallint = ISNULL((SELECT TOP 1 sth_fileid FROM dbo.STOK_HAREKETLERI), 16);");
+        var cmd = new SqlCommand { CommandTimeout = 60 };
+        for (int i = bas; i < Math.Min(bas + 100, satirlar.Count); i++)
+        {
+            sb.AppendLine($@"IF NOT EXISTS (SELECT 1 FROM dbo.STOKLAR WHERE sto_kod = @stok{i})
+            BEGIN
+                DECLARE @yok{i} nvarchar(100) = N'Stok bulunamadı: ' + @stok{i};
+                THROW 51000, @yok{i}, 1;
+            END");
+            sb.AppendLine($"INSERT INTO dbo.STOK_HAREKETLERI ({kolonlar}) SELECT {string.Join(", ", SatirKolonlari.Select(k => k.Deger.Replace("{i}", i.ToString())))};");
+            cmd.Parameters.Add($"@satirno{i}", SqlDbType.Int).Value = i;
+            cmd.Parameters.Add($"@stok{i}", SqlDbType.NVarChar, 25).Value = satirlar[i].StokKodu;
+            cmd.Parameters.Add(new SqlParameter($"@miktar{i}", SqlDbType.Decimal) { Precision = 28, Scale = 6, Value = satirlar[i].Miktar });
+            cmd.Parameters.Add($"@ack{i}", SqlDbType.NVarChar, 50).Value = Kirp(satirlar[i].Aciklama ?? req.Aciklama, 50);
+        }
+        cmd.CommandText = sb.ToString();
+        cmd.Parameters.Add("@seri", SqlDbType.NVarChar, 20).Value = seri;
+        cmd.Parameters.Add("@sira", SqlDbType.Int).Value = sira;
+        cmd.Parameters.Add("@now", SqlDbType.DateTime).Value = simdi;
+        cmd.Parameters.Add("@gun", SqlDbType.DateTime).Value = gun;
+        cmd.Parameters.Add("@cari", SqlDbType.NVarChar, 25).Value = req.CariKod.Trim();
+        cmd.Parameters.Add("@satici", SqlDbType.NVarChar, 25).Value = satici;
+        cmd.Parameters.Add("@srm", SqlDbType.NVarChar, 25).Value = Kirp(req.SrmrkKodu?.Trim(), 25);
+        cmd.Parameters.Add("@depo", SqlDbType.Int).Value = depo;
+        cmd.Parameters.Add("@mu", SqlDbType.SmallInt).Value = mikroKulNo;
+        return cmd;
+    }
+
+    private static async Task SatirlariYazAsync(SqlConnection conn, SqlTransaction tx, string seri, int sira, DateTime simdi, DateTime gun,
+        IrsaliyeOlusturRequest req, int depo, string satici, List<IrsaliyeOlusturSatir> satirlar, short mikroKulNo)
+    {
         for (int bas = 0; bas < satirlar.Count; bas += 100)
         {
-            var sb = new StringBuilder("SET XACT_ABORT ON; SET NOCOUNT ON;\n");
-            sb.AppendLine("DECLARE @fileid smallint = ISNULL((SELECT TOP 1 sth_fileid FROM dbo.STOK_HAREKETLERI), 16);");
-            await using var cmd = new SqlCommand { Connection = conn, Transaction = tx, CommandTimeout = 60 };
-            for (int i = bas; i < Math.Min(bas + 100, satirlar.Count); i++)
-            {
-                sb.AppendLine($@"IF NOT EXISTS (SELECT 1 FROM dbo.STOKLAR WHERE sto_kod = @stok{i})
-                BEGIN
-                    DECLARE @yok{i} nvarchar(100) = N'Stok bulunamadı: ' + @stok{i};
-                    THROW 51000, @yok{i}, 1;
-                END");
-                sb.AppendLine($"INSERT INTO dbo.STOK_HAREKETLERI ({kolonlar}) SELECT {string.Join(", ", SatirKolonlari.Select(k => k.Deger.Replace("{i}", i.ToString())))};");
-                cmd.Parameters.Add($"@satirno{i}", SqlDbType.Int).Value = i;
-                cmd.Parameters.Add($"@stok{i}", SqlDbType.NVarChar, 25).Value = satirlar[i].StokKodu;
-                cmd.Parameters.Add(new SqlParameter($"@miktar{i}", SqlDbType.Decimal) { Precision = 28, Scale = 6, Value = satirlar[i].Miktar });
-                cmd.Parameters.Add($"@ack{i}", SqlDbType.NVarChar, 50).Value = Kirp(satirlar[i].Aciklama ?? req.Aciklama, 50);
-            }
-            cmd.CommandText = sb.ToString();
-            cmd.Parameters.Add("@seri", SqlDbType.NVarChar, 20).Value = seri;
-            cmd.Parameters.Add("@sira", SqlDbType.Int).Value = sira;
-            cmd.Parameters.Add("@now", SqlDbType.DateTime).Value = simdi;
-            cmd.Parameters.Add("@gun", SqlDbType.DateTime).Value = simdi.Date;
-            cmd.Parameters.Add("@cari", SqlDbType.NVarChar, 25).Value = req.CariKod.Trim();
-            cmd.Parameters.Add("@satici", SqlDbType.NVarChar, 25).Value = satici;
-            cmd.Parameters.Add("@srm", SqlDbType.NVarChar, 25).Value = Kirp(req.SrmrkKodu?.Trim(), 25);
-            cmd.Parameters.Add("@depo", SqlDbType.Int).Value = depo;
-            cmd.Parameters.Add("@mu", SqlDbType.SmallInt).Value = mikroKulNo;
+            await using var cmd = SatirKomutu(bas, seri, sira, simdi, gun, req, depo, satici, satirlar, mikroKulNo);
+            cmd.Connection = conn;
+            cmd.Transaction = tx;
             try
             {
                 await cmd.ExecuteNonQueryAsync();
