@@ -79,7 +79,7 @@ public sealed class BkmBinFetcherService : BackgroundService
         }
     }
 
-    private static TimeSpan SonrakiKosuyaKalan(int hedefSaatTr)
+    internal static TimeSpan SonrakiKosuyaKalan(int hedefSaatTr)
     {
         // Out-of-range hours are clamped, so 25 becomes 23 and -1 becomes 0.
         var saat = Math.Clamp(hedefSaatTr, 0, 23);

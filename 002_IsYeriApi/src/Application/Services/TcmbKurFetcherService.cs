@@ -42,7 +42,7 @@ public sealed class TcmbKurFetcherService : BackgroundService
             // İlk koşu başlangıç beklemesinden hemen sonradır, sonrakiler günlük saatte.
             await KosAsync(stoppingToken);
 
-            var bekleme = SonrakiKosuyaKalan(_options.CurrentValue.DailyRunHourTr);
+            var bekleme = BkmBinFetcherService.SonrakiKosuyaKalan(_options.CurrentValue.DailyRunHourTr);
             try { await Task.Delay(bekleme, stoppingToken); }
             catch (OperationCanceledException) { break; }
         }
@@ -68,18 +68,5 @@ public sealed class TcmbKurFetcherService : BackgroundService
         {
             _logger.LogError(ex, "TCMB kur günlük koşusu hata aldı");
         }
-    }
-
-    private static TimeSpan SonrakiKosuyaKalan(int hedefSaatTr)
-    {
-        var saat = Math.Clamp(hedefSaatTr, 0, 23);
-        var simdi = TrZaman.Simdi();
-        var hedef = new DateTime(simdi.Year, simdi.Month, simdi.Day, saat, 0, 0, DateTimeKind.Unspecified);
-        if (hedef <= simdi) hedef = hedef.AddDays(1);
-        var kalan = hedef - simdi;
-        // Bekleme 1 dakika ile 25 saat arasında tutulur.
-        if (kalan < TimeSpan.FromMinutes(1)) kalan = TimeSpan.FromMinutes(1);
-        if (kalan > TimeSpan.FromHours(25)) kalan = TimeSpan.FromHours(25);
-        return kalan;
     }
 }
