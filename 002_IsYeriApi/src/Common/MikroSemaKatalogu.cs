@@ -247,7 +247,7 @@ public static class MikroYetkiYoklamasi
     /// Resolves dbo.&lt;table&gt; through sys.synonyms so checks apply to the real target object;
     /// without a synonym the dbo name itself is used.
     /// </summary>
-    static string GercekAd(string? tablo)
+    internal static string GercekAd(string? tablo)
     {
         if (!Ad.IsMatch(tablo ?? ""))
             throw new ArgumentException($"Geçersiz tablo adı: '{tablo}'", nameof(tablo));

@@ -1,8 +1,11 @@
 using IsYeriApi.Application.Interfaces;
 using IsYeriApi.Application.Services;
 using IsYeriApi.Contracts.Cari;
+using IsYeriApi.Infrastructure.Repositories;
 using IsYeriApi.Tests.Payments;
 using Microsoft.Extensions.Logging.Abstractions;
+using Microsoft.SqlServer.TransactSql.ScriptDom;
+using System.Reflection;
 using Xunit;
 
 namespace IsYeriApi.Tests.Accounts;
@@ -71,5 +74,16 @@ public class CariAcmaServiceTests
         typeof(CariAcmaIstek).GetProperty(alan)!.SetValue(istek, deger);
         await Assert.ThrowsAsync<GecersizCariAcmaIstegiException>(() => servis.CariAcAsync(istek, 1, "ali", 5, null));
         Assert.Empty(acilan);
+    }
+
+    [Fact]
+    public void Yazma_sqli_sirket_turunu_ve_vergi_dairesi_kodunu_yazar_vergi_kimlik_noya_dokunmaz()
+    {
+        var sql = (string)typeof(CariAcmaRepository).GetField("YazmaSql", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
+        Assert.Contains("cari_sirket_turu = @sirketTuru", sql);
+        Assert.Contains("cari_vergidairekodu = @vdaireKodu", sql);
+        Assert.DoesNotContain("cari_VergiKimlikNo", sql);
+        new TSql160Parser(initialQuotedIdentifiers: true).Parse(new StringReader(sql), out var hatalar);
+        Assert.Empty(hatalar);
     }
 }

@@ -16,9 +16,4 @@ public sealed class WnsOptions
     public string TenantId { get; init; } = string.Empty;
     public string ClientId { get; init; } = string.Empty;
     public string ClientSecret { get; init; } = string.Empty;
-
-    /// <summary>
-    /// Erişim belirtecinin alındığı OAuth adresi (istemci kimliğiyle client_credentials).
-    /// </summary>
-    public string TokenAdresi { get; init; } = string.Empty;
 }

@@ -12,10 +12,11 @@ using Microsoft.Extensions.Options;
 namespace IsYeriApi.Application.Services;
 
 /// <summary>
-/// WNS kanalına (Windows cihazı) toast bildirimi gönderir. Belirteç <c>Wns:TokenAdresi</c>'nden
-/// istemci kimliğiyle alınır ve süresi dolana dek saklanır. Süresi geçmiş kanal (404/410) cihaz
-/// tablosundan silinir ve <see cref="GecersizPushHedefiException"/> ile bildirilir; ayar eksikse
-/// gönderim yapılmaz, başarısız yanıt döner.
+/// WNS kanalına (Windows cihazı) toast bildirimi gönderir. Belirteç <c>Wns:TenantId</c> kiracısının
+/// Microsoft kimlik platformu belirteç adresinden istemci kimliğiyle alınır ve süresi dolana dek
+/// saklanır. Süresi geçmiş kanal (404/410) cihaz tablosundan silinir ve
+/// <see cref="GecersizPushHedefiException"/> ile bildirilir; ayar eksikse gönderim yapılmaz, başarısız
+/// yanıt döner.
 /// </summary>
 public sealed class WnsNotificationService
 {
@@ -52,9 +53,9 @@ public sealed class WnsNotificationService
             ?? throw new ArgumentException("Token bir WNS kanal adresi değil.", nameof(request));
         var token = request.Token!.Trim();
 
-        if (!_options.Yapilandirildi || string.IsNullOrWhiteSpace(_options.TokenAdresi))
+        if (!_options.Yapilandirildi)
         {
-            _logger.LogWarning("WNS bildirimi gönderilmedi — Wns:TenantId / ClientId / ClientSecret / TokenAdresi eksik.");
+            _logger.LogWarning("WNS bildirimi gönderilmedi — Wns:TenantId / ClientId / ClientSecret eksik.");
             return new SendNotificationResponse(false, string.Empty, "wns");
         }
 
@@ -123,7 +124,8 @@ public sealed class WnsNotificationService
                 ["client_secret"] = _options.ClientSecret,
                 ["scope"] = "https://wns.windows.com/.default",
             });
-            using var yanit = await istemci.PostAsync(_options.TokenAdresi, form, ct);
+            var adres = $"https://login.microsoftonline.com/{Uri.EscapeDataString(_options.TenantId.Trim())}/oauth2/v2.0/token";
+            using var yanit = await istemci.PostAsync(adres, form, ct);
             yanit.EnsureSuccessStatusCode();
             using var json = JsonDocument.Parse(await yanit.Content.ReadAsStringAsync(ct));
             _belirtec = json.RootElement.GetProperty("access_token").GetString()

@@ -14,7 +14,8 @@ namespace IsYeriApi.Infrastructure.Repositories;
 /// Yeni cari kartı açma. Kod "&lt;müşteri öneki&gt;.&lt;plaka&gt;.&lt;4 hane&gt;" biçiminde plakanın
 /// sıradaki boş numarasıdır (GR'ye ayrılmış kod atlanır). Kart ve fatura adresi, önekteki en yeni
 /// aktif kart şablon alınarak sunucu tarafında tüm sütunlarıyla kopyalanır; kimlik, yaratıcı/tarih
-/// ve açılış bilgileri değişir. Her açma APP_CARI_ACMA_LOG'a istek kimliğiyle yazılır: aynı istek
+/// ve açılış bilgileri değişir, şablon cariyi tanıtan sicil, web, muhasebe kodu ve e-belge tarihleri
+/// boşaltılır. Her açma APP_CARI_ACMA_LOG'a istek kimliğiyle yazılır: aynı istek
 /// ikinci kez kart açmaz; plaka başına uygulama kilidi eşzamanlı iki açmanın aynı kodu almasını
 /// engeller.
 /// </summary>
@@ -36,7 +37,7 @@ public class CariAcmaRepository : ICariAcmaRepository
         await using var conn = await _connectionFactory.CreateOpenConnectionAsync(ct);
         await using var cmd = new SqlCommand("""
             SELECT c.cari_kod, ISNULL(c.cari_unvan1, N''), ISNULL(c.cari_temsilci_kodu, N''), ISNULL(c.cari_grup_kodu, N''),
-                   ISNULL(c.cari_vdaire_adi, N''), ISNULL(c.cari_vdaire_no, N''),
+                   ISNULL(c.cari_vdaire_adi, N''), ISNULL(c.cari_vergidairekodu, N''),
                    ISNULL(a.adr_il, N''), ISNULL(a.adr_ilce, N''), ISNULL(a.adr_cadde, N''), ISNULL(a.adr_posta_kodu, N''),
                    ISNULL(a.adr_efatura_alias, N''), ISNULL(a.adr_eirsaliye_alias, N'')
             FROM dbo.CARI_HESAPLAR c
@@ -98,17 +99,18 @@ public class CariAcmaRepository : ICariAcmaRepository
 
         await using var conn = await _connectionFactory.CreateOpenConnectionAsync(ct);
         await using var cmd = new SqlCommand("""
-            SELECT DISTINCT LTRIM(RTRIM(c.cari_vdaire_adi))
+            SELECT LTRIM(RTRIM(c.cari_vdaire_adi)), MAX(LTRIM(RTRIM(ISNULL(c.cari_vergidairekodu, N''))))
             FROM dbo.CARI_HESAPLAR c
             JOIN dbo.CARI_HESAP_ADRESLERI a ON a.adr_cari_kod = c.cari_kod AND a.adr_adres_no = c.cari_fatura_adres_no
             WHERE c.cari_iptal = 0 AND a.adr_il = @il AND LTRIM(RTRIM(ISNULL(c.cari_vdaire_adi, N''))) <> N''
+            GROUP BY LTRIM(RTRIM(c.cari_vdaire_adi))
             ORDER BY 1
             """, conn);
         cmd.Parameters.AddWithValue("@il", il.MikroAdi);
         var daireler = new List<CariVergiDairesiDto>();
         await using var r = await cmd.ExecuteReaderAsync(ct);
         while (await r.ReadAsync(ct))
-            daireler.Add(new CariVergiDairesiDto { Kod = string.Empty, Ad = r.GetString(0), Il = il.MikroAdi });
+            daireler.Add(new CariVergiDairesiDto { Kod = r.GetString(1), Ad = r.GetString(0), Il = il.MikroAdi });
         return new CariVergiDaireleriSonucu { Kaynak = "cari_kartlari", Daireler = daireler };
     }
 
@@ -159,7 +161,7 @@ public class CariAcmaRepository : ICariAcmaRepository
 
     // Şablon kart ve fatura adresi sunucu tarafında tüm sütunlarıyla kopyalanır; identity ve
     // hesaplanan sütunlar INSERT'e girmez. Son SELECT yazılan kartı doğrular.
-    internal const string YazmaSql = """
+    internal static readonly string YazmaSql = $"""
         SET NOCOUNT ON;
         DECLARE @now datetime = DATEADD(HOUR, 3, SYSUTCDATETIME());      -- Mikro yerel TR (UTC+3)
 
@@ -178,7 +180,9 @@ public class CariAcmaRepository : ICariAcmaRepository
             cari_lastup_user = @mu, cari_lastup_date = @now,
             cari_iptal = 0, cari_hidden = 0, cari_kilitli = 0,
             cari_kod = @kod, cari_unvan1 = @unvan, cari_unvan2 = @unvan2,
-            cari_vdaire_adi = @vdaire, cari_vdaire_no = @vkn, cari_VergiKimlikNo = @vkn,
+            cari_vdaire_adi = @vdaire, cari_vdaire_no = @vkn, cari_vergidairekodu = @vdaireKodu, cari_sirket_turu = @sirketTuru,
+            cari_sicil_no = N'', cari_wwwadresi = N'', cari_muh_kod = N'',
+            cari_efatura_baslangic_tarihi = '18991230', cari_eirsaliye_baslangic_tarihi = '18991230',
             cari_temsilci_kodu = @temsilci, cari_grup_kodu = @grup, cari_odemeplan_no = @odemePlan,
             cari_EMail = @email, cari_CepTel = @telefon, cari_doviz_cinsi = 0,
             cari_efatura_fl = @efatura, cari_eirsaliye_fl = @eirsaliye,
@@ -198,16 +202,12 @@ public class CariAcmaRepository : ICariAcmaRepository
             adr_tel_bolge_kodu = LEFT(@telefon, 3), adr_tel_no1 = SUBSTRING(@telefon, 4, 7),
             adr_efatura_alias = @efaturaAlias, adr_eirsaliye_alias = @eirsaliyeAlias;
 
-        DECLARE @cols nvarchar(max), @ins nvarchar(max);
-        SELECT @cols = STRING_AGG(CAST(QUOTENAME(c.name) AS nvarchar(max)), N', ') WITHIN GROUP (ORDER BY c.column_id)
-        FROM sys.columns c
-        WHERE c.object_id = OBJECT_ID(N'dbo.CARI_HESAPLAR') AND c.is_computed = 0 AND c.is_identity = 0;
+        DECLARE @cols nvarchar(max), @ins nvarchar(max), @nesne nvarchar(1035);
+        {KolonlarSql("CARI_HESAPLAR")}
         SET @ins = N'INSERT INTO dbo.CARI_HESAPLAR (' + @cols + N') SELECT ' + @cols + N' FROM #c;';
         EXEC sp_executesql @ins;
 
-        SELECT @cols = STRING_AGG(CAST(QUOTENAME(c.name) AS nvarchar(max)), N', ') WITHIN GROUP (ORDER BY c.column_id)
-        FROM sys.columns c
-        WHERE c.object_id = OBJECT_ID(N'dbo.CARI_HESAP_ADRESLERI') AND c.is_computed = 0 AND c.is_identity = 0;
+        {KolonlarSql("CARI_HESAP_ADRESLERI")}
         SET @ins = N'INSERT INTO dbo.CARI_HESAP_ADRESLERI (' + @cols + N') SELECT ' + @cols + N' FROM #a;';
         EXEC sp_executesql @ins;
         DROP TABLE #c;
@@ -221,6 +221,15 @@ public class CariAcmaRepository : ICariAcmaRepository
              @kullaniciId, @kullaniciAdi, @mu, @uyarilar);
 
         SELECT COUNT(*) FROM dbo.CARI_HESAPLAR WHERE cari_Guid = @guid AND cari_kod = @kod;
+        """;
+
+    // Kopyalanacak sütunlar @cols'a; katalog, tablonun (synonym'se hedefinin) veritabanınınkidir.
+    private static string KolonlarSql(string tablo) => $"""
+        SET @nesne = {MikroYetkiYoklamasi.GercekAd(tablo)};
+        SET @ins = N'SELECT @cols = STRING_AGG(CAST(QUOTENAME(c.name) AS nvarchar(max)), N'', '') WITHIN GROUP (ORDER BY c.column_id) FROM '
+            + QUOTENAME({MikroYetkiYoklamasi.Veritabani(tablo)})
+            + N'.sys.columns c WHERE c.object_id = OBJECT_ID(@nesne) AND c.is_computed = 0 AND c.is_identity = 0;';
+        EXEC sp_executesql @ins, N'@nesne nvarchar(1035), @cols nvarchar(max) OUTPUT', @nesne, @cols OUTPUT;
         """;
 
     public async Task<string> CariAcAsync(CariAcmaGirdisi girdi, CancellationToken ct = default)
