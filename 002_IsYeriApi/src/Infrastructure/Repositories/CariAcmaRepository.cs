@@ -14,9 +14,9 @@ namespace IsYeriApi.Infrastructure.Repositories;
 /// Yeni cari kartı açma. Kod "&lt;müşteri öneki&gt;.&lt;plaka&gt;.&lt;4 hane&gt;" biçiminde plakanın
 /// sıradaki boş numarasıdır (GR'ye ayrılmış kod atlanır). Kart ve fatura adresi, önekteki en yeni
 /// aktif kart şablon alınarak sunucu tarafında tüm sütunlarıyla kopyalanır; kimlik, yaratıcı/tarih
-/// ve açılış bilgileri değişir, şablon cariyi tanıtan sicil, web, muhasebe kodu ve e-belge tarihleri
-/// boşaltılır. Her açma APP_CARI_ACMA_LOG'a istek kimliğiyle yazılır: aynı istek
-/// ikinci kez kart açmaz; plaka başına uygulama kilidi eşzamanlı iki açmanın aynı kodu almasını
+/// ve açılış bilgileri değişir, şablon cariyi tanıtan sicil, KEP ve web adresi, banka, üst cari ve
+/// muhasebe kodları, e-belge tarihleri ve adresin faks, ikinci telefon, konum, semt ve ülkesi
+/// boşaltılır. Her açma APP_CARI_ACMA_LOG'a istek kimliğiyle yazılır: aynı istek ikinci kez kart açmaz; plaka başına uygulama kilidi eşzamanlı iki açmanın aynı kodu almasını
 /// engeller.
 /// </summary>
 public class CariAcmaRepository : ICariAcmaRepository
@@ -173,6 +173,7 @@ public class CariAcmaRepository : ICariAcmaRepository
 
         DECLARE @sablonKod nvarchar(25) = (SELECT cari_kod FROM #c);
         DECLARE @adresNo int = (SELECT cari_fatura_adres_no FROM #c);
+        DECLARE @cols nvarchar(max), @ins nvarchar(max), @nesne nvarchar(1035);
 
         UPDATE #c SET
             cari_Guid = @guid,
@@ -181,12 +182,11 @@ public class CariAcmaRepository : ICariAcmaRepository
             cari_iptal = 0, cari_hidden = 0, cari_kilitli = 0,
             cari_kod = @kod, cari_unvan1 = @unvan, cari_unvan2 = @unvan2,
             cari_vdaire_adi = @vdaire, cari_vdaire_no = @vkn, cari_vergidairekodu = @vdaireKodu, cari_sirket_turu = @sirketTuru,
-            cari_sicil_no = N'', cari_wwwadresi = N'', cari_muh_kod = N'',
-            cari_efatura_baslangic_tarihi = '18991230', cari_eirsaliye_baslangic_tarihi = '18991230',
             cari_temsilci_kodu = @temsilci, cari_grup_kodu = @grup, cari_odemeplan_no = @odemePlan,
             cari_EMail = @email, cari_CepTel = @telefon, cari_doviz_cinsi = 0,
             cari_efatura_fl = @efatura, cari_eirsaliye_fl = @eirsaliye,
             cari_kaydagiristarihi = @now;
+        {BosaltSql("#c", "c.name IN (N'cari_sicil_no', N'cari_mersis_no', N'cari_KEP_adresi', N'cari_wwwadresi', N'cari_Ana_cari_kodu', N'cari_muh_kod', N'cari_muh_kod1', N'cari_muh_kod2', N'cari_efatura_baslangic_tarihi', N'cari_eirsaliye_baslangic_tarihi') OR c.name LIKE N'cari[_]banka[_]%'")}
 
         SELECT TOP 1 * INTO #a FROM dbo.CARI_HESAP_ADRESLERI
         WHERE adr_cari_kod = @sablonKod AND adr_adres_no = @adresNo;
@@ -201,8 +201,8 @@ public class CariAcmaRepository : ICariAcmaRepository
             adr_tel_ulke_kodu = CASE WHEN @telefon = N'' THEN N'' ELSE N'90' END,
             adr_tel_bolge_kodu = LEFT(@telefon, 3), adr_tel_no1 = SUBSTRING(@telefon, 4, 7),
             adr_efatura_alias = @efaturaAlias, adr_eirsaliye_alias = @eirsaliyeAlias;
+        {BosaltSql("#a", "c.name IN (N'adr_tel_faxno', N'adr_tel_no2', N'adr_gps_enlem', N'adr_gps_boylam', N'adr_Semt', N'adr_ulke')")}
 
-        DECLARE @cols nvarchar(max), @ins nvarchar(max), @nesne nvarchar(1035);
         {KolonlarSql("CARI_HESAPLAR")}
         SET @ins = N'INSERT INTO dbo.CARI_HESAPLAR (' + @cols + N') SELECT ' + @cols + N' FROM #c;';
         EXEC sp_executesql @ins;
@@ -230,6 +230,15 @@ public class CariAcmaRepository : ICariAcmaRepository
             + QUOTENAME({MikroYetkiYoklamasi.Veritabani(tablo)})
             + N'.sys.columns c WHERE c.object_id = OBJECT_ID(@nesne) AND c.is_computed = 0 AND c.is_identity = 0;';
         EXEC sp_executesql @ins, N'@nesne nvarchar(1035), @cols nvarchar(max) OUTPUT', @nesne, @cols OUTPUT;
+        """;
+
+    // Şablon cariyi tanıtan sütunlardan kurulumda bulunanlar türüne göre boşaltılır (metin N'', tarih 18991230, sayı 0).
+    private static string BosaltSql(string tablo, string kosul) => $"""
+        SET @ins = NULL;
+        SELECT @ins = N'UPDATE {tablo} SET ' + STRING_AGG(CAST(QUOTENAME(c.name) AS nvarchar(max)) + N' = '
+            + CASE WHEN TYPE_NAME(c.system_type_id) LIKE N'%char' THEN N'N''''' WHEN TYPE_NAME(c.system_type_id) LIKE N'%date%' THEN N'''18991230''' ELSE N'0' END, N', ')
+        FROM tempdb.sys.columns c WHERE c.object_id = OBJECT_ID(N'tempdb..{tablo}') AND ({kosul});
+        IF @ins IS NOT NULL EXEC sp_executesql @ins;
         """;
 
     public async Task<string> CariAcAsync(CariAcmaGirdisi girdi, CancellationToken ct = default)
