@@ -58,6 +58,8 @@ internal sealed class SahteGonderimRepo(FaturaGonderimDurumu durum) : IFaturaGon
 internal sealed class SahteKuyruk : IFaturaKuyrukRepository
 {
     public Dictionary<(string, int), string> Uuidler { get; } = [];
+    public List<FaturaUuidKaydi> UuidliSatirlar { get; } = [];
+    public List<(long Id, string Durum, string? GibNo)> Yazilanlar { get; } = [];
 
     public Task<FaturaKuyrukAyari> AyarGetirAsync(CancellationToken ct = default) => Task.FromResult(new FaturaKuyrukAyari(true, false, null, 3, 2));
     public Task<FaturaKuyrukSatiri?> SatirAsync(string seri, int sira, CancellationToken ct = default) => Task.FromResult<FaturaKuyrukSatiri?>(null);
@@ -68,10 +70,10 @@ internal sealed class SahteKuyruk : IFaturaKuyrukRepository
     public Task<bool> VazgecAsync(string seri, int sira, CancellationToken ct = default) => throw new NotSupportedException();
     public Task<IReadOnlyList<FaturaKuyrukSatiri>> ListeAsync(bool yalnizAcik, int enFazla, CancellationToken ct = default) => throw new NotSupportedException();
     public Task<IReadOnlyList<FaturaKuyrukSatiri>> OnarilacakSatirlarAsync(int enFazla, CancellationToken ct = default) => throw new NotSupportedException();
-    public Task<IReadOnlyList<FaturaUuidKaydi>> UuidliSatirlarAsync(int gunPenceresi, int enFazla, CancellationToken ct = default) => throw new NotSupportedException();
+    public Task<IReadOnlyList<FaturaUuidKaydi>> UuidliSatirlarAsync(int gunPenceresi, int enFazla, CancellationToken ct = default) => Task.FromResult<IReadOnlyList<FaturaUuidKaydi>>(UuidliSatirlar);
     public Task<bool> OtomatikSirayaAlAsync(long id, string? neden, CancellationToken ct = default) => throw new NotSupportedException();
     public Task DenemeBasladiAsync(long id, CancellationToken ct = default) => throw new NotSupportedException();
-    public Task DurumYazAsync(long id, string durum, string? gibNo = null, string? hata = null, CancellationToken ct = default) => throw new NotSupportedException();
+    public Task DurumYazAsync(long id, string durum, string? gibNo = null, string? hata = null, CancellationToken ct = default) { Yazilanlar.Add((id, durum, gibNo)); return Task.CompletedTask; }
     public Task BeklemeYazAsync(long id, string? neden, CancellationToken ct = default) => throw new NotSupportedException();
     public Task DuraklatAsync(string neden, CancellationToken ct = default) => throw new NotSupportedException();
     public Task DevamEtAsync(int? kullaniciId, CancellationToken ct = default) => throw new NotSupportedException();
