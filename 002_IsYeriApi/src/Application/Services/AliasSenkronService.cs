@@ -222,7 +222,7 @@ public sealed class AliasSenkronService : BackgroundService
 
             if (log.Count > 0)
             {
-                await repo.LogYazAsync(log, ct);
+                await repo.LogYazAsync(log, CancellationToken.None);
             }
 
             // Koşu kaydı çağıranın token'ı ile değil, iptal edilemeyen token ile yazılır.
