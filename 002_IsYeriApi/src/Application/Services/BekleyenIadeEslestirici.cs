@@ -75,7 +75,7 @@ public static class BekleyenIadeEslestirici
             var enFark = decimal.MaxValue;
             foreach (var iade in adaylar)
             {
-                var anahtar = (taslak.CariKod.Trim(), iade.Seri?.Trim() ?? "", iade.Sira);
+                var anahtar = (taslak.CariKod.Trim().ToUpperInvariant(), iade.Seri?.Trim() ?? "", iade.Sira);
                 if (kullanilan.Contains(anahtar))
                     continue;
 
@@ -96,7 +96,7 @@ public static class BekleyenIadeEslestirici
 
             if (en == null) continue;
 
-            kullanilan.Add((taslak.CariKod.Trim(), en.Seri?.Trim() ?? "", en.Sira));
+            kullanilan.Add((taslak.CariKod.Trim().ToUpperInvariant(), en.Seri?.Trim() ?? "", en.Sira));
             baglanan.Add(taslak.Uuid);
             eslesmeler.Add(new Eslesme(
                 taslak.Uuid, taslak.CariKod, en.Seri, en.Sira, taslak.Tutar, en.Net));
