@@ -189,7 +189,7 @@ public static partial class MikroHaritaKosucusu
         var neden = s.ZamanAsimi
             ? $"zaman aşımı ({(int)zamanAsimi.TotalMinutes} dk)"
             : (s.CikisKodu == 4 ? "PowerShell kısıtlı dil kipinde (Uygulama Denetimi)" : $"çıkış {s.CikisKodu}: {DestekMaskesi.TekSatir(s.Hata, 300)}");
-        return Hatali(veritabani, "", neden, s.Cikti + (s.Hata.Length > 0 ? "\n--- stderr ---\n" + s.Hata : ""));
+        return Hatali(veritabani, "", neden, YolMaskele(DestekMaskesi.Metin(s.Cikti + (s.Hata.Length > 0 ? "\n--- stderr ---\n" + s.Hata : "")), klasor));
     }
 
     private static MikroHaritaSonucu Hatali(string veritabani, string surum, string neden, string? ayrinti = null)
