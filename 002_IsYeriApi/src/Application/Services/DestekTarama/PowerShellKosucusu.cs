@@ -108,6 +108,12 @@ public static class PowerShellKosucusu
         surec.BeginOutputReadLine();
         surec.BeginErrorReadLine();
 
+        // The timeout is linked to the caller token, so either one stops the wait. A later check
+        // tells them apart. It starts before stdin is written, and when it fires the process tree
+        // is killed, so a blocked stdin write ends as well.
+        using var sure = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        sure.CancelAfter(zamanAsimi);
+        using var kayit = sure.Token.Register(() => { try { surec.Kill(true); } catch { } });
         try
         {
             if (girdi != null)
@@ -116,19 +122,16 @@ public static class PowerShellKosucusu
                 // with a stray byte-order mark. The trailing newline ends that line for line
                 // readers.
                 var bayt = new UTF8Encoding(false).GetBytes(girdi + "\n");
-                await surec.StandardInput.BaseStream.WriteAsync(bayt, ct);
-                await surec.StandardInput.BaseStream.FlushAsync(ct);
+                await surec.StandardInput.BaseStream.WriteAsync(bayt, sure.Token);
+                await surec.StandardInput.BaseStream.FlushAsync(sure.Token);
             }
             // Closing stdin signals end of input even when no input is given, so a script reading
             // stdin does not wait forever.
             surec.StandardInput.Close();
         }
         catch (IOException) { /* betik stdin okumadıysa boru koparken düşer — zararsız */ }
+        catch (OperationCanceledException) { /* aşağıdaki bekleme iptali ele alır */ }
 
-        // The timeout is linked to the caller token, so either one stops the wait. A later check
-        // tells them apart.
-        using var sure = CancellationTokenSource.CreateLinkedTokenSource(ct);
-        sure.CancelAfter(zamanAsimi);
         var zamanAsimiOldu = false;
         try
         {
