@@ -48,6 +48,12 @@ public sealed class FaturaKuyrukService : BackgroundService
     /// </summary>
     private readonly Dictionary<string, SizintiGecisi> _sizintiGecisleri;
 
+    /// <summary>
+    /// Companies whose recovery pass did not finish. Each round retries recovery for them
+    /// before anything is sent.
+    /// </summary>
+    private readonly HashSet<string> _kurtarmaBekleyenler = new(StringComparer.Ordinal);
+
     public FaturaKuyrukService(
         IServiceProvider services,
         ILogger<FaturaKuyrukService> logger,
@@ -96,8 +102,9 @@ public sealed class FaturaKuyrukService : BackgroundService
         // A stop during the start-up delay exits without running recovery or any round.
         try { await Task.Delay(AcilisGecikmesi, stoppingToken); }
         catch (OperationCanceledException) { return; }
-        // Recovery runs once, before the first send round, so rows left in GONDERILIYOR by a crash
-        // are settled or paused before anything new is sent.
+        // Recovery runs before the first send round, and again before each round for a company
+        // whose recovery failed, so rows left in GONDERILIYOR by a crash are settled or paused
+        // before anything new is sent.
         await FirmaTuru.HerFirmadaAsync(_services, _logger, "Fatura kuyruğu kurtarma", KurtarAsync, stoppingToken);
 
         using var timer = new PeriodicTimer(KosuAraligi);
@@ -125,7 +132,7 @@ public sealed class FaturaKuyrukService : BackgroundService
 
             var liste = await kuyruk.ListeAsync(true, TaranacakEnFazla, ct);
             var gonderiliyor = liste.Where(s => s.Durum == "GONDERILIYOR").ToList();
-            if (gonderiliyor.Count == 0) return;
+            if (gonderiliyor.Count == 0) { _kurtarmaBekleyenler.Remove(CalismaFirmasiBaglami.Kod ?? string.Empty); return; }
 
             foreach (var s in gonderiliyor)
             {
@@ -154,10 +161,12 @@ public sealed class FaturaKuyrukService : BackgroundService
                         s.Seri, s.Sira);
                 }
             }
+            _kurtarmaBekleyenler.Remove(CalismaFirmasiBaglami.Kod ?? string.Empty);
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested) { }
         catch (Exception ex)
         {
+            _kurtarmaBekleyenler.Add(CalismaFirmasiBaglami.Kod ?? string.Empty);
             _logger.LogError(ex, "Fatura kuyruğu kurtarma turu düştü.");
         }
     }
@@ -262,6 +271,13 @@ public sealed class FaturaKuyrukService : BackgroundService
     {
         try
         {
+            var firma = CalismaFirmasiBaglami.Kod ?? string.Empty;
+            if (_kurtarmaBekleyenler.Contains(firma))
+            {
+                await KurtarAsync(ct);
+                if (_kurtarmaBekleyenler.Contains(firma) || ct.IsCancellationRequested) return 0;
+            }
+
             using var scope = _services.CreateScope();
             var kuyruk = scope.ServiceProvider.GetRequiredService<IFaturaKuyrukRepository>();
 
