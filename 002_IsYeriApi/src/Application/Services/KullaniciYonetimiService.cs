@@ -400,6 +400,9 @@ public class KullaniciYonetimiService
         yeniRol = (yeniRol ?? string.Empty).Trim();
         var hedef = await HedefOkuAsync(id, yapanId, ct);
         KendineDokunmaKontrol(id, yapanId, "Kendi rolünü değiştiremezsin.");
+        if (hedef.Rol == "gelistirici" && yapanScope != "sales:gelistirici")
+            throw new KullaniciYonetimiHatasi("gelistirici_hesabi",
+                "Geliştirici hesabının rolünü yalnız geliştirici değiştirebilir.");
         RolDogrula(yeniRol, yapanScope);
         // This is compared after trimming; the repository is never called for a no-op change.
         if (hedef.Rol == yeniRol)
