@@ -233,10 +233,7 @@ public sealed partial class KurulumService(IConfiguration yapilandirma, ILogger<
     {
         try
         {
-            if (!File.Exists(DosyaYolu))
-                return new JsonObject();
-            var metin = File.ReadAllText(DosyaYolu, new UTF8Encoding(false));
-            return JsonNode.Parse(metin)?.AsObject() ?? new JsonObject();
+            return YazmaIcinOku();
         }
         catch (Exception ex)
         {
@@ -247,7 +244,7 @@ public sealed partial class KurulumService(IConfiguration yapilandirma, ILogger<
 
     public void BolumYaz(string bolum, JsonObject icerik)
     {
-        var kok = Oku();
+        var kok = YazmaIcinOku();
         kok[bolum] = icerik;
         Kaydet(kok);
         logger.LogInformation("Kurulum katmanına '{Bolum}' bölümü yazıldı.", bolum);
@@ -258,7 +255,7 @@ public sealed partial class KurulumService(IConfiguration yapilandirma, ILogger<
 
     public void AlanlariYaz(string bolum, JsonObject alanlar)
     {
-        var kok = Oku();
+        var kok = YazmaIcinOku();
         var hedef = kok[bolum] as JsonObject ?? new JsonObject();
         var yazilan = new List<string>();
         foreach (var (ad, deger) in alanlar.ToList())
@@ -271,6 +268,14 @@ public sealed partial class KurulumService(IConfiguration yapilandirma, ILogger<
         kok[bolum] = hedef;
         Kaydet(kok);
         logger.LogInformation("Kurulum katmanına '{Bolum}' alanları yazıldı: {Alanlar}", bolum, string.Join(", ", yazilan));
+    }
+
+    private JsonObject YazmaIcinOku()
+    {
+        if (!File.Exists(DosyaYolu))
+            return new JsonObject();
+        var metin = File.ReadAllText(DosyaYolu, new UTF8Encoding(false));
+        return JsonNode.Parse(metin)?.AsObject() ?? new JsonObject();
     }
 
     private void Kaydet(JsonObject kok)
