@@ -1,4 +1,10 @@
+using System.Net;
+using IsYeriApi.Application.Options;
 using IsYeriApi.Application.Services;
+using IsYeriApi.Tests.Payments;
+using IsYeriApi.Tests.Stock;
+using Microsoft.Extensions.Caching.Memory;
+using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
 
 namespace IsYeriApi.Tests.Invoices;
@@ -45,5 +51,29 @@ public class GelenBelgeTests
         var (islenmis, eslesmeler) = IslenmisFaturaEslestirici.Esle(taslaklar, defter);
         Assert.Equal(["u1", "u2"], islenmis.OrderBy(u => u));
         Assert.Equal(["belge no", "tarih+tutar"], eslesmeler.Select(e => e.Kural));
+    }
+
+    private sealed class SiraliSayfalar(Queue<string> sayfalar) : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage istek, CancellationToken ct)
+            => Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(sayfalar.Dequeue()) });
+    }
+
+    private static string Sayfa(int adet, bool guidsizIle = false)
+        => "{\"result\":[{\"IsError\":false,\"Data\":{\"list\":[" + string.Join(",", Enumerable.Range(0, adet)
+            .Select(i => $"{{\"guid\":\"{(guidsizIle && i == 0 ? "" : $"g{i}")}\"}}")) + "]}}]}";
+
+    [Fact]
+    public async Task Gelen_liste_guidsiz_kayitli_dolu_sayfadan_sonra_da_sayfalanir()
+    {
+        var istemci = new HttpClient(new SiraliSayfalar(new Queue<string>([Sayfa(100, guidsizIle: true), Sayfa(1)])));
+        var ayar = new MikroApiOptions { Aktif = true, BaseUrl = "http://127.0.0.1:5091", ApiKey = "k", FirmaKodu = "F1", CalismaYili = "2026", KullaniciKodu = "u", Sifre = "s" };
+        var mikro = new MikroApiClient(Sahte<IHttpClientFactory>.Kur((_, _) => istemci).Nesne, new SabitAyar<MikroApiOptions>(ayar),
+            new MemoryCache(new MemoryCacheOptions()), NullLogger<MikroApiClient>.Instance);
+
+        var sonuc = await mikro.GelenFaturaListesiAsync(new DateTime(2026, 3, 1), new DateTime(2026, 3, 31));
+
+        Assert.True(sonuc.Basarili);
+        Assert.Equal(100, sonuc.Belgeler.Count);
     }
 }

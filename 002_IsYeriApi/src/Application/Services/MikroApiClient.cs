@@ -428,8 +428,8 @@ public sealed class MikroApiClient : IMikroApiClient
                 if (!sayfaSonuc.Basarili)
                     return sayfaSonuc;
                 hepsi.AddRange(sayfaSonuc.Belgeler);
-                // The count is taken after records without a guid were dropped by the parser.
-                if (sayfaSonuc.Belgeler.Count < GelenListeSayfaBoyu)
+                // The count is taken from the raw page, before records without a guid are dropped.
+                if (MikroApiClient.HamKayitSayisi(ham) < GelenListeSayfaBoyu)
                     break;
             }
             return MikroGonderilenIrsaliyeSonuc.Tamam(hepsi);
@@ -672,8 +672,8 @@ public sealed class MikroApiClient : IMikroApiClient
                     return sonuc;
                 }
                 hepsi.AddRange(sonuc.Belgeler);
-                // As in the sent-note list, a page shorter than GelenListeSayfaBoyu ends the loop.
-                if (sonuc.Belgeler.Count < GelenListeSayfaBoyu)
+                // As in the sent-note list, a raw page shorter than GelenListeSayfaBoyu ends the loop.
+                if (MikroApiClient.HamKayitSayisi(ham) < GelenListeSayfaBoyu)
                     break;
             }
         }
@@ -759,6 +759,26 @@ public sealed class MikroApiClient : IMikroApiClient
 
     private static string? Metin(JsonElement kayit, string ad) =>
         kayit.TryGetProperty(ad, out var e) && e.ValueKind == JsonValueKind.String ? e.GetString() : null;
+
+    /// <summary>Number of records in the raw <c>result[0].Data</c> list, before any filtering.</summary>
+    private static int HamKayitSayisi(string ham)
+    {
+        try
+        {
+            using var doc = JsonDocument.Parse(ham);
+            if (!doc.RootElement.TryGetProperty("result", out var result)
+                || result.ValueKind != JsonValueKind.Array || result.GetArrayLength() == 0
+                || result[0].ValueKind != JsonValueKind.Object
+                || !result[0].TryGetProperty("Data", out var data))
+                return 0;
+            var liste = data.ValueKind == JsonValueKind.Object && data.TryGetProperty("list", out var l) ? l : data;
+            return liste.ValueKind == JsonValueKind.Array ? liste.GetArrayLength() : 0;
+        }
+        catch (JsonException)
+        {
+            return 0;
+        }
+    }
 
     public async Task<MikroBelgeSonuc> GelenIrsaliyePdfAsync(string uuid, CancellationToken ct = default)
     {
