@@ -70,12 +70,12 @@ public sealed class PatronGrafikService : IPatronGrafikService
         (PatronHesapPaneliDto? Panel, string? Hata) kasa = await BolumAsync(KasaPaneli, () => _patron.HesapPaneliAsync(KasaPaneli, firma, yenile, ct), ct);
         (PatronHesapPaneliDto? Panel, string? Hata) banka = await BolumAsync(BankaPaneli, () => _patron.HesapPaneliAsync(BankaPaneli, firma, yenile, ct), ct);
 
-        var kasaKart = kasa.Hata is null
-            ? PatronGrafikHesabi.Bakiye(kasa.Panel!, false, eslemeler, sira)
-            : new PatronGrafikBakiyeDto { Tanimli = true, Hata = kasa.Hata };
-        var bankaKart = banka.Hata is null
-            ? PatronGrafikHesabi.Bakiye(banka.Panel!, true, eslemeler, sira)
-            : new PatronGrafikBakiyeDto { Tanimli = true, Hata = banka.Hata };
+        var kasaKart = kasa.Panel is not null
+            ? PatronGrafikHesabi.Bakiye(kasa.Panel, false, eslemeler, sira)
+            : new PatronGrafikBakiyeDto { Tanimli = kasa.Hata is not null, Hata = kasa.Hata };
+        var bankaKart = banka.Panel is not null
+            ? PatronGrafikHesabi.Bakiye(banka.Panel, true, eslemeler, sira)
+            : new PatronGrafikBakiyeDto { Tanimli = banka.Hata is not null, Hata = banka.Hata };
         if (kasa.Panel is not null)
         {
             hatalar.AddRange(kasa.Panel.FirmaHatalari);
