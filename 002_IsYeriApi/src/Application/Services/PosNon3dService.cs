@@ -119,7 +119,7 @@ public sealed class PosNon3dService : IPosNon3dService
         // Auth code, trans id, host ref and return code come from the direct answer first and from
         // the status query only where the direct answer lacks them. Only the masked raw response
         // is stored.
-        await _repository.UpdateOdemeSonucAsync(new OdemeSonucGuncellemeRow(orderId, durum, cevap.AuthCode ?? sorgu?.AuthCode, cevap.TransId ?? sorgu?.TransId, cevap.HostRefNum ?? sorgu?.HostRefNum, cevap.ProcReturnCode ?? sorgu?.ProcReturnCode, mesaj, Maskele(cevap.RawResponse)), bekci);
+        await _repository.UpdateOdemeSonucAsync(new OdemeSonucGuncellemeRow(orderId, durum, cevap.AuthCode ?? sorgu?.AuthCode, cevap.TransId ?? sorgu?.TransId, cevap.HostRefNum ?? sorgu?.HostRefNum, cevap.ProcReturnCode ?? sorgu?.ProcReturnCode, mesaj, Maskele(cevap.RawResponse)), CancellationToken.None);
         if (durum == "TIMEOUT")
         {
             _logger.LogCritical("Non-3D çekim SONUCU BELİRSİZ — PARA ÇEKİLMİŞ OLABİLİR, ELLE KONTROL EDİN: order={OrderId} banka={Banka} tutar={Tutar:F2} cari={Cari}", orderId, banka.BankaKodu, istek.Tutar, LogKisalt(istek.CariKod));
