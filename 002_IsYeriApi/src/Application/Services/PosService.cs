@@ -90,15 +90,15 @@ public sealed class PosService : IPosService
         }
         var (ok, cozum) = await _repo.BinAralikBulAsync(lo, hi, ct);
         // ok == false means the catalogue could not be queried. Returning null makes
-        // BinSorgulaAsync try the BIN table instead. A query that succeeds with no match returns
-        // an unrecognised result and stops there.
+        // BinSorgulaAsync try the BIN table instead. A query that succeeds with no match also
+        // returns null, so the BIN table is consulted.
         if (!ok)
         {
             return null; // katalog kullanılamıyor — BIN tablosu akışına düş.
         }
         if (cozum is null)
         {
-            return new PosBinSonucDto { Bin = bin8, Taninan = false, KartTipi = sema, TaksitYapilabilir = false };
+            return null; // katalogda eşleşme yok — BIN tablosu akışına düş.
         }
         // lo == hi means a full 8-digit BIN, which BinKarariVer treats as exact. A shorter prefix
         // can cover several catalogue rows.
