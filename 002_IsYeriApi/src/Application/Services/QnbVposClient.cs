@@ -264,7 +264,7 @@ public sealed class QnbVposClient : IQnbVposClient
         maskeli = Regex.Replace(maskeli, @"(?:\d[ -]?){11,18}\d", "***PAN***");
         // This masks the values of the named sensitive fields in form, JSON-like or colon
         // notation, keeping the field name.
-        maskeli = Regex.Replace(maskeli, @"(?i)\b(Pan|Cvv2?|Expiry|UserPass|MerchantPass)\b\s*[=:]\s*""?[^&""<\s]*", "$1=***");
+        maskeli = Regex.Replace(maskeli, @"(?i)\b(Pan|Cvv2?|Expiry|UserPass|MerchantPass)\b""?(?:\s+value)?\s*[=:]\s*""?[^&""<\s]*", "$1=***");
         // Truncation to 2000 characters happens after masking, so a card number cannot be cut in
         // half and escape the pattern.
         return maskeli.Length > 2000 ? maskeli[..2000] : maskeli;
