@@ -279,9 +279,9 @@ public class RaporService : IRaporService
 
         // Codes are trimmed, and a whitespace-only value counts as not given. A cari given without
         // a plasiyer still yields the plasiyer-level breakdown.
-        string plasiyerNorm = plasiyer?.Trim() ?? string.Empty;
+        string plasiyerNorm = AtanmamisMi(plasiyer) ? string.Empty : plasiyer?.Trim() ?? string.Empty;
         string cariNorm = cari?.Trim() ?? string.Empty;
-        bool plasiyerVar = plasiyerNorm.Length > 0;
+        bool plasiyerVar = plasiyerNorm.Length > 0 || AtanmamisMi(plasiyer);
         bool cariVar = cariNorm.Length > 0;
         // The level is chosen by how many keys are present: none gives "plasiyer", plasiyer only
         // gives "cari", and both give "fatura".
@@ -407,7 +407,7 @@ public class RaporService : IRaporService
             while (await reader.ReadAsync(ct))
             {
                 // The key is trimmed after reading. An empty key means the salesperson or cari is
-                // unassigned, and it is still sent back as the drill key.
+                // unassigned; at the plasiyer level it is sent back as the "(Atanmamış)" drill key.
                 var anahtar = ((reader["anahtar"] as string) ?? string.Empty).Trim();
                 var satisTutar = Dec(reader["satis_tutar"]);
                 var satisIadeTutar = Dec(reader["satis_iade_tutar"]);
@@ -428,8 +428,9 @@ public class RaporService : IRaporService
                 switch (seviye)
                 {
                     case "plasiyer":
-                        // Drill navigasyonu anahtar ile yapılır ("" = atanmamış plasiyer) — etiket görüntüde.
+                        // Drill navigasyonu anahtar ile yapılır ("(Atanmamış)" = atanmamış plasiyer) — etiket görüntüde.
                         etiket = anahtar.Length == 0 ? "(Plasiyer atanmamış)" : anahtar;
+                        satirAnahtari = DrillAnahtari(anahtar);
                         break;
                     case "cari":
                         etiket = ((reader["unvan"] as string)?.Trim()) is { Length: > 0 } u
