@@ -124,7 +124,7 @@ public static class FaturaFisKarsilastirma
         $"{s.HesapKod.Trim()}|{s.SorumlulukKodu.Trim()}|{s.ProjeKodu.Trim()}|{s.KurFarki}";
 
     private static string Anahtar(FisSatiri s) =>
-        $"{s.HesapKod.Trim()}|{s.SorumlulukKodu.Trim()}|{s.ProjeKodu.Trim()}|{s.KurFarki}";
+        $"{s.HesapKod.Trim()}|{s.SorumlulukKodu?.Trim()}|{s.ProjeKodu?.Trim()}|{s.KurFarki}";
 
     /// <summary>
     /// The tolerance scales with the expected value and never drops below 0.000001; for b = 5000 it
