@@ -54,7 +54,7 @@ public static class IadeFaturaAdayKurali
     {
         var görülen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var dizi = new List<string>();
-        foreach (var kod in kodlar)
+        foreach (var kod in kodlar ?? Enumerable.Empty<string>())
         {
             var temizlenmis = (kod ?? string.Empty).Trim();
             if (temizlenmis.Length == 0) continue;
