@@ -190,9 +190,12 @@ public static partial class PatronBirlestirme
                       {
                           Kod = g.Key,
                           Ad = g.Select((PatronStokGrubuDto x) => x.Ad).FirstOrDefault((string a) => !string.IsNullOrWhiteSpace(a)) ?? g.Key,
-                          TurKodlari = string.Join(", ", from x in g
-                                                         orderby x.Kod
-                                                         select x.Kod),
+                          TurKodlari = string.Join(", ", (from x in g
+                                                          from t in (x.TurKodlari ?? "").Split(',')
+                                                          let tk = t.Trim()
+                                                          where tk.Length > 0
+                                                          orderby tk
+                                                          select tk).Distinct()),
                           MaliyetlenenKalem = g.Sum((PatronStokGrubuDto x) => x.MaliyetlenenKalem),
                           MaliyetTutar = g.Sum((PatronStokGrubuDto x) => x.MaliyetTutar),
                           SatisTutari = g.Sum((PatronStokGrubuDto x) => x.SatisTutari),
