@@ -114,7 +114,7 @@ public static class PatronCariHesabi
                 })
                 .ToList(),
             Fark = PatronHesapHesabi.Yuvarla(ham.GrupIciAlacak - ham.GrupIciBorc),
-            Notlar = not is null ? [not] : [],
+            Notlar = not is not null ? [not] : [],
         };
 
         return sonuc;

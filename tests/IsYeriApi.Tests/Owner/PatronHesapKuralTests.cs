@@ -42,6 +42,15 @@ public class PatronHesapKuralTests
         Assert.Equal((250m, 1), (elenen.Tutar, elenen.Adet));
     }
 
+    [Fact]
+    public void Cari_grup_ici_elemede_sifir_bakiyeli_grup_carileri_yalniz_not_olur()
+    {
+        IReadOnlyList<string> Notlar(params decimal[] bakiyeler) => PatronCariHesabi.Kur("F1", new(0m, 0, 0m, 0, 0m, 0, 0m, 0, [], [],
+            [.. bakiyeler.Select((b, i) => new PatronCariGrupSatiri($"120.GR.0{i}", "Grup", b))]), 5, grupIciEle: true).GrupIciElenen!.Notlar;
+        Assert.Equal("Şirketler arası sayılan 1 carinin bakiyesi sıfır (listede yok).", Assert.Single(Notlar(50m, 0m)));
+        Assert.Empty(Notlar(50m));
+    }
+
     private static PatronKrediSozlesmesiHam Sozlesme(decimal kalanAnapara) =>
         new("K1", "İşletme kredisi", "B01", "Banka", Tipi: 1, TaksitTipi: 0, TaksitAraligi: 1, TaksitSayisi: 5,
             KullanimTarihi: new DateTime(2025, 10, 15), KrediTutari: 5000m, KalanAnapara: kalanAnapara);
