@@ -119,8 +119,14 @@ public static class PatronInsaatHesabi
             }
 
             var sinif = Sinifla(s, siniflar, musteriOnekleri);
-            if (sinif.RolsuzDalreza) { rolsuzDalreza.Tutar += sinif.Tutar; rolsuzDalreza.Adet++; continue; }
-            if (sinif.RolsuzSatis) { rolsuzSatis.Tutar += sinif.Tutar; rolsuzSatis.Adet++; continue; }
+            if (sinif.RolsuzDalreza) { rolsuzDalreza.Tutar += sinif.Tutar; rolsuzDalreza.Adet++; projeli++; continue; }
+            if (sinif.RolsuzSatis)
+            {
+                rolsuzSatis.Tutar += sinif.Tutar; rolsuzSatis.Adet++;
+                projeli++;
+                if (PatronProjeRolu.Coz(s.ProjeGrup, s.ProjeAd, siniflar).Rol is not null) projeRolu++;
+                continue;
+            }
             // Unclassified rows add up the absolute Meblag, not the signed amount, because they
             // never had a sign assigned.
             if (sinif.Olcut is null) { sinifsiz.Tutar += Math.Abs(s.Meblag); sinifsiz.Adet++; continue; }
