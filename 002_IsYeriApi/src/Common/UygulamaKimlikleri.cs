@@ -31,6 +31,9 @@ public static class UygulamaKimlikleri
             case CaltavexSaha:
                 appId = CaltavexSaha;
                 return true;
+            case CaltavexSahaWeb:
+                appId = CaltavexSahaWeb;
+                return true;
             default:
                 return false;
         }
