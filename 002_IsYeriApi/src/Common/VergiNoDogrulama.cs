@@ -18,9 +18,8 @@ public static class VergiNoDogrulama
     public static string SadeceRakam(string ham)
     {
         if (string.IsNullOrEmpty(ham)) return string.Empty;
-        // The buffer is as long as the input and lives on the stack, so a very long input uses
-        // that much stack.
-        Span<char> tampon = stackalloc char[ham.Length];
+        // The buffer is as long as the input and lives on the heap.
+        Span<char> tampon = new char[ham.Length];
         var i = 0;
         foreach (var ch in ham)
             if (ch is >= '0' and <= '9') tampon[i++] = ch;
