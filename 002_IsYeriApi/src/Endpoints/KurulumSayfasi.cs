@@ -208,7 +208,7 @@ public static class KurulumSayfasi
       <!-- Seffaflik (GelistiriciHesabi.cs): sahibin destek hesabi gizli acilmaz; musteri bunu burada okur. -->
       <div class="ipucu">Fensatro desteği için <b>gelistirici.destek</b> adlı bir geliştirici hesabı açılabilir;
         Kullanıcılar ekranında görünür, istediğiniz zaman pasifleştirebilirsiniz.</div>
-      <button onclick="tamamla()">Kurulumu tamamla</button>
+      <button id="tbtn" onclick="tamamla()">Kurulumu tamamla</button>
     </div>
     <div id="m4"></div>
   </div>
@@ -680,6 +680,9 @@ async function yonetici() {
 }
 
 async function tamamla() {
+  const b = $('tbtn');
+  if (b.disabled) return;
+  b.disabled = true;
   ortamBitis('suruyor');   // SAC kutusu: bitirme surerken "tekrar kontrol et" kilitli (bkz. ortamBitis)
   try {
     const s = await cagir('/tamamla', {});
@@ -702,7 +705,7 @@ async function tamamla() {
       // s.uyari her zaman "Kurulum tamamlandi, yeniden baslatma gerekmiyor" bilgisidir: yesil kutu.
       '<div class="bilgi">' + guvenli(s.uyari) + '</div>';
     window.scrollTo(0, 0);
-  } catch (e) { ortamBitis(null); $('m4').innerHTML = '<div class="hata">' + guvenli(e.message) + '</div>'; }
+  } catch (e) { b.disabled = false; ortamBitis(null); $('m4').innerHTML = '<div class="hata">' + guvenli(e.message) + '</div>'; }
 }
 
 // Windows 11 Akilli Uygulama Denetimi (Smart App Control). Sunucu kayit defterinden okur: kurulum surerken
