@@ -36,10 +36,10 @@ public static class NotificationEndpoints
                 if (request.KullaniciId.HasValue)
                 {
                     var hedefler = await tokenRepo.GetTokensByKullaniciAsync(request.KullaniciId.Value, cancellationToken);
-                    // No registered device gives 400 with no send attempted, even though the body
-                    // still carries ok = true.
+                    // No registered device gives 400 with no send attempted, and the body
+                    // carries ok = false.
                     if (hedefler.Count == 0)
-                        return Results.BadRequest(new { ok = true, error = "Kullanıcıya ait kayıtlı cihaz yok." });
+                        return Results.BadRequest(new { ok = false, error = "Kullanıcıya ait kayıtlı cihaz yok." });
 
                     var sonuclar = new List<SendNotificationResponse>();
 
