@@ -146,6 +146,9 @@ public static class RaporEndpoints
                     ? new List<string>()
                     : VirgulluListe(await scope.GetTemsilciKodlariAsync(identity.KullaniciId, ct));
 
+                if (!tamErisim && identity?.Scope == Plasiyer && kapsam.Count == 0)
+                    return Results.Json(new { error = true, message = "Bu plasiyere erişiminiz yok." }, statusCode: StatusCodes.Status403Forbidden);
+
                 var talepPl = VirgulluListe(plasiyerler);
                 // An empty scope list means no restriction, so the requested rep filter passes
                 // through unchanged. A scoped user with no filter gets their own reps. With a
@@ -227,6 +230,9 @@ public static class RaporEndpoints
                     var kapsam = tamErisim || identity is null
                         ? new List<string>()
                         : VirgulluListe(await scope.GetTemsilciKodlariAsync(identity.KullaniciId, ct));
+
+                    if (!tamErisim && identity?.Scope == Plasiyer && kapsam.Count == 0)
+                        return Results.Json(new { error = true, message = "Bu plasiyere erişiminiz yok." }, statusCode: StatusCodes.Status403Forbidden);
 
                     var talepPl = VirgulluListe(plasiyerler);
                     // This uses the same scope narrowing as the JSON analysis endpoint. The two
