@@ -124,7 +124,7 @@ public static class SqlKonsoluEndpoints
                 // This runs on every path, success, read-only block or other failure, so each
                 // attempt is logged once; the row count is 0 when no result was built, and the
                 // error text is the caught exception's message.
-                await GunlugeYazAsync(env, kimlik, firma, set.Ad, istek.Sql, sure.ElapsedMilliseconds,
+                await GunlugeYazAsync(env, kimlik, firma, set.Ad, set.Metin, sure.ElapsedMilliseconds,
                     sonuc?.Tablolar.Sum(t => t.Satirlar.Count) ?? 0, hatayla?.Message);
             }
         }).Produces<SqlKonsoluSonucDto>();
