@@ -356,6 +356,7 @@ public static class WebOdemeEndpoints
         // form when the bank sends one.
         store.Guncelle(orderId, k =>
         {
+            if (k.Durum == "IPTAL" || k.Durum == "IADE") return;
             k.Durum = basarili ? "BASARILI" : "BASARISIZ";
             k.ResponseCode = respKod;
             k.ResponseMesaj = data.GetValueOrDefault("responseMessage");

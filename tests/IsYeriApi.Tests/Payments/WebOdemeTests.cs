@@ -43,6 +43,9 @@ public sealed class WebOdemeTests(ApiFabrikasi fabrika) : IDisposable
     [Fact]
     public async Task Imzali_donus_deftere_yazilir_imzasizi_reddedilir()
     {
+        // İade edilmiş bir ödemenin imzalı dönüşü yeniden gelse de defter iade olarak kalır.
+        Directory.CreateDirectory(Path.Combine(_kok, "data"));
+        File.WriteAllText(Path.Combine(_kok, "data", "web-odemeler.json"), """[{"orderId":"WEB3","tutar":5,"durum":"IADE"}]""");
         using var istemci = Istemci(yapilandir: true);
 
         var yanlis = await istemci.PostAsync("/odeme/api/giris", Form(("kullanici", "uye"), ("sifre", "yanlis")));
@@ -55,17 +58,21 @@ public sealed class WebOdemeTests(ApiFabrikasi fabrika) : IDisposable
             Form(("orderId", "WEB1"), ("amount", "10.00"), ("responseCode", "VPS-0000")));
         Assert.Contains("durum=hata", imzasiz.Headers.Location!.OriginalString);
 
-        (string, string)[] alanlar = [("orderId", "WEB2"), ("amount", "12.50"), ("responseCode", "VPS-0000")];
-        var hash = Convert.ToBase64String(HMACSHA512.HashData(Encoding.UTF8.GetBytes(Anahtar),
-            Encoding.UTF8.GetBytes(string.Concat(alanlar.Select(a => a.Item2)))));
-        var imzali = await istemci.PostAsync("/odeme/api/donus",
-            Form([.. alanlar, ("hashParams", "orderId+amount+responseCode"), ("hash", hash)]));
-        Assert.Contains("durum=basarili", imzali.Headers.Location!.OriginalString);
+        foreach (var siparis in new[] { "WEB2", "WEB3" })
+        {
+            (string, string)[] alanlar = [("orderId", siparis), ("amount", "12.50"), ("responseCode", "VPS-0000")];
+            var hash = Convert.ToBase64String(HMACSHA512.HashData(Encoding.UTF8.GetBytes(Anahtar),
+                Encoding.UTF8.GetBytes(string.Concat(alanlar.Select(a => a.Item2)))));
+            var imzali = await istemci.PostAsync("/odeme/api/donus",
+                Form([.. alanlar, ("hashParams", "orderId+amount+responseCode"), ("hash", hash)]));
+            Assert.Contains("durum=basarili", imzali.Headers.Location!.OriginalString);
+        }
 
         using var istek = new HttpRequestMessage(HttpMethod.Get, "/odeme/kayitlar");
         istek.Headers.Add("Cookie", cerez);
         var kayitlar = await (await istemci.SendAsync(istek)).Content.ReadAsStringAsync();
         Assert.Contains("WEB2", kayitlar);
         Assert.DoesNotContain("WEB1", kayitlar);
+        Assert.Contains("durum iade", kayitlar);
     }
 }
