@@ -151,6 +151,8 @@ public class EIrsaliyeGonderimRepository : IEIrsaliyeGonderimRepository
                               WHERE sth_evrakno_seri=@seri AND sth_evraktip=1 AND sth_evrakno_sira=@kaynak
                                 AND sth_iptal = 0);
         IF ISNULL(@satir,0) = 0 BEGIN ROLLBACK TRAN; SELECT -2 AS sonuc; RETURN; END
+        DECLARE @toplam INT = (SELECT COUNT(*) FROM dbo.STOK_HAREKETLERI WITH (UPDLOCK, HOLDLOCK)
+                               WHERE sth_evrakno_seri=@seri AND sth_evraktip=1 AND sth_evrakno_sira=@kaynak);
 
         IF EXISTS (SELECT 1 FROM dbo.E_IRSALIYE_DETAYLARI
                    WHERE eir_evrak_tip=1 AND eir_evrakno_seri=@seri AND eir_evrakno_sira=@kaynak
@@ -164,7 +166,7 @@ public class EIrsaliyeGonderimRepository : IEIrsaliyeGonderimRepository
         UPDATE dbo.STOK_HAREKETLERI
            SET sth_evrakno_sira = @hedef, sth_lastup_user = @mu, sth_lastup_date = @now
          WHERE sth_evrakno_seri = @seri AND sth_evraktip = 1 AND sth_evrakno_sira = @kaynak;
-        IF @@ROWCOUNT <> @satir BEGIN ROLLBACK TRAN; SELECT -4 AS sonuc; RETURN; END
+        IF @@ROWCOUNT <> @toplam BEGIN ROLLBACK TRAN; SELECT -4 AS sonuc; RETURN; END
 
         UPDATE dbo.E_IRSALIYE_DETAYLARI
            SET eir_evrakno_sira = @hedef, eir_lastup_user = @mu, eir_lastup_date = @now
