@@ -311,13 +311,13 @@ public partial class FaturaRepository : IFaturaRepository
                 sth.sth_plasiyer_kodu          AS plasiyer,
                 sth.sth_cari_srm_merkezi       AS srmrkKodu,
                 som.som_isim                   AS srmrkIsim,
-                sth.sth_tutar                  AS toplamTutar,
-                (ISNULL(sth.sth_iskonto1,0) + ISNULL(sth.sth_iskonto2,0) + ISNULL(sth.sth_iskonto3,0)
-                 + ISNULL(sth.sth_iskonto4,0) + ISNULL(sth.sth_iskonto5,0) + ISNULL(sth.sth_iskonto6,0)) AS iskontoTutar,
-                ISNULL(sth.sth_vergi,0)        AS kdvTutar,
-                (sth.sth_tutar - ISNULL(sth.sth_iskonto1,0) - ISNULL(sth.sth_iskonto2,0) - ISNULL(sth.sth_iskonto3,0)
+                SUM(sth.sth_tutar) OVER ()     AS toplamTutar,
+                SUM(ISNULL(sth.sth_iskonto1,0) + ISNULL(sth.sth_iskonto2,0) + ISNULL(sth.sth_iskonto3,0)
+                 + ISNULL(sth.sth_iskonto4,0) + ISNULL(sth.sth_iskonto5,0) + ISNULL(sth.sth_iskonto6,0)) OVER () AS iskontoTutar,
+                SUM(ISNULL(sth.sth_vergi,0)) OVER () AS kdvTutar,
+                SUM(sth.sth_tutar - ISNULL(sth.sth_iskonto1,0) - ISNULL(sth.sth_iskonto2,0) - ISNULL(sth.sth_iskonto3,0)
                                - ISNULL(sth.sth_iskonto4,0) - ISNULL(sth.sth_iskonto5,0) - ISNULL(sth.sth_iskonto6,0)
-                               + ISNULL(sth.sth_vergi,0)) AS genelToplam,
+                               + ISNULL(sth.sth_vergi,0)) OVER () AS genelToplam,
                 ai.id                          AS appId
             FROM dbo.STOK_HAREKETLERI sth
             LEFT JOIN dbo.CARI_HESAPLAR c ON c.cari_kod = sth.sth_cari_kodu
@@ -392,7 +392,7 @@ public partial class FaturaRepository : IFaturaRepository
                 ISNULL(NULLIF(RTRIM(stk.sto_isim), ''), sth.sth_stok_kod) AS stokAdi,
                 sth.sth_miktar                              AS miktar,
                 sth.sth_birim_pntr                          AS birim,
-                ISNULL(sth.sth_birim_pntr, 1) *
+                ISNULL(sth.sth_miktar, 0) *
                     ISNULL((SELECT TOP 1 bt.bar_uom
                             FROM dbo.BARKOD_TANIMLARI bt
                             WHERE bt.bar_stokkodu = sth.sth_stok_kod
