@@ -226,7 +226,9 @@ public partial class FaturaRepository : IFaturaRepository
                 ON c.cari_kod = eir.eir_tasiyici_firma_kodu
             WHERE eir.eir_evrakno_seri = @seri
               AND eir.eir_evrakno_sira = @sira
-              AND eir.eir_iptal        = 0";
+              AND eir.eir_iptal        = 0
+              AND eir.eir_evrak_tip    = 1
+              AND eir.eir_tip          = 1";
 
         using (var tasiyiciCmd = new SqlCommand(tasiyiciSql, connection))
         {
@@ -234,8 +236,8 @@ public partial class FaturaRepository : IFaturaRepository
             tasiyiciCmd.Parameters.AddWithValue("@sira", sira);
             using var tasiyiciReader = await tasiyiciCmd.ExecuteReaderAsync();
 
-            // Only the first live e-delivery record is used, and this query has no filter on
-            // document or record type. With no such record, the default empty TasiyiciDto is
+            // Only the first live outgoing e-delivery record is used, filtered on document and
+            // record type. With no such record, the default empty TasiyiciDto is
             // returned.
             if (await tasiyiciReader.ReadAsync())
             {
