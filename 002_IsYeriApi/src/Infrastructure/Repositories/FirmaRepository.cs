@@ -237,8 +237,8 @@ namespace IsYeriApi.Infrastructure.Repositories
 
             await using var reader = await cmd.ExecuteReaderAsync();
             var list = new List<SorumlulukMerkeziHareketDto>();
-            // Rows arrive newest first, so the running balance accumulates from the newest row
-            // backwards. It also covers only the rows returned under TOP. Example: a debit of 100
+            // Rows arrive newest first, so the running balance is rebuilt afterwards from the
+            // oldest row forwards. It also covers only the rows returned under TOP. Example: a debit of 100
             // then a credit of 40 give Bakiye 100, then 60.
             decimal borc = 0, alacak = 0;
             while (await reader.ReadAsync())
@@ -272,6 +272,9 @@ namespace IsYeriApi.Infrastructure.Repositories
                     EBelgeGonderildi = EBelgeGonderildiOku(reader["mikroSpecial1"])
                 });
             }
+            decimal yuruyen = 0;
+            for (var i = list.Count - 1; i >= 0; i--)
+                list[i] = list[i] with { Bakiye = yuruyen += list[i].Borc - list[i].Alacak };
             return list;
         }
 
