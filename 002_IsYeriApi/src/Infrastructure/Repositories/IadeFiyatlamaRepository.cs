@@ -315,9 +315,9 @@ public class IadeFiyatlamaRepository : IIadeFiyatlamaRepository
 
         var yazilacak = hesap.Where(h => h.Yazilacak).ToList();
         var fiyatDegisen = hesap.Where(h => h.FiyatDegisti).ToList();
-        var eksikler = hesap.Where(h => h.Dto.Sonuc is "KAYNAK_EK_ISKONTO" or "HEDEF_EK_ISKONTO")
+        var eksikler = hesap.Where(h => h.Dto.Sonuc is "KAYNAK_EK_ISKONTO" or "HEDEF_EK_ISKONTO" or "ESLESME_YOK")
             .Select(h => h.Stok).ToList();
-        // The document is locked only when no line ended in KAYNAK_EK_ISKONTO or HEDEF_EK_ISKONTO;
+        // The document is locked only when no line ended in KAYNAK_EK_ISKONTO, HEDEF_EK_ISKONTO or ESLESME_YOK;
         // a null Kilitle counts as a lock request.
         bool kilitAlinacak = req.Kilitle is not false && eksikler.Count == 0;
         var hepsiKilitli = satirlar.All(s => s.Kilitli);
