@@ -26,8 +26,8 @@ SELECT MONTH(f.fis_tarih) AS ay,
        SUM(CASE WHEN t.tah = 0 AND f.fis_tur NOT IN (3, 4)
                  AND f.fis_hesap_kod LIKE '360.03.000[1-6]' AND f.fis_meblag0 < 0
                 THEN -f.fis_meblag0 ELSE 0 END)                                         AS sorumlu,
-       SUM(t.tah)                                                                       AS tahakkukSatir,
-       SUM(CASE WHEN t.tah = 1 AND f.fis_hesap_kod = '360.03.0010'
+       SUM(CASE WHEN t.tah = 1 AND f.fis_tur <> 3 THEN 1 ELSE 0 END)                   AS tahakkukSatir,
+       SUM(CASE WHEN t.tah = 1 AND f.fis_tur <> 3 AND f.fis_hesap_kod = '360.03.0010'
                 THEN -f.fis_meblag0 ELSE 0 END)                                         AS tahakkukOdenecek,
        SUM(CASE WHEN f.fis_tur NOT IN (3, 4) AND f.fis_hesap_kod LIKE '190%'
                 THEN f.fis_meblag0 ELSE 0 END)                                          AS net190,
