@@ -48,6 +48,7 @@ BEGIN CATCH
         SET @bloklandi = 1;
         SET @tablo = N'CARI_HESAP_HAREKETLERI';
     END
+    ELSE THROW;
 END CATCH
 
 IF @bloklandi = 0
@@ -61,6 +62,7 @@ BEGIN
             SET @bloklandi = 1;
             SET @tablo = N'STOK_HAREKETLERI';
         END
+        ELSE THROW;
     END CATCH
 END
 
@@ -83,6 +85,7 @@ BEGIN
             SET @bloklandi = 1;
             SET @tablo = N'E_FATURA_ISLEMLERI';
         END
+        ELSE THROW;
     END CATCH
 END
 
@@ -97,6 +100,7 @@ BEGIN
             SET @bloklandi = 1;
             SET @tablo = N'E_IRSALIYE_DETAYLARI';
         END
+        ELSE THROW;
     END CATCH
 END
 
