@@ -76,7 +76,7 @@ public partial class PatronGrafikRepository : IPatronGrafikRepository
         FROM dbo.CARI_HESAP_HAREKETLERI h
         JOIN dbo.CARI_HESAPLAR c ON c.cari_kod = h.cha_kod
         LEFT JOIN gkur gk ON gk.kod = h.cha_kod AND gk.cins = h.cha_d_cins
-        WHERE h.cha_iptal = 0 AND h.cha_cari_cins = 0 AND ({KAPSAM})
+        WHERE h.cha_iptal = 0 AND h.cha_cari_cins = 0 AND ({KAPSAM}) {KODLAR}
           AND h.cha_tarihi < @baslangic;
 
         WITH gkur AS (
@@ -98,7 +98,7 @@ public partial class PatronGrafikRepository : IPatronGrafikRepository
         FROM dbo.CARI_HESAP_HAREKETLERI h
         JOIN dbo.CARI_HESAPLAR c ON c.cari_kod = h.cha_kod
         LEFT JOIN gkur gk ON gk.kod = h.cha_kod AND gk.cins = h.cha_d_cins
-        WHERE h.cha_iptal = 0 AND h.cha_cari_cins = 0 AND ({KAPSAM})
+        WHERE h.cha_iptal = 0 AND h.cha_cari_cins = 0 AND ({KAPSAM}) {KODLAR}
           AND h.cha_tarihi >= @baslangic AND h.cha_tarihi < @bitisSonrasi
         GROUP BY YEAR(h.cha_tarihi), MONTH(h.cha_tarihi);";
 
