@@ -38,7 +38,12 @@ public class PatronRaporRepository : IPatronRaporRepository
             FROM dbo.CARI_HESAP_HAREKETLERI h
             WHERE h.cha_kasa_hizmet = 11 AND h.cha_iptal = 0 AND ISNULL(h.cha_srmrkkodu, '') <> ''
         ) x
-        LEFT JOIN dbo.SORUMLULUK_MERKEZLERI som ON som.som_kod = x.merkez_kod AND som.som_iptal = 0
+        LEFT JOIN (
+            SELECT som_kod, MAX(som_isim) AS som_isim
+            FROM dbo.SORUMLULUK_MERKEZLERI
+            WHERE som_iptal = 0
+            GROUP BY som_kod
+        ) som ON som.som_kod = x.merkez_kod
         GROUP BY x.kod, x.merkez_kod;
     """;
 
@@ -533,8 +538,8 @@ public class PatronRaporRepository : IPatronRaporRepository
                                                 AND his.his_kod = cha.cha_kasa_hizkod
         LEFT JOIN dbo.HIZMET_MASRAF_GRUPLARI grp ON grp.hmgrp_kod = his.his_grupkod
         LEFT JOIN dbo.PROJELER pro               ON pro.pro_kodu = cha.cha_projekodu
-        LEFT JOIN dbo.SORUMLULUK_MERKEZLERI som  ON som.som_kod = cha.cha_srmrkkodu AND som.som_iptal = 0
-        LEFT JOIN dbo.SORUMLULUK_MERKEZLERI psom ON psom.som_kod = pro.pro_sormerkodu AND psom.som_iptal = 0
+        OUTER APPLY (SELECT MAX(s.som_isim) AS som_isim FROM dbo.SORUMLULUK_MERKEZLERI s WHERE s.som_kod = cha.cha_srmrkkodu AND s.som_iptal = 0) som
+        OUTER APPLY (SELECT MAX(s.som_isim) AS som_isim FROM dbo.SORUMLULUK_MERKEZLERI s WHERE s.som_kod = pro.pro_sormerkodu AND s.som_iptal = 0) psom
         WHERE cha.cha_tarihi >= @baslangic AND cha.cha_tarihi < @bitisSonrasi
           AND cha.cha_iptal = 0
           AND (ISNULL(cha.cha_srmrkkodu, N'') <> N'' OR ISNULL(cha.cha_projekodu, N'') <> N'');
