@@ -173,7 +173,7 @@ public partial class PatronRepository : IPatronRepository
         SELECT 'kredi_taksit'                        AS kaynak,
                t.krsoztaksit_vade                    AS vade,
                CAST(0 AS int)                        AS giris,
-               t.krsoztaksit_taksit                  AS tutar,
+               t.krsoztaksit_taksit - ISNULL(CASE WHEN ISNULL(s.krsoz_dovizcinsi, 0) = 0 THEN t.krsoztaksit_odenen_ana ELSE t.krsoztaksit_odenen_orj END, 0) AS tutar,
                t.krsoztaksit_sozkodu                 AS kod,
                s.krsoz_aciklama                      AS ad,
                CAST(t.krsoztaksit_taksitno AS nvarchar(20)) AS belge_no,
