@@ -85,7 +85,7 @@ public class PrimHesaplamaRepository : IPrimHesaplamaRepository
     // kaydın tarihine göre eski ve yeni sisteme ayrılır.
     private static readonly string DuzeltmeSql = $@"
         SELECT
-            {DuzeltmePlasiyerIfade} AS plasiyer,
+            {DuzeltmePlasiyerIfade} COLLATE Turkish_CI_AI AS plasiyer,
             SUM(CASE WHEN cha.cha_cinsi = 6 AND cha.cha_tarihi <  @yeniBas THEN {ChaNetIfade} ELSE 0 END) AS eskiIade,
             SUM(CASE WHEN cha.cha_cinsi = 8 AND cha.cha_tarihi <  @yeniBas THEN {ChaNetIfade} ELSE 0 END) AS eskiFiyatFarki,
             SUM(CASE WHEN cha.cha_cinsi = 6 AND cha.cha_tarihi >= @yeniBas THEN {ChaNetIfade} ELSE 0 END) AS yeniIade,
@@ -99,12 +99,12 @@ public class PrimHesaplamaRepository : IPrimHesaplamaRepository
             AND {DuzeltmePlasiyerIfade} IS NOT NULL
             AND (@plasiyer IS NULL
                  OR {DuzeltmePlasiyerIfade} COLLATE Turkish_CI_AI = @plasiyer COLLATE Turkish_CI_AI)
-        GROUP BY {DuzeltmePlasiyerIfade}";
+        GROUP BY {DuzeltmePlasiyerIfade} COLLATE Turkish_CI_AI";
 
     // Tahsilat özeti: yalnız yeni sistem dönemi, satıcı kodu dolu hareketler.
     private static readonly string TahsilatOzetSql = $@"
         SELECT
-            cha.cha_satici_kodu AS plasiyer,
+            cha.cha_satici_kodu COLLATE Turkish_CI_AI AS plasiyer,
             SUM(cha.cha_meblag) AS toplam,
             COUNT(*)            AS adet
         FROM dbo.CARI_HESAP_HAREKETLERI cha
@@ -117,7 +117,7 @@ public class PrimHesaplamaRepository : IPrimHesaplamaRepository
             AND ISNULL(cha.cha_satici_kodu, '') <> ''
             AND (@plasiyer IS NULL
                  OR cha.cha_satici_kodu COLLATE Turkish_CI_AI = @plasiyer COLLATE Turkish_CI_AI)
-        GROUP BY cha.cha_satici_kodu";
+        GROUP BY cha.cha_satici_kodu COLLATE Turkish_CI_AI";
 
     /// <summary>
     /// Only salespeople with sales or collections enter the plasiyerler list; someone with
@@ -132,7 +132,7 @@ public class PrimHesaplamaRepository : IPrimHesaplamaRepository
                 SUM(CASE WHEN s.yeni = 1 THEN s.net ELSE 0 END)                      AS yeniToplam,
                 COUNT(*)                                                            AS satir
             FROM (
-                SELECT sth.sth_plasiyer_kodu AS plasiyer, {NetIfade} AS net,
+                SELECT sth.sth_plasiyer_kodu COLLATE Turkish_CI_AI AS plasiyer, {NetIfade} AS net,
                        {SeramikIfade} AS seramik, {SatisYeniIfade} AS yeni
                 FROM dbo.STOK_HAREKETLERI sth
                 LEFT JOIN dbo.STOKLAR st ON st.sto_kod = sth.sth_stok_kod
