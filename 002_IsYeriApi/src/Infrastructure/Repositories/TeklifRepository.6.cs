@@ -360,9 +360,8 @@ public partial class TeklifRepository : ITeklifRepository
         var list = new List<SiparisDurumlariDto>();
         while (await reader.ReadAsync())
         {
-            // Column 0 is read as a string, so the query's INDEX_NO must come back as a character
-            // type or this read throws.
-            var no = reader.GetString(0)?.Trim() ?? string.Empty;
+            // Column 0 is the numeric INDEX_NO, so its value is converted to text before use.
+            var no = Convert.ToString(reader.GetValue(0))?.Trim() ?? string.Empty;
             var alinanlar = reader.IsDBNull(4) ? 0m : Convert.ToDecimal(reader.GetValue(4));
             var satilanlar = reader.IsDBNull(5) ? 0m : Convert.ToDecimal(reader.GetValue(5));
             var bakiye = reader.IsDBNull(6) ? 0m : Convert.ToDecimal(reader.GetValue(6));
