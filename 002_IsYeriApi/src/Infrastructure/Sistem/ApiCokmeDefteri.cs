@@ -180,6 +180,11 @@ public sealed class ApiCokmeDefteri
         {
             belge = JsonSerializer.Deserialize<DefterBelgesi>(File.ReadAllText(yol), JsonAyar);
         }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            yuklendi = false;
+            throw;
+        }
         catch (JsonException ex)
         {
             // Bozuk dosyayı SİLME: kenara alınca elle bakılabiliyor, sonra yenisi açılıyor.
