@@ -178,8 +178,8 @@ public static class PatronNakitAkisHesabi
         var ayKaynaklari = new Dictionary<(string Ay, string Kaynak), PatronNakitAyKaynagiDto>();
         var krediVar = false;
         var kartVar = false;
-        var projeBos = 0;
-        var merkezBos = 0;
+        var projeDolu = 0;
+        var merkezDolu = 0;
         var bolumluSatir = 0;
 
         foreach (var satir in satirlar)
@@ -197,8 +197,8 @@ public static class PatronNakitAkisHesabi
             if (!krediMi && !kartMi)
             {
                 bolumluSatir++;
-                if (!PatronDoluluk.Bos(satir.ProjeKod)) projeBos++;
-                if (!PatronDoluluk.Bos(satir.MerkezKod)) merkezBos++;
+                if (!PatronDoluluk.Bos(satir.ProjeKod)) projeDolu++;
+                if (!PatronDoluluk.Bos(satir.MerkezKod)) merkezDolu++;
             }
             // Döviz cinsi yalnız kredi taksitlerinde okunur.
             var dovizCinsi = krediMi ? PatronKrediHesabi.Doviz(satir.DovizCinsi) : null;
@@ -482,8 +482,8 @@ public static class PatronNakitAkisHesabi
             MerkezKod = merkezSuzgeci,
             Doluluk = new[]
             {
-                PatronDoluluk.Olc("proje", "Proje kodu", projeBos, bolumluSatir, takipEden),
-                PatronDoluluk.Olc("merkez", "Sorumluluk merkezi kodu", merkezBos, bolumluSatir, takipEden),
+                PatronDoluluk.Olc("proje", "Proje kodu", projeDolu, bolumluSatir, takipEden),
+                PatronDoluluk.Olc("merkez", "Sorumluluk merkezi kodu", merkezDolu, bolumluSatir, takipEden),
             },
             Notlar = notlar,
             AyKaynaklari = ayKaynaklari.Values
