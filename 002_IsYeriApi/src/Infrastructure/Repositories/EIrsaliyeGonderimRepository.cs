@@ -801,8 +801,9 @@ public class EIrsaliyeGonderimRepository : IEIrsaliyeGonderimRepository
         await using var r = await cmd.ExecuteReaderAsync(ct);
         while (await r.ReadAsync(ct))
         {
-            // Column order must match BekleyenlerSql: number, cut time, account, second title,
-            // invoice date, ship date, uuid, then the return, printed and no-transport flags.
+            // Column order must match BekleyenlerSql and EIrsaliyeAday: number, cut time, uuid,
+            // account, invoice date, ship date, second title, then the return, printed and
+            // no-transport flags.
             liste.Add(new EIrsaliyeAday(
                 r.GetInt32(0),
                 r.GetDateTime(1),
