@@ -219,7 +219,7 @@ public partial class TeklifRepository : ITeklifRepository
             genelToplam += tutar + kdv;
 
             var hesap = new HesaplananSatir(i, stok, satir.BirimFiyat, satir.Miktar, brut, iskontolar,
-                kdv, tv, TeklifRepoExt.let50((satir.Aciklama ?? "").Trim()));
+                kdv, tv, TeklifRepoExt.Ilk50((satir.Aciklama ?? "").Trim()));
 
             // A line number the client sends that no longer exists, or was never on this
             // quotation, is treated as a new line and gets a fresh number.

@@ -21,6 +21,6 @@ internal static class TeklifRepoExt
     /// <summary>
     /// Keeps at most the first 25 characters; a null string throws rather than passing through.
     /// </summary>
-    public static string let25(this string s) => s.Length > 25 ? s[..25] : s;
-    public static string let50(this string s) => s.Length > 50 ? s[..50] : s;
+    public static string Ilk25(this string s) => s.Length > 25 ? s[..25] : s;
+    public static string Ilk50(this string s) => s.Length > 50 ? s[..50] : s;
 }

@@ -261,7 +261,7 @@ END
             throw new GecersizTeklifException("Stok bulunamadı: " + string.Join(", ", kayipKodlar));
 
         string ack = (aciklama ?? string.Empty).Trim();
-        ack = TeklifRepoExt.let50((MusteriSiparisAciklamaOnEki + ack).Trim());
+        ack = TeklifRepoExt.Ilk50((MusteriSiparisAciklamaOnEki + ack).Trim());
 
         decimal genelToplam = 0m;
         var fiyatCache = new Dictionary<string, Contracts.Teklif.StokFiyatDto>(StringComparer.OrdinalIgnoreCase);

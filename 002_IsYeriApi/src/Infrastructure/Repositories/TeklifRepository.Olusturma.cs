@@ -45,7 +45,7 @@ public partial class TeklifRepository : ITeklifRepository
         cmd.Parameters.Add("@seri", System.Data.SqlDbType.NVarChar, 20).Value = seri;
         cmd.Parameters.AddWithValue("@cari", cariKod);
         cmd.Parameters.AddWithValue("@mu", mikroKulNo);
-        cmd.Parameters.AddWithValue("@srm", (srmrkKodu ?? string.Empty).Trim().let25());
+        cmd.Parameters.AddWithValue("@srm", (srmrkKodu ?? string.Empty).Trim().Ilk25());
         cmd.Parameters.Add("@sira", System.Data.SqlDbType.Int).Value = baslik.Sira;
         cmd.Parameters.Add("@now", System.Data.SqlDbType.DateTime).Value = baslik.Simdi;
         cmd.Parameters.Add("@gun", System.Data.SqlDbType.DateTime).Value = baslik.Gun;
