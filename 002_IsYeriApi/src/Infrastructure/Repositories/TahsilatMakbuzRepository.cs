@@ -282,13 +282,6 @@ IF @kapatma IS NOT NULL BEGIN ROLLBACK TRAN; SELECT 7 AS sonuc; RETURN; END;
 IF @tamErisim = 0 AND (@teslim IS NULL OR @teslim <> N'BEKLIYOR')
 BEGIN ROLLBACK TRAN; SELECT 8 AS sonuc; RETURN; END;
 
--- Çek/senet portföy satırı cha satırının trefno'su ile TEKİL çözülmeli (iptal/kalem silme ile aynı
--- kural): birden fazla eşleşme yabancı bir portföy satırının güncellenmesi demektir → hiç dokunma.
-IF (SELECT COUNT(*) FROM ODEME_EMIRLERI s
-    JOIN CARI_HESAP_HAREKETLERI c ON s.sck_refno = c.cha_trefno
-    WHERE c.cha_Guid = @guid AND c.cha_evrak_tip = 1 AND c.cha_iptal = 0 AND s.sck_iptal = 0) > 1
-BEGIN ROLLBACK TRAN; SELECT 3 AS sonuc; RETURN; END;
-
 IF @tip NOT IN (1, 2)          BEGIN ROLLBACK TRAN; SELECT 1 AS sonuc; RETURN; END;
 IF @durum = N'MIKRODA_YOK'     BEGIN ROLLBACK TRAN; SELECT 2 AS sonuc; RETURN; END;
 IF @durum <> N'KESILDI'        BEGIN ROLLBACK TRAN; SELECT 0 AS sonuc; RETURN; END;
@@ -317,6 +310,9 @@ IF EXISTS (SELECT 1 FROM CARI_HESAP_HAREKETLERI WHERE cha_Guid = @chaGuid AND ch
    OR EXISTS (SELECT 1 FROM MUHASEBE_FISLERI WHERE fis_ticari_uid = @chaGuid AND fis_kilitli = 1)
    OR EXISTS (SELECT 1 FROM ODEME_EMIRLERI
               WHERE sck_refno = @chaTrefno AND sck_iptal = 0 AND (sck_kilitli = 1 OR sck_sonpoz <> 0))
+   -- Portföy satırı trefno ile TEKİL çözülmeli (iptal/kalem silme ile aynı kural): birden fazla
+   -- eşleşme yabancı bir portföy satırının güncellenmesi demektir → hiç dokunma.
+   OR (SELECT COUNT(*) FROM ODEME_EMIRLERI WHERE sck_refno = @chaTrefno AND sck_iptal = 0) > 1
 BEGIN
     ROLLBACK TRAN;
     SELECT 3 AS sonuc;
@@ -441,13 +437,6 @@ IF @durum IS NULL BEGIN ROLLBACK TRAN; SELECT 0 AS sonuc; RETURN; END;
 ";
 
     private const string DuzeltSqlGovde = @"
--- Çek/senet portföy satırı cha satırının trefno'su ile TEKİL çözülmeli (iptal/kalem silme ile aynı
--- kural): birden fazla eşleşme yabancı bir portföy satırının güncellenmesi demektir → hiç dokunma.
-IF (SELECT COUNT(*) FROM ODEME_EMIRLERI s
-    JOIN CARI_HESAP_HAREKETLERI c ON s.sck_refno = c.cha_trefno
-    WHERE c.cha_Guid = @guid AND c.cha_evrak_tip = 1 AND c.cha_iptal = 0 AND s.sck_iptal = 0) > 1
-BEGIN ROLLBACK TRAN; SELECT 3 AS sonuc; RETURN; END;
-
 IF @tip NOT IN (1, 2)          BEGIN ROLLBACK TRAN; SELECT 1 AS sonuc; RETURN; END;
 IF @durum = N'MIKRODA_YOK'     BEGIN ROLLBACK TRAN; SELECT 2 AS sonuc; RETURN; END;
 IF @durum <> N'KESILDI'        BEGIN ROLLBACK TRAN; SELECT 0 AS sonuc; RETURN; END;
@@ -476,6 +465,9 @@ IF EXISTS (SELECT 1 FROM CARI_HESAP_HAREKETLERI WHERE cha_Guid = @chaGuid AND ch
    OR EXISTS (SELECT 1 FROM MUHASEBE_FISLERI WHERE fis_ticari_uid = @chaGuid AND fis_kilitli = 1)
    OR EXISTS (SELECT 1 FROM ODEME_EMIRLERI
               WHERE sck_refno = @chaTrefno AND sck_iptal = 0 AND (sck_kilitli = 1 OR sck_sonpoz <> 0))
+   -- Portföy satırı trefno ile TEKİL çözülmeli (iptal/kalem silme ile aynı kural): birden fazla
+   -- eşleşme yabancı bir portföy satırının güncellenmesi demektir → hiç dokunma.
+   OR (SELECT COUNT(*) FROM ODEME_EMIRLERI WHERE sck_refno = @chaTrefno AND sck_iptal = 0) > 1
 BEGIN
     ROLLBACK TRAN;
     SELECT 3 AS sonuc;
