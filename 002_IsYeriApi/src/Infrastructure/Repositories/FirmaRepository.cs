@@ -240,7 +240,6 @@ namespace IsYeriApi.Infrastructure.Repositories
             // Rows arrive newest first, so the running balance is rebuilt afterwards from the
             // oldest row forwards. It also covers only the rows returned under TOP. Example: a debit of 100
             // then a credit of 40 give Bakiye 100, then 60.
-            decimal borc = 0, alacak = 0;
             while (await reader.ReadAsync())
             {
                 // cha_meblag is already summed and multiplied by cha_d_kur in SQL. Any cha_tip
@@ -249,8 +248,6 @@ namespace IsYeriApi.Infrastructure.Repositories
                 var tip = reader.GetInt32OrZero("cha_tip");
                 var bu_borc = tip == 0 ? meblag : 0;
                 var bu_alacak = tip == 1 ? meblag : 0;
-                borc += bu_borc;
-                alacak += bu_alacak;
 
                 list.Add(new SorumlulukMerkeziHareketDto
                 {
@@ -265,7 +262,6 @@ namespace IsYeriApi.Infrastructure.Repositories
                     SrmrkKodu = reader["cha_srmrkkodu"]?.ToString(),
                     Borc = bu_borc,
                     Alacak = bu_alacak,
-                    Bakiye = borc - alacak,
                     Tip = tip,
                     FaturaGuid = reader.GetStringOrNull("faturaGuid"),
                     Cinsi = reader.GetInt32OrNull("cha_cinsi"),
