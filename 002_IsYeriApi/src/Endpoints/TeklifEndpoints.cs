@@ -109,6 +109,7 @@ public static class TeklifEndpoints
             int sira,
             HttpContext httpContext,
             ITeklifService service,
+            IAuthScopeService scope,
             ILogger<Program> logger,
             IHostEnvironment env) =>
         {
@@ -122,6 +123,11 @@ public static class TeklifEndpoints
                     await service.GetTeklifKalemleriAsync(seri, sira);
                 if (data is null)
                     return Results.NotFound(ErrorResponse.Of("Teklif bulunamadı."));
+                // Liste ile aynı kapsam: tam erişim ve depocu her teklifi, diğerleri yalnız kendi temsilci kodlarınınkini görür.
+                var identity = httpContext.GetAuthIdentity();
+                if (identity is not null && !(identity.HasFullAccess() || identity.Scope == "sales:depocu")
+                    && !await scope.CanAccessPlasiyerAsync(data.Baslik?.Plasiyer ?? "", identity))
+                    return ApiResults.ScopeDenied("Bu teklif sizin kapsamınızda değil.");
                 return Results.Json(data);
             }
             catch (Exception ex)
@@ -379,6 +385,7 @@ public static class TeklifEndpoints
             int sira,
             HttpContext httpContext,
             ITeklifService service,
+            IAuthScopeService scope,
             TeklifPdfService pdfService,
             ILogger<Program> logger,
             IHostEnvironment env,
@@ -395,6 +402,10 @@ public static class TeklifEndpoints
                 TeklifKalemlerResponseDto? teklif = await service.GetTeklifKalemleriAsync(seri, sira);
                 if (teklif is null)
                     return Results.NotFound(ErrorResponse.Of("Teklif bulunamadı."));
+                var identity = httpContext.GetAuthIdentity();
+                if (identity is not null && !(identity.HasFullAccess() || identity.Scope == "sales:depocu")
+                    && !await scope.CanAccessPlasiyerAsync(teklif.Baslik?.Plasiyer ?? "", identity))
+                    return ApiResults.ScopeDenied("Bu teklif sizin kapsamınızda değil.");
 
                 // Resimli baskı isteniyorsa benzersiz stok kodlarının resimleri toplu çekilir.
                 System.Collections.Generic.IReadOnlyDictionary<string, byte[]>? resimler = null;

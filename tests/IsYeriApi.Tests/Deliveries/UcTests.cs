@@ -109,6 +109,31 @@ public sealed class UcTests(ApiFabrikasi fabrika) : IDisposable
         Assert.Equal("Miktar 0'dan büyük olmalı.", (await irsaliye.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("mesaj").GetString());
     }
 
+    /// <summary>Temsilci kodu "AYSE" olan kullanıcının plasiyer kapsamı; kapsam sorusu SQL yerine buradan cevaplanır.</summary>
+    private sealed class AyseKapsami(IsYeriApi.Infrastructure.Data.SqlConnectionFactory f) : AuthScopeService(f)
+    {
+        protected override Task<bool> IsPlasiyerKoduOwnerAsync(int kullaniciId, string plasiyer, CancellationToken ct)
+            => Task.FromResult(plasiyer == "AYSE");
+    }
+
+    [Fact]
+    public async Task Teklif_kalemleri_ve_pdfi_tam_erisimsiz_kullaniciya_yalniz_kendi_kapsamindaysa_verilir()
+    {
+        var (teklifler, _) = Payments.Sahte<ITeklifService>.Kur((ad, a) => ad == nameof(ITeklifService.GetTeklifKalemleriAsync)
+            ? new IsYeriApi.Contracts.Teklif.TeklifKalemlerResponseDto { Baslik = new() { Seri = "TK", Sira = (int)a[1]!, BelgeNo = "TK-" + a[1], Plasiyer = (int)a[1]! == 1 ? "AYSE" : "MEHMET" } }
+            : null);
+        var api = fabrika.WithWebHostBuilder(b => b.ConfigureTestServices(s => s
+            .AddScoped<IAuthTokenRepository>(_ => new SabitToken(new TokenValidationResult(7, "teknosatis", "sales:plasiyer", DateTime.UtcNow.AddHours(1), "ayse", 12, "AYSE")))
+            .AddScoped(_ => teklifler)
+            .AddScoped<IAuthScopeService>(sp => new AyseKapsami(sp.GetRequiredService<IsYeriApi.Infrastructure.Data.SqlConnectionFactory>()))));
+        _apiler.Add(api);
+        using var istemci = api.CreateClient();
+
+        Assert.Equal(HttpStatusCode.OK, (await istemci.SendAsync(Istek(HttpMethod.Get, "/teklifler/TK/1/kalemler", token: true))).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await istemci.SendAsync(Istek(HttpMethod.Get, "/teklifler/TK/2/kalemler", token: true))).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await istemci.SendAsync(Istek(HttpMethod.Get, "/teklifler/TK/2/pdf", token: true))).StatusCode);
+    }
+
     [Fact]
     public async Task Arac_raporu_ters_tarih_araligini_veritabanina_gitmeden_reddeder()
     {
