@@ -1,6 +1,7 @@
 using IsYeriApi.Application.Interfaces;
 using IsYeriApi.Application.Services;
 using IsYeriApi.Common;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
 
@@ -67,5 +68,24 @@ public class FaturaGonderimServiceTests
         Assert.True(onay.Onaylandi);
         Assert.Contains("TEK2026000000040", onay.Mesaj);
         Assert.True(onay.Durum!.Gonderilebilir);
+    }
+
+    [Fact]
+    public async Task Baglama_turu_takili_belgeyi_her_firmada_kendi_tavaninda_birakir()
+    {
+        var (repo, _) = Payments.Sahte<IFaturaGonderimRepository>.Kur((ad, _) => ad == nameof(IFaturaGonderimRepository.BaglanmamislarAsync)
+            ? new List<FaturaBaglamaBekleyen> { new(CalismaFirmasiBaglami.Kod == "A" ? "TEK26" : "TKN26", 7, DateTime.Today, null) }
+            : null);
+        _mikro.Gonder = _ => MikroFaturaGonderSonuc.Hata("Bağlanamadı.");
+        var servis = new FaturaBaglamaService(new ServiceCollection().AddSingleton(repo).AddSingleton<IMikroApiClient>(_mikro).BuildServiceProvider(),
+            NullLogger<FaturaBaglamaService>.Instance, new KritikIsSayaci());
+
+        for (var tur = 0; tur <= 10; tur++)
+            foreach (var firma in new[] { "A", "B" })
+                using (CalismaFirmasiBaglami.Kullan(firma))
+                    await servis.KosAsync(default);
+
+        // Öbür firmanın turu sayacı silmez: her firmanın takılı belgesi on çağrıdan sonra bırakılır.
+        Assert.Equal(20, _mikro.Gonderilenler.Count);
     }
 }

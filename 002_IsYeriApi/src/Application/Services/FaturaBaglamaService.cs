@@ -24,8 +24,8 @@ public sealed class FaturaBaglamaService(IServiceProvider services, ILogger<Fatu
     /// <summary>Belge başına, bu proses ömründe en çok bu kadar aktarım çağrısı.</summary>
     private const int BelgeBasinaAzamiDeneme = 10;
     private static readonly TimeSpan CagriArasi = TimeSpan.FromMilliseconds(300);
-    /// <summary>"Seri-Sira" → o belge için yapılmış çağrı sayısı. Bağlanan ve artık bekleyenler
-    /// arasında olmayan belgelerin kaydı silinir.</summary>
+    /// <summary>"Firma|Seri-Sira" → o belge için yapılmış çağrı sayısı. Bağlanan ve firmasının
+    /// bekleyenleri arasında artık olmayan belgelerin kaydı silinir.</summary>
     private readonly Dictionary<string, int> _denemeler = new(StringComparer.OrdinalIgnoreCase);
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
@@ -74,8 +74,9 @@ public sealed class FaturaBaglamaService(IServiceProvider services, ILogger<Fatu
                 .Select(static b => Anahtar(b.Seri, b.Sira))
                 .ToHashSet(StringComparer.OrdinalIgnoreCase);
             // Only documents still listed as waiting keep their counters, so the dictionary cannot
-            // grow beyond one round's list of at most 25 keys.
-            foreach (var eski in _denemeler.Keys.Where(k => !buTur.Contains(k)).ToList())
+            // grow beyond one round's list of at most 25 keys per company; other companies' keys stay.
+            var firma = $"{CalismaFirmasiBaglami.Kod}|";
+            foreach (var eski in _denemeler.Keys.Where(k => k.StartsWith(firma, StringComparison.OrdinalIgnoreCase) && !buTur.Contains(k)).ToList())
                 _denemeler.Remove(eski);
 
             foreach (var belge in bekleyenler)
@@ -156,5 +157,5 @@ public sealed class FaturaBaglamaService(IServiceProvider services, ILogger<Fatu
         }
     }
 
-    private static string Anahtar(string seri, int sira) => $"{seri}-{sira}";
+    private static string Anahtar(string seri, int sira) => $"{CalismaFirmasiBaglami.Kod}|{seri}-{sira}";
 }
