@@ -1,4 +1,11 @@
+using IsYeriApi.Application.Interfaces;
+using IsYeriApi.Application.Options;
+using IsYeriApi.Application.Services;
 using IsYeriApi.Common;
+using IsYeriApi.Tests.Payments;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
+using Microsoft.Extensions.Options;
 using Xunit;
 
 namespace IsYeriApi.Tests.Setup;
@@ -39,5 +46,29 @@ public class NabizUyariKarariTests
         var uyari = Assert.Single(NabizUyariKarari.Sec(Girdi(sunucuHatasi: 60), Simdi, 45, 5, 4, 3, 10));
         Assert.Equal(("api_5xx", "50+"), (uyari.Kod, uyari.ParmakIzi));
         Assert.Equal(["sql_kilit"], Kodlar(Girdi(kilit: new KilitOlcumu(true, 10, 5000, "55", "STOKLAR"))));
+    }
+
+    [Fact]
+    public async Task Tablosuz_bellek_modunda_bir_firmanin_turu_otekinin_uyarisini_kapatmaz()
+    {
+        var (repo, kayit) = Sahte<INabizUyariRepository>.Kur((ad, _) => ad switch
+        {
+            nameof(INabizUyariRepository.GirdiGetirAsync) => new NabizUyariGirdisi(true, true, false, null, null, DateTime.UtcNow, 0, 0, "A", CalismaFirmasiBaglami.Kod == "A" ? 60 : 0),
+            nameof(INabizUyariRepository.BildirildiYazAsync) => false,
+            _ => null, // AcikDurumlarAsync: APP_NABIZ_UYARI yok
+        });
+        var (alicilar, _) = Sahte<ISistemUyariAliciRepository>.Kur((_, _) => new List<SistemUyariAlicisi>());
+        var saglayici = new ServiceCollection().AddLogging().AddSingleton(repo).AddSingleton(alicilar)
+            .AddSingleton(new Lazy<KullaniciPushGonderici>(() => null!)).AddSingleton<NabizUyariBildirici>().BuildServiceProvider();
+        var nobetci = new NabizUyariService(saglayici.GetRequiredService<IServiceScopeFactory>(),
+            Options.Create(new NabizUyariOptions()), NullLogger<NabizUyariService>.Instance);
+
+        foreach (var firma in new[] { "A", "B", "A" })
+            using (CalismaFirmasiBaglami.Kullan(firma))
+                await nobetci.KosAsync(default);
+
+        // A'nın açık uyarısı B'nin turunda kapanmaz, A'nın ikinci turunda yeniden bildirilmez.
+        Assert.Equal(1, kayit.Cagrilar.Count(c => c == nameof(INabizUyariRepository.BildirildiYazAsync)));
+        Assert.DoesNotContain(nameof(INabizUyariRepository.KapatAsync), kayit.Cagrilar);
     }
 }

@@ -17,7 +17,10 @@ public sealed class NabizUyariService : BackgroundService
     private readonly IOptions<NabizUyariOptions> _ayar;
     private readonly ILogger<NabizUyariService> _logger;
 
-    readonly Dictionary<string, string> _bellek = new(StringComparer.Ordinal);
+    /// Süreç-içi hafıza firma başına tutulur: bir firmanın turu ötekinin uyarılarını kapatmaz.
+    readonly Dictionary<string, Dictionary<string, string>> _bellekler = new(StringComparer.Ordinal);
+    Dictionary<string, string> _bellek => _bellekler.TryGetValue(CalismaFirmasiBaglami.Kod ?? "", out var b)
+        ? b : _bellekler[CalismaFirmasiBaglami.Kod ?? ""] = new(StringComparer.Ordinal);
     bool _bellekModuBildirildi;
 
     /// APP_NABIZ_UYARI'ya yazılamadığı saptandıysa önceki durum süreç-içi hafızadan okunur.
