@@ -81,3 +81,30 @@ public class GunlukFiyatlamaPdfTests
         Assert.Contains("HENÜZ DÜZELTİLMEDİ", sayfa);
     }
 }
+
+public class GunlukFiyatDegisimTaslakTests
+{
+    [Fact]
+    public async Task Taslaklarin_tam_karsiladigi_iade_kagidi_gunluk_listeden_ve_onaylarimdan_duser()
+    {
+        IReadOnlyList<GunlukFiyatDegisimBelgeDto> belgeler =
+        [
+            new() { Seri = "IAD", Sira = 1, CariKod = "120.01", ToplamTutar = 500m, Kagit = new() { Iade = true, OncekiBakiye = 900m } },
+            new() { Seri = "IAD", Sira = 2, CariKod = "120.02", ToplamTutar = 500m, Kagit = new() { Iade = true, OncekiBakiye = 900m } },
+            new() { Seri = "IRS", Sira = 3, CariKod = "120.01", ToplamTutar = 300m, Kagit = new() { OncekiBakiye = 900m } },
+        ];
+        var (repo, _) = Payments.Sahte<IsYeriApi.Application.Interfaces.IIrsaliyeFiyatlamaRepository>.Kur((_, _) => belgeler);
+        var (gelen, _) = Payments.Sahte<IsYeriApi.Application.Interfaces.IGelenBelgeService>.Kur((_, _) => new IsYeriApi.Contracts.GelenBelge.CariTaslakToplamlariYaniti
+        {
+            Toplamlar = [new() { CariKod = "120.01", Tutar = 500m, Adet = 1 }, new() { CariKod = "120.02", Tutar = 200m, Adet = 1 }],
+            AtlananSayisi = 0,
+        });
+        var servis = new IrsaliyeFiyatlamaService(repo, null!, null!, null!, gelen, Microsoft.Extensions.Logging.Abstractions.NullLogger<IrsaliyeFiyatlamaService>.Instance);
+
+        foreach (var liste in new[] { await servis.GetGunlukFiyatDegisimAsync(DateTime.Today, true, null), await servis.GetOnaylarimAsync(DateTime.Today, 7) })
+        {
+            Assert.Equal([2, 3], liste.Select(b => b.Sira));
+            Assert.Equal(400m, liste[1].Kagit!.OncekiBakiye);
+        }
+    }
+}

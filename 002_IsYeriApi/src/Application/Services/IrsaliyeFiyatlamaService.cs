@@ -68,9 +68,12 @@ public class IrsaliyeFiyatlamaService : IIrsaliyeFiyatlamaService
         // An empty list returns without awaiting the draft totals.
         if (belgeler.Count == 0) return belgeler;
         var harita = await taslaklar;
-        // Each document is reduced by its draft net; per the comment above, documents fully
-        // covered by drafts drop out of the list.
-        return [.. belgeler.Select(b => BeyazKagitBakiyesi.TaslakDus(b, harita))];
+        // Each document is reduced by its draft net; a return paper whose total the drafts fully
+        // cover (net ≤ 0) drops out of the list.
+        return [.. belgeler
+            .Where(b => b.Kagit is not { Iade: true }
+                || ProgramBakiyesi.TaslakDus(b.ToplamTutar, b.CariKod, b.SrmrkKodu, harita) is var net && (net > 0 || net == b.ToplamTutar))
+            .Select(b => BeyazKagitBakiyesi.TaslakDus(b, harita))];
     }
 
     public async Task<FiyatlamaIslemYanit> OnaylaAsync(FiyatlaRequest req, short? mikroKulNo, int kullaniciId, string kullaniciAdi, bool tamErisim, string? temsilciKodlari)
